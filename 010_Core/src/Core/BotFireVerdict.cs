@@ -1,0 +1,9 @@
+namespace Zalritor.Core.Math
+{
+    public enum BotFireVerdict
+    {
+        Fire,
+        StaggerBlocked,
+        RollFailed,
+    }
+}

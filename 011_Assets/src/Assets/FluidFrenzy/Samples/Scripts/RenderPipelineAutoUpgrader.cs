@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace FluidFrenzy.Samples
+{
+    [ExecuteInEditMode]
+    public class RenderPipelineAutoUpgrader : MonoBehaviour
+    {
+    }
+}

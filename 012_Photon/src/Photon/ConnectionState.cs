@@ -1,0 +1,7 @@
+public enum ConnectionState : byte {
+    Disconnected,
+    Connecting,
+    Connected,
+    Disconnecting,
+    InitializingApplication,
+}
