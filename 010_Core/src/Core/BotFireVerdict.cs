@@ -5,5 +5,6 @@ namespace Zalritor.Core.Math
         Fire,
         StaggerBlocked,
         RollFailed,
+        BurstTap,
     }
 }

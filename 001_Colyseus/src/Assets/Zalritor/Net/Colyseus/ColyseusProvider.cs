@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using ExitGames.Client.Photon;
 using UnityEngine;
 using UnityEngine.Networking;
-using SOA;
+using Zalritor.SOA;
 using Colyseus;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,4 @@
-using SOA.Events;
+using Zalritor.SOA.Events;
 using Telsalin.Core.QA;
 using Telsalin.Core.SOA;
 using Telsalin.Runtime.Events;

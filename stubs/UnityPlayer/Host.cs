@@ -1,0 +1,29 @@
+// The start: boots the player (also used by the tests, which then drive frames themselves).
+using System;
+using System.IO;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace TankOff.UnityPlayer
+{
+    public static class Host
+    {
+        /// <summary>Where PlayerPrefs live unless a test points elsewhere (Unity's Linux player uses ~/.config/unity3d/Company/Product).</summary>
+        public static string DefaultDataPath =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "Zalritor", "TankOff");
+
+        /// <summary>Boots a fresh player and loads the first scene, as Unity's player does at launch.</summary>
+        public static void Boot(string persistentDataPath = null)
+        {
+            Engine.Reset();
+            Engine.Boot(new[] { typeof(Zalritor.Core.Keys.OnboardingState).Assembly }, persistentDataPath ?? DefaultDataPath);
+            Engine.RunBootstraps(RuntimeInitializeLoadType.SubsystemRegistration);
+            Engine.RunBootstraps(RuntimeInitializeLoadType.AfterAssembliesLoaded);
+            Scenes.Register();
+            Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSplashScreen);
+            Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSceneLoad);
+            Engine.LoadScene(Engine.SceneNames[0]);
+            Engine.RunBootstraps(RuntimeInitializeLoadType.AfterSceneLoad);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+// The start: does the Unity player's part for TankOff — boots the engine stand-in with the game
+// assembly, runs the [RuntimeInitializeOnLoadMethod] bootstraps in Unity's order, loads the first
+// scene and runs the frame loop at 60 frames per second until Application.Quit (or --seconds N).
+using System;
+using System.Globalization;
+using UnityEngine.StandIn;
+
+namespace TankOff.UnityPlayer
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            double seconds = 0;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--seconds" && i + 1 < args.Length && double.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out double s))
+                    seconds = s;
+                else
+                {
+                    Console.Error.WriteLine("usage: UnityPlayer [--seconds N]");
+                    return 2;
+                }
+            }
+            Host.Boot();
+            Engine.Run(seconds);
+            return 0;
+        }
+    }
+}
