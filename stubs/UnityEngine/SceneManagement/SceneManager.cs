@@ -16,7 +16,11 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => m_Data?.BuildIndex ?? -1;
         public bool isLoaded => m_Data != null && m_Data.IsLoaded;
         public bool IsValid() => m_Data != null;
-        public GameObject[] GetRootGameObjects() => Engine.RootObjects().Where(g => g.m_Scene == m_Data).ToArray();
+        public GameObject[] GetRootGameObjects()
+        {
+            SceneData data = m_Data;
+            return Engine.RootObjects().Where(g => g.m_Scene == data).ToArray();
+        }
 
         public static bool operator ==(Scene a, Scene b) => a.m_Data == b.m_Data;
         public static bool operator !=(Scene a, Scene b) => a.m_Data != b.m_Data;
