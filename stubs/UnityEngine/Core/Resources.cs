@@ -27,6 +27,16 @@ namespace UnityEngine
                 .Select(kv => Match(kv.Value, typeof(T))).OfType<T>().ToArray();
         }
 
+        /// <summary>Unity's built-in assets (e.g. the legacy font): a blank asset of that name.</summary>
+        public static T GetBuiltinResource<T>(string path) where T : Object
+        {
+            string key = "builtin:" + path;
+            if (!s_Assets.TryGetValue(key, out Object asset) || !asset)
+                s_Assets[key] = asset = (Object)Activator.CreateInstance(typeof(T), true);
+            asset.name = System.IO.Path.GetFileNameWithoutExtension(path);
+            return (T)asset;
+        }
+
         internal static string Normalize(string path) => path.Replace('\\', '/').Trim('/');
 
         private static Object Match(Object asset, Type type)

@@ -96,6 +96,7 @@ namespace UnityEngine.StandIn
                 Time.s_Realtime += deltaTime;
                 Time.s_Time += Time.s_DeltaTime;
                 BeginFrameInput();
+                Networking.WebRequests.Poll();
 
                 while (Time.timeScale > 0 && Time.fixedDeltaTime > 0 && Time.s_FixedTime + Time.fixedDeltaTime <= Time.s_Time + 1e-6)
                 {

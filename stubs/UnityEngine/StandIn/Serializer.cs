@@ -94,7 +94,7 @@ namespace UnityEngine.StandIn
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out Object mapped) ? mapped : o;
                 case string _: return value;
-                case UnityEventBase _: return Activator.CreateInstance(value.GetType());
+                case UnityEventBase e: return e.CopyWithListeners();
                 case Array a:
                     Array copy = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
                     for (int i = 0; i < a.Length; i++) copy.SetValue(CopyValue(a.GetValue(i), map, depth + 1), i);

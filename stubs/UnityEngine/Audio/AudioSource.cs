@@ -1,0 +1,23 @@
+// Stand-in for Unity's engine: audio is a data holder (what plays); no sound is made.
+namespace UnityEngine
+{
+    public partial class AudioClip : Object { }
+
+    public partial class AudioListener : Behaviour
+    {
+        public static float volume { get; set; } = 1f;
+        public static bool pause { get; set; }
+    }
+
+    public partial class AudioSource : Behaviour
+    {
+        public bool isPlaying { get; private set; }
+        public float dopplerLevel { get; set; } = 1f;
+        public float spatialBlend { get; set; }
+
+        public void Play() => isPlaying = true;
+        public void PlayOneShot(AudioClip clip) { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
+    }
+}
