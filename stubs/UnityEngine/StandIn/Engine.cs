@@ -172,6 +172,7 @@ namespace UnityEngine.StandIn
             Time.frameCount = 0;
             Time.timeScale = 1f;
             ResetInput();
+            ResetPhysics();
             PlayerPrefs.Reload();
         }
 
@@ -457,5 +458,6 @@ namespace UnityEngine.StandIn
         static partial void SimulatePhysics(float fixedDeltaTime);
         static partial void BeginFrameInput();
         static partial void ResetInput();
+        static partial void ResetPhysics();
     }
 }

@@ -1,0 +1,12 @@
+// Stand-in for Unity's engine: RaycastHit, what a ray or sphere cast found.
+namespace UnityEngine
+{
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; internal set; }
+        public Transform transform => collider != null ? collider.transform : null;
+    }
+}
