@@ -14,7 +14,10 @@ namespace UnityEngine
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
                 case PrimitiveType.Quad: go.AddComponent<MeshCollider>().m_MeshBounds = new Bounds(Vector3.zero, new Vector3(1f, 1f, 0f)); break;
             }
+            AddPrimitiveMesh(go, type);
             return go;
         }
+
+        static partial void AddPrimitiveMesh(GameObject go, PrimitiveType type);
     }
 }
