@@ -20,6 +20,7 @@ namespace TankOff.UnityPlayer
             Engine.RunBootstraps(RuntimeInitializeLoadType.SubsystemRegistration);
             Engine.RunBootstraps(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             Scenes.Register();
+            Assets.Register();
             Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSplashScreen);
             Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSceneLoad);
             Engine.LoadScene(Engine.SceneNames[0]);

@@ -90,6 +90,9 @@ namespace Zalritor.Net.Colyseus.Wire
         public int newOwnerActorId;
     }
 
+    /// <summary>net.ping. Empty; the server answers `pong`.</summary>
+    [Serializable] public class PingOut { }
+
     // =====================================================================
     // SERVER -> CLIENT
     // =====================================================================

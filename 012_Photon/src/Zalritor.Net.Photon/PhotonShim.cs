@@ -95,8 +95,7 @@ public static class NetworkProvider
 public class NoOpProvider : INetworkProvider
 {
     private const string TAG = "[NoOpProvider]";
-    private readonly PhotonPlayer _local = new PhotonPlayer(1, "LocalNoOp", true);
-    private readonly Room _room = new Room("noop-room", 8);
+    private readonly PhotonPlayer _local = new PhotonPlayer(1, "LocalNoOp", true) { IsMasterClient = true };
 
     private void Trace(string msg) => UnityEngine.Debug.Log($"{TAG} {msg}");
 
@@ -122,7 +121,7 @@ public class NoOpProvider : INetworkProvider
     public void LeaveRoom() => Trace("LeaveRoom()");
 
     public RoomInfo[] GetRoomList() => Array.Empty<RoomInfo>();
-    public Room CurrentRoom => _room;
+    public Room CurrentRoom => null;
     public bool InRoom => false;
     public bool IsMasterClient => true;
     public PhotonPlayer LocalPlayer => _local;

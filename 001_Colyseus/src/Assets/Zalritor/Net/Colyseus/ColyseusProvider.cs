@@ -76,8 +76,6 @@ namespace Zalritor.Net.Colyseus
         private bool _roomListPolling;
         private int _lastPingMs;
         private double _lastPingSentAt;
-        // Scratch list reused every dispatch; cleared at the head of every call.
-        private readonly List<GameObject> _dispatchScratch = new List<GameObject>();
 
         public ColyseusProvider(string endpoint, NetworkPrefabRegistry prefabs, IntVar sendRateVar)
         {
@@ -400,7 +398,7 @@ namespace Zalritor.Net.Colyseus
                         foreach (JProperty prop in meta.Properties())
                         {
                             if (prop.Value == null || prop.Value.Type == JTokenType.Null) continue;
-                            object v = ((JValue)prop.Value).Value;
+                            object v = prop.Value is JValue jv ? jv.Value : prop.Value is JArray ? prop.Value.ToObject<object[]>() : prop.Value.ToObject<Hashtable>();
                             if (v is long lv && lv >= int.MinValue && lv <= int.MaxValue) v = (int)lv;
                             ri.CustomProperties[prop.Name] = v;
                         }
@@ -482,6 +480,7 @@ namespace Zalritor.Net.Colyseus
 
                 _room = joinTask.Result;
                 _currentRoom.Name = _room.Name;
+                _currentRoom.CustomProperties.Clear();
                 _currentRoom.MaxPlayers = options?.MaxPlayers ?? 16;
                 if (options?.CustomRoomProperties != null)
                 {
@@ -632,7 +631,7 @@ namespace Zalritor.Net.Colyseus
             UpdateRoster(r.players, r.master);
             if (r.master.HasValue && r.master != oldMaster)
             {
-                DispatchPunMessage("OnMasterClientSwitched", LocalPlayer);
+                DispatchPunMessage("OnMasterClientSwitched", GetPlayerById(r.master.Value));
             }
         }
 
@@ -713,6 +712,7 @@ namespace Zalritor.Net.Colyseus
         {
             var m = JObject.FromObject(dict).ToObject<MasterSwitchedIn>();
             _masterActorId = m.newMasterActorId;
+            foreach (var p in _players.Values) p.IsMasterClient = p.ID == m.newMasterActorId;
             DispatchPunMessage("OnMasterClientSwitched", GetPlayerById(m.newMasterActorId));
         }
 
@@ -982,7 +982,7 @@ namespace Zalritor.Net.Colyseus
             if (incoming is JToken jt)
             {
                 if (jt.Type == JTokenType.Null) return null;
-                incoming = ((JValue)jt).Value;
+                incoming = jt is JValue jv ? jv.Value : jt is JArray ? jt.ToObject<object[]>() : jt.ToObject<Hashtable>();
                 if (incoming == null) return null;
             }
             // Keep the existing property's primitive type when one is already stored.
@@ -1153,14 +1153,12 @@ namespace Zalritor.Net.Colyseus
         private void DispatchPunMessage(string method, object arg = null)
         {
             // Fan out to every GameObject registered in PhotonNetwork.SendMonoMessageTargets.
-            // The set is snapshotted into the scratch list so a callback that mutates it
-            // doesn't break the iteration.
+            // The set is snapshotted into a fresh list so a callback that mutates it, or
+            // dispatches again, doesn't break the iteration.
             var src = PhotonNetwork.SendMonoMessageTargets;
             if (src == null) return;
 
-            _dispatchScratch.Clear();
-            _dispatchScratch.AddRange(src);
-            foreach (var go in _dispatchScratch)
+            foreach (var go in new List<GameObject>(src))
             {
                 if (go == null) continue;
                 if (arg == null) go.SendMessage(method, SendMessageOptions.DontRequireReceiver);
