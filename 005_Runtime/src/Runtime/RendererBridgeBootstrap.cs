@@ -42,6 +42,10 @@ namespace Brarivia.RendererBridge
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Install()
         {
+            if (!AutoInstallWebGL || _instance != null) return;
+            var bridge = new GameObject("BrariviaRendererBridge");
+            DontDestroyOnLoad(bridge);
+            bridge.AddComponent<RendererBridgeBootstrap>();
         }
 
         private void Awake()

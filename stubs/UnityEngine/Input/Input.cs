@@ -12,6 +12,7 @@ namespace UnityEngine
         internal sealed class Switches<T>
         {
             internal readonly HashSet<T> Held = new HashSet<T>();
+            private readonly HashSet<T> m_NextHeld = new HashSet<T>();
             private HashSet<T> m_Down = new HashSet<T>(), m_Up = new HashSet<T>();
             private HashSet<T> m_PendingDown = new HashSet<T>(), m_PendingUp = new HashSet<T>();
 
@@ -21,11 +22,13 @@ namespace UnityEngine
 
             public void Set(T key, bool down)
             {
-                if (down ? Held.Add(key) : Held.Remove(key)) (down ? m_PendingDown : m_PendingUp).Add(key);
+                if (down ? m_NextHeld.Add(key) : m_NextHeld.Remove(key)) (down ? m_PendingDown : m_PendingUp).Add(key);
             }
 
             public void BeginFrame()
             {
+                Held.Clear();
+                Held.UnionWith(m_NextHeld);
                 (m_Down, m_PendingDown) = (m_PendingDown, m_Down);
                 (m_Up, m_PendingUp) = (m_PendingUp, m_Up);
                 m_PendingDown.Clear();
@@ -34,7 +37,7 @@ namespace UnityEngine
 
             public void Clear()
             {
-                Held.Clear(); m_Down.Clear(); m_Up.Clear(); m_PendingDown.Clear(); m_PendingUp.Clear();
+                Held.Clear(); m_NextHeld.Clear(); m_Down.Clear(); m_Up.Clear(); m_PendingDown.Clear(); m_PendingUp.Clear();
             }
         }
 

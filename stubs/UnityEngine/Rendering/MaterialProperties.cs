@@ -39,6 +39,7 @@ namespace UnityEngine
         }
 
         public void SetColor(string name, Color value) => m_Colors[name] = value;
+        public Color GetColor(string name) => name == "_Color" ? color : m_Colors.TryGetValue(name, out Color c) ? c : default;
         public void SetFloat(string name, float value) => m_Floats[name] = value;
         public float GetFloat(string name) => m_Floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetVector(string name, Vector4 value) => m_Vectors[name] = value;

@@ -66,7 +66,7 @@ namespace Brarivia.RendererBridge.Transport
         models=new
         {
           createSession=new { method="unity.render.session.create", request=new { sessionId="render_<uuid-v4>", contractVersion=ContractVersion, quality="preview|balanced|high", requiredFeatures="string[]" }, response=new { sessionId="render_<uuid-v4>", state="starting|active|fallback", acceptedFeatures="string[]" } },
-          baseline=new { method="unity.render.snapshot.baseline", request=new { snapshotId="non-negative integer", sequence="monotonic integer", activeCameraEntityId="entity id or omitted", entities="UnityRenderEntity[] (max 50000)" }, response=new { accepted="boolean", state="bridge state" } },
+          baseline=new { method="unity.render.snapshot.baseline", request=new { snapshotId="non-negative integer", sequence="monotonic integer", activeCameraId="entity id or omitted", entities="UnityRenderEntity[] (max 50000)" }, response=new { accepted="boolean", state="bridge state" } },
           diff=new { method="unity.render.snapshot.diff", request=new { baselineId="current snapshot id", sequence="monotonic integer", diffId="previous + 1", deltas="typed union[] (max 5000)" }, response=new { accepted="boolean", state="bridge state" } },
           input=new { notification="unity.render.input.event", direction="page -> Unity notification", ordering="strictly increasing sequence", parameters="pointer|keyboard|focus|gamepad typed union" }
         },

@@ -22,7 +22,7 @@ namespace Brarivia.RendererBridge.Transport
     private static void BrariviaRenderer_InputReceipt(double sequence) { }
     private static void BrariviaRenderer_InputFailure(string message) { }
 #endif
-    public bool IsAvailable { get { return false; } }
+    public bool IsAvailable { get { return BrariviaRenderer_IsEnabled() != 0; } }
     public event Action<string> MessageReceived;
     public void Send(string json) { BrariviaRenderer_Send(json); }
     public string Describe() { return BrariviaRenderer_Describe(); }
