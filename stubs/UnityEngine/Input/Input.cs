@@ -69,7 +69,6 @@ namespace UnityEngine
         // Named buttons are the project's Input Manager entries; the host or a test presses them by name.
         public static bool GetButton(string buttonName) => s_Buttons.IsHeld(buttonName);
         public static bool GetButtonDown(string buttonName) => s_Buttons.IsDown(buttonName);
-        public static bool GetButtonUp(string buttonName) => s_Buttons.IsUp(buttonName);
 
         /// <summary>An axis set by the host (a stick, a custom Input Manager axis) as is; else Unity's default axes:
         /// Horizontal/Vertical from WASD and the arrows (smoothed), Mouse X/Y from the mouse motion, Mouse ScrollWheel from the wheel.</summary>

@@ -1,6 +1,5 @@
 // Stand-in for Unity's Input System package: InputAction with one binding, read from the same input state as
-// the legacy Input manager (UnityEngine.StandIn.InputState): "<Keyboard>/w", "<Mouse>/leftButton",
-// "<Mouse>/position", "<Pointer>/position", "<Mouse>/scroll".
+// the legacy Input manager (UnityEngine.StandIn.InputState): keys ("<Keyboard>/w") and mouse buttons ("<Mouse>/leftButton").
 using System;
 
 namespace UnityEngine.InputSystem
@@ -8,7 +7,6 @@ namespace UnityEngine.InputSystem
     // The name, type, interactions, processors and expected control type are not read: one binding decides.
     public partial class InputAction : IDisposable
     {
-        private const float PressPoint = 0.5f;
         private readonly string m_Binding;
 
         public InputAction(string name = null, InputActionType type = default, string binding = null,
@@ -22,32 +20,11 @@ namespace UnityEngine.InputSystem
         public void Enable() => enabled = true;
         public void Dispose() => enabled = false;
 
-        /// <summary>True while the bound control is actuated past the press point (a disabled action reads nothing).</summary>
-        public bool IsPressed() => enabled && Actuation() >= PressPoint;
-
-        public TValue ReadValue<TValue>() where TValue : struct
-        {
-            if (!enabled) return default;
-            object value = typeof(TValue) == typeof(Vector2) ? (object)ReadVector() : (object)Actuation();
-            return value is TValue v ? v : throw new InvalidOperationException(
-                "Cannot read value of type '" + typeof(TValue).Name + "' from binding '" + m_Binding + "'");
-        }
-
-        private float Actuation()
+        /// <summary>True while the bound key or button is held (a disabled action reads nothing).</summary>
+        public bool IsPressed()
         {
             KeyCode? key = KeyOf(m_Binding);
-            return key.HasValue ? (Input.GetKey(key.Value) ? 1f : 0f) : ReadVector().magnitude;
-        }
-
-        private Vector2 ReadVector()
-        {
-            switch (Control(m_Binding))
-            {
-                case "position": return Input.s_MousePosition;
-                case "scroll": return Input.s_ScrollDelta * 120f; // the Input System reports wheel deltas in "clicks" of 120
-                case "delta": return Input.s_MouseDelta;
-                default: return Vector2.zero;
-            }
+            return enabled && key.HasValue && Input.GetKey(key.Value);
         }
 
         private static string Control(string path)

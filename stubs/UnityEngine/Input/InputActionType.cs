@@ -1,5 +1,5 @@
 // Stand-in for Unity's Input System package: InputActionType.
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 }

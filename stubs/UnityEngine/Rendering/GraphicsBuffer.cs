@@ -7,7 +7,7 @@ namespace UnityEngine
     public partial class GraphicsBuffer : IDisposable
     {
         [Flags]
-        public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32 }
+        public enum Target { Vertex = 1, Index = 2, Raw = 32 }
 
         private byte[] m_Data;
 

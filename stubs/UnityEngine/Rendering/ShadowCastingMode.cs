@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine: how a renderer casts shadows (data only).
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
