@@ -59,7 +59,10 @@ namespace UnityEngine
             set => m_CenterOfMass = value;
         }
 
-        internal Vector3 worldCenterOfMass => transform.position + transform.rotation * centerOfMass;
+        public Vector3 worldCenterOfMass => transform.position + transform.rotation * centerOfMass;
+
+        /// <summary>Diagonal inertia about the centre of mass, in body axes.</summary>
+        public Vector3 inertiaTensor => LocalInertia();
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
 

@@ -115,7 +115,7 @@ namespace PELLANOR.Aerodynamics.Airfoils
                         values.RemoveAt(j);
                     }
                 }
-                if (values.Count < 4)
+                if (values.Count <= new[] { aoaIndex, clIndex, cdIndex, cmIndex }.Max())
                     continue;
                 float.TryParse(values[aoaIndex], out var aoa);
                 float.TryParse(values[clIndex], out var cl);

@@ -42,7 +42,7 @@ namespace PELLANOR.Aerodynamics.AircraftController.Instruments
 
         public Quaternion GetRotationForAirspeed(float airspeedKTS)
         {
-            _t = Mathf.Clamp((airspeedKTS - minAirspeed) / maxAirspeed, 0, 9999);
+            _t = Mathf.Clamp((airspeedKTS - minAirspeed) / (maxAirspeed - minAirspeed), 0, 9999);
 
             float angleDelta = Quaternion.Angle(minSpeedRotation, maxSpeedRotation);
 

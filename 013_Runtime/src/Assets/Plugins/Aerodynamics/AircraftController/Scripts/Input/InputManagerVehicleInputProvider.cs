@@ -110,7 +110,7 @@ namespace PELLANOR.Aerodynamics.AircraftController.Input
 
         public override bool EngineStopCommon()
         {
-            return UnityEngine.Input.GetButtonDown("EngineStartCommon");
+            return UnityEngine.Input.GetButtonDown("EngineStopCommon");
         }
 
         public override float ThrottleCommon()

@@ -80,7 +80,7 @@ namespace PELLANOR.Aerodynamics.AircraftController.Propulsion.Engines
         }
 
         public  float throttlePosition           = 0f;
-        public float GeneratedTorque {get; private set;}
+        public float GeneratedTorque {get => generatedTorque; private set => generatedTorque = value;}
         public  float generatedTorque            = 0f;
 
         public float rpm;
