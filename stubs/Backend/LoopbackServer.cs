@@ -19,7 +19,8 @@ namespace TankOff.Backend
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             _listener.Start();
             Port = port;
-            _ = AcceptLoop(_listener);
+            HttpListener listener = _listener;
+            _ = Task.Run(() => AcceptLoop(listener)); // off the caller's context (a player's main thread has one)
         }
 
         public virtual void Dispose()

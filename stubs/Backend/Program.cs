@@ -11,6 +11,10 @@ namespace TankOff.Backend
             using var colyseus = new ColyseusRoomServer();
             colyseus.Start(ColyseusRoomServer.DefaultPort);
             Console.WriteLine("Colyseus room server on http://127.0.0.1:" + colyseus.Port + " (WebSocket rooms, GET /rooms)");
+            var accounts = new AccountStore();
+            using var nakama = new NakamaServer(accounts);
+            nakama.Start(NakamaServer.DefaultPort);
+            Console.WriteLine("Nakama API on http://127.0.0.1:" + nakama.Port + " (REST /v2, socket /ws)");
 
             using var stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };

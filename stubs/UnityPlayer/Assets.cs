@@ -14,6 +14,11 @@ namespace TankOff.UnityPlayer
             Engine.RegisterResource("Net/UseColyseusProvider", ScriptableObject.CreateInstance<BoolVar>());
             Engine.RegisterResource("Net/ZalritorRtEndpoint", ScriptableObject.CreateInstance<StringVar>());
             Engine.RegisterResource("Net/ZalritorRtRoomName", ScriptableObject.CreateInstance<StringVar>());
+            // On: the social provider is Nakama (the stand-in servers serve it on 127.0.0.1:7350); the lobby signs in
+            // with the social token of the login.
+            var useNakamaSocial = ScriptableObject.CreateInstance<BoolVar>();
+            useNakamaSocial.Value = true;
+            Engine.RegisterResource("Net/UseNakamaSocial", useNakamaSocial);
         }
     }
 }

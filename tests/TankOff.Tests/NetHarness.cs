@@ -80,7 +80,7 @@ namespace TankOff.Tests
             _dir.Dispose();
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

@@ -116,6 +116,7 @@ namespace UnityEngine.StandIn
                 Dispatch("Update");
                 Invokes.Run();
                 Coroutines.Resume(Coroutines.Phase.Update);
+                UnitySynchronizationContext.ExecuteTasks();
                 StartPending();
                 Dispatch("LateUpdate");
                 Coroutines.Resume(Coroutines.Phase.EndOfFrame);
@@ -148,7 +149,7 @@ namespace UnityEngine.StandIn
             PlayerPrefs.Flush();
         }
 
-        /// <summary>Destroys every object and forgets scenes, resources and time: a fresh player for the next test.</summary>
+        /// <summary>Destroys every object and forgets scenes, resources, time and posted work: a fresh player (on the calling thread) for the next test.</summary>
         public static void Reset()
         {
             foreach (GameObject go in s_Objects.ToArray()) if (go.transform.parent == null) DestroyNow(go);
@@ -166,6 +167,7 @@ namespace UnityEngine.StandIn
             Application.s_OpenedUrls.Clear();
             Coroutines.Clear();
             Invokes.Clear();
+            UnitySynchronizationContext.InitializeSynchronizationContext();
             SceneManager.ClearHandlers();
             QuitRequested = false;
             Time.s_Time = Time.s_FixedTime = Time.s_UnscaledTime = Time.s_Realtime = 0;

@@ -264,7 +264,7 @@ namespace Zalritor.Net.Nakama
                 _channelMessageHandler = OnChannelMessage;
                 _statusPresenceHandler = OnPresence;
 
-                await nextSocket.ConnectAsync(session, appearOnline: true, connectTimeout: 30, lang: "en");
+                await nextSocket.ConnectAsync(session, appearOnline: true, connectTimeout: 30, langTag: "en");
                 if (!IsCurrent(generation, session, socket))
                 {
                     nextSocket.ReceivedChannelMessage -= OnChannelMessage;
@@ -395,6 +395,18 @@ namespace Zalritor.Net.Nakama
 
         private void OnStatusPresence(IStatusPresenceEvent presenceEvent)
         {
+            if (presenceEvent?.Leaves != null)
+            {
+                foreach (var leave in presenceEvent.Leaves)
+                {
+                    if (!string.IsNullOrEmpty(leave.UserId))
+                    {
+                        _onlineUserIds.Remove(leave.UserId);
+                        _friendRooms.Remove(leave.UserId);
+                    }
+                }
+            }
+
             if (presenceEvent?.Joins != null)
             {
                 foreach (var join in presenceEvent.Joins)
@@ -406,18 +418,6 @@ namespace Zalritor.Net.Nakama
                             _friendRooms[join.UserId] = presence;
                         else
                             _friendRooms.Remove(join.UserId);
-                    }
-                }
-            }
-
-            if (presenceEvent?.Leaves != null)
-            {
-                foreach (var leave in presenceEvent.Leaves)
-                {
-                    if (!string.IsNullOrEmpty(leave.UserId))
-                    {
-                        _onlineUserIds.Remove(leave.UserId);
-                        _friendRooms.Remove(leave.UserId);
                     }
                 }
             }
@@ -507,7 +507,7 @@ namespace Zalritor.Net.Nakama
                     if (string.IsNullOrEmpty(uid)) continue;
                     accepted.Add(uid);
                     var online = f.User.Online || _onlineUserIds.Contains(uid);
-                    var statusText = SocialFriendStatus.FromOnlineFlag(online, inMatch: false, inLobby: false);
+                    var statusText = SocialFriendStatus.FromOnlineFlag(online, inGame: false, live: false);
                     entries.Add(new SocialFriendEntry
                     {
                         UserId   = uid,
