@@ -1,4 +1,7 @@
 // Stand-in for TankOff's servers: serves every stand-in server on 127.0.0.1 until Ctrl+C.
+// Options (the PHP API's version gate): --newest-version N (the newest build; default 0, every build is
+// current), --download <zip> (the newest build's zip, served by the PHP API), --inform <text> (the gate answers
+// only this message).
 using System;
 using System.Threading;
 
@@ -8,13 +11,29 @@ namespace TankOff.Backend
     {
         public static int Main(string[] args)
         {
+            var accounts = new AccountStore();
+            using var php = new PhpApiServer(accounts);
+            for (int i = 0; i < args.Length; i += 2)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                if (args[i] == "--newest-version" && int.TryParse(value, out int newest)) php.NewestVersion = newest;
+                else if (args[i] == "--download" && value != null) php.DownloadZip = System.IO.Path.GetFullPath(value);
+                else if (args[i] == "--inform" && value != null) php.Inform = value;
+                else
+                {
+                    Console.Error.WriteLine("usage: Backend [--newest-version N] [--download <zip>] [--inform <text>]");
+                    return 2;
+                }
+            }
+
             using var colyseus = new ColyseusRoomServer();
             colyseus.Start(ColyseusRoomServer.DefaultPort);
             Console.WriteLine("Colyseus room server on http://127.0.0.1:" + colyseus.Port + " (WebSocket rooms, GET /rooms)");
-            var accounts = new AccountStore();
             using var nakama = new NakamaServer(accounts);
             nakama.Start(NakamaServer.DefaultPort);
             Console.WriteLine("Nakama API on http://127.0.0.1:" + nakama.Port + " (REST /v2, socket /ws)");
+            php.Start(PhpApiServer.DefaultPort);
+            Console.WriteLine("PHP API on " + php.Url + " (version gate: newest version " + php.NewestVersion + "; playerLogin, getRank, playerSetCountryCode, playerUpdate, log)");
 
             using var stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };

@@ -76,7 +76,7 @@ namespace Zalritor.UI
 			Stage("phase", Zalritor.UI.UiBridgeBase.EscapeJson(PhaseGarage));
 			Stage("garage.phase", Zalritor.UI.UiBridgeBase.EscapeJson(PhaseGarage));
 
-			int selected = Game.chosenCarNum;
+			int selected = Game.chosenCarNum - 1;
 			int credits = phpLogin.curMotorBucks;
 			var settings = GameData.s != null ? GameData.s.settings : null;
 			int total = (settings != null && settings.carPrefabs != null) ? settings.carPrefabs.Length : 0;
@@ -119,7 +119,7 @@ namespace Zalritor.UI
 			var upgradeRows = new List<string>(totalUpgrades);
 			for (int i = 1; i <= totalUpgrades; i++)
 			{
-				int lvl = phpLogin.getUpgradePref(selected, i);
+				int lvl = phpLogin.getUpgradePref(Game.chosenCarNum, i);
 				int cost = Game.costForUpgrade(lvl);
 				int sale = lvl > 0 ? Game.costForUpgrade(lvl - 1) : 0;
 				bool maxed = lvl >= perStatCap;
@@ -187,7 +187,7 @@ namespace Zalritor.UI
 			if (!indexValue.HasValue) return;
 			int requested = Mathf.RoundToInt(indexValue.Value);
 			int total = GameData.s != null ? GameData.s.settings.carPrefabs.Length : 1;
-			int index = Mathf.Clamp(requested, 0, total - 1);
+			int index = Mathf.Clamp(requested, 0, total - 1) + 1;
 			if (Game.s != null)
 				Game.s.setChosenCarNum(index);
 			else

@@ -167,8 +167,8 @@ namespace Zalritor {
 		}
 
 		IEnumerator getPhotonAppID() {
-			byte[] key=hex2bin("YOUR_AES_KEY_HEX");
-			byte[] iv=hex2bin("YOUR_AES_IV_HEX");
+			byte[] key=hex2bin(GameData.s.settings.aesKeyHex);
+			byte[] iv=hex2bin(GameData.s.settings.aesIvHex);
 			WWW www=new WWW(VersionGateUrl());
 			while(!www.isFinished()) yield return null;
 
@@ -184,7 +184,7 @@ namespace Zalritor {
 				unableToConnect(www.error);
 			} else {
 				string[] regionData=mgExtensions.text(www).Split("~"[0]);
-				if(regionData.Length>1) {
+				if(regionData.Length>2) {
 					DecryptMessage(regionData[0],key,iv);
 					PhotonNetwork.PhotonServerSettings.PreferredRegion=getCloudRegionByName(regionData[1]);
 					int thisVersion=int.Parse(GameData.s.settings.pcVersion);
@@ -518,12 +518,12 @@ namespace Zalritor {
 			if(PhotonNetwork.connected==false) {
 				waitingForPhotonConnect=true;
 				formText = PhotonNetwork.connectionState.ToString();
-				return;
-			}
+			} else {
 			cPhotonConnectAttempt=0;
 			if(waitingForPhotonConnect) {
 				waitingForPhotonConnect=false;
 				showWelcome();
+			}
 			}
 
 			if(lockForms) {
