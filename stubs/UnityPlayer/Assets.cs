@@ -19,6 +19,14 @@ namespace TankOff.UnityPlayer
             var useNakamaSocial = ScriptableObject.CreateInstance<BoolVar>();
             useNakamaSocial.Value = true;
             Engine.RegisterResource("Net/UseNakamaSocial", useNakamaSocial);
+
+            // FluidFrenzy's shader Mouse3D reads the world under the pointer with: it writes the pointer's pixel
+            // (_ScreenPos) and the camera depth there.
+            Engine.RegisterResource("FluidFrenzy/DepthToWorldRaster", ShaderPrograms.Create("Hidden/FluidFrenzy/DepthToWorldRaster", input =>
+            {
+                Vector4 screenPos = input.GetGlobalVector("_ScreenPos");
+                return new Vector4(screenPos.x, screenPos.y, input.SampleCameraDepth(screenPos), 1f);
+            }));
         }
     }
 }

@@ -113,12 +113,14 @@ namespace UnityEngine.StandIn
                 }
 
                 StartPending();
+                PlayerLoopUpdate();
                 Dispatch("Update");
                 Invokes.Run();
                 Coroutines.Resume(Coroutines.Phase.Update);
                 UnitySynchronizationContext.ExecuteTasks();
                 StartPending();
                 Dispatch("LateUpdate");
+                RenderFrame();
                 Coroutines.Resume(Coroutines.Phase.EndOfFrame);
                 ProcessDestroyQueue();
                 if (s_PendingScene is var (index, name))
@@ -175,6 +177,7 @@ namespace UnityEngine.StandIn
             Time.timeScale = 1f;
             ResetInput();
             ResetPhysics();
+            ResetRendering();
             PlayerPrefs.Reload();
         }
 
@@ -461,5 +464,8 @@ namespace UnityEngine.StandIn
         static partial void BeginFrameInput();
         static partial void ResetInput();
         static partial void ResetPhysics();
+        static partial void PlayerLoopUpdate();
+        static partial void RenderFrame();
+        static partial void ResetRendering();
     }
 }
