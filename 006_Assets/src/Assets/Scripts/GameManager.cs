@@ -5,8 +5,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using ExitGames.Client.Photon;
-using Zalritor.Audio;
-using Zalritor.Chat;
 using Zalritor.Core.Keys;
 using Zalritor.Core.Math;
 using Zalritor.Core.Net;
@@ -626,7 +624,7 @@ public virtual void updateCarInfo(PlayerEntity _car)
 
         if (assignEntityChoiceByTeamChoice || (!GameData.s.settings.hasGarage && Game.chosenCarNum == 0))
         {
-            Game.chosenCarNum = (chooseTeamName == "blue" ? 1 : 2);
+            Game.chosenCarNum = (chooseTeamName.ToLower() == "blue" ? 1 : 2);
         }
 
         chooseTeamName = chooseTeamName.ToLower();
@@ -838,8 +836,8 @@ public virtual void updateCarInfo(PlayerEntity _car)
             Base.blue.tf.position = GameObject.Find("BaseTeam-blue-pos" + basePosNum_blue).transform.position;
             Base.blue.tf.rotation = GameObject.Find("BaseTeam-blue-pos" + basePosNum_blue).transform.rotation;
 
-            Base.red.tf.position = GameObject.Find("BaseTeam-red-pos" + basePosNum_blue).transform.position;
-            Base.red.tf.rotation = GameObject.Find("BaseTeam-red-pos" + basePosNum_blue).transform.rotation;
+            Base.red.tf.position = GameObject.Find("BaseTeam-red-pos" + basePosNum_red).transform.position;
+            Base.red.tf.rotation = GameObject.Find("BaseTeam-red-pos" + basePosNum_red).transform.rotation;
         }
         if (Game.isSinglePlayer)
         {
@@ -1146,8 +1144,8 @@ public bool countingToNextRound	{ get; private set; }
             int xpEarnedY = playerY.getXPearned();
             if (xpEarnedY - xpEarnedX == 0)
             {
-                int flags = xpEarnedY - xpEarnedX;
-                return flags != 0 ? flags : 1;
+                int flags = playerY.flagsWon - playerX.flagsWon;
+                return flags;
             }
 
             return xpEarnedY - xpEarnedX;
@@ -1586,7 +1584,7 @@ yield return new WaitForSecondsRealtime(1f); // doesn't count timeScale, freezeF
     {
         db.log("I am MASTERCLIENT: " + flagName + " updateRoomPropFlagOwner: " + grabPlayer?.nickname);
 
-		FlagController flag = flagName == "red" ? FlagManager.s.flagRed : FlagManager.s.flagBlue;
+		Flag flag = flagName == "red" ? FlagManager.s.flagRed : FlagManager.s.flagBlue;
 
         if (grabPlayer)
         {
