@@ -14,8 +14,11 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public float dopplerLevel { get; set; } = 1f;
         public float spatialBlend { get; set; }
+        public AudioClip clip { get; set; }
+        public bool loop { get; set; }
 
         public void Play() => isPlaying = true;
+        public void Stop() => isPlaying = false;
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }

@@ -23,6 +23,17 @@ namespace UnityEngine
 
         public bool isGrounded => FindGround(out _);
 
+        /// <summary>Turns per minute of a wheel rolling without slip at its body's speed along the wheel's heading.</summary>
+        public float rpm
+        {
+            get
+            {
+                Rigidbody body = attachedRigidbody;
+                float speed = body != null ? Vector3.Dot(body.GetPointVelocity(transform.position), WheelForward()) : 0f;
+                return speed / (2f * Mathf.PI * radius) * 60f;
+            }
+        }
+
         internal override Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.one * (2f * radius));
 
         /// <summary>The ground under the wheel and the slip of its contact. The wheel rolls without spinning (no forward slip);

@@ -340,7 +340,7 @@ public virtual void updateCarInfo(PlayerEntity _car)
 	#endregion
 
 
-    void Awake()
+    protected void Awake()
     {
         s = this;
         cam = Camera.main;
@@ -430,7 +430,7 @@ public virtual void updateCarInfo(PlayerEntity _car)
         else
         {
 			if (SuperChat.s != null) SuperChat.s.startRemoveLobbyPlayer();
-	        StartCoroutine(connectToRoom());
+	        if (!(this is GameManagerRace)) StartCoroutine(connectToRoom()); // the race connects with its own room props (GameManagerRace.Start)
         }
     }
 

@@ -400,7 +400,7 @@ namespace Zalritor
             {
                 foreach (Material m in r.materials)
                 {
-                    if (m.name.Substring(0, 7) == "ColorMe")
+                    if (m.name.StartsWith("ColorMe"))
                     {
                         m.color = newColor;
                     }

@@ -1034,7 +1034,7 @@ namespace Zalritor
 			}
 			
 			//this player scored on their own goal
-			SoccarBall.s.hitGoal(player.teamNameEnum == TeamName.Red ? TeamName.Blue : TeamName.Red, goalPos);
+			SoccarBall.s.hitGoal(player.teamNameEnum, goalPos);
 			g.addTeamGoal(player.enemyTeamNameEnum);
 		}
 
@@ -1061,7 +1061,7 @@ namespace Zalritor
 			if (!SoccarBall.s.inGoalMode)//this client didn't already determine its a goal and call hitGoal anyway
 			{
 				print ("playerStriker.teamNameEnum: " + player.teamNameEnum);
-				SoccarBall.s.hitGoal(player.teamNameEnum == TeamName.Red ? TeamName.Red : TeamName.Blue, goalPos);
+				SoccarBall.s.hitGoal(player.teamNameEnum == TeamName.Red ? TeamName.Blue : TeamName.Red, goalPos);
 			}
 			
 			player.goalsWon++;

@@ -107,7 +107,7 @@ namespace Zalritor {
 					if(gun.player.teamName == "blue") {
 						Muzzle = MuzzleColors[0];
 					} else {
-						Muzzle = MuzzleColors[1];
+						Muzzle = MuzzleColors[MuzzleColors.Length - 1];
 					}
 				}
 				

@@ -8,7 +8,6 @@ using Zalritor;
 using Photon;
 
 
-using Zalritor.Chat;
 using Debug = UnityEngine.Debug;
 using Random = UnityEngine.Random;
 
@@ -133,7 +132,7 @@ namespace Zalritor {
 				player = pentity.player;
 				rb = pentity.rb;
 			} else {
-				player = pentity.GetComponent<mgSoldier>().player;
+				player = (pentity = GetComponentInParent<mgSoldier>()).player;
 				rb = pentity.GetComponent<Rigidbody>();
 			}
 			reset();
@@ -236,7 +235,7 @@ namespace Zalritor {
 					if (mouseInputBlocked) {
 						if (isPanning) setPanning(false);
 					} else if (isPanningEnabled) {
-						if (g.client.drivingCar.pentityType == PentityType.Jet &&
+						if (g.client.isInCar && g.client.drivingCar.pentityType == PentityType.Jet &&
 						g.client.drivingCar.jetParams.cockpitEnabled &&
 						Input.GetKeyDown(KeyCode.C)) {
 							setPanning(!isPanning);
@@ -614,7 +613,7 @@ namespace Zalritor {
 		public void showFire(Vector3 _aimPos,Vector3? dir) {
 			aimPos = _aimPos;
 			if(curGunController != null) {
-				curGunController.showFire(this, shootDir);
+				curGunController.showFire(this, dir ?? (_aimPos - firePoint.position).normalized);
 			}
 			weaponLauncher?.Shoot(this, dir);
 			timeOfLastShowFire = Time.time;

@@ -4,7 +4,6 @@ using System.Linq;
 using ExitGames.Client.Photon;
 using Zalritor.UI.Modal;
 using UnityEngine;
-using TMPro;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace Zalritor
@@ -58,7 +57,7 @@ namespace Zalritor
 
     void Awake ()
     {
-      doAwake ();  // GameManager.cs awake stuff
+      base.Awake ();  // GameManager.cs awake stuff
       s = this;
     }
 
@@ -83,6 +82,10 @@ namespace Zalritor
         customRoomProperties.Add ( "levelName", GameManager.s.sceneName );
         customRoomProperties.Add ( "netVersion", GameData.s.curMapInfo.GetNetVersion( GameData.s.choices.chosenRoomMinLevel > 0 ) );
         customRoomProperties.Add ( "kills", 0 );
+        customRoomProperties.Add ( "blueKills", 0 );
+        customRoomProperties.Add ( "redKills", 0 );
+        customRoomProperties.Add ( "blueFlags", 0 );
+        customRoomProperties.Add ( "redFlags", 0 );
         customRoomProperties.Add ( "startTimeRaceCountdown", 0.0d );
         customRoomProperties.Add ( "curGameState", 0 );
         customRoomProperties.Add ( "countdownToRace", -1 );
@@ -285,7 +288,7 @@ namespace Zalritor
             if ( g.startTimeRaceCountdown > 0.0f) {
               print ("__NEW startTime:" + g.startTimeRaceCountdown);
 
-              ((Room)PhotonNetwork.room).CustomProperties[ "startTime" ] = g.startTimeRaceCountdown;
+              ((Room)PhotonNetwork.room).CustomProperties[ "startTimeRaceCountdown" ] = g.startTimeRaceCountdown;
               PhotonNetwork.room.SetCustomProperties ( ((Room)PhotonNetwork.room).CustomProperties );
               break;
             } 
@@ -416,14 +419,14 @@ namespace Zalritor
       // create a CarInfo for player to update results screen with
       GameObject go_CarInfoClient = new GameObject ( "CarInfo" + _car.player.nickname );
       CarInfo carInfoClient = go_CarInfoClient.AddComponent<CarInfo>();
-      carInfoClient.actorID = _car.player.photonID;
+      carInfoClient.actorID = _car.player.actorID;
       print ( "createCarInfoFor: photonID=" + carInfoClient.actorID );
     }
 
 
     // copies the car's race results into its CarInfo
-    public void updateCarInfo(mgCar _car)
-    { 
+    public override void updateCarInfo(PlayerEntity pentity)
+    { mgCar _car = (mgCar) pentity;
       print ( "========= updateCarInfo ============" + _car.player.actorID );
       CarInfo carInfo = getCarByActorID ( _car.player.actorID );
       carInfo.killsWon = _car.player.killsWon; // txtKills and txtRankPointsEarned

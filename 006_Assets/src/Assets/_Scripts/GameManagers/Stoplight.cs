@@ -44,7 +44,7 @@ namespace Zalritor
         {
             isFlagGirlActive = true; // it is FALSE in the Unity GUI 
             if (FlagGirl != null) {
-                Transform tfFlagGirl = GameObject.Find("FlagGirl").transform;
+                Transform tfFlagGirl = FlagGirl.transform;
                 float originalHeight = tfFlagGirl.position.y;
 
                 // from client car facing forward MOVE 9 meters

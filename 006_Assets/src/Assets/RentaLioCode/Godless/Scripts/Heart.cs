@@ -17,7 +17,7 @@ namespace Zalritor {
 		void OnCollisionEnter (Collision col) {
 			if (col.gameObject.tag == "projectile") {
 				print ("ROCKET HIT!");
-				if (col.gameObject.GetComponent<mgGun>().pentity.player.isClient) {
+				if (col.gameObject.GetComponent<mgProjectile>().player.isClient) {
 					explode();
 				}
 			}

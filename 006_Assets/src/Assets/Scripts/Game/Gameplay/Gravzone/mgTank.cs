@@ -266,6 +266,12 @@ public class mgTank : MonoBehaviour {
         pentity = GetComponent<PlayerEntity>();
         tf = pentity.tf;
         rb = pentity.rb;
+        carSound = GetComponent<CarSound>();
+        if (carSound == null) carSound = gameObject.AddComponent<CarSound>();
+        wheelCols = GetComponentsInChildren<WheelCollider>();
+        superWheels = GetComponentsInChildren<SuperWheel>();
+        netcar = GetComponent<NetCar>();
+        buoyStruct = GetComponent<Ceto.BuoyantStructure>();
     }
 
     private void jump(bool fromGround)

@@ -1,0 +1,42 @@
+using UnityEngine;
+using UnityEngine.AI;
+
+namespace Zalritor
+{
+    /// <summary>
+    /// Walks a bot soldier with its NavMeshAgent toward its target (its BotBrain's, else the client), re-aiming
+    /// every repathInterval; after a respawn it puts the bot on the nearest point of the NavMesh.
+    /// </summary>
+    public class NavMeshController : MonoBehaviour
+    {
+        public float repathInterval = 0.5f;
+        public float placeSearchDist = 100f;
+        private NavMeshAgent agent;
+        private mgSoldier soldier;
+        private float nextRepathTime;
+
+        private void Awake()
+        {
+            agent = GetComponent<NavMeshAgent>();
+            soldier = GetComponent<mgSoldier>();
+        }
+
+        private void Update()
+        {
+            if (!agent.enabled || soldier.player == null || !soldier.isAlive || Time.time < nextRepathTime)
+                return;
+            nextRepathTime = Time.time + repathInterval;
+            PlayerEntity target = soldier.botBrain != null ? soldier.botBrain.target : null;
+            if (target == null && Game.s.hasClient)
+                target = Game.s.client.curEntity;
+            if (target != null && target.isAlive)
+                agent.SetDestination(target.tf.position);
+        }
+
+        public void placeOnNearestNavMeshPoint()
+        {
+            if (NavMesh.SamplePosition(transform.position, out NavMeshHit hit, placeSearchDist, NavMesh.AllAreas))
+                agent.Warp(hit.position);
+        }
+    }
+}
