@@ -64,10 +64,13 @@ namespace TankOff.Tests
             string roomId = PhotonNetwork.room.Name;
 
             var bob = PlainClient.Join(s, c => c.JoinById<NoState>(roomId, Options(("nickname", "Bob"))));
-            s.RunUntil(() => log.Calls.Contains("PlayerConnected 2"), "Bob in the roster");
+            s.RunUntil(() => log.Calls.Contains("PlayerConnected 2") && bob.Last("welcome") != null, "Bob in the roster");
             Assert.Equal("Bob", PhotonNetwork.otherPlayers.Single().NickName);
             Assert.Equal(2, (int)bob.Last("welcome")["actorNumber"]);
-            Assert.Equal("Arena", (string)bob.Last("welcome")["roomProps"]["levelName"]);
+            // The provider sends the created room's properties right after joining: Bob has them at his
+            // welcome or, when he was quicker, in the room state that follows.
+            s.RunUntil(() => (string)bob.Last("welcome")["roomProps"]["levelName"] == "Arena"
+                || bob.All("roomState").Any(m => (string)m["props"]?["levelName"] == "Arena"), "the room's properties on Bob's side");
 
             PhotonNetwork.LeaveRoom();
             Assert.False(PhotonNetwork.inRoom);
