@@ -27,6 +27,9 @@ namespace TankOff.UnityPlayer
                 Vector4 screenPos = input.GetGlobalVector("_ScreenPos");
                 return new Vector4(screenPos.x, screenPos.y, input.SampleCameraDepth(screenPos), 1f);
             }));
+
+            // The embedded browser's engine asset, loaded by UwbDesktopUiHost.
+            Engine.RegisterResource("Cef Engine Configuration", ScriptableObject.CreateInstance<VoltstroStudios.UnityWebBrowser.Core.Engines.EngineConfiguration>());
         }
     }
 }

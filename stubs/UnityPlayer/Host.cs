@@ -16,7 +16,8 @@ namespace TankOff.UnityPlayer
         public static void Boot(string persistentDataPath = null)
         {
             Engine.Reset();
-            Engine.Boot(new[] { typeof(Zalritor.Core.Keys.OnboardingState).Assembly }, persistentDataPath ?? DefaultDataPath);
+            Engine.Boot(new[] { typeof(Zalritor.Core.Keys.OnboardingState).Assembly }, persistentDataPath ?? DefaultDataPath,
+                Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
             Engine.RunBootstraps(RuntimeInitializeLoadType.SubsystemRegistration);
             Engine.RunBootstraps(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             Scenes.Register();

@@ -40,5 +40,8 @@ namespace UnityEngine
     {
         /// <summary>The stand-in has no GPU: compute shaders are not supported.</summary>
         public static bool supportsComputeShaders => false;
+
+        /// <summary>No graphics device: the stand-in reports Unity's "Null" device (as a -nographics player does).</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
     }
 }

@@ -14,6 +14,9 @@ namespace UnityEngine
     public partial class Canvas : Behaviour
     {
         public static void ForceUpdateCanvases() { }
+
+        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public int sortingOrder { get; set; }
     }
 
     public partial class CanvasGroup : Behaviour
