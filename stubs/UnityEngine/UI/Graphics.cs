@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         public static void ForceUpdateCanvases() { }
 
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
     }
 
