@@ -34,6 +34,9 @@ namespace TankOff.Backend
             Console.WriteLine("Nakama API on http://127.0.0.1:" + nakama.Port + " (REST /v2, socket /ws)");
             php.Start(PhpApiServer.DefaultPort);
             Console.WriteLine("PHP API on " + php.Url + " (version gate: newest version " + php.NewestVersion + "; playerLogin, getRank, playerSetCountryCode, playerUpdate, log)");
+            using var broker = new IntentBroker();
+            broker.Start(IntentBroker.DefaultPort);
+            Console.WriteLine("Intent broker on ws://127.0.0.1:" + broker.Port + " (agent match decisions)");
 
             using var stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };

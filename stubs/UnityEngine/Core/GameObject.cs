@@ -44,6 +44,8 @@ namespace UnityEngine
         public bool CompareTag(string tag) => m_Tag == tag;
 
         public bool activeSelf => m_ActiveSelf;
+        [System.Obsolete("GameObject.active is obsolete. Use GameObject.SetActive(), GameObject.activeSelf or GameObject.activeInHierarchy.")]
+        public bool active { get => m_ActiveSelf; set => SetActive(value); }
 
         public bool activeInHierarchy
         {

@@ -26,5 +26,7 @@ namespace UnityEngine
 
         public EmissionModule emission => new EmissionModule(m_Emission);
         public MainModule main => new MainModule();
+
+        public void Emit(int count) { }
     }
 }

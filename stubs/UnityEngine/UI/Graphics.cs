@@ -64,5 +64,9 @@ namespace UnityEngine.UI
 
     public partial class HorizontalLayoutGroup : UIBehaviour { }
 
-    public partial class ScrollRect : UIBehaviour { }
+    public partial class ScrollRect : UIBehaviour
+    {
+        public Scrollbar verticalScrollbar { get; set; }
+        public float verticalNormalizedPosition { get; set; }
+    }
 }

@@ -154,6 +154,7 @@ namespace Zalritor.AI
         public void Activate()
         {
             Active = true;
+            enabled = true;
             DistanceTravelled = 0f; StuckRecoveries = 0; IdleSeconds = 0f;
             ShotsFired = 0; ShotsSpoiled = 0; PathFailures = 0; Deaths = 0; Respawns = 0;
             _stuckLog = null; _consecutiveStucks = 0; Diversions = 0; DivertUntil = 0f;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Zalritor;
 
 public class DebriManager : MonoBehaviour {
 

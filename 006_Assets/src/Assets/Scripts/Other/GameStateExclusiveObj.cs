@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Zalritor;
 
 /// <summary>
 /// Enables the object when the game's current state or the netstatus matches.

@@ -157,7 +157,7 @@ namespace Zalritor.AI
 
                 _castsThisMatch++;
                 Transform enemyRoot = enemy.transform.root;
-                int n = Physics.RaycastNonAlloc(eyes, toTarget / dOuter, _hits, dOuter, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+                int n = Physics.RaycastNonAlloc(eyes, toTarget / dOuter, _hits, dOuter, _occluderMask, QueryTriggerInteraction.Ignore);
                 bool blocked = false;
                 for (int h = 0; h < n; h++)
                 {

@@ -51,6 +51,7 @@ namespace Zalritor
         bool approachingFlag;
         float timeOfLastRaycast;
         float intendThrottle;
+        float raceBaseThrottleCoef;
 
         [HideInInspector] public bool withinTargetMagnetRange;
 
@@ -356,7 +357,8 @@ namespace Zalritor
                 float adjustDecimal = g.unlockLevel * .05f; // 5% adjustment per level (level1=50mph, level2=52mph)
                 if (adjustDecimal > .25f)
                     adjustDecimal = .25f; // limited adjustment to 25%
-                car.throttleCoef *= 1 + adjustDecimal;
+                if (raceBaseThrottleCoef == 0) raceBaseThrottleCoef = car.throttleCoef;
+                car.throttleCoef = raceBaseThrottleCoef * (1 + adjustDecimal);
                 if (car.throttleCoef < .8f) car.throttleCoef = .8f;
                 if (car.throttleCoef > 1.2f) car.throttleCoef = 1.2f;
 
@@ -457,7 +459,10 @@ namespace Zalritor
                         case IntentMode.ReturnToBase:
                             botTargetPos = car.homeBase.pos + Vector3.up * 200;
                             if (Vector3.Distance(tf.position, car.homeBase.pos) < 600)
+                            {
+                                intent = Intention.None;
                                 decideIntent(); // this will set IntentToCapureFlag
+                            }
                             break;
                     }
                 }
@@ -680,7 +685,7 @@ namespace Zalritor
             float angleToTarget = Mathf.Atan2(botTargetPosLocal.x, botTargetPosLocal.z) / Mathf.PI;
 
             if (intendThrottle > 0)
-                car.throttle = Mathf.Clamp(intendThrottle - Mathf.Abs(angleToTarget * slowOnTurnsCoef * .1f), minThrottleOnTurns, Mathf.Infinity);
+                car.throttle = Mathf.Clamp(intendThrottle - Mathf.Abs(angleToTarget * slowOnTurnsCoef * .1f), Mathf.Min(minThrottleOnTurns, intendThrottle), Mathf.Infinity);
             else //intend brake or reverse
                 car.throttle = intendThrottle;
 

@@ -110,7 +110,7 @@ namespace Zalritor
         {
             Game.s.inform("Reporting " + reportPlayer.nickname);
 
-            reportPlayer.gameObject.SendMessage("sendReport", "cheating");
+            reportPlayer.GetComponent<HackOff>().sendReport("cheating");
             reportPlayer.reported = true;
 
             OnClose.Invoke();

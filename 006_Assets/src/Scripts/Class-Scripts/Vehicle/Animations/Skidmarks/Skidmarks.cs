@@ -82,6 +82,7 @@ namespace Zalritor {
 
                 if (!PlayingAudio) {
                     wheelFX.PlayAudio();
+                    PlayingAudio = true;
                 }
                 return;
             }
@@ -90,6 +91,7 @@ namespace Zalritor {
 
             if (PlayingAudio) {
                 wheelFX.StopAudio();
+                PlayingAudio = false;
             }
             wheelFX.EndSkidTrail();
         }
