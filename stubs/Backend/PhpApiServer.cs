@@ -3,7 +3,8 @@
 // development key the game holds, carrying the ZALRITOR_RT sentinel with the Colyseus endpoint; the newest version
 // and its download are this server's settings), playerLogin.php (account login, new account, guest by IP, portal
 // account; phpLogin's status words or its PlayerLoginData JSON with a score key and the social token the Nakama
-// stand-in redeems), getRank.php, playerSetCountryCode.php, playerUpdate.php and log.php. Accounts live in memory.
+// stand-in redeems), getRank.php, playerSetCountryCode.php, playerUpdate.php and log.php; the lobby scripts are
+// LobbyPhpRoutes'. Accounts live in memory.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -18,12 +19,12 @@ using Newtonsoft.Json.Linq;
 
 namespace TankOff.Backend
 {
-    public sealed class PhpApiServer : LoopbackServer
+    public sealed class PhpApiServer : LoopbackServer, ILobbyAccounts
     {
         public const int DefaultPort = 8080;
         public static readonly TimeSpan ScoreKeyLifetime = TimeSpan.FromHours(12);
 
-        public sealed class Account
+        public sealed class Account : ILobbyAccount
         {
             public string Login, Password, Nickname = "", CountryCode = "", CrazyUserId = "", ScoreKey = "";
             public int Xp, Kills, Deaths, Flags, Goals;
@@ -31,6 +32,15 @@ namespace TankOff.Backend
             public bool Banned, ChatBanned;
             public readonly List<string> BlockedLogins = new List<string>(), BlockedIPs = new List<string>();
             public DateTimeOffset? LastLogin;
+
+            string ILobbyAccount.Login => Login;
+            string ILobbyAccount.Nickname => Nickname;
+            int ILobbyAccount.Xp => Xp;
+            string ILobbyAccount.CountryCode => CountryCode;
+            string ILobbyAccount.ScoreKey => ScoreKey;
+            long ILobbyAccount.ScoreKeyExp => ScoreKeyExp;
+            bool ILobbyAccount.ChatBanned { get => ChatBanned; set => ChatBanned = value; }
+            ICollection<string> ILobbyAccount.BlockedLogins => BlockedLogins;
         }
 
         /// <summary>A disconnect cause a client reported (log.php).</summary>
@@ -45,7 +55,14 @@ namespace TankOff.Backend
         private readonly List<Disconnect> _disconnects = new List<Disconnect>();
         private readonly Random _random = new Random();
 
-        public PhpApiServer(AccountStore social) { _social = social; }
+        public PhpApiServer(AccountStore social)
+        {
+            _social = social;
+            Lobby = new LobbyPhpRoutes(this);
+        }
+
+        /// <summary>The lobby scripts (chat, threads, leaders, news, profile media, lobby UI config).</summary>
+        public LobbyPhpRoutes Lobby { get; }
 
         /// <summary>The php path the game builds from GameData's settings (host/phpRoot/title/phpFolder/).</summary>
         public string BasePath { get; set; } = "/g/TankOff/";
@@ -67,6 +84,13 @@ namespace TankOff.Backend
         public Account FindAccount(string login)
         {
             lock (_gate) return login != null && _accounts.TryGetValue(login, out Account a) ? a : null;
+        }
+
+        ILobbyAccount ILobbyAccounts.Find(string login) => FindAccount(login);
+
+        IEnumerable<ILobbyAccount> ILobbyAccounts.All
+        {
+            get { lock (_gate) return _accounts.Values.ToList(); }
         }
 
         public IReadOnlyList<Disconnect> Disconnects
@@ -99,6 +123,13 @@ namespace TankOff.Backend
                     if (DownloadZip != null && script == "download/" + Path.GetFileName(DownloadZip))
                     {
                         await Reply(ctx, 200, "application/zip", File.ReadAllBytes(DownloadZip));
+                        return;
+                    }
+                    PhpReply lobby = Lobby.Handle(script, form.AllKeys.Where(k => k != null).ToDictionary(k => k, k => form[k]),
+                        "http://127.0.0.1:" + Port + path);
+                    if (lobby != null)
+                    {
+                        await Reply(ctx, lobby.Status, lobby.ContentType, lobby.Body);
                         return;
                     }
                     await Reply(ctx, 404, "text/plain", Encoding.UTF8.GetBytes("no route " + path));

@@ -16,6 +16,7 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public AudioClip clip { get; set; }
         public bool loop { get; set; }
+        public float pitch { get; set; } = 1f;
 
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;

@@ -960,7 +960,7 @@ namespace Zalritor.UI
             int maxLevel = -1;
             string resolvedMapName = "";
             bool payloadMapAdjusted;
-            if (selectedRoom == null || !IsJoinableRoom(selectedRoom, out minLevel))
+            if (selectedRoom == null || !IsJoinableRoom(selectedRoom, out minLevel, payload?.GetBool("direct") == true))
             {
                 Debug.LogWarning("[LobbyUIBridge] join-room '" + id
                     + "' rejected because its authoritative room listing is missing or no longer joinable.");
@@ -1080,7 +1080,7 @@ namespace Zalritor.UI
         private void JoinRoomDirect(string roomId, string mapName)
         {
             SimpleJson pj = SimpleJson.Parse(
-                "{\"id\":" + EscapeJson(roomId) + ",\"map\":" + EscapeJson(mapName) + "}");
+                "{\"id\":" + EscapeJson(roomId) + ",\"map\":" + EscapeJson(mapName) + ",\"direct\":true}");
             OnJoinRoom(pj);
         }
 
@@ -1281,7 +1281,7 @@ namespace Zalritor.UI
                         RemoveTeamMemberEventCode,
                         targetId,
                         RaiseEventTarget.All,
-                        sendReliable: false);
+                        cache: false);
                 },
                 out err);
 
@@ -1297,7 +1297,7 @@ namespace Zalritor.UI
         }
 
         /// <summary>
-        /// Event entry: args[0] (eventCode), args[1] (senderActorId), args[2] (targetActorId).
+        /// Event entry: args[0] (eventCode), args[1] (targetActorId, the content), args[2] (senderActorId).
         /// Leaves the room when the leader's remove-team-member event targets this player.
         /// </summary>
         public void OnEvent(object[] args)
@@ -1309,8 +1309,8 @@ namespace Zalritor.UI
             try
             {
                 eventCode = Convert.ToByte(args[0]);
-                senderActorId = Convert.ToInt32(args[1]);
-                targetActorId = Convert.ToInt32(args[2]);
+                senderActorId = Convert.ToInt32(args[2]);
+                targetActorId = Convert.ToInt32(args[1]);
             }
             catch
             {
@@ -1336,7 +1336,7 @@ namespace Zalritor.UI
             PublishNow();
         }
 
-        private bool IsJoinableRoom(RoomInfo room, out int minLevel)
+        private bool IsJoinableRoom(RoomInfo room, out int minLevel, bool allowPrivate = false)
         {
             minLevel = 0;
             string mapName = room.CustomProperties["levelName"] as string ?? "";
@@ -1357,7 +1357,7 @@ namespace Zalritor.UI
                 netVersion = (int)room.CustomProperties["netVersion"];
             bool mapUseLevelLimit = minLevel > 0;
             int expectedNetVersion = GameData.s.getMapInfo(mapName).GetNetVersion(mapUseLevelLimit);
-            if (netVersion != expectedNetVersion) return false;
+            if (netVersion != expectedNetVersion && !(allowPrivate && netVersion == 999999)) return false;
 
             int playerCount = room.PlayerCount;
             int maxJoinable = room.MaxPlayers - 2;

@@ -267,7 +267,7 @@ namespace Zalritor
             Dictionary<int, int> roomUsage = new Dictionary<int, int>();
             foreach (var roomEntry in roomsArray)
             {
-                int? displayId = roomEntry.CustomProperties["displayId"].CoerceDisplayId();
+                int? displayId = RoomIdGenerator.CoerceDisplayId(roomEntry.CustomProperties["displayId"]);
                 if (!displayId.HasValue) continue;
                 roomUsage.TryGetValue(displayId.Value, out int displayCount);
                 roomUsage[displayId.Value] = displayCount + 1;
@@ -279,12 +279,12 @@ namespace Zalritor
             {
                 showTotalPlayers += roomEntry.PlayerCount;
                 string roomName = roomEntry.Name;
-                string roomButtonName = roomEntry.CustomProperties["displayId"].CoerceDisplayId() is { } displayId
+                string roomButtonName = RoomIdGenerator.CoerceDisplayId(roomEntry.CustomProperties["displayId"]) is { } displayId
                     ? displayId.ToString()
                     : roomName;
                 
                 // If duplicates, append (count)
-                if( roomEntry.CustomProperties["displayId"].CoerceDisplayId() is {  } seqDisplayId && roomUsage[seqDisplayId] > 1 )
+                if( RoomIdGenerator.CoerceDisplayId(roomEntry.CustomProperties["displayId"]) is {  } seqDisplayId && roomUsage[seqDisplayId] > 1 )
                 {
                     roomSequenceUsage.TryGetValue(seqDisplayId, out int displayCount);
                     displayCount++;
@@ -394,7 +394,7 @@ namespace Zalritor
                 }
                 else
                 {
-                    GameData.s.choices.chosePrivateRoom = false;
+                    if (Application.isEditor) GameData.s.choices.chosePrivateRoom = false;
                     createObj = GetRoomBtn("[ CREATE NEW ]", "", "");
                 }
 
