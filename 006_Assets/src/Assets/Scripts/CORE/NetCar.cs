@@ -98,8 +98,8 @@ namespace Zalritor
 			print (Game.rankCount+". rankWonBot:"+rankWonPhotonID);
 			mgCar winningCar = g.getPlayerWithPhotonID(rankWonPhotonID).drivingCar;
 
-			winningCar.rankWon = Game.rankCount;  
-			winningCar.rankWonElapsedTime = g.elapsedTime;
+			winningCar.player.rankWon = Game.rankCount;  
+			winningCar.player.rankWonElapsedTime = g.elapsedTime;
 			g.gameManager.updateCarInfo(winningCar);
 			print ("BOT! ---RPCrankWonInform-----------");
 			print ("BOT! rankWonCarName:"+rankWonPhotonID);
