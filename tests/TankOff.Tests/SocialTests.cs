@@ -61,18 +61,7 @@ namespace TankOff.Tests
                 return result;
             }
 
-            public void Run(Func<bool> done, string what)
-            {
-                var clock = Stopwatch.StartNew();
-                while (!done())
-                {
-                    Assert.Empty(Engine.Exceptions);
-                    Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out waiting for " + what);
-                    Engine.Frame();
-                    Thread.Sleep(2);
-                }
-                Assert.Empty(Engine.Exceptions);
-            }
+            public void Run(Func<bool> done, string what) => Frames.RunUntil(done, what);
 
             public void Dispose()
             {

@@ -1,0 +1,25 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace TankOff.Tests
+{
+    /// <summary>Drives the player's frames until something the test waits for has happened (servers answer in real time).</summary>
+    public static class Frames
+    {
+        public static void RunUntil(Func<bool> done, string what, double timeoutSeconds = 20)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.Empty(Engine.Exceptions);
+                Assert.True(clock.Elapsed.TotalSeconds < timeoutSeconds, "timed out waiting for " + what);
+                Engine.Frame();
+                Thread.Sleep(2);
+            }
+            Assert.Empty(Engine.Exceptions);
+        }
+    }
+}
