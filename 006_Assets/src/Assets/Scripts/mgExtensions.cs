@@ -23,8 +23,9 @@ public static class mgExtensions
 	public static int rndExclude(this int cur, int min, int max)
 	{
 		if (max - min <= 1) return min;
+		if (cur < min || cur >= max) return Random.Range(min, max);
 		int n = Random.Range(min, max - 1);
-		return n >= cur && cur >= min && cur < max ? n + 1 : n;
+		return n >= cur ? n + 1 : n;
 	}
 
 	/// <summary>Letters and digits only.</summary>
