@@ -570,6 +570,8 @@ namespace Zalritor
         void Update()
         {
             cFrame++;
+            // the race clock runs on from the countdown's start (finish times are measured on it)
+            if (gameState == GameState.Racing) elapsedTime = (isSinglePlayer ? Time.time : PhotonNetwork.time) - startTimeRaceCountdown;
         }
 
         void FixedUpdate()

@@ -123,11 +123,14 @@ namespace Zalritor
             if (!isOverridem) OnPlayerInserted.Invoke();
         }
 
-        /// <summary>The driver leaves (its soldier gets out beside the car); exploding: the car blows up.</summary>
+        /// <summary>The driver leaves (its soldier gets out beside the car) and the empty car's gun goes
+        /// quiet; exploding: the car blows up.</summary>
         public void ejectPlayer(bool exploding)
         {
             if (player != null && player.soldier != null && player.drivingCar == this) player.soldier.toggleIsDriving(false, this);
             hasPlayer = false;
+            isPickUp = true;   // free for the next driver
+            if (gun) gun.isEnabled = false;
             if (exploding && health > 0) addHealth(-health, InjuryCause.CarExplosion);
         }
 
