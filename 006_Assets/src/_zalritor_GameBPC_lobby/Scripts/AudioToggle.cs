@@ -1,7 +1,6 @@
 using UnityEngine;
 using Zalritor;
 using UnityEngine.UI;
-using UnityEngine.Video;
 using UnityEngine.Events;
 
 namespace Zalritor
