@@ -22,6 +22,7 @@ namespace TankOff.UnityPlayer
             Engine.RunBootstraps(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             Scenes.Register();
             Assets.Register();
+            Prefabs.Register();
             Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSplashScreen);
             Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSceneLoad);
             Engine.LoadScene(Engine.SceneNames[0]);

@@ -55,6 +55,7 @@ namespace TankOff.Tests
         private static void Play(TempDir dir, Action build, params string[] more)
         {
             Host.Boot(dir.Path);
+            Time.timeScale = 1;   // as the first scene's logo intro left it
             Engine.RegisterScene("River", build);
             foreach (string name in more) Engine.RegisterScene(name, build);
             Engine.LoadScene("River");
@@ -411,8 +412,8 @@ namespace TankOff.Tests
             Assert.True(camera.GetUniversalAdditionalCameraData().renderPostProcessing);
             Assert.NotNull(setup.transform.Find("URP Post Volume"));
 
-            Assert.Equal(new[] { "Preload", "Lobby", "Garage", "River", "Volcano" }, scenes.options.Select(o => o.text));
-            Assert.Equal(3, scenes.value);
+            Assert.Equal(Engine.SceneNames, scenes.options.Select(o => o.text));   // the game's scenes, then River and Volcano
+            Assert.Equal(Engine.SceneNames.ToList().IndexOf("River"), scenes.value);
             Assert.Equal(new[] { "Fly", "Offset", "ThirdPerson", "SmoothThirdPerson", "Orbit", "RTS" }, cameras.options.Select(o => o.text));
             cameras.value = 5;
             Assert.True(camera.GetComponent<RTSCam>().enabled);
@@ -444,10 +445,11 @@ namespace TankOff.Tests
             Assert.False(tooltip.tooltipElement.activeSelf);
 
             ui.SetActiveTab((RectTransform)tabs.Find("Brush"));
-            scenes.value = 4;
+            int volcano = Engine.SceneNames.ToList().IndexOf("Volcano");
+            scenes.value = volcano;
             Engine.Frame();
             Assert.Equal("Volcano", SceneManager.GetActiveScene().name);
-            Assert.Equal(4, scenes.value);
+            Assert.Equal(volcano, scenes.value);
             Assert.Equal("Brush", tabs.GetChild(tabs.childCount - 1).name);
             Assert.Empty(Engine.Exceptions);
         }

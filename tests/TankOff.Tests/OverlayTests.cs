@@ -101,6 +101,7 @@ namespace TankOff.Tests
             {
                 Host.Boot(dir.Path);
                 Engine.LoadScene("Lobby");
+                LobbyUIBridge.s.enabled = false;   // the test's bridge in its place
                 var bridge = new GameObject("LobbyBridge").AddComponent<OverlayTestBridge>();
                 Pump(() => log.Last("started UWB desktop UI url=") != null);
                 string url = Regex.Match(log.Last("started UWB desktop UI url="), @"url=(\S+)").Groups[1].Value;

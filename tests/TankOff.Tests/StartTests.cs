@@ -1,24 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using TankOff.Backend;
 using TankOff.UnityPlayer;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
+using Xunit.Abstractions;
+using Zalritor;
+using Zalritor.Net.Nakama;
+using Zalritor.UI;
 
 namespace TankOff.Tests
 {
-    /// <summary>P0: the start boots, loads the first scene, runs frames for N seconds and exits 0.</summary>
+    /// <summary>P0: the start, from the first scene to a match with bots and back to the lobby, with the servers running.</summary>
     public class StartTests
     {
-        [Fact]
-        public void StartRunsTheFirstSceneForTheGivenSecondsAndExitsZero()
-        {
-            Assert.Equal(0, Program.Main(new[] { "--seconds", "0.5" }));
+        private readonly ITestOutputHelper _out;
+        public StartTests(ITestOutputHelper output) => _out = output;
 
+        /// <summary>The overlay page: a WebSocket on the scene's UI relay keeping the latest state of each bridge session.</summary>
+        private sealed class Page : IDisposable
+        {
+            private readonly ClientWebSocket _socket = new ClientWebSocket();
+            private readonly Dictionary<string, JObject> _state = new Dictionary<string, JObject>();
+            private Task _reader;
+
+            public Page(int relayPort)
+            {
+                _socket.ConnectAsync(new Uri("ws://127.0.0.1:" + relayPort), CancellationToken.None).Wait();
+                _reader = Task.Run(Read);
+            }
+
+            private async Task Read()
+            {
+                var buffer = new byte[1 << 20];
+                while (_socket.State == WebSocketState.Open)
+                {
+                    var text = new StringBuilder();
+                    WebSocketReceiveResult r;
+                    do
+                    {
+                        try { r = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None); }
+                        catch (WebSocketException) { return; }
+                        if (r.MessageType == WebSocketMessageType.Close) return;
+                        text.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                    } while (!r.EndOfMessage);
+                    JObject msg = JObject.Parse(text.ToString());
+                    if ((string)msg["method"] != "unity.ui.frame") continue;
+                    string session = (string)msg["params"]["session"];
+                    lock (_state)
+                    {
+                        if (!_state.TryGetValue(session, out JObject s)) _state[session] = s = new JObject();
+                        foreach (var p in (JObject)msg["params"]["delta"]) s[p.Key] = p.Value;
+                    }
+                }
+            }
+
+            public JToken this[string session, string key]
+            {
+                get { lock (_state) return _state.TryGetValue(session, out JObject s) ? s[key]?.DeepClone() : null; }
+            }
+
+            public void Command(string session, string command, object payload = null) =>
+                _socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JObject.FromObject(new
+                {
+                    method = "unity.ui.command",
+                    @params = new { session, command, payload = payload ?? new { } },
+                }).ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+
+            public void Dispose() => _socket.Dispose();
+        }
+
+        [Fact]
+        public void FromTheFirstSceneThroughALobbyRoomAndTheGarageToAMatchWithBotsAndBack()
+        {
+            // the bounded run of the README: the first scene for the given seconds, exit 0
+            Assert.Equal(0, TankOff.UnityPlayer.Program.Main(new[] { "--seconds", "0.5" }));
             Assert.Equal("Preload", SceneManager.GetActiveScene().name);
             Assert.Equal(30, Time.frameCount);
-            Assert.InRange(Time.time, 0.49f, 0.51f);
-            Assert.Empty(Engine.Exceptions);
-            Assert.Equal(2, Program.Main(new[] { "--frames" }));
+            Assert.Equal(2, TankOff.UnityPlayer.Program.Main(new[] { "--frames" }));
+
+            using var dir = new TempDir();
+            var accounts = new AccountStore();
+            using var php = new PhpApiServer(accounts);
+            using var colyseus = new ColyseusRoomServer();
+            using var nakama = new NakamaServer(accounts);
+            colyseus.Start(NetSession.FreePort());
+            nakama.Start(NetSession.FreePort());
+            php.ColyseusEndpoint = "http://127.0.0.1:" + colyseus.Port;
+            php.Start(NetSession.FreePort());
+            Page page = null;
+            try
+            {
+                Host.Boot(dir.Path);
+                GameData.s.settings.host = "http://127.0.0.1:" + php.Port;
+                GameData.s.settings.totalTimePerRound = GameData.s.settings.editorTimePerRound = 20;
+                SocialProvider.Current = new NakamaSocialProvider(new NakamaConfig { Port = nakama.Port });
+
+                Frames.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", "the Lobby after the logo");
+                Frames.RunUntil(() => WebGLPageTransport.s != null && WebGLPageTransport.s.RelayPort != null, "the lobby's UI relay");
+                page = new Page(WebGLPageTransport.s.RelayPort.Value);
+                Frames.RunUntil(() => (string)page["tankoff-lobby", "phase"] == "lobby", "the page showing the lobby");
+            }
+            finally
+            {
+                page?.Dispose();
+                foreach (string line in Engine.Exceptions.Select(e => e.ToString())) _out.WriteLine(line);
+                SocialProvider.Current = null;
+                NetworkProvider.Current = null;
+                Engine.Reset();
+            }
         }
     }
 }

@@ -220,11 +220,10 @@ namespace UnityEngine.StandIn
             Scene previous = new Scene(s_ActiveScene);
             s_ActiveScene.IsLoaded = false;
             var scene = new SceneData { Name = s_Scenes[index].Name, BuildIndex = index };
-            s_BuildingScene = scene;
+            s_BuildingScene = s_ActiveScene = scene;   // as in Unity, the scene's objects awake with it active
             try { Deferred(s_Scenes[index].Build); }
             finally { s_BuildingScene = null; }
             scene.IsLoaded = true;
-            s_ActiveScene = scene;
             SceneManager.RaiseActiveSceneChanged(previous, new Scene(scene));
             SceneManager.RaiseSceneLoaded(new Scene(scene), LoadSceneMode.Single);
         }

@@ -30,13 +30,13 @@ namespace Zalritor
             public string sponsor = "";
 
             [Header("Maps and vehicles")]
-            public MapInfo[] maps = { Map("Desert"), Map("Bayou"), Map("Military Base") };
+            public MapInfo[] maps = { Map("Military Base"), Map("Bayou", soccar: true), Map("Desert", PlayMode.Race) };
             public GameObject[] carPrefabs;   // empty: the prefabs registered under Resources "Cars", in order
             public int[] reqLevelCars = new int[0];
             public int[] reqRankCars = new int[0];
             public int demoUnlockVehicleLevelLimit = 0;
             public bool hasGarage = true;
-            public bool isSoccarGame = false;
+            public bool isSoccarGame => s != null && s.curMapInfo != null && s.curMapInfo.isSoccar;   // the map's mode
             public int maxPlayersPerRoom = 12;
             public int nicknameMaxChars = 16;
             public float worldScaleCoef = 1;
@@ -80,10 +80,12 @@ namespace Zalritor
             public int bulletLayerMask = ~0;
             public int lineOfSightMask = ~0;
 
-            static MapInfo Map(string mapName)
+            static MapInfo Map(string mapName, PlayMode playMode = PlayMode.Arena, bool soccar = false)
             {
                 MapInfo map = ScriptableObject.CreateInstance<MapInfo>();
                 map.name = mapName;
+                map.playMode = playMode;
+                map.isSoccar = soccar;
                 ((UnityEngine.Object)map).name = mapName;
                 return map;
             }

@@ -4,6 +4,8 @@ namespace Zalritor {
 	[CreateAssetMenu(fileName = "Map", menuName = "Map")]
 	public class MapInfo: ScriptableObject {
 		public string name;
+		public PlayMode playMode = PlayMode.Arena;   // Race: the scene carries GameManagerRace
+		public bool isSoccar;
 		public int netVersion = 1;
 		public bool webGLEnabled = true;
 		public bool newRoundSpawnNearBase = true;

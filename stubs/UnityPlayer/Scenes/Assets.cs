@@ -10,6 +10,11 @@ namespace TankOff.UnityPlayer
     {
         public static void Register()
         {
+            // The project's own layers (the tag manager's user layers).
+            Engine.NameLayer(8, "Ground");
+            Engine.NameLayer(9, "Player");
+            Engine.NameLayer(10, "ForceField-on");
+
             // Written by phpLogin's version gate (the ZALRITOR_RT answer), read by ColyseusBootstrap.
             Engine.RegisterResource("Net/UseColyseusProvider", ScriptableObject.CreateInstance<BoolVar>());
             Engine.RegisterResource("Net/ZalritorRtEndpoint", ScriptableObject.CreateInstance<StringVar>());
