@@ -78,6 +78,19 @@ namespace TankOff.Tests
             public void Dispose() => _socket.Dispose();
         }
 
+        /// <summary>Frames for the given seconds of game time, no script throwing.</summary>
+        private static void Play(double seconds)
+        {
+            float end = Time.time + (float)seconds;
+            Frames.RunUntil(() => Time.time >= end, seconds + " s of play", 20 + seconds);
+        }
+
+        private static Page OpenPage()
+        {
+            Frames.RunUntil(() => WebGLPageTransport.s != null && WebGLPageTransport.s.RelayPort != null, "the scene's UI relay");
+            return new Page(WebGLPageTransport.s.RelayPort.Value);
+        }
+
         [Fact]
         public void FromTheFirstSceneThroughALobbyRoomAndTheGarageToAMatchWithBotsAndBack()
         {
@@ -104,10 +117,29 @@ namespace TankOff.Tests
                 GameData.s.settings.totalTimePerRound = GameData.s.settings.editorTimePerRound = 20;
                 SocialProvider.Current = new NakamaSocialProvider(new NakamaConfig { Port = nakama.Port });
 
+                PlayerPrefs.SetString("savedLogin", "alice");   // a player who once logged in: no guest login on its own
                 Frames.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", "the Lobby after the logo");
-                Frames.RunUntil(() => WebGLPageTransport.s != null && WebGLPageTransport.s.RelayPort != null, "the lobby's UI relay");
-                page = new Page(WebGLPageTransport.s.RelayPort.Value);
-                Frames.RunUntil(() => (string)page["tankoff-lobby", "phase"] == "lobby", "the page showing the lobby");
+                page = OpenPage();
+                Frames.RunUntil(() => (string)page["tankoff-lobby", "phase"] == "login", "the page showing the login");
+
+                page.Command("tankoff-lobby", "play-as-guest");
+                Frames.RunUntil(() => (string)page["tankoff-lobby", "phase"] == "lobby", "the lobby after the guest login");
+                Assert.True((bool)page["tankoff-lobby", "auth.isGuest"]);
+
+                page.Command("tankoff-lobby", "create-room", new { mapIndex = 0 });
+                Frames.RunUntil(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+                page.Dispose();
+                page = OpenPage();
+                Frames.RunUntil(() => page["tankoff-garage", "phase"] != null, "the page showing the garage");
+                page.Command("tankoff-garage", "garage-go");
+                Frames.RunUntil(() => SceneManager.GetActiveScene().name == "Military Base", "the map");
+                Frames.RunUntil(() => PhotonNetwork.inRoom, "the room on the room server");
+                Frames.RunUntil(() => CanvasGame.s.chooseTeamPanel.activeSelf, "the team choice");
+                Play(0.5);
+                CanvasGame.s.chooseTeamPanel.transform.Find("Button_red").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Frames.RunUntil(() => Game.s.hasClient && BotManager.s.bots.Count > 0, "the client and the bots");
+                Frames.RunUntil(() => Game.s.gameState == GameState.Battle, "the battle");
+                Play(5);
             }
             finally
             {

@@ -1,6 +1,7 @@
-// The start: the Garage scene — the vehicle choice, the upgrades, and "go" to the chosen map; the overlay's
-// garage bridge beside the UI relay.
+// The start: the Garage scene — the vehicle choice (GarageNavCanvas builds its arrows and GO button), the upgrades,
+// and "go" to the map chosen in the lobby; the overlay's garage bridge beside the UI relay.
 using UnityEngine;
+using UnityEngine.UI;
 using Zalritor;
 using Zalritor.UI;
 
@@ -11,7 +12,10 @@ namespace TankOff.UnityPlayer
         private static void Garage()
         {
             Common();
-            Obj<GarageUI>("GarageUI");
+            Obj<UnityEngine.EventSystems.EventSystem>("EventSystem");
+            GarageUI garage = Blank(Obj<GarageUI>("Canvas-Garage"));
+            garage.gameObject.AddComponent<Canvas>();
+            Obj<GarageNavCanvas>("GarageNav", garage.transform);
             UiRelay().AddComponent<GarageUIBridge>();
         }
     }

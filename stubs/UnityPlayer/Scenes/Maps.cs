@@ -2,6 +2,7 @@
 // (two bases with their flags), a Soccar pitch (the ball and two goals) or a race (a track of path points, the
 // start and finish). Every map carries the match core, the HUD canvas and the bots.
 using UnityEngine;
+using UnityEngine.UI;
 using Zalritor;
 
 namespace TankOff.UnityPlayer
@@ -10,13 +11,53 @@ namespace TankOff.UnityPlayer
     {
         private static void Map(MapInfo map)
         {
-            Common();
+            Camera cam = Common();
+            cam.transform.position = new Vector3(0, 40, -250);
+            Obj("carryFlag-red", cam.transform).SetActive(false);   // the flag a soldier carries, in view
+            Obj("carryFlag-blue", cam.transform).SetActive(false);
+            Obj<Light>("Sunlight");
+            Obj<UnityEngine.EventSystems.EventSystem>("EventSystem");
             Ground(2000);
             GameObject managers = Obj("GameManager");
             GameManager gm = map.playMode == PlayMode.Race ? managers.AddComponent<GameManagerRace>() : managers.AddComponent<GameManager>();
             gm.playerPrefab = Prefabs.Player;
+            Obj<InputManager>("InputManager");
             Obj<BotManager>("BotManager");
-            Blank(Obj<CanvasGame>("CanvasGame"));
+            Obj<FlagManager>("FlagManager");
+            TeamBase(TeamName.Red, new Vector3(0, 0, -150));
+            TeamBase(TeamName.Blue, new Vector3(0, 0, 150));
+            CanvasGame hud = Obj<CanvasGame>("CanvasGame");
+            hud.gameObject.AddComponent<Canvas>();
+            hud.chooseTeamPanel = Obj("Panel_ChooseTeam", hud.transform);
+            foreach (string team in new[] { "red", "blue" })   // the panel's buttons, wired as in the inspector
+                Obj<Button>("Button_" + team, hud.chooseTeamPanel.transform).onClick.AddListener(() => hud.chooseTeam(team));
+            Blank(hud);
+        }
+
+        /// <summary>A team's base: its spawn point, its flag on a trigger named flag-&lt;team&gt;, the base trigger where an
+        /// enemy flag is captured, and the fireworks of a capture.</summary>
+        private static Base TeamBase(TeamName team, Vector3 pos)
+        {
+            string t = team.ToString().ToLower();
+            GameObject go = Obj("Base-" + t, null, pos);
+            go.transform.rotation = Quaternion.LookRotation(-pos.normalized);
+            Base b = go.AddComponent<Base>();
+            b.teamName = team;
+            Obj("spawnTF", go.transform, new Vector3(0, 1, 20));
+            var trig = Obj<BoxCollider>("baseTrig-" + t, go.transform);
+            trig.isTrigger = true;
+            trig.size = new Vector3(20, 10, 20);
+            Obj("Fireworks", go.transform).SetActive(false);
+
+            var flagCol = Obj<BoxCollider>("flag-" + t, go.transform);
+            flagCol.isTrigger = true;
+            flagCol.size = new Vector3(3, 6, 3);
+            Obj("Trail", flagCol.transform);
+            Flag flag = Blank(flagCol.gameObject.AddComponent<Flag>());
+            flag.teamName = team;
+            typeof(Flag).GetField("clothRenderer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(flag, Look("Cloth", flag.transform));
+            return b;
         }
     }
 }

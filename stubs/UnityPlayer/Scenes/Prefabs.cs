@@ -1,6 +1,8 @@
-// The start: the project's prefabs (asset objects outside every scene; their clones run): the player, the
-// projectile, the cars. Each is registered in Resources under its name, where the network providers find a
-// prefab by name.
+// The start: the project's prefabs (asset objects outside every scene; their clones run): the player (a tank:
+// the network player and its entity on one object, with its gun), the projectile. Each is registered in Resources
+// under its name, where the network providers find a prefab by name; the player's tank is also the garage's car
+// (Resources "Cars").
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Zalritor;
@@ -10,13 +12,36 @@ namespace TankOff.UnityPlayer
     public static class Prefabs
     {
         public static GameObject Player { get; private set; }
+        public static GameObject Projectile { get; private set; }
 
         public static void Register()
         {
+            Projectile = Engine.CreatePrefab("Projectile");
+            Projectile.AddComponent<SphereCollider>().radius = 0.3f;
+            Projectile.AddComponent<Rigidbody>().useGravity = false;
+            Projectile.AddComponent<mgProjectile>();
+            Engine.RegisterResource(Projectile.name, Projectile);
+
             Player = Engine.CreatePrefab("Player");
-            Player.AddComponent<PhotonView>();
+            PhotonView view = Player.AddComponent<PhotonView>();
             Player.AddComponent<Zalritor.Player>();
+            mgNetPlayer net = Player.AddComponent<mgNetPlayer>();
+            typeof(PhotonView).GetField("_observed", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(view, new MonoBehaviour[] { net });
+            Player.AddComponent<Rigidbody>();
+            Player.AddComponent<BoxCollider>().size = new Vector3(3, 2, 5);
+            mgCar car = Player.AddComponent<mgCar>();
+            foreach (string team in new[] { "blue", "red" })   // the team colours
+                typeof(PlayerEntity).GetField(team + "Mat", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(car, new Material((Shader)null) { name = team });
+            typeof(PlayerEntity).GetField("colorRenderers", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(car, new[] { Scenes.Look("Body", Player.transform) });
+            Player.AddComponent<CarCam>();
+
+            GameObject turret = Scenes.Obj("Turret", Player.transform, new Vector3(0, 1.5f, 0));
+            mgGun gun = turret.AddComponent<mgGun>();
+            gun.firePoint = Scenes.Obj("GunTip", turret.transform, new Vector3(0, 0, 3)).transform;
+            gun.weaponLauncher = turret.AddComponent<WeaponLauncher>();
+            gun.weaponLauncher.projectilePrefab = Projectile;
             Engine.RegisterResource(Player.name, Player);
+            Engine.RegisterResource("Cars/Tank", Player);
         }
     }
 }

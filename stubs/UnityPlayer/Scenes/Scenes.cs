@@ -70,6 +70,14 @@ namespace TankOff.UnityPlayer
             return go;
         }
 
+        /// <summary>A blank look: a renderer with a plain material of its own (scripts tint it).</summary>
+        public static MeshRenderer Look(string name, Transform parent)
+        {
+            MeshRenderer r = Obj<MeshRenderer>(name, parent);
+            r.sharedMaterial = new Material((Shader)null) { name = name };
+            return r;
+        }
+
         static readonly Type[] BlankTypes = { typeof(GameObject), typeof(Transform), typeof(RectTransform), typeof(Text), typeof(InputField),
             typeof(Button), typeof(Image), typeof(RawImage), typeof(Slider), typeof(Dropdown), typeof(Scrollbar), typeof(CanvasGroup) };
 
