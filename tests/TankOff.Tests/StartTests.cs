@@ -140,6 +140,28 @@ namespace TankOff.Tests
                 Frames.RunUntil(() => Game.s.hasClient && BotManager.s.bots.Count > 0, "the client and the bots");
                 Frames.RunUntil(() => Game.s.gameState == GameState.Battle, "the battle");
                 Play(5);
+                Assert.Equal(5, BotManager.s.bots.Count);
+
+                // the round ends: results on the page, then the next round
+                Frames.RunUntil(() => Game.s.gameState == GameState.Results, "the round's end", 60);
+                page.Dispose();
+                page = OpenPage();
+                Frames.RunUntil(() => (string)page["tankoff-game", "phase"] == "results", "the results on the page");
+                JToken row = Assert.Single((JArray)page["tankoff-game", "results.rows"]);   // the humans of the room
+                Assert.Equal(Game.s.client.nickname, (string)row["name"]);
+                Frames.RunUntil(() => Game.s.gameState == GameState.Battle, "the next round", 60);
+
+                // Esc, "Quit Match": back to the lobby
+                InputState.SetKey(KeyCode.Escape, true);
+                Engine.Frame();
+                InputState.SetKey(KeyCode.Escape, false);
+                Assert.True(PauseMenuPanel.s.isVisible);
+                PauseMenuPanel.s.btnLobby.onClick.Invoke();
+                Frames.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", "the lobby after the match");
+                page.Dispose();
+                page = OpenPage();
+                Frames.RunUntil(() => (string)page["tankoff-lobby", "phase"] == "lobby", "the page showing the lobby again");
+                Play(2);
             }
             finally
             {

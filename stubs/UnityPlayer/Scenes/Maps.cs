@@ -21,6 +21,8 @@ namespace TankOff.UnityPlayer
             GameObject managers = Obj("GameManager");
             GameManager gm = map.playMode == PlayMode.Race ? managers.AddComponent<GameManagerRace>() : managers.AddComponent<GameManager>();
             gm.playerPrefab = Prefabs.Player;
+            managers.AddComponent<Optimizer>();
+            managers.AddComponent<Framerate>();
             Obj<InputManager>("InputManager");
             Obj<BotManager>("BotManager");
             Obj<FlagManager>("FlagManager");
@@ -32,6 +34,10 @@ namespace TankOff.UnityPlayer
             foreach (string team in new[] { "red", "blue" })   // the panel's buttons, wired as in the inspector
                 Obj<Button>("Button_" + team, hud.chooseTeamPanel.transform).onClick.AddListener(() => hud.chooseTeam(team));
             Blank(hud);
+            GameObject pause = Obj("PauseMenu", hud.transform);   // Esc: continue, switch team, quit the match, graphics, report
+            Blank(pause.AddComponent<ReportPanel>());
+            Blank(pause.AddComponent<PauseMenuPanel>());
+            Blank(pause.GetComponent<GraphicsPanel>());
         }
 
         /// <summary>A team's base: its spawn point, its flag on a trigger named flag-&lt;team&gt;, the base trigger where an
