@@ -21,5 +21,14 @@ namespace TankOff.Tests
             }
             Assert.Empty(Engine.Exceptions);
         }
+
+        /// <summary>Boots the start, then leaves its first scene (whose logo intro moves on to the Lobby) for a bare scene of the test's own.</summary>
+        public static void BootBare(string dataPath)
+        {
+            TankOff.UnityPlayer.Host.Boot(dataPath);
+            Engine.RegisterScene("Test", () => { });
+            Engine.LoadScene("Test");
+            UnityEngine.Time.timeScale = 1;
+        }
     }
 }

@@ -27,7 +27,7 @@ namespace TankOff.Tests
         public NetSession()
         {
             Server.Start(FreePort());
-            Host.Boot(_dir.Path);
+            Frames.BootBare(_dir.Path);
         }
 
         public string Endpoint => "http://127.0.0.1:" + Server.Port;

@@ -208,7 +208,7 @@ namespace TankOff.Tests
         public void N4_OfflineProviderAnswersConsistently()
         {
             using var dir = new TempDir();
-            Host.Boot(dir.Path);
+            Frames.BootBare(dir.Path);
             NetworkProvider.Current = null;
             Resources.Load<BoolVar>("Net/UseColyseusProvider").SetValue(true); // the switch without an endpoint: stays offline
             Assert.IsType<NoOpProvider>(NetworkProvider.Current);

@@ -26,7 +26,7 @@ namespace TankOff.Tests
             {
                 Server = new NakamaServer(Accounts);
                 Server.Start(NetSession.FreePort());
-                Host.Boot(_dir.Path);
+                Frames.BootBare(_dir.Path);
             }
 
             public NakamaSocialProvider Provider() => new NakamaSocialProvider(new NakamaConfig { Port = Server.Port });
