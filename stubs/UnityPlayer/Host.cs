@@ -12,16 +12,18 @@ namespace TankOff.UnityPlayer
         public static string DefaultDataPath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "Zalritor", "TankOff");
 
-        /// <summary>Boots a fresh player and loads the first scene, as Unity's player does at launch.</summary>
-        public static void Boot(string persistentDataPath = null)
+        /// <summary>Boots a fresh player and loads the first scene, as Unity's player does at launch (a QA build gives its
+        /// product name, e.g. "TankOff TEST").</summary>
+        public static void Boot(string persistentDataPath = null, string productName = null)
         {
             Engine.Reset();
+            if (productName != null) Engine.ProductName = productName;
             Engine.Boot(new[] { typeof(Zalritor.Core.Keys.OnboardingState).Assembly }, persistentDataPath ?? DefaultDataPath,
                 Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
+            Assets.Register();   // the project's assets exist before any bootstrap (TelsalinHostBootstrap loads some)
             Engine.RunBootstraps(RuntimeInitializeLoadType.SubsystemRegistration);
             Engine.RunBootstraps(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             Scenes.Register();
-            Assets.Register();
             Prefabs.Register();
             Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSplashScreen);
             Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSceneLoad);

@@ -12,17 +12,20 @@ namespace TankOff.UnityPlayer
         public static int Main(string[] args)
         {
             double seconds = 0;
+            string productName = null;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--seconds" && i + 1 < args.Length && double.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out double s))
                     seconds = s;
+                else if (args[i] == "--product-name" && i + 1 < args.Length)
+                    productName = args[++i];
                 else
                 {
-                    Console.Error.WriteLine("usage: UnityPlayer [--seconds N]");
+                    Console.Error.WriteLine("usage: UnityPlayer [--seconds N] [--product-name NAME]");
                     return 2;
                 }
             }
-            Host.Boot();
+            Host.Boot(productName: productName);
             Engine.Run(seconds);
             return 0;
         }

@@ -167,6 +167,7 @@ namespace UnityEngine.StandIn
             s_ActiveScene = new SceneData { Name = "", BuildIndex = -1, IsLoaded = true };
             Resources.s_Assets.Clear();
             Application.s_OpenedUrls.Clear();
+            Application.productName = "TankOff";
             Coroutines.Clear();
             Invokes.Clear();
             UnitySynchronizationContext.InitializeSynchronizationContext();

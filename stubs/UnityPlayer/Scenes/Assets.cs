@@ -8,6 +8,10 @@ namespace TankOff.UnityPlayer
 {
     public static class Assets
     {
+        /// <summary>The events of GameEventRaiser (its fields are "on" + the name), in Resources "TelsalinEvents/".</summary>
+        public static readonly string[] GameEvents = { "LoggedIn", "ConnectedToMaster", "Disconnected", "JoinedRoom", "LeftRoom",
+            "GarageReady", "Spawned", "RoundStarted", "RoundEnded", "ResultsShown", "FlagGrabbed" };
+
         public static void Register()
         {
             // The project's own layers (the tag manager's user layers).
@@ -32,6 +36,14 @@ namespace TankOff.UnityPlayer
                 Vector4 screenPos = input.GetGlobalVector("_ScreenPos");
                 return new Vector4(screenPos.x, screenPos.y, input.SampleCameraDepth(screenPos), 1f);
             }));
+
+            // The game-flow events GameEventRaiser raises, named as TelsalinHostBootstrap registers them in EventBroker.
+            foreach (string name in GameEvents)
+            {
+                var gameEvent = ScriptableObject.CreateInstance<Zalritor.SOA.Events.GameEvent>();
+                gameEvent.name = name;
+                Engine.RegisterResource("TelsalinEvents/" + name, gameEvent);
+            }
 
             // The embedded browser's engine asset, loaded by UwbDesktopUiHost.
             Engine.RegisterResource("Cef Engine Configuration", ScriptableObject.CreateInstance<VoltstroStudios.UnityWebBrowser.Core.Engines.EngineConfiguration>());

@@ -928,7 +928,7 @@ namespace Zalritor
             {
                 return;
             }
-            if (player.isClient && !isPickUp)
+            if ((player.isClient || player.isBot) && !isPickUp)
             {
                 TryGrabFlagFromTrigger(col);
 

@@ -113,6 +113,14 @@ namespace Zalritor
             if (g.hasClient)
                 bot.assignIsEnemy();
             entity.initPos(spawn);
+            Flag enemyFlag = FlagManager.s == null ? null : bot.enemyTeamName == "blue" ? FlagManager.s.flagBlue : FlagManager.s.flagRed;
+            if (Game.arenaMode == ArenaMode.CaptureTheFlag && !GameData.s.settings.isSoccarGame && enemyFlag != null
+                && !bots.Exists(b => b != null && b.teamName == bot.teamName))
+            {
+                // the team's first bot runs for the enemy flag
+                entity.targetFlag = enemyFlag;
+                brain.intendCaptureFlag();
+            }
             bots.Add(bot);
             return bot;
         }
@@ -246,7 +254,6 @@ namespace Zalritor
             g.inform(bot.nickname + " captured the flag!", 5);
             g.winningTeam = bot.teamName;
             g.flagCaptured(pentity);
-            bot.flagsWon++;
             if (g.winningTeam == "red")
                 g.teamRedFlags++;
             else if (g.winningTeam == "blue")

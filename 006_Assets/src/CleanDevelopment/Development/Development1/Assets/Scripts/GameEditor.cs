@@ -60,7 +60,7 @@ namespace Zalritor
         //
         void Update()
             {
-            if (!Application.isEditor)
+            if (!Application.isEditor && !Application.productName.Contains("TEST"))
                 return;
 
             // infinite turbo
