@@ -2,6 +2,7 @@
 // (two bases with their flags), a Soccar pitch (the ball and two goals) or a race (a track of path points, the
 // start and finish). Every map carries the match core, the HUD canvas and the bots.
 using UnityEngine;
+using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Zalritor;
 
@@ -25,6 +26,12 @@ namespace TankOff.UnityPlayer
             managers.AddComponent<Framerate>();
             Obj<InputManager>("InputManager");
             Obj<BotManager>("BotManager");
+            Obj<GameEditor>("GameEditor");   // the QA cheats' target (CheatRegistry) and, in a TEST build, its hotkeys
+            var raiser = Obj<Zalritor.QA.GameEventRaiser>("GameEventRaiser");
+            foreach (string e in Assets.GameEvents)
+                typeof(Zalritor.QA.GameEventRaiser).GetField("on" + e, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .SetValue(raiser, Resources.Load<Zalritor.SOA.Events.GameEvent>("TelsalinEvents/" + e));
+            Engine.BakeNavMesh(new Bounds(Vector3.zero, new Vector3(2000, 0, 2000)));   // the ground is walkable
             Obj<FlagManager>("FlagManager");
             TeamBase(TeamName.Red, new Vector3(0, 0, -150));
             TeamBase(TeamName.Blue, new Vector3(0, 0, 150));
