@@ -20,11 +20,11 @@ namespace TankOff.UnityPlayer
             if (productName != null) Engine.ProductName = productName;
             Engine.Boot(new[] { typeof(Zalritor.Core.Keys.OnboardingState).Assembly }, persistentDataPath ?? DefaultDataPath,
                 Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
-            Assets.Register();   // the project's assets exist before any bootstrap (TelsalinHostBootstrap loads some)
-            Engine.RunBootstraps(RuntimeInitializeLoadType.SubsystemRegistration);
-            Engine.RunBootstraps(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             Scenes.Register();
             Prefabs.Register();
+            Assets.Register();   // the Resources are there from the start (TelsalinHostBootstrap loads its events after the assemblies)
+            Engine.RunBootstraps(RuntimeInitializeLoadType.SubsystemRegistration);
+            Engine.RunBootstraps(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSplashScreen);
             Engine.RunBootstraps(RuntimeInitializeLoadType.BeforeSceneLoad);
             Engine.LoadScene(Engine.SceneNames[0]);

@@ -2,7 +2,10 @@
 // files would hold them).
 using UnityEngine;
 using UnityEngine.StandIn;
+using System.Reflection;
+using Zalritor.Net.Colyseus;
 using Zalritor.SOA;
+using Zalritor.SOA.Events;
 
 namespace TankOff.UnityPlayer
 {
@@ -23,6 +26,15 @@ namespace TankOff.UnityPlayer
             Engine.RegisterResource("Net/UseColyseusProvider", ScriptableObject.CreateInstance<BoolVar>());
             Engine.RegisterResource("Net/ZalritorRtEndpoint", ScriptableObject.CreateInstance<StringVar>());
             Engine.RegisterResource("Net/ZalritorRtRoomName", ScriptableObject.CreateInstance<StringVar>());
+            // The prefabs remote players spawn (ColyseusProvider resolves a spawn's prefab name here first) and the
+            // serialize rate of the network views (per second).
+            var registry = ScriptableObject.CreateInstance<NetworkPrefabRegistry>();
+            typeof(NetworkPrefabRegistry).GetField("_entries", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(registry, new[] { new NetworkPrefabRegistry.Entry { name = Prefabs.Player.name, prefab = Prefabs.Player } });
+            Engine.RegisterResource("Net/NetworkPrefabRegistry", registry);
+            var sendRate = ScriptableObject.CreateInstance<IntVar>();
+            sendRate.Value = 10;
+            Engine.RegisterResource("Net/SendRate", sendRate);
             // On: the social provider is Nakama (the stand-in servers serve it on 127.0.0.1:7350); the lobby signs in
             // with the social token of the login.
             var useNakamaSocial = ScriptableObject.CreateInstance<BoolVar>();
@@ -44,6 +56,8 @@ namespace TankOff.UnityPlayer
                 gameEvent.name = name;
                 Engine.RegisterResource("TelsalinEvents/" + name, gameEvent);
             }
+            // The buttons' hover cursor (ButtonHover).
+            Engine.RegisterResource("Cursor-Hover", new Texture2D { name = "Cursor-Hover" });
 
             // The embedded browser's engine asset, loaded by UwbDesktopUiHost.
             Engine.RegisterResource("Cef Engine Configuration", ScriptableObject.CreateInstance<VoltstroStudios.UnityWebBrowser.Core.Engines.EngineConfiguration>());

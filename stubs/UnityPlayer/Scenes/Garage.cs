@@ -16,6 +16,8 @@ namespace TankOff.UnityPlayer
             GarageUI garage = Blank(Obj<GarageUI>("Canvas-Garage"));
             garage.gameObject.AddComponent<Canvas>();
             Obj<GarageNavCanvas>("GarageNav", garage.transform);
+            Blank(Obj<UpgradesUI>("UpgradesUI", garage.transform));
+            Obj<PlayerActionTracking>("PlayerActionTracking");
             UiRelay().AddComponent<GarageUIBridge>();
         }
     }

@@ -22,7 +22,14 @@ namespace TankOff.UnityPlayer
             Obj<phpLogin>("phpLogin");
             Obj<MainMenu>("MainMenu");
             Obj<SuperChat>("SuperChat");
-            UiRelay().AddComponent<LobbyUIBridge>();
+            Blank(Obj<WrongVersionPanel>("WrongVersionPanel", canvas));
+            Obj<RewardAd>("RewardAd");
+            Blank(Obj<DailyEarnXP>("DailyEarnXP", canvas));
+            GameObject bridge = UiRelay();
+            bridge.AddComponent<LobbyUIBridge>();
+            bridge.AddComponent<AudioSource>();
+            bridge.AddComponent<UiSfxDirector>();
+            bridge.AddComponent<LobbyMusicDirector>().mixer = new UnityEngine.Audio.AudioMixer { name = "LobbyMusic" };
         }
     }
 }

@@ -25,12 +25,9 @@ namespace TankOff.UnityPlayer
             managers.AddComponent<Optimizer>();
             managers.AddComponent<Framerate>();
             Obj<InputManager>("InputManager");
+            Obj<CarManager>("CarManager");
             Obj<BotManager>("BotManager");
             Obj<GameEditor>("GameEditor");   // the QA cheats' target (CheatRegistry) and, in a TEST build, its hotkeys
-            var raiser = Obj<Zalritor.QA.GameEventRaiser>("GameEventRaiser");
-            foreach (string e in Assets.GameEvents)
-                typeof(Zalritor.QA.GameEventRaiser).GetField("on" + e, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .SetValue(raiser, Resources.Load<Zalritor.SOA.Events.GameEvent>("TelsalinEvents/" + e));
             Engine.BakeNavMesh(new Bounds(Vector3.zero, new Vector3(2000, 0, 2000)));   // the ground is walkable
             Obj<FlagManager>("FlagManager");
             TeamBase(TeamName.Red, new Vector3(0, 0, -150));
@@ -40,6 +37,14 @@ namespace TankOff.UnityPlayer
             hud.chooseTeamPanel = Obj("Panel_ChooseTeam", hud.transform);
             foreach (string team in new[] { "red", "blue" })   // the panel's buttons, wired as in the inspector
                 Obj<Button>("Button_" + team, hud.chooseTeamPanel.transform).onClick.AddListener(() => hud.chooseTeam(team));
+            hud.carDash = Blank(Obj<CarDash>("CarDash", hud.transform)).gameObject;
+            Blank(Obj<Radar>("Radar", hud.transform));
+            mgChat chat = Obj<mgChat>("Chat", hud.transform);
+            chat.scrollRect = Obj<ScrollRect>("Scroll", chat.transform);
+            chat.scrollRect.verticalScrollbar = Obj<Scrollbar>("Scrollbar", chat.scrollRect.transform);
+            Blank(chat);
+            Blank(Obj<Admin>("Admin", hud.transform));
+            Blank(Obj<ResultsScreen>("ResultsScreen", hud.transform)).gameObject.SetActive(false);
             Blank(hud);
             GameObject pause = Obj("PauseMenu", hud.transform);   // Esc: continue, switch team, quit the match, graphics, report
             Blank(pause.AddComponent<ReportPanel>());

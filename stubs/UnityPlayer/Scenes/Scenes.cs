@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Zalritor;
+using Zalritor.QA;
+using Zalritor.SOA.Events;
 using Zalritor.UI;
 
 namespace TankOff.UnityPlayer
@@ -35,6 +37,10 @@ namespace TankOff.UnityPlayer
             var cam = Obj<Camera>("Main Camera");
             cam.tag = "MainCamera";
             cam.gameObject.AddComponent<AudioListener>();
+            GameEventRaiser raiser = Obj<GameEventRaiser>("GameEventRaiser");
+            foreach (string e in Assets.GameEvents)   // its event assets, as assigned in the inspector
+                typeof(GameEventRaiser).GetField("on" + e, BindingFlags.Instance | BindingFlags.NonPublic)
+                    .SetValue(raiser, Resources.Load<GameEvent>("TelsalinEvents/" + e));
             return cam;
         }
 
@@ -79,7 +85,7 @@ namespace TankOff.UnityPlayer
         }
 
         static readonly Type[] BlankTypes = { typeof(GameObject), typeof(Transform), typeof(RectTransform), typeof(Text), typeof(InputField),
-            typeof(Button), typeof(Image), typeof(RawImage), typeof(Slider), typeof(Dropdown), typeof(Scrollbar), typeof(CanvasGroup) };
+            typeof(Button), typeof(Image), typeof(RawImage), typeof(Slider), typeof(Dropdown), typeof(Scrollbar), typeof(ScrollRect), typeof(CanvasGroup) };
 
         /// <summary>The legacy canvas of a panel script, blank: each of its serialized UI references (panels, texts, buttons,
         /// input fields, images, sliders) still unset gets an empty child object named after the field, with that
