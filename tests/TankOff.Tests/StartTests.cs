@@ -139,8 +139,10 @@ namespace TankOff.Tests
                 CanvasGame.s.chooseTeamPanel.transform.Find("Button_red").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                 Frames.RunUntil(() => Game.s.hasClient && BotManager.s.bots.Count > 0, "the client and the bots");
                 Frames.RunUntil(() => Game.s.gameState == GameState.Battle, "the battle");
+                Vector3[] spawned = BotManager.s.bots.Select(b => b.curEntity.tf.position).ToArray();
                 Play(5);
                 Assert.Equal(5, BotManager.s.bots.Count);
+                Assert.Contains(BotManager.s.bots, b => Vector3.Distance(b.curEntity.tf.position, spawned[BotManager.s.bots.IndexOf(b)]) > 5);   // they drive
 
                 // the round ends: results on the page, then the next round
                 Frames.RunUntil(() => Game.s.gameState == GameState.Results, "the round's end", 60);

@@ -3,6 +3,8 @@
 // start and finish). Every map carries the match core, the HUD canvas and the bots.
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Zalritor;
 
@@ -20,8 +22,9 @@ namespace TankOff.UnityPlayer
             Obj<UnityEngine.EventSystems.EventSystem>("EventSystem");
             Ground(2000);
             GameObject managers = Obj("GameManager");
-            GameManager gm = map.playMode == PlayMode.Race ? managers.AddComponent<GameManagerRace>() : managers.AddComponent<GameManager>();
+            GameManager gm = map.playMode == PlayMode.Race ? Race(managers) : managers.AddComponent<GameManager>();
             gm.playerPrefab = Prefabs.Player;
+            if (map.isSoccar) gm.spawnsParent = Pitch();
             managers.AddComponent<Optimizer>();
             managers.AddComponent<Framerate>();
             Obj<InputManager>("InputManager");
@@ -50,6 +53,55 @@ namespace TankOff.UnityPlayer
             Blank(pause.AddComponent<ReportPanel>());
             Blank(pause.AddComponent<PauseMenuPanel>());
             Blank(pause.GetComponent<GraphicsPanel>());
+        }
+
+        /// <summary>The race: GameManagerRace with its start and finish (placed at the first path point), the stoplight with
+        /// its flag girl, and the track — a loop of path points (Paths clears its list when it awakes, so the points go in
+        /// once the scene has loaded).</summary>
+        private static GameManagerRace Race(GameObject managers)
+        {
+            GameManagerRace race = managers.AddComponent<GameManagerRace>();
+            race.raceStartObj = Prefabs.RaceStart;
+            race.raceFinishObj = Prefabs.RaceFinish;
+            race.stoplight = Obj<Stoplight>("Stoplight");
+            race.stoplight.FlagGirl = Obj("FlagGirl", race.stoplight.transform);
+            race.stoplight.FlagGirl.AddComponent<Animation>();
+            Blank(race.stoplight);
+            Obj<Paths>("Paths");
+            UnityAction<Scene, LoadSceneMode> track = null;
+            track = (scene, mode) =>
+            {
+                SceneManager.sceneLoaded -= track;
+                for (int i = 0; i < 12; i++)   // a ring of 300 m radius, driven clockwise
+                {
+                    float a = i * 30 * Mathf.Deg2Rad;
+                    Paths.s.addPoint(new Vector3(300 * Mathf.Sin(a), 0, -300 * Mathf.Cos(a)), Quaternion.Euler(0, i * 30 + 90, 0));
+                }
+            };
+            SceneManager.sceneLoaded += track;
+            return race;
+        }
+
+        /// <summary>Soccar: the ball in the middle, a goal trigger at each end (SoccarBall.goalZ) and the kick-off spots.</summary>
+        private static Transform Pitch()
+        {
+            SoccarBall ball = Obj<SoccarBall>("SoccarBall");
+            ball.transform.position = new Vector3(0, 3, 0);
+            ball.gameObject.AddComponent<SphereCollider>().radius = 3;
+            ball.gameObject.AddComponent<Rigidbody>();
+            ball.gameObject.AddComponent<AudioSource>();
+            ball.explodePrefabs = new[] { Prefabs.Explosion };
+            ball.bounceSounds = new[] { new AudioClip { name = "bounce" } };
+            foreach (var (team, z) in new[] { ("red", -ball.goalZ), ("blue", ball.goalZ) })
+            {
+                var goal = Obj<BoxCollider>("Goal-" + team, null, new Vector3(0, 5, z));
+                goal.isTrigger = true;
+                goal.size = new Vector3(40, 10, 4);
+            }
+            Transform spawns = Obj("Spawns").transform;
+            Obj("spawnPos_red", spawns, new Vector3(0, 1, -ball.goalZ / 2));
+            Obj("spawnPos_blue", spawns, new Vector3(0, 1, ball.goalZ / 2)).transform.rotation = Quaternion.Euler(0, 180, 0);
+            return spawns;
         }
 
         /// <summary>A team's base: its spawn point, its flag on a trigger named flag-&lt;team&gt;, the base trigger where an

@@ -13,9 +13,21 @@ namespace TankOff.UnityPlayer
     {
         public static GameObject Player { get; private set; }
         public static GameObject Projectile { get; private set; }
+        public static GameObject Explosion { get; private set; }
+        public static GameObject RaceStart { get; private set; }
+        public static GameObject RaceFinish { get; private set; }
 
         public static void Register()
         {
+            Explosion = Engine.CreatePrefab("Explosion");
+            RaceStart = Engine.CreatePrefab("RaceStart");
+            RaceFinish = Engine.CreatePrefab("RaceFinish");   // the finish line: a trigger, its fireworks the children FinishBox lights
+            var line = Scenes.Obj<BoxCollider>("FinishLine", RaceFinish.transform);
+            line.isTrigger = true;
+            line.size = new Vector3(40, 10, 4);
+            line.gameObject.AddComponent<FinishBox>();
+            Scenes.Obj("Fireworks", line.transform).SetActive(false);
+
             Projectile = Engine.CreatePrefab("Projectile");
             Projectile.AddComponent<SphereCollider>().radius = 0.3f;
             Projectile.AddComponent<Rigidbody>().useGravity = false;
@@ -34,6 +46,7 @@ namespace TankOff.UnityPlayer
                 typeof(PlayerEntity).GetField(team + "Mat", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(car, new Material((Shader)null) { name = team });
             typeof(PlayerEntity).GetField("colorRenderers", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(car, new[] { Scenes.Look("Body", Player.transform) });
             Player.AddComponent<CarCam>();
+            Player.AddComponent<NetCar>();
 
             GameObject turret = Scenes.Obj("Turret", Player.transform, new Vector3(0, 1.5f, 0));
             mgGun gun = turret.AddComponent<mgGun>();

@@ -53,9 +53,9 @@ namespace TankOff.UnityPlayer
         }
 
         /// <summary>A new object named <paramref name="name"/> (under <paramref name="parent"/>) carrying <typeparamref name="T"/>.</summary>
-        public static T Obj<T>(string name, Transform parent = null) where T : Component
+        public static T Obj<T>(string name, Transform parent = null, Vector3 pos = default) where T : Component
         {
-            GameObject go = Obj(name, parent);
+            GameObject go = Obj(name, parent, pos);
             return typeof(T) == typeof(Transform) ? (T)(Component)go.transform : go.AddComponent<T>();
         }
 
