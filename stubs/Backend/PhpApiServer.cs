@@ -262,9 +262,10 @@ namespace TankOff.Backend
             return "success";
         }
 
-        private Account Add(Account account)
+        /// <summary>Adds an account (replacing one of the same login), as if it had been made earlier.</summary>
+        public Account Add(Account account)
         {
-            _accounts[account.Login] = account;
+            lock (_gate) _accounts[account.Login] = account;
             return account;
         }
 

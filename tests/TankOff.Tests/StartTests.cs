@@ -1,10 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TankOff.Backend;
 using TankOff.UnityPlayer;
@@ -24,59 +19,6 @@ namespace TankOff.Tests
     {
         private readonly ITestOutputHelper _out;
         public StartTests(ITestOutputHelper output) => _out = output;
-
-        /// <summary>The overlay page: a WebSocket on the scene's UI relay keeping the latest state of each bridge session.</summary>
-        private sealed class Page : IDisposable
-        {
-            private readonly ClientWebSocket _socket = new ClientWebSocket();
-            private readonly Dictionary<string, JObject> _state = new Dictionary<string, JObject>();
-            private Task _reader;
-
-            public Page(int relayPort)
-            {
-                _socket.ConnectAsync(new Uri("ws://127.0.0.1:" + relayPort), CancellationToken.None).Wait();
-                _reader = Task.Run(Read);
-            }
-
-            private async Task Read()
-            {
-                var buffer = new byte[1 << 20];
-                while (_socket.State == WebSocketState.Open)
-                {
-                    var text = new StringBuilder();
-                    WebSocketReceiveResult r;
-                    do
-                    {
-                        try { r = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None); }
-                        catch (WebSocketException) { return; }
-                        if (r.MessageType == WebSocketMessageType.Close) return;
-                        text.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
-                    } while (!r.EndOfMessage);
-                    JObject msg = JObject.Parse(text.ToString());
-                    if ((string)msg["method"] != "unity.ui.frame") continue;
-                    string session = (string)msg["params"]["session"];
-                    lock (_state)
-                    {
-                        if (!_state.TryGetValue(session, out JObject s)) _state[session] = s = new JObject();
-                        foreach (var p in (JObject)msg["params"]["delta"]) s[p.Key] = p.Value;
-                    }
-                }
-            }
-
-            public JToken this[string session, string key]
-            {
-                get { lock (_state) return _state.TryGetValue(session, out JObject s) ? s[key]?.DeepClone() : null; }
-            }
-
-            public void Command(string session, string command, object payload = null) =>
-                _socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JObject.FromObject(new
-                {
-                    method = "unity.ui.command",
-                    @params = new { session, command, payload = payload ?? new { } },
-                }).ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-
-            public void Dispose() => _socket.Dispose();
-        }
 
         /// <summary>Frames for the given seconds of game time, no script throwing.</summary>
         private static void Play(double seconds)

@@ -1,5 +1,5 @@
 // The start: the Lobby scene — the login (phpLogin: version gate, guest/account login), the room list and
-// create-room (MainMenu), the lobby chat (SuperChat), and the overlay's lobby bridge beside the UI relay.
+// create-room (MainMenu), the forced update (WrongVersionPanel), the lobby chat (SuperChat), and the overlay's lobby bridge beside the UI relay.
 // The legacy lobby canvas is blank (the overlay page owns the lobby's screens).
 using UnityEngine;
 using UnityEngine.UI;
@@ -19,6 +19,9 @@ namespace TankOff.UnityPlayer
             view.inputField_NewNickname = Obj<InputField>("InputField_NewNickname", view.transform).gameObject;
             Blank(view);
             Blank(Obj<LoginPanel>("LoginPanel", canvas));
+            WrongVersionPanel wrongVersion = Blank(Obj<WrongVersionPanel>("WrongVersionPanel", canvas));   // the forced update
+            wrongVersion.link = wrongVersion.downloadBtn.gameObject.AddComponent<Zalritor.UI.LinksWebGL.Link>();
+            wrongVersion.panelObj.SetActive(false);
             Obj<phpLogin>("phpLogin");
             Obj<MainMenu>("MainMenu");
             Obj<SuperChat>("SuperChat");

@@ -20,7 +20,11 @@ namespace Zalritor.Net
         /// <summary>State, progress 0..1 and a status line, raised on the main thread.</summary>
         public static event Action<UpdateState, float, string> OnProgress;
 
-        static string InstallDir => AppContext.BaseDirectory.TrimEnd('/', '\\');
+        /// <summary>The game the updater waits for, overlays and relaunches: this player's folder, process and executable
+        /// (a host may point them elsewhere).</summary>
+        public static string InstallDir { get; set; } = AppContext.BaseDirectory.TrimEnd('/', '\\');
+        public static int GamePid { get; set; } = Environment.ProcessId;
+        public static string GameExe { get; set; } = Path.GetFileName(Environment.ProcessPath);
 
         static string UpdaterPath =>
             Path.Combine(InstallDir, "TankOffUpdater" + (Environment.OSVersion.Platform == PlatformID.Win32NT ? ".exe" : ""));
@@ -56,8 +60,7 @@ namespace Zalritor.Net
             try
             {
                 var updater = new ProcessStartInfo(UpdaterPath) { UseShellExecute = false };
-                foreach (string arg in new[] { "--pid", Process.GetCurrentProcess().Id.ToString(), "--zip", zip, "--install", InstallDir,
-                    "--exe", Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName), "--sha", sha })
+                foreach (string arg in new[] { "--pid", GamePid.ToString(), "--zip", zip, "--install", InstallDir, "--exe", GameExe, "--sha", sha })
                     updater.ArgumentList.Add(arg);
                 Process.Start(updater);
             }

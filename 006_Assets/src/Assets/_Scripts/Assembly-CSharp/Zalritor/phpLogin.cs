@@ -176,6 +176,8 @@ namespace Zalritor {
 			if(response.Contains("inform-")) {
 				response=response.Replace("inform-","");
 				formText=response;
+				isUnableToConnect=true;
+				LoginPanel.s.txtInfo.text=formText;
 				www.Dispose();
 				yield break;
 			}
@@ -421,7 +423,7 @@ namespace Zalritor {
 			Zalritor.QA.GameEventRaiser.s?.RaiseLoggedIn();
 		}
 
-		public void init() {
+		public void init(bool atLaunch=true) {
 			if(Game.isSinglePlayer) {
 				logged = true;
 				isGuest = true;
@@ -438,7 +440,7 @@ namespace Zalritor {
 			if(logged) SuperChat.s.startAddLobbyPlayer();
 
 			// Auto-play as guest on launch unless an account login was saved.
-			if(!logged && !Game.isSinglePlayer) {
+			if(atLaunch && !logged && !Game.isSinglePlayer) {
 				string savedLogin=PlayerPrefs.GetString("savedLogin");
 				if(string.IsNullOrEmpty(savedLogin) || GuestNickname.LooksLikeIp(savedLogin))
 					playAsGuest();
@@ -910,7 +912,7 @@ namespace Zalritor {
 			LoginPanel.s.inputLogin.text="";
 			LoginPanel.s.inputNickname.text="";
 			Game.login="";
-			s.init();
+			s.init(false);
 			if(splashUI!=null) splashUI.init();
 			s.guiMode="login";
 		}
