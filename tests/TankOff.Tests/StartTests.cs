@@ -54,6 +54,7 @@ namespace TankOff.Tests
             Page page = null;
             try
             {
+                LaunchStatics.Restore();   // a new player process: not logged in by an earlier test
                 Host.Boot(dir.Path);
                 GameData.s.settings.host = "http://127.0.0.1:" + php.Port;
                 GameData.s.settings.totalTimePerRound = GameData.s.settings.editorTimePerRound = 20;
