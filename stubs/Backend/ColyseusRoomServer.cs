@@ -275,11 +275,8 @@ namespace TankOff.Backend
         private void Remove(GameRoom room, Client client)
         {
             if (!room.Clients.Remove(client)) return;
-            foreach (JObject view in room.Views.Where(v => (int)v["ownerActorId"] == client.ActorId).ToList())
-            {
-                room.Views.Remove(view);
-                Broadcast(room, "despawn", new JObject { ["viewId"] = view["viewId"] });
-            }
+            List<JObject> gone = room.Views.Where(v => (int)v["ownerActorId"] == client.ActorId).ToList();
+            foreach (JObject view in gone) room.Views.Remove(view);
             if (room.Clients.Count == 0)
             {
                 room.Master = null;
@@ -292,6 +289,8 @@ namespace TankOff.Backend
                 Broadcast(room, "masterSwitched", new JObject { ["newMasterActorId"] = room.Master });
             }
             Broadcast(room, "roster", Roster(room));
+            // after the roster: the players' games clean up after the leaver (OnPhotonPlayerDisconnected) before its views go
+            foreach (JObject view in gone) Broadcast(room, "despawn", new JObject { ["viewId"] = view["viewId"] });
         }
 
         private static JObject Roster(GameRoom room) => new JObject

@@ -112,10 +112,12 @@ namespace TankOff.Tests
         public ColyseusRoom<NoState> Room;
         public readonly List<(string Type, JObject Message)> Got = new List<(string, JObject)>();
 
-        public static PlainClient Join(NetSession s, Func<ColyseusClient, Task<ColyseusRoom<NoState>>> join)
+        public static PlainClient Join(NetSession s, Func<ColyseusClient, Task<ColyseusRoom<NoState>>> join) => Join(s.Endpoint, join);
+
+        public static PlainClient Join(string endpoint, Func<ColyseusClient, Task<ColyseusRoom<NoState>>> join)
         {
-            Task<ColyseusRoom<NoState>> task = join(new ColyseusClient(s.Endpoint));
-            s.RunUntil(() => task.IsCompleted, "the plain client's join");
+            Task<ColyseusRoom<NoState>> task = join(new ColyseusClient(endpoint));
+            Frames.RunUntil(() => task.IsCompleted, "the plain client's join");
             var client = new PlainClient { Room = task.Result };
             foreach (string type in new[] { "welcome", "roster", "roomState", "spawn", "despawn", "rpc", "stream", "event", "ownership", "masterSwitched", "matchResult" })
                 client.Room.OnMessage<JObject>(type, m => client.Got.Add((type, m)));

@@ -27,6 +27,10 @@ namespace TankOff.UnityPlayer
             if (map.isSoccar) gm.spawnsParent = Pitch();
             managers.AddComponent<Optimizer>();
             managers.AddComponent<Framerate>();
+            // the map's test player, inactive: Game plays it as the client of an offline match (no room server)
+            GameObject tester = Object.Instantiate(Prefabs.Player, new Vector3(0, 1, -130), Quaternion.identity);
+            tester.SetActive(false);
+            Object.FindObjectOfType<Game>().editorTestPlayerObj = tester.GetComponent<Player>();
             Obj<InputManager>("InputManager");
             Obj<CarManager>("CarManager");
             Obj<BotManager>("BotManager");

@@ -553,6 +553,13 @@ namespace Zalritor
         {
             s = this;
             if (chosenCarNum == 0) chosenCarNum = PlayerPrefs.GetInt(PlayerPrefsKeys.CarChoiceNum, 0);
+            // No room server (the offline provider): the map plays as a single-player match with the scene's test
+            // player, as GameManager.doStart plays a map tested on its own.
+            if (isPlayLevel && NetworkProvider.Current is NoOpProvider)
+            {
+                netOff = true;
+                if (editorTestPlayerObj != null) editorTestPlayerObj.gameObject.SetActive(true);
+            }
         }
 
         void Start()

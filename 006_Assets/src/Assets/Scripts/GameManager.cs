@@ -616,7 +616,7 @@ public virtual void updateCarInfo(PlayerEntity _car)
     public virtual void startClient(string chooseTeamName)//  RUN THIS WHEN WE ARE IN A ROOM AND WE CHOOSE OUR TEAM!
     {
         // Re-entry guard: only ever spawn the local client once.
-        if (g.hasClient)
+        if (g.hasClient && !Game.isSinglePlayer) // the single-player test player is the client already (Game.startTestPlayer)
         {
             print("startClient() IGNORED — local client already spawned (re-entry guard). team=" + chooseTeamName);
             return;

@@ -228,7 +228,7 @@ namespace Zalritor
 		public void selfDestroy()
 		{
 			PlayerEntity entity = drivingCar != null ? drivingCar : curEntity;
-			if (entity != null) entity.addHealth(-100 - entity.health, PlayerEntity.InjuryCause.Suicide);
+			if (entity != null) entity.addHealth(-entity.health, PlayerEntity.InjuryCause.Suicide);
 		}
 
 		#endregion

@@ -15,7 +15,7 @@ namespace Zalritor
 		
 		public bool currentlyNetworked {
 			get {
-				return ( PhotonNetwork.room!=null || Game.isMultiplayer || !Game.netOff || PhotonNetwork.room.PlayerCount>1);
+				return ( PhotonNetwork.room!=null || Game.isMultiplayer || !Game.netOff || (PhotonNetwork.room?.PlayerCount ?? 0)>1);
 			}
 		}
 
