@@ -10,7 +10,7 @@ namespace TankOff.UnityPlayer
     {
         /// <summary>Where PlayerPrefs live unless a test points elsewhere (Unity's Linux player uses ~/.config/unity3d/Company/Product).</summary>
         public static string DefaultDataPath =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "Zalritor", "TankOff");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "unity3d", "Zalritor", "TankOff");
 
         /// <summary>Boots a fresh player and loads the first scene, as Unity's player does at launch (a QA build gives its
         /// product name, e.g. "TankOff TEST").</summary>
