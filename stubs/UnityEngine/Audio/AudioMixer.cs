@@ -5,7 +5,7 @@ namespace UnityEngine.Audio
 {
     public partial class AudioMixer : Object
     {
-        private readonly Dictionary<string, float> m_Parameters = new Dictionary<string, float>();
+        internal readonly Dictionary<string, float> m_Parameters = new Dictionary<string, float>();
 
         public bool SetFloat(string name, float value)
         {

@@ -20,8 +20,10 @@ namespace UnityEngine
 
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        internal static readonly System.Collections.Generic.List<AudioClip> s_OneShots = new System.Collections.Generic.List<AudioClip>();
+
+        public void PlayOneShot(AudioClip clip) => s_OneShots.Add(clip);
+        public void PlayOneShot(AudioClip clip, float volumeScale) => s_OneShots.Add(clip);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
     }
 }

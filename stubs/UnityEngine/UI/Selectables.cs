@@ -86,6 +86,7 @@ namespace UnityEngine.UI
                 if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
                 if (m_Text == v) return;
                 m_Text = v;
+                if (textComponent != null) textComponent.text = v;   // the field's label shows its text
                 onValueChanged.Invoke(v);
             }
         }

@@ -1,7 +1,7 @@
 // The start: the project's prefabs (asset objects outside every scene; their clones run): the player (a tank:
 // the network player and its entity on one object, with its gun), the projectile. Each is registered in Resources
 // under its name, where the network providers find a prefab by name; the player's tank is also the garage's car
-// (Resources "Cars").
+// (Resources "Cars"). The lobby's rows (a chat message, a room, a leader) are the legacy lobby's prefabs.
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -16,6 +16,9 @@ namespace TankOff.UnityPlayer
         public static GameObject Explosion { get; private set; }
         public static GameObject RaceStart { get; private set; }
         public static GameObject RaceFinish { get; private set; }
+        public static GameObject MsgBtn { get; private set; }
+        public static GameObject RoomBtn { get; private set; }
+        public static GameObject LeaderBtn { get; private set; }
 
         public static void Register()
         {
@@ -55,6 +58,24 @@ namespace TankOff.UnityPlayer
             gun.weaponLauncher.projectilePrefab = Projectile;
             Engine.RegisterResource(Player.name, Player);
             Engine.RegisterResource("Cars/Tank", Player);
+
+            // The lobby's rows: a chat message (SuperChat), a room and a leader (LegacyLobbyView), with the children they look up.
+            MsgBtn = Engine.CreatePrefab("MsgBtn");
+            MsgBtn.AddComponent<UnityEngine.UI.Image>();
+            MsgBtn.AddComponent<UnityEngine.UI.Button>();
+            Scenes.Blank(MsgBtn.AddComponent<MsgBtn>());
+            RoomBtn = Row("RoomBtn", "Text_Room", "Text_Players", "Text_Map", "Text_Mode");
+            RoomBtn.AddComponent<UnityEngine.UI.Image>();
+            RoomBtn.AddComponent<UnityEngine.UI.Button>();
+            LeaderBtn = Row("LeaderBtn", "Text_Rank", "Text_Name", "Text_XP", "Text_Level");
+            Scenes.Obj<UnityEngine.UI.Image>("Image_Flag", LeaderBtn.transform);
+        }
+
+        private static GameObject Row(string name, params string[] texts)
+        {
+            GameObject row = Engine.CreatePrefab(name);
+            foreach (string text in texts) Scenes.Obj<UnityEngine.UI.Text>(text, row.transform);
+            return row;
         }
     }
 }

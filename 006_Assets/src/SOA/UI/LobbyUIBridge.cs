@@ -232,6 +232,7 @@ namespace Zalritor.UI
         {
             if (Transport == null) return;
             if (phpLogin.logged) EnsureSocialAuth();
+            MergeLobbyMailIntoDirectMessages();
             BeginFrame();
             StagePhase();
             StagePlayer();
@@ -280,7 +281,7 @@ namespace Zalritor.UI
             {
                 UiSfxDirector.s?.OnLevelUp();
             }
-            _lastPublishedLevel = level;
+            _lastPublishedLevel = phpLogin.logged ? level : -1;
 
             Stage("player.nickname", EscapeJson(ResolveDisplayNickname()));
             Stage("player.login",
@@ -400,7 +401,7 @@ namespace Zalritor.UI
 
                 // Skip rooms in pre-countdown (PlayQuick convention).
                 if (room.CustomProperties["countdownToRace"] != null
-                    && (int)(double)room.CustomProperties["countdownToRace"] < 11)
+                    && Convert.ToInt32(room.CustomProperties["countdownToRace"]) < 11)
                     continue;
 
                 int? displayId = RoomIdGenerator.CoerceDisplayId(room.CustomProperties["displayId"]);
@@ -1342,7 +1343,7 @@ namespace Zalritor.UI
             string mapName = room.CustomProperties["levelName"] as string ?? "";
             if (!GameData.s.hasMap(mapName)) return false;
             if (room.CustomProperties["countdownToRace"] != null
-                && (int)(double)room.CustomProperties["countdownToRace"] < 11)
+                && Convert.ToInt32(room.CustomProperties["countdownToRace"]) < 11)
                 return false;
 
             if (room.CustomProperties["minLevel"] != null)
@@ -1478,7 +1479,6 @@ namespace Zalritor.UI
             Stage("lobby.social.toast", EscapeJson(_socialToast ?? ""));
             Stage("lobby.social.activeDirectFriendId", EscapeJson(_activeDirectFriendId));
             Stage("lobby.dmActive", _dmActive ? "true" : "false");
-            MergeLobbyMailIntoDirectMessages();
             Stage("lobby.social.directMessages", DirectMessagesJson());
             Stage("lobby.friendRooms", FriendRoomsJson(rows));
             Stage("lobby.team", TeamJson());

@@ -30,7 +30,7 @@ namespace Zalritor {
 				return;
 			}
 			loginIsQualified = true;
-			earnTxt = openBtn.GetComponentInChildren<Text>();
+			earnTxt = openBtn.GetComponentInChildren<Text>(true);
 			earnXP = phpLogin.curLevel * 75 + 5000;
 			earnTxt.text = "EARN " + earnXP.Commas () + " XP";
 			OfferRewardLabel = earnTxt.text;

@@ -293,7 +293,7 @@ namespace Zalritor
                 }
                 
                 if( roomEntry.CustomProperties["countdownToRace"] == null 
-                    || (int)(double)roomEntry.CustomProperties["countdownToRace"] >= 11 )
+                    || Convert.ToInt32(roomEntry.CustomProperties["countdownToRace"]) >= 11 )
                 {
                     string roomMapName = (string)roomEntry.CustomProperties["levelName"];
                     if( GameData.s.hasMap( roomMapName ) )
