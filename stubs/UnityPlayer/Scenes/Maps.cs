@@ -21,6 +21,7 @@ namespace TankOff.UnityPlayer
             Obj<Light>("Sunlight");
             Obj<UnityEngine.EventSystems.EventSystem>("EventSystem");
             Ground(2000);
+            Obj<FlagManager>("FlagManager");   // before the GameManager: it listens for OnGameStarted from its Start
             GameObject managers = Obj("GameManager");
             GameManager gm = map.playMode == PlayMode.Race ? Race(managers) : managers.AddComponent<GameManager>();
             gm.playerPrefab = Prefabs.Player;
@@ -36,9 +37,14 @@ namespace TankOff.UnityPlayer
             Obj<BotManager>("BotManager");
             Obj<GameEditor>("GameEditor");   // the QA cheats' target (CheatRegistry) and, in a TEST build, its hotkeys
             Engine.BakeNavMesh(new Bounds(Vector3.zero, new Vector3(2000, 0, 2000)));   // the ground is walkable
-            Obj<FlagManager>("FlagManager");
             TeamBase(TeamName.Red, new Vector3(0, 0, -150));
             TeamBase(TeamName.Blue, new Vector3(0, 0, 150));
+            if (!map.isSoccar && map.playMode == PlayMode.Arena)
+            {
+                Transform flagSpawns = Obj("FlagSpawns").transform;   // CTF: where FlagManager puts the flags (the room's flagPosNum_red/blue)
+                foreach (Vector3 at in new[] { new Vector3(-80, 0, -110), new Vector3(80, 0, -110), new Vector3(-80, 0, 110), new Vector3(80, 0, 110) })
+                    Obj("FlagSpawn", flagSpawns, at);
+            }
             CanvasGame hud = Obj<CanvasGame>("CanvasGame");
             hud.gameObject.AddComponent<Canvas>();
             hud.chooseTeamPanel = Obj("Panel_ChooseTeam", hud.transform);
@@ -70,6 +76,9 @@ namespace TankOff.UnityPlayer
             race.stoplight = Obj<Stoplight>("Stoplight");
             race.stoplight.FlagGirl = Obj("FlagGirl", race.stoplight.transform);
             race.stoplight.FlagGirl.AddComponent<Animation>();
+            race.stoplight.redLight = Obj<Light>("RedLight", race.stoplight.transform);   // the lamps it lights in turn
+            race.stoplight.yellowLight = Obj<Light>("YellowLight", race.stoplight.transform);
+            race.stoplight.greenLight = Obj<Light>("GreenLight", race.stoplight.transform);
             Blank(race.stoplight);
             Obj<Paths>("Paths");
             UnityAction<Scene, LoadSceneMode> track = null;

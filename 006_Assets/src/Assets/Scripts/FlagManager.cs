@@ -50,6 +50,8 @@ namespace Zalritor {
         curPosNumBlue = (int)PhotonNetwork.room.CustomProperties["flagPosNum_blue"];
       }
       if (Game.arenaMode == ArenaMode.CaptureTheFlag) {
+        if (hasMultiSpawns && curPosNumRed >= 0) flagRed.tf.position = spawns[curPosNumRed]; // the room's chosen flag spawns
+        if (hasMultiSpawns && curPosNumBlue >= 0) flagBlue.tf.position = spawns[curPosNumBlue];
         flagRed.updateStartPos();
         flagBlue.updateStartPos();
         flagRed.attachToBase("Start()");

@@ -412,7 +412,7 @@ public virtual void updateCarInfo(PlayerEntity _car)
 							if (botManager)
 								botManager.startSpawnBots();
 							
-						g.startFirstRound();
+						startGame(); // starts the first round and raises OnGameStarted (the flags go to their bases)
 						return;
 					}
 					else

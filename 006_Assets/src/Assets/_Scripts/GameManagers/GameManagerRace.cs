@@ -115,6 +115,8 @@ namespace Zalritor
     public override void startGame()
     {
       print ("GameManagerRace:StartGame()");
+      startClient ( "red" );  // the countdown below freezes and films the client's car: spawn it first (StartRace's call then finds it)
+      Game.rankCount = 0;     // a new race: nobody has finished yet
 
         
       myProps = new Hashtable ();
@@ -369,6 +371,7 @@ namespace Zalritor
 
       // tell clients start racing !
       this.startClient ( "red" );
+      g.client.drivingCar.stopFreezeMode ();  // the countdown froze it
       botManager.startSpawnBots ();
 
       StartCoroutine ( g.setGameState ( GameState.Racing  ) );
@@ -414,13 +417,14 @@ namespace Zalritor
 
     // We create CarInfo for us AND each other photonPlayer
     // we use CarInfo objects to sort race finish list for results
-    void createCarInfoFor (mgCar _car)
+    CarInfo createCarInfoFor (mgCar _car)
     {
       // create a CarInfo for player to update results screen with
       GameObject go_CarInfoClient = new GameObject ( "CarInfo" + _car.player.nickname );
       CarInfo carInfoClient = go_CarInfoClient.AddComponent<CarInfo>();
       carInfoClient.actorID = _car.player.actorID;
       print ( "createCarInfoFor: photonID=" + carInfoClient.actorID );
+      return carInfoClient;
     }
 
 
@@ -428,7 +432,7 @@ namespace Zalritor
     public override void updateCarInfo(PlayerEntity pentity)
     { mgCar _car = (mgCar) pentity;
       print ( "========= updateCarInfo ============" + _car.player.actorID );
-      CarInfo carInfo = getCarByActorID ( _car.player.actorID );
+      CarInfo carInfo = getCarByActorID ( _car.player.actorID ) ?? createCarInfoFor ( _car );  // a bot's first result: no CarInfo yet
       carInfo.killsWon = _car.player.killsWon; // txtKills and txtRankPointsEarned
       carInfo.rankWon = _car.rankWon; // txtRankPointsEarned
       carInfo.rankWonElapsedTime = _car.rankWonElapsedTime; // txtRankPointsEarned
