@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -10,6 +11,25 @@ namespace TankOff.Tests
     /// <summary>M18: the bots (BotManager, BotBrain) in a match.</summary>
     public class BotTests
     {
+        [Fact]
+        public void TheBotsMakeWayForAHumanWhoJoinsAndComeBackWhenThePlayerIsAloneAgain()
+        {
+            using var run = new GameRun();
+            run.GuestToGarage();
+            run.ToBattle();
+            Assert.Equal(5, BotManager.s.bots.Count);
+
+            SecondPlayer bob = SecondPlayer.Join(run.Colyseus.Port, "Bob", "blue", new Vector3(0, 1, 120));
+            Frames.RunUntil(() => BotManager.s.bots.Count == 0, "the bots leaving");
+            Assert.False(BotManager.s.isActive);
+            Assert.Equal(new[] { "Bob" }, Game.s.otherPlayers.Select(p => p.nickname));
+
+            bob.Leave();
+            Frames.RunUntil(() => BotManager.s.bots.Count == 5, "the bots coming back");
+            Assert.True(BotManager.s.isActive);
+            GameRun.Play(1);
+        }
+
         [Fact]
         public void TheShotGateStaggersATeamRollsByDistanceAndStopsWhenTheEditorSaysSo()
         {

@@ -31,7 +31,8 @@ namespace TankOff.Tests
         public Page Page { get; private set; }
 
         /// <param name="savedLogin">PlayerPrefs "savedLogin" at launch: an account once logged in (no guest login on its own); null for a first launch.</param>
-        public GameRun(string savedLogin = null)
+        /// <param name="productName">The build's product name (a QA build's has "TEST" in it); null: the release build's.</param>
+        public GameRun(string savedLogin = null, string productName = null)
         {
             Php = new PhpApiServer(Accounts);
             Nakama = new NakamaServer(Accounts);
@@ -40,7 +41,7 @@ namespace TankOff.Tests
             Php.ColyseusEndpoint = "http://127.0.0.1:" + Colyseus.Port;
             Php.Start(NetSession.FreePort());
             LaunchStatics.Restore();
-            Host.Boot(Dir.Path);
+            Host.Boot(Dir.Path, productName);
             GameData.s.settings.host = "http://127.0.0.1:" + Php.Port;
             SocialProvider.Current = new NakamaSocialProvider(new NakamaConfig { Port = Nakama.Port });
             if (savedLogin != null) PlayerPrefs.SetString("savedLogin", savedLogin);
