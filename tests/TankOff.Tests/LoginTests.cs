@@ -232,5 +232,30 @@ namespace TankOff.Tests
             run.Lobby();
             Assert.Equal("Erin", Lobby(run, "player.nickname"));
         }
+
+        [Fact]
+        public void L7_TheLoopConnectsAfterLoginAndTheLobbyReportsAFailedJoinOfTheMatch()
+        {
+            using var run = new GameRun();
+            run.Reach("Lobby", "tankoff-lobby");
+            run.Lobby();
+            Frames.RunUntil(() => PhotonNetwork.connected, "the connection after login");
+            run.Page.Command("tankoff-lobby", "create-room", new { mapIndex = 0 });
+            run.Reach("Garage", "tankoff-garage");
+
+            run.Colyseus.Dispose();   // the room server goes away: the match can't create its room
+            run.Page.Command("tankoff-garage", "garage-go");
+            Frames.RunUntil(() => phpLogin.disconnectCause.Length > 0, "the match's disconnect cause");
+            InputState.SetKey(KeyCode.Escape, true);   // Esc, "Quit Match"
+            Engine.Frame();
+            InputState.SetKey(KeyCode.Escape, false);
+            PauseMenuPanel.s.btnLobby.onClick.Invoke();
+            Frames.RunUntil(() => run.Php.Disconnects.Count > 0, "the cause posted from the lobby");
+            PhpApiServer.Disconnect report = Assert.Single(run.Php.Disconnects);
+            Assert.Equal("FailedToConnect: ExceptionOnConnect", report.Cause);
+            Assert.Equal("127.0.0.1", report.Login);
+            Assert.Equal("PC-" + Game.displayVersion, report.GameVersion);
+            Frames.RunUntil(() => phpLogin.disconnectCause == "", "the cause cleared once posted");
+        }
     }
 }

@@ -42,8 +42,6 @@ namespace Zalritor
         {
             if (Game.s != null) Game.s.setChosenCarNum(carNum);
             else Game.chosenCarNum = carNum;
-            // Bucks left depend on the chosen car's upgrades; this also republishes the garage overlay.
-            phpLogin.updateXPstats();
         }
 
         static int CarCount()

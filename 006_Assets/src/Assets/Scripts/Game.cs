@@ -503,6 +503,7 @@ namespace Zalritor
         {
             chosenCarNum = carNum;
             PlayerPrefs.SetInt(PlayerPrefsKeys.CarChoiceNum, carNum);
+            phpLogin.updateXPstats();   // the bucks left are the chosen car's (its upgrades); republishes the garage
         }
 
         #endregion

@@ -310,7 +310,7 @@ namespace Zalritor
         {
             #region get info
 
-            int xp = Game.s.client.curXP;
+            int xp = Game.s.hasClient ? Game.s.client.curXP : phpLogin.curXP;   // (no client yet: before the team choice, or no room)
             int xpLevel = Game.calcLevel(xp);
 
             int neededXP_forLevel = Game.calcXPNeededForLevel(xpLevel);
