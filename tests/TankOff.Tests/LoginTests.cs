@@ -7,6 +7,7 @@ using System.Linq;
 using TankOff.Backend;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 using Zalritor;
 using Zalritor.Net;
@@ -70,6 +71,40 @@ namespace TankOff.Tests
         }
 
         [Fact]
+        public void WithoutTheUpdaterTheWrongVersionPanelOffersTheDownloadAndItsButtonQuits()
+        {
+            using var run = new GameRun();
+            run.Php.NewestVersion = 103;
+            ZipFile.CreateFromDirectory(Directory.CreateDirectory(run.Dir.File("build")).FullName, run.Php.DownloadZip = run.Dir.File("TankOff-103.zip"));
+            ForcedUpdateController.InstallDir = Directory.CreateDirectory(run.Dir.File("install")).FullName;   // no updater beside the game
+            run.Reach("Lobby", "tankoff-lobby");
+            Frames.RunUntil(() => WrongVersionPanel.s.panelObj.activeSelf, "the wrong-version panel");
+            Assert.Equal("A required update is available.\nYou are on version: 102", WrongVersionPanel.s.infoTxt.text);
+            Button download = WrongVersionPanel.s.downloadBtn;
+            Assert.Equal("Download v103", download.GetComponentInChildren<Text>().text);
+            Assert.Equal(run.Php.Url + "download/TankOff-103.zip", WrongVersionPanel.s.link.url);
+
+            WrongVersionPanel.s.link.OnPointerClick(null);   // the click: the page opens, the game quits half a second later
+            download.onClick.Invoke();
+            Assert.Equal(run.Php.Url + "download/TankOff-103.zip", Engine.OpenedUrls.Single());
+            Frames.RunUntil(() => Engine.QuitRequested, "the game quitting");
+        }
+
+        [Fact]
+        public void TheInSessionRecheckFindsABuildReleasedAfterTheLogin()
+        {
+            using var run = new GameRun();
+            run.Reach("Lobby", "tankoff-lobby");
+            run.Lobby();
+            run.Php.NewestVersion = 103;   // released while playing (no download: nothing to hand the updater)
+            Time.timeScale = 6;   // the minute goes by faster
+            GameRun.Play(55);
+            Assert.False((bool)run.Page["tankoff-lobby", "auth.versionGate.required"]);
+            Frames.RunUntil(() => (bool)run.Page["tankoff-lobby", "auth.versionGate.required"], "the re-check a minute on");
+            Assert.Equal(103, (int)run.Page["tankoff-lobby", "auth.versionGate"]["newestVersion"]);
+        }
+
+        [Fact]
         public void L1_AnInformReplyShowsItsMessage()
         {
             using var run = new GameRun();
@@ -120,7 +155,9 @@ namespace TankOff.Tests
             Assert.Equal("Alice", Lobby(run, "player.nickname"));
             Assert.Equal("alice", Lobby(run, "player.login"));
             Assert.Equal("2500", Lobby(run, "player.xp"));
-            Assert.Equal(Game.calcLevel(2500).ToString(), Lobby(run, "player.level"));
+            int level = Game.calcLevel(2500);
+            Assert.Equal(level.ToString(), Lobby(run, "player.level"));
+            Assert.Equal((GameData.s.settings.startCash + level * (level + 1) / 2 * GameData.s.settings.bucksPerLevel).ToString(), Lobby(run, "player.motorBucks"));
             Assert.Equal("12", Lobby(run, "player.kills"));
             Assert.Equal("3", Lobby(run, "player.flagsCaptured"));
             Assert.True((bool)run.Page["tankoff-lobby", "auth.isRegistered"]);
