@@ -144,8 +144,25 @@ public class NoOpProvider : INetworkProvider
 
     public int SpawnedViewCount => 0;
 
+    /// <summary>As PUN's offline mode: an RPC for everybody or for the master client runs here at once (this player is
+    /// both); one for the others reaches nobody.</summary>
     public void SendRpc(PhotonView view, string methodName, PhotonTargets target, object[] parameters)
-        => Trace($"RPC view={view?.viewID} method={methodName} target={target} args={parameters?.Length ?? 0}");
+    {
+        Trace($"RPC view={view?.viewID} method={methodName} target={target} args={parameters?.Length ?? 0}");
+        if (view == null || target == PhotonTargets.Others || target == PhotonTargets.OthersBuffered) return;
+        object[] args = parameters ?? Array.Empty<object>();
+        foreach (UnityEngine.MonoBehaviour mb in view.GetComponentsInChildren<UnityEngine.MonoBehaviour>(true))
+            foreach (System.Reflection.MethodInfo m in mb.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+            {
+                System.Reflection.ParameterInfo[] ps = m.GetParameters();
+                bool withInfo = ps.Length == args.Length + 1 && ps[ps.Length - 1].ParameterType == typeof(PhotonMessageInfo);
+                if (m.Name != methodName || !m.IsDefined(typeof(PunRPC), true) || (ps.Length != args.Length && !withInfo)) continue;
+                object[] call = withInfo ? new List<object>(args) { new PhotonMessageInfo(_local, Time, view) }.ToArray() : args;
+                try { m.Invoke(mb, call); }
+                catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+                break;
+            }
+    }
 
     public void SendRpcToPlayer(PhotonView view, string methodName, PhotonPlayer target, object[] parameters)
         => Trace($"RPC view={view?.viewID} method={methodName} player={target?.ID} args={parameters?.Length ?? 0}");

@@ -6,7 +6,13 @@ namespace UnityEngine
 {
     public partial class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        private bool m_Enabled = true;
+        /// <summary>Switching a collider on or off changes its body's mass distribution (measured again at the next force).</summary>
+        public bool enabled
+        {
+            get => m_Enabled;
+            set { m_Enabled = value; if (attachedRigidbody is Rigidbody rb) rb.m_ColliderMeasured = false; }
+        }
         public bool isTrigger { get; set; }
 
         /// <summary>World-space axis-aligned bounds of the shape.</summary>

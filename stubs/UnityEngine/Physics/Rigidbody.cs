@@ -19,7 +19,7 @@ namespace UnityEngine
         internal bool m_Sleeping;
         // The colliders' centre and inertia, measured once per step.
         private Vector3? m_ColliderCenter, m_ColliderInertia;
-        private bool m_ColliderMeasured;
+        internal bool m_ColliderMeasured;
 
         public float mass { get => m_Mass; set { m_Mass = Mathf.Max(value, 1e-7f); m_ColliderMeasured = false; } }
         public float linearDamping { get; set; }

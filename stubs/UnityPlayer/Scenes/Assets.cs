@@ -30,7 +30,8 @@ namespace TankOff.UnityPlayer
             // serialize rate of the network views (per second).
             var registry = ScriptableObject.CreateInstance<NetworkPrefabRegistry>();
             typeof(NetworkPrefabRegistry).GetField("_entries", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(registry, new[] { new NetworkPrefabRegistry.Entry { name = Prefabs.Player.name, prefab = Prefabs.Player } });
+                .SetValue(registry, new[] { new NetworkPrefabRegistry.Entry { name = Prefabs.Player.name, prefab = Prefabs.Player },
+                    new NetworkPrefabRegistry.Entry { name = Prefabs.Soldier.name, prefab = Prefabs.Soldier } });
             Engine.RegisterResource("Net/NetworkPrefabRegistry", registry);
             var sendRate = ScriptableObject.CreateInstance<IntVar>();
             sendRate.Value = 10;

@@ -22,9 +22,10 @@ namespace TankOff.UnityPlayer
             Obj<UnityEngine.EventSystems.EventSystem>("EventSystem");
             Ground(2000);
             Obj<FlagManager>("FlagManager");   // before the GameManager: it listens for OnGameStarted from its Start
+            if (map.playMode == PlayMode.Arena && !map.isSoccar) Obj("Water", null, new Vector3(0, -10, 0));   // the sea around the base's island (Game.waterY)
             GameObject managers = Obj("GameManager");
             GameManager gm = map.playMode == PlayMode.Race ? Race(managers) : managers.AddComponent<GameManager>();
-            gm.playerPrefab = Prefabs.Player;
+            gm.playerPrefab = Prefabs.ChosenPlayer();   // the tank, or the soldier chosen in the garage
             if (map.isSoccar) gm.spawnsParent = Pitch();
             managers.AddComponent<Optimizer>();
             managers.AddComponent<Framerate>();
@@ -45,6 +46,11 @@ namespace TankOff.UnityPlayer
                 foreach (Vector3 at in new[] { new Vector3(-80, 0, -110), new Vector3(80, 0, -110), new Vector3(-80, 0, 110), new Vector3(80, 0, 110) })
                     Obj("FlagSpawn", flagSpawns, at);
             }
+            if (!map.isSoccar) gm.spawnsParent = Obj("Spawns").transform;   // where a car comes back to life: the nearest point far enough from its wreck
+            for (int i = 0; i < 8 && !map.isSoccar; i++)
+                Obj("spawn" + i, gm.spawnsParent, Quaternion.Euler(0, i * 45, 0) * new Vector3(0, 1, 120)).transform.LookAt(Vector3.up);
+            if (map.playMode == PlayMode.Arena && !map.isSoccar)
+                foreach (float z in new[] { -130f, 130f }) Jeep(new Vector3(4 * Mathf.Sign(z), 1, z));
             CanvasGame hud = Obj<CanvasGame>("CanvasGame");
             hud.gameObject.AddComponent<Canvas>();
             hud.chooseTeamPanel = Obj("Panel_ChooseTeam", hud.transform);
@@ -115,6 +121,24 @@ namespace TankOff.UnityPlayer
             Obj("spawnPos_red", spawns, new Vector3(0, 1, -ball.goalZ / 2));
             Obj("spawnPos_blue", spawns, new Vector3(0, 1, ball.goalZ / 2)).transform.rotation = Quaternion.Euler(0, 180, 0);
             return spawns;
+        }
+
+        /// <summary>A free car with a gun beside a base's spawn (CarManager's pick-up): a soldier gets in and drives it.</summary>
+        private static mgCar Jeep(Vector3 pos)
+        {
+            GameObject go = Obj("Jeep" + pos.z, null, pos);
+            go.AddComponent<Rigidbody>().mass = 1200;
+            go.AddComponent<BoxCollider>().size = new Vector3(2.5f, 1.5f, 4);
+            mgCar jeep = go.AddComponent<mgCar>();
+            jeep.isPickUp = jeep.isVehicle = true;
+            go.AddComponent<NetCar>();
+            go.AddComponent<CarCam>();
+            Prefabs.Wheels(go);
+            mgGun gun = Obj<mgGun>("Gun", go.transform, new Vector3(0, 1.2f, 0));   // its mounted gun
+            gun.firePoint = Obj("GunTip", gun.transform, new Vector3(0, 0, 1.5f)).transform;
+            gun.weaponLauncher = gun.gameObject.AddComponent<WeaponLauncher>();
+            gun.weaponLauncher.projectilePrefab = Prefabs.Projectile;
+            return jeep;
         }
 
         /// <summary>A team's base: its spawn point, its flag on a trigger named flag-&lt;team&gt;, the base trigger where an

@@ -58,7 +58,7 @@ namespace Zalritor
 
         void LateUpdate()
         {
-            if (!inited || !cam || s != this) return;
+            if (!inited || !cam || s != this || cam.transform.parent != null) return;   // a soldier's head carries the camera
             mgCar car = GetComponent<mgCar>();
             if (viewModeCockpit && car != null && car.cockpit != null)
             {

@@ -134,6 +134,16 @@ namespace Zalritor
             if (exploding && health > 0) addHealth(-health, InjuryCause.CarExplosion);
         }
 
+        /// <summary>Back to life at the best spawn point near where the car blew up (the owner moves it: the client
+        /// its own car, the master its bots; the others see it where the owner's stream puts it).</summary>
+        protected override void revive()
+        {
+            base.revive();
+            if (!isAlive || !hasPlayer || !(player.isClient || player.isBot)) return;
+            gotoBestSpawnPoint(deathPos);
+            if (player.isClient && carCam) carCam.moveCamToCar();
+        }
+
         /// <summary>Soccar: after a goal the car is whole again and back on its team's kick-off spot.</summary>
         public void beginNextSoccarRound()
         {

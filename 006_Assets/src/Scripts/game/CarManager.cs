@@ -7,7 +7,7 @@ namespace Zalritor
 {
 	/// <summary>
 	/// The scene's drivable cars (the entities waiting as pick-ups), numbered alike on every client (netID 1..n by
-	/// name), and who sits in which: insertPlayer seats a player's soldier in a car, exitPlayer lets it out again.
+	/// name) and set up, and who sits in which: insertPlayer seats a player's soldier in a car, exitPlayer lets it out again.
 	/// The master answers RPCenterCar/RPCexitCar with them and echoes the change to the others.
 	/// </summary>
 	public class CarManager : MonoBehaviour
@@ -31,7 +31,10 @@ namespace Zalritor
 		{
 			cars = FindObjectsOfType<mgCar>().Where(c => c.isPickUp).OrderBy(c => c.name, StringComparer.Ordinal).ToList();
 			for (int i = 0; i < cars.Count; i++)
+			{
 				cars[i].netID = i + 1;
+				cars[i].init();	// its gun and the rest, as Player.init does for a player's own entity
+			}
 		}
 
 		mgCar getCar(int netID)

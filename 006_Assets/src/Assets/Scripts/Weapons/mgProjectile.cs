@@ -4,8 +4,8 @@ namespace Zalritor {
 	/// <summary>
 	/// A fired shell. WeaponLauncher (and the real guns, grenades) spawn it and call fire(); it flies on its Rigidbody,
 	/// sweeps the path it flew each physics step and explodes on the first collider in the way, or where it is when
-	/// its life runs out. The shooter's own shells (doDamage) hurt what they hit: through RPCdoDamage in a networked
-	/// game, where the victim's side (or the master, for bots) applies it, directly otherwise.
+	/// its life runs out. The shooter's own shells (doDamage) hurt what they hit through RPCdoDamage, which the
+	/// victim's side (or the master, for bots) applies.
 	/// The static fields are the QA read-back of CheatRegistry's "getShellProbe".
 	/// </summary>
 	[RequireComponent(typeof(Rigidbody))]
@@ -125,8 +125,10 @@ namespace Zalritor {
 				victim.rb.AddForceAtPosition(impactDir * impactForce, point, ForceMode.Impulse);
 			}
 			float dmg = damage * victim.armorCoef;
-			if (Game.isMultiplayer) {
-				mgNetPlayer sender = player.netPlayer ? player.netPlayer : Game.s.client.netPlayer;
+			// the victim's side (the master for bots) applies it and announces health and kill; offline the NoOp
+			// provider runs the RPC here, as PUN's offline mode does
+			mgNetPlayer sender = player.isBot || !player.netPlayer ? (Game.s.hasClient ? Game.s.client.netPlayer : null) : player.netPlayer;	// bots live on the master, beside its client
+			if (sender) {
 				sender.photonView.RPC("RPCdoDamage", PhotonTargets.All, player.photonID, victim.player.photonID, -dmg, relativePos, PlayerEntity.InjuryCause.Projectile);
 			} else {
 				victim.addHealth(-dmg, PlayerEntity.InjuryCause.Projectile);

@@ -1119,7 +1119,7 @@ namespace Zalritor.Net.Colyseus
                 catch { /* fall through to Convert.ChangeType */ }
             }
 
-            try { return Convert.ChangeType(src, targetType); }
+            try { return targetType.IsEnum ? Enum.ToObject(targetType, src) : Convert.ChangeType(src, targetType); }   // an enum arrives as its number
             catch { return src; /* let the caller's Invoke throw with its own context */ }
         }
 
