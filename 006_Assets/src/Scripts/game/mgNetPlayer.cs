@@ -210,6 +210,7 @@ namespace Zalritor
 				if (disconnectedPlayerEntity != null && disconnectedPlayerEntity.flagAttached)
 				{
 					print ("EXITING player was carrying flag, so we must now cleanup the flag for him!");
+					g.gameManager.UpdateRoomPropDropFlag(disconnectedPlayer, disconnectedPlayerEntity.flagAttached.teamNameTxt); // the master frees the room's record of the carrier
 					disconnectedPlayerEntity.flagAttached.drop("Player Disconnected: " + _photonPlayer.NickName);
 				}
 					
