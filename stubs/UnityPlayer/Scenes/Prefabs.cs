@@ -40,6 +40,7 @@ namespace TankOff.UnityPlayer
             Engine.RegisterResource(Projectile.name, Projectile);
 
             Player = Engine.CreatePrefab("Player");
+            Player.layer = 9;   // the project's "Player" layer (Assets names it)
             PhotonView view = Player.AddComponent<PhotonView>();
             Player.AddComponent<Zalritor.Player>();
             mgNetPlayer net = Player.AddComponent<mgNetPlayer>();

@@ -78,7 +78,7 @@ namespace Zalritor
             public float teleportPosThreshold = 20;
             public bool invertBackwardsSteering = false;
             public int bulletLayerMask = ~0;
-            public int lineOfSightMask = ~0;
+            public int lineOfSightMask = ~(1 << 9);   // the world blocks a bot's sight, the tanks (layer "Player") don't
 
             static MapInfo Map(string mapName, PlayMode playMode = PlayMode.Arena, bool soccar = false)
             {
