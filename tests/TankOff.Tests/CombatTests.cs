@@ -201,7 +201,7 @@ namespace TankOff.Tests
         }
 
         [Fact]
-        public void M17_TheSoldierOnFoot_FirstAndThirdPerson_AimsWithItsFov_DrivesAJeep_DiesAsARagdoll_AndRespawns()
+        public void M17_TheSoldierOnFoot_FirstAndThirdPerson_AimsWithItsFov_DrivesAJeep_DiesAsARagdoll_AndRespawns_BotSoldiersWalk()
         {
             using var run = new GameRun();
             run.GuestToGarage();
@@ -211,6 +211,13 @@ namespace TankOff.Tests
             Frames.RunUntil(() => Game.s.client.photonID > 0, "the client's view id");
             Player client = Game.s.client;
             mgSoldier soldier = client.soldier;
+
+            // the bots are soldiers too: their NavMeshAgents walk them on the NavMesh toward their targets
+            var starts = BotManager.s.bots.ToDictionary(b => b, b => b.curEntity.tf.position);
+            GameRun.Play(2);
+            Assert.All(starts, b => Assert.True(b.Key.curEntity is mgSoldier && Mathf.Abs(b.Key.curEntity.tf.position.y) < 0.01f
+                && Vector3.Distance(b.Value, b.Key.curEntity.tf.position) > 4, b.Key.nickname + " at " + b.Key.curEntity.tf.position));
+
             var bob = SecondPlayer.Join(run.Colyseus.Port, "Bob", "blue", soldier.tf.position + new Vector3(-200, 0, 0));
             Frames.RunUntil(() => BotManager.s.bots.Count == 0, "the bots gone");
 

@@ -17,6 +17,13 @@ namespace UnityEngine.StandIn
             foreach (Bounds area in areas) s_NavMeshAreas.Add((scene, area));
         }
 
+        /// <summary>After the scripts' Update, each enabled agent walks its path (an agent is a Behaviour, not a script).</summary>
+        static partial void UpdateNavMeshAgents()
+        {
+            foreach (AI.NavMeshAgent agent in FindObjects(typeof(AI.NavMeshAgent), false).Cast<AI.NavMeshAgent>().ToList())
+                if (agent.isActiveAndEnabled) agent.Step();
+        }
+
         internal static IEnumerable<Bounds> NavMeshAreas => s_NavMeshAreas.Where(a => a.Scene == s_ActiveScene).Select(a => a.Area);
     }
 }

@@ -24,7 +24,7 @@ namespace UnityEngine.AI
             return true;
         }
 
-        private void Update()
+        internal void Step()
         {
             Vector3[] corners = m_Path.corners;
             if (m_Corner >= corners.Length) return;

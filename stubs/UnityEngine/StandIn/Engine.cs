@@ -115,6 +115,7 @@ namespace UnityEngine.StandIn
                 StartPending();
                 PlayerLoopUpdate();
                 Dispatch("Update");
+                UpdateNavMeshAgents();
                 Invokes.Run();
                 Coroutines.Resume(Coroutines.Phase.Update);
                 UnitySynchronizationContext.ExecuteTasks();
@@ -466,6 +467,7 @@ namespace UnityEngine.StandIn
         static partial void ResetInput();
         static partial void ResetPhysics();
         static partial void PlayerLoopUpdate();
+        static partial void UpdateNavMeshAgents();
         static partial void RenderFrame();
         static partial void ResetRendering();
     }

@@ -5,7 +5,7 @@ namespace Zalritor
 {
     /// <summary>
     /// Walks a bot soldier with its NavMeshAgent toward its target (its BotBrain's, else the client), re-aiming
-    /// every repathInterval; after a respawn it puts the bot on the nearest point of the NavMesh.
+    /// every repathInterval; after a respawn, or whenever the bot is off the NavMesh, it puts the bot on its nearest point.
     /// </summary>
     public class NavMeshController : MonoBehaviour
     {
@@ -29,8 +29,19 @@ namespace Zalritor
             PlayerEntity target = soldier.botBrain != null ? soldier.botBrain.target : null;
             if (target == null && Game.s.hasClient)
                 target = Game.s.client.curEntity;
-            if (target != null && target.isAlive)
-                agent.SetDestination(target.tf.position);
+            if (target != null && target.isAlive && !agent.SetDestination(target.tf.position))
+                placeOnNearestNavMeshPoint();   // off the NavMesh (a spawn in the air): back onto it, the next path starts there
+        }
+
+        // While it walks the bot, the agent carries the body (no gravity pulling it off the NavMesh).
+        private void OnEnable()
+        {
+            GetComponent<Rigidbody>().isKinematic = true;
+        }
+
+        private void OnDisable()
+        {
+            GetComponent<Rigidbody>().isKinematic = false;
         }
 
         public void placeOnNearestNavMeshPoint()
