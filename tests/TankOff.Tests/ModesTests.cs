@@ -242,6 +242,28 @@ namespace TankOff.Tests
             Assert.Equal(me.rankWonElapsedTime.ToString(), (string)rows[1]["rankWonElapsedTime"]);
         }
 
+        [Fact]
+        public void M9_OfflineRaceStartsOnItsOwnAndRanksTheClientAndABot()
+        {
+            using var run = new GameRun();
+            run.Php.ColyseusEndpoint = "";   // no room server: the race plays offline with the map's test player
+            run.GuestToGarage(2);
+            run.Page.Command("tankoff-garage", "garage-go");
+            Frames.RunUntil(() => SceneManager.GetActiveScene().name == "Desert", "the race's map");
+            BotManager.s.totalBots = 1;
+            Frames.RunUntil(() => Game.s.gameState == GameState.Racing, "the start after the countdown", 30);
+            Player me = Game.s.client, bot = Assert.Single(BotManager.s.bots);
+            Assert.True(Game.isSinglePlayer && me.cFreezeMode == 0);
+
+            Lap(me.drivingCar);
+            Frames.RunUntil(() => me.rankWon == 1, "the client's finish");
+            Assert.Equal(1, PlayerPrefs.GetInt(Zalritor.Core.Keys.PlayerPrefsKeys.PerLoginRacesWon(phpLogin.formLogin)));   // a race won
+            Lap(bot.drivingCar);
+            Frames.RunUntil(() => bot.rankWon == 2, "the bot's finish");
+            GameRun.Play(21);   // no room to connect to: the race stays
+            Assert.Equal("Desert", SceneManager.GetActiveScene().name);
+        }
+
         /// <summary>Takes the car once round the path and into the finish at its first point.</summary>
         private static void Lap(mgCar car)
         {

@@ -107,7 +107,8 @@ namespace Zalritor
         PhotonNetwork.JoinRoom ( GameData.s.chosenRoomName );
       }
 
-      StartCoroutine (connectToRoom ());
+      if (Game.isSinglePlayer) startGame ();  // no room to join offline: the race starts on its own
+      else StartCoroutine (connectToRoom ());
     }
 
     
