@@ -146,8 +146,8 @@ namespace TankOff.Tests
             Assert.Equal("Player", (string)Cheat("spawnNetworkBot")["cartName"]);
             Assert.True((int)Cheat("pingPeer")["serverTimestamp"] != 0);
             GameRun.Play(1);   // the room echoes the spawn
-            Cheat("getChatState", mgChat.s != null);
-            Cheat("sendChat", mgChat.s != null);
+            Cheat("sendChat");   // types a probe into the match's chat and sends it to the room
+            Frames.RunUntil(() => ((string)Cheat("getChatState")["lastMessage"]).Contains("qa-probe-chat"), "the probe in the chat");
 
             // the results screen
             Cheat("debugShowResults");
