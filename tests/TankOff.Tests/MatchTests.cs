@@ -35,6 +35,34 @@ namespace TankOff.Tests
         }
 
         [Fact]
+        public void M1_ARoomThatNeverStartsOrCannotBeCreatedSendsThePlayerBackToTheLobby()
+        {
+            using var run = new GameRun();
+            var hana = SecondPlayer.Host(run.Colyseus.Port, "Hana", "red", new Vector3(0, 1, -130), "Military Base", 300);
+            hana.SetRoomProps(new { curGameState = (int)GameState.None });   // its host never picked a team
+            run.Reach("Lobby", "tankoff-lobby");
+            run.Lobby();
+            Frames.RunUntil(() => run.Page["tankoff-lobby", "lobby.rooms"] is JArray rooms && rooms.Count == 1, "Hana's room in the list");
+            run.Page.Command("tankoff-lobby", "join-room", new { id = hana.Client.Room.RoomId, map = "Military Base" });
+            run.Reach("Garage", "tankoff-garage");
+            run.Page.Command("tankoff-garage", "garage-go");
+            Frames.RunUntil(() => PhotonNetwork.inRoom, "Hana's room");
+            float joined = Time.time;
+            run.Reach("Lobby", "tankoff-lobby");   // after the 8 s wait for the room's state
+            Assert.InRange(Time.time - joined, 8, 10);
+
+            run.Colyseus.Dispose();   // the room server goes away
+            run.Page.Command("tankoff-lobby", "create-room", new { mapIndex = 0 });
+            run.Reach("Garage", "tankoff-garage");
+            run.Page.Command("tankoff-garage", "garage-go");
+            Frames.RunUntil(() => SceneManager.GetActiveScene().name == "Military Base", "the map");
+            float loaded = Time.time;
+            Frames.RunUntil(() => CanvasGame.s.tInfoCenter.text == "Unable to connect", "the connect timeout", 60);
+            Assert.InRange(Time.time - loaded, 20, 22);
+            run.Reach("Lobby", "tankoff-lobby");
+        }
+
+        [Fact]
         public void M10_WithoutTheOverlayTheRoundEndsOnTheResultsScreenThenTheNextRoundStarts()
         {
             Environment.SetEnvironmentVariable("UWB_DESKTOP_UI_DISABLE", "1");   // the player launched with the overlay off
@@ -58,6 +86,32 @@ namespace TankOff.Tests
                 Assert.Equal(4.0, (double)PhotonNetwork.room.CustomProperties["curTimeLeft"], 0);
             }
             finally { Environment.SetEnvironmentVariable("UWB_DESKTOP_UI_DISABLE", null); }
+        }
+
+        [Fact]
+        public void M10_TheTeamWithMoreKillsWinsTheRoundTheRoomKeepsTheScoreAndTheWinnersXpCountsDouble()
+        {
+            using var run = new GameRun();
+            run.GuestToGarage();
+            GameData.s.settings.totalTimePerRound = 5;
+            run.ToBattle("red");
+            Player me = Game.s.client;
+            var bob = SecondPlayer.Join(run.Colyseus.Port, "Bob", "blue", new Vector3(0, 1, 130));
+            Frames.RunUntil(() => Game.s.getOtherHumanPlayers().Length == 1, "Bob in the match");
+            run.Reach("Military Base", "tankoff-game");
+
+            // Bob's shell kills us: our game announces the kill, the master (us) keeps the score in the room
+            bob.Rpc("RPCdoDamage", "Others", bob.ViewId, me.photonID, -150f, new { x = 0f, y = 0f, z = 0f }, (int)PlayerEntity.InjuryCause.Projectile);
+            bob.Client.Send("setPlayerProps", new { actorId = bob.ActorId, props = new { killsWon = "1", xpEarned = "40" } });   // his game counts its kill
+            Frames.RunUntil(() => me.deathsDone == 1 && Game.s.teamBlueKills == 1, "the kill");
+            Frames.RunUntil(() => bob.Client.All("roomState").Any(m => (int?)m["props"]?["blueKills"] == 1), "the score in the room");
+
+            Frames.RunUntil(() => (string)run.Page["tankoff-game", "phase"] == "results", "the results on the page", 30);
+            Assert.Equal(("blue", "Blue Team Wins!"), (Game.s.winningTeam, (string)run.Page["tankoff-game", "results.headline"]));
+            var rows = (JArray)run.Page["tankoff-game", "results.rows"];
+            Assert.Equal(new[] { "Bob", me.nickname }, rows.Select(r => (string)r["name"]));   // by XP earned
+            Assert.Equal(("1", "+80", "blue"), ((string)rows[0]["kills"], (string)rows[0]["xpEarned"], (string)rows[0]["teamName"]));
+            Assert.Equal(("1", "+0"), ((string)rows[1]["deaths"], (string)rows[1]["xpEarned"]));
         }
 
         [Fact]

@@ -2,7 +2,7 @@
 // Messages are JSON text frames {"type":..,"message":..} both ways. What arrives is queued and handed to the
 // OnMessage handlers, OnLeave and OnError on the main thread, in the frame loop (one hidden dispatcher
 // object), from the frame after the first handler is registered, so nothing the server sends right after
-// the join is lost. Unlike the real SDK, Name gives the room id: the game uses Name as the join id.
+// the join is lost; none after Leave. Unlike the real SDK, Name gives the room id: the game uses Name as the join id.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -33,6 +33,7 @@ namespace Colyseus
         private readonly ConcurrentQueue<Action> _inbox = new ConcurrentQueue<Action>();
         private readonly Dictionary<string, Action<JToken>> _handlers = new Dictionary<string, Action<JToken>>();
         private bool _closed;
+        private volatile bool _leaving;   // once left, the socket delivers no more messages (as a WebSocket past OPEN)
 
         public string RoomId { get; }
         public string Name => RoomId;
@@ -65,6 +66,7 @@ namespace Colyseus
 
         public async Task Leave(bool consented = true)
         {
+            _leaving = true;
             await _sendLock.WaitAsync();
             try
             {
@@ -106,6 +108,7 @@ namespace Colyseus
 
         private void Handle(string type, JToken body)
         {
+            if (_leaving) return;
             if (_handlers.TryGetValue(type ?? "", out Action<JToken> handler)) handler(body);
             else UnityEngine.Debug.LogWarning("[Colyseus] room.OnMessage not registered for: '" + type + "'");
         }

@@ -603,6 +603,12 @@ public virtual void updateCarInfo(PlayerEntity _car)
 				Debug.Log("Forcing OnJoinedRoom()..");
 				OnJoinedRoom();
 			}
+			else if (Time.time - startTime > attemptingRoomConnectionTimeout) // the created room never came (no room server)
+			{
+				CanvasGame.s.tInfoCenter.text = "Unable to connect";
+				LeaveRoom(false);
+				yield break;
+			}
 			else
 			{
 				yield return new WaitForSeconds(1f);
@@ -760,6 +766,7 @@ public virtual void updateCarInfo(PlayerEntity _car)
                 {
                     print("WARNING ROOM MODE IS NOTHING!");
                     LeaveRoom(false);
+                    return; // left the room (the count of its players below would throw)
                 }
                 else
                 {
