@@ -106,8 +106,8 @@ namespace TankOff.Tests
             Frames.RunUntil(() => me.deathsDone == 1 && Game.s.teamBlueKills == 1, "the kill");
             Frames.RunUntil(() => bob.Client.All("roomState").Any(m => (int?)m["props"]?["blueKills"] == 1), "the score in the room");
 
-            Frames.RunUntil(() => (string)run.Page["tankoff-game", "phase"] == "results", "the results on the page", 30);
-            Assert.Equal(("blue", "Blue Team Wins!"), (Game.s.winningTeam, (string)run.Page["tankoff-game", "results.headline"]));
+            Frames.RunUntil(() => (string)run.Page["tankoff-game", "results.headline"] == "Blue Team Wins!", "the results on the page", 30);
+            Assert.Equal(("blue", "results"), (Game.s.winningTeam, (string)run.Page["tankoff-game", "phase"]));
             var rows = (JArray)run.Page["tankoff-game", "results.rows"];
             Assert.Equal(new[] { "Bob", me.nickname }, rows.Select(r => (string)r["name"]));   // by XP earned
             Assert.Equal(("1", "+80", "blue"), ((string)rows[0]["kills"], (string)rows[0]["xpEarned"], (string)rows[0]["teamName"]));
