@@ -261,8 +261,11 @@ namespace TankOff.Tests
             run.ToBattle("red");
             GameManager.s.isRecording = true;   // the GameManager's inspector switch
             var bob = SecondPlayer.Join(run.Colyseus.Port, "Bob", "blue", new Vector3(0, 1, 130));
-            bob.Stream(new Vector3(10, 1, 120), new Vector3(5, 0, 0), 1);
-            Frames.RunUntil(() => Admin.s.consoleText.text.Contains("[db] ===========Bob=============="), "Bob's state in the console");
+            Frames.RunUntil(() =>   // Bob's game streams its state (the console shows the states of the frame)
+            {
+                bob.Stream(new Vector3(10, 1, 120), new Vector3(5, 0, 0), 1);
+                return Admin.s.consoleText.text.Contains("[db] ===========Bob==============");
+            }, "Bob's state in the console");
             string state = Admin.s.consoleText.text;
             Assert.Contains("[db] pos: (10.00, 1.00, 120.00)\n[db] vel: 5\n", state);
             Assert.Contains("[db] throttle: 1\n", state);
