@@ -25,6 +25,7 @@ namespace TankOff.Tests
         /// <summary>Boots the start, then leaves its first scene (whose logo intro moves on to the Lobby) for a bare scene of the test's own.</summary>
         public static void BootBare(string dataPath)
         {
+            LaunchStatics.Restore();   // a new player process: no statics left by an earlier test (a lobby's null SendMonoMessageTargets)
             TankOff.UnityPlayer.Host.Boot(dataPath);
             Engine.RegisterScene("Test", () => { });
             Engine.LoadScene("Test");
