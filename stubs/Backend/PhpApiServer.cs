@@ -3,7 +3,8 @@
 // development key the game holds, carrying the ZALRITOR_RT sentinel with the Colyseus endpoint; the newest version
 // and its download are this server's settings), playerLogin.php (account login, new account, guest by IP, portal
 // account; phpLogin's status words or its PlayerLoginData JSON with a score key and the social token the Nakama
-// stand-in redeems), getRank.php, playerSetCountryCode.php, playerUpdate.php and log.php; the lobby scripts are
+// stand-in redeems), getRank.php, playerSetCountryCode.php, playerUpdate.php, log.php, reportPlayer.php and
+// analyzePlayer.php (the match's player reports and moderators' analyses, kept as posted); the lobby scripts are
 // LobbyPhpRoutes'. Accounts live in memory.
 using System;
 using System.Collections.Generic;
@@ -53,6 +54,7 @@ namespace TankOff.Backend
         private readonly object _gate = new object();
         private readonly Dictionary<string, Account> _accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         private readonly List<Disconnect> _disconnects = new List<Disconnect>();
+        private readonly List<Dictionary<string, string>> _reports = new List<Dictionary<string, string>>(), _analyses = new List<Dictionary<string, string>>();
         private readonly Random _random = new Random();
 
         public PhpApiServer(AccountStore social)
@@ -98,6 +100,17 @@ namespace TankOff.Backend
             get { lock (_gate) return _disconnects.ToList(); }
         }
 
+        /// <summary>The reports posted to reportPlayer.php and the analyses to analyzePlayer.php, each its form fields.</summary>
+        public IReadOnlyList<Dictionary<string, string>> Reports
+        {
+            get { lock (_gate) return _reports.ToList(); }
+        }
+
+        public IReadOnlyList<Dictionary<string, string>> Analyses
+        {
+            get { lock (_gate) return _analyses.ToList(); }
+        }
+
         protected override async Task Handle(HttpListenerContext ctx)
         {
             string path = ctx.Request.Url.AbsolutePath;
@@ -119,6 +132,8 @@ namespace TankOff.Backend
                 case "playerSetCountryCode.php": answer = SetCountryCode(form["login"], form["countryCode"]); break;
                 case "playerUpdate.php": answer = PlayerUpdate(form); break;
                 case "log.php": answer = Log(form); break;
+                case "reportPlayer.php": answer = Keep(_reports, form, "type", "reportLogin"); break;
+                case "analyzePlayer.php": answer = Keep(_analyses, form, "analyzeLogin", "analysis"); break;
                 default:
                     if (DownloadZip != null && script == "download/" + Path.GetFileName(DownloadZip))
                     {
@@ -259,6 +274,15 @@ namespace TankOff.Backend
             lock (_gate)
                 _disconnects.Add(new Disconnect { GameVersion = form["gameVersion"], Login = form["formLogin"], Nickname = form["formNickname"], Cause = form["cause"] });
             Console.WriteLine("PhpApiServer: disconnect of " + form["formLogin"] + " (" + form["formNickname"] + "): " + form["cause"]);
+            return "success";
+        }
+
+        /// <summary>Keeps a posted form that has the fields it needs: "success", else "missing" + the first absent field.</summary>
+        private string Keep(List<Dictionary<string, string>> kept, NameValueCollection form, params string[] needed)
+        {
+            string absent = needed.FirstOrDefault(f => string.IsNullOrEmpty(form[f]));
+            if (absent != null) return "missing " + absent;
+            lock (_gate) kept.Add(form.AllKeys.Where(k => k != null).ToDictionary(k => k, k => form[k]));
             return "success";
         }
 
