@@ -68,7 +68,18 @@ namespace TankOff.UnityPlayer
             GameObject pause = Obj("PauseMenu", hud.transform);   // Esc: continue, switch team, quit the match, graphics, report
             Blank(pause.AddComponent<ReportPanel>());
             Blank(pause.AddComponent<PauseMenuPanel>());
-            Blank(pause.GetComponent<GraphicsPanel>());
+            GraphicsPanel graphics = Blank(pause.GetComponent<GraphicsPanel>());
+            foreach (string toggle in new[] { "Shadows", "Trees", "Details", "Reflections", "HD Water", "Ripples", "VSync" })
+                Obj<Text>("Val", Obj<Button>(toggle, graphics.toggleBtnsContainer).transform);
+            foreach (var (name, value, max) in new[] { (GraphicsPanel.sliderName_SteerSensitivity, 1f, 2f), (GraphicsPanel.sliderName_MaxFramerate, 1f, 1f) })
+            {
+                Slider slider = Obj<Slider>("Slider", Obj(name, graphics.slidersContainer).transform);
+                (slider.maxValue, slider.value) = (max, value);
+                Obj<Text>("Val", slider.transform);
+            }
+            ReportPanel report = pause.GetComponent<ReportPanel>();
+            (report.reportPlayerBtnPrefab, report.confirmPlayerBtnPrefab) = (Prefabs.ReportPlayerBtn, Prefabs.ConfirmPlayerBtn);
+            Obj<HackOffSpeed>("SpeedHackDetector");   // the detector's event (the Anti-Cheat Toolkit, not here) calls OnSpeedHackDetected
         }
 
         /// <summary>The race: GameManagerRace with its start and finish (placed at the first path point), the stoplight with

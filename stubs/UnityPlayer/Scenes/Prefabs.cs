@@ -5,6 +5,7 @@
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Zalritor;
 
 namespace TankOff.UnityPlayer
@@ -21,6 +22,9 @@ namespace TankOff.UnityPlayer
         public static GameObject MsgBtn { get; private set; }
         public static GameObject RoomBtn { get; private set; }
         public static GameObject LeaderBtn { get; private set; }
+        /// <summary>The report panel's rows: a player to report (with its block and, for moderators, analyze buttons), and the confirm step.</summary>
+        public static Button ReportPlayerBtn { get; private set; }
+        public static Button ConfirmPlayerBtn { get; private set; }
 
         public static void Register()
         {
@@ -68,7 +72,13 @@ namespace TankOff.UnityPlayer
             gun.firePoint = Scenes.Obj("GunTip", shaft, new Vector3(0, 0, 3)).transform;
             gun.weaponLauncher = gunObj.AddComponent<WeaponLauncher>();
             gun.weaponLauncher.projectilePrefab = Projectile;
+            Player.AddComponent<HackOff>();   // the speed check, reports, moderators' analyses
             Engine.RegisterResource(Player.name, Player);
+
+            ReportPlayerBtn = Btn("ReportPlayerBtn");
+            Btn("BtnBlock", ReportPlayerBtn.transform).gameObject.AddComponent<BlockChatBtn>();
+            Btn("BtnAnalyze", ReportPlayerBtn.transform).gameObject.AddComponent<AnalyzePlayerBtn>();
+            ConfirmPlayerBtn = Btn("ConfirmPlayerBtn");
             Engine.RegisterResource("Cars/Tank", Player);
             RegisterSoldier();
 
@@ -89,6 +99,14 @@ namespace TankOff.UnityPlayer
             GameObject row = Engine.CreatePrefab(name);
             foreach (string text in texts) Scenes.Obj<UnityEngine.UI.Text>(text, row.transform);
             return row;
+        }
+
+        /// <summary>A button with its label (a prefab of its own, or a child of <paramref name="parent"/>).</summary>
+        private static Button Btn(string name, Transform parent = null)
+        {
+            Button b = (parent ? Scenes.Obj(name, parent) : Engine.CreatePrefab(name)).AddComponent<Button>();
+            Scenes.Obj<Text>("Text", b.transform);
+            return b;
         }
 
         /// <summary>The network player prefab of the vehicle chosen in the garage (the tank when the choice isn't one).</summary>

@@ -26,6 +26,7 @@ namespace TankOff.UnityPlayer
             Engine.RegisterScene("Garage", Garage);
             foreach (MapInfo map in MapList)
                 Engine.RegisterScene(map.name, () => Map(map));
+            Engine.RegisterScene("Banned", Banned);
         }
 
         /// <summary>What every scene carries first: the settings (kept from the first scene on), the scene's match core
