@@ -33,6 +33,7 @@ namespace TankOff.UnityPlayer
             GameObject tester = Object.Instantiate(Prefabs.Player, new Vector3(0, 1, -130), Quaternion.identity);
             tester.SetActive(false);
             Object.FindObjectOfType<Game>().editorTestPlayerObj = tester.GetComponent<Player>();
+            World(managers);
             Obj<InputManager>("InputManager");
             Obj<CarManager>("CarManager");
             Obj<BotManager>("BotManager");
@@ -79,6 +80,7 @@ namespace TankOff.UnityPlayer
             }
             ReportPanel report = pause.GetComponent<ReportPanel>();
             (report.reportPlayerBtnPrefab, report.confirmPlayerBtnPrefab) = (Prefabs.ReportPlayerBtn, Prefabs.ConfirmPlayerBtn);
+            foreach (Button b in pause.GetComponentsInChildren<Button>(true)) b.gameObject.AddComponent<ButtonHover>();
             Obj<HackOffSpeed>("SpeedHackDetector");   // the detector's event (the Anti-Cheat Toolkit, not here) calls OnSpeedHackDetected
         }
 
@@ -127,6 +129,7 @@ namespace TankOff.UnityPlayer
                 var goal = Obj<BoxCollider>("Goal-" + team, null, new Vector3(0, 5, z));
                 goal.isTrigger = true;
                 goal.size = new Vector3(40, 10, 4);
+                Look("Net", goal.transform).gameObject.AddComponent<GoalMaterialChange>().goalMat = new Material((Shader)null) { name = "GoalFlash", color = new Color(1, 0.9f, 0.2f) };
             }
             Transform spawns = Obj("Spawns").transform;
             Obj("spawnPos_red", spawns, new Vector3(0, 1, -ball.goalZ / 2));

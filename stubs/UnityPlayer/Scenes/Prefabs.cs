@@ -17,6 +17,7 @@ namespace TankOff.UnityPlayer
         /// <summary>The player on foot: the garage's second choice.</summary>
         public static GameObject Soldier { get; private set; }
         public static GameObject Explosion { get; private set; }
+        public static GameObject SkidChunk { get; private set; }
         public static GameObject RaceStart { get; private set; }
         public static GameObject RaceFinish { get; private set; }
         public static GameObject MsgBtn { get; private set; }
@@ -37,7 +38,12 @@ namespace TankOff.UnityPlayer
             line.gameObject.AddComponent<FinishBox>();
             Scenes.Obj("Fireworks", line.transform).SetActive(false);
 
+            SkidChunk = Engine.CreatePrefab("SkidChunk");   // a clod of dirt DebriManager throws
+            SkidChunk.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+            SkidChunk.AddComponent<Rigidbody>();
+
             Projectile = Engine.CreatePrefab("Projectile");
+            Projectile.tag = "projectile";
             Projectile.AddComponent<SphereCollider>().radius = 0.3f;
             Projectile.AddComponent<Rigidbody>().useGravity = false;
             Projectile.AddComponent<mgProjectile>();
@@ -72,6 +78,10 @@ namespace TankOff.UnityPlayer
             gun.firePoint = Scenes.Obj("GunTip", shaft, new Vector3(0, 0, 3)).transform;
             gun.weaponLauncher = gunObj.AddComponent<WeaponLauncher>();
             gun.weaponLauncher.projectilePrefab = Projectile;
+            SkinnedMeshRenderer crew = Scenes.Obj<SkinnedMeshRenderer>("Crew", Player.transform);   // in the hatch, in team colours
+            crew.sharedMaterial = new Material((Shader)null) { name = "Crew" };
+            crew.gameObject.AddComponent<SkinnedColor>().colorTextures = new Texture[] { new Texture2D { name = "crew-blue" }, new Texture2D { name = "crew-red" } };
+            Scenes.Obj<SphereCollider>("NetSphere", Player.transform).isTrigger = true;   // what a lake feels of the tank
             Player.AddComponent<HackOff>();   // the speed check, reports, moderators' analyses
             Engine.RegisterResource(Player.name, Player);
 

@@ -1,0 +1,142 @@
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+using Zalritor;
+
+namespace TankOff.Tests
+{
+    /// <summary>M21: the world scripts, grouped by what they do, in the scenes of the start.</summary>
+    public class WorldTests
+    {
+        private static MonoBehaviour Script(string type) => Object.FindObjectsOfType<MonoBehaviour>().FirstOrDefault(m => m.GetType().Name == type);
+
+        [Fact]
+        public void M21_TheIntroOrbitsShowsTheLogoAndGoesOnToTheLobbyAndTimeScaleHoldsItsScale()
+        {
+            using var run = new GameRun();
+            mgMarsCamOrbit orbit = Object.FindObjectOfType<mgMarsCamOrbit>();
+            GameObject logo = GameObject.Find("Canvas").transform.Find("LogoIntro").gameObject;
+            Frames.RunUntil(() => Time.timeScale == 3.5f, "the sped-up orbit");
+            Assert.False(logo.activeSelf || orbit.readyForLogo);
+            Frames.RunUntil(() => logo.activeSelf, "the logo");
+            Assert.True(orbit.readyForLogo);
+            run.Reach("Lobby", "tankoff-lobby");
+            Assert.Equal(1f, Time.timeScale);
+
+            // a TimeScale object: its scale from the end of the frame it comes on, the one before back when it goes
+            var slow = new GameObject("SlowMotion");
+            slow.SetActive(false);
+            slow.AddComponent<TimeScale>().scaleWhileEnabled = 0.25f;
+            slow.SetActive(true);
+            Engine.Frame();
+            Assert.Equal(0.25f, Time.timeScale);
+            slow.SetActive(false);
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
+        public void M21_ObjectsShownByDistanceGameStatePublisherAndSponsor()
+        {
+            using var run = new GameRun();
+            run.GuestToGarage();
+            run.ToBattle("red");
+            Transform cam = Camera.main.transform;
+
+            // DisableDist: the tower's lights are on within 300 m of the camera
+            var tower = new GameObject("Tower");
+            GameObject lights = new GameObject("Lights");
+            var cull = tower.AddComponent<DisableDist>();
+            (cull.objs, cull.components, cull.MaxDist) = (new[] { lights }, new MonoBehaviour[0], 300);
+            tower.transform.position = cam.position + Vector3.forward * 200;
+            Engine.Frame();
+            Assert.True(lights.activeSelf);
+            tower.transform.position = cam.position + Vector3.forward * 400;
+            GameRun.Play(1.1);
+            Assert.False(lights.activeSelf);
+
+            // GameStateExclusiveObj: shown in the battle only
+            var battleOnly = new GameObject("BattleOnly").AddComponent<GameStateExclusiveObj>();
+            typeof(GameStateExclusiveObj).GetField("includeStates", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(battleOnly, new System.Collections.Generic.List<GameState> { GameState.Battle });
+            Game.s.startGameState(GameState.Results);
+            Assert.False(battleOnly.gameObject.activeSelf);
+            Game.s.startGameState(GameState.Battle);
+            Assert.True(battleOnly.gameObject.activeSelf);
+
+            // Publisher/Sponsor: a sponsor's board stays on its own portal only; the publisher objects know only "None"
+            GameObject Exclusive<T>(string field, object list) where T : MonoBehaviour
+            {
+                var go = new GameObject(typeof(T).Name);
+                go.SetActive(false);
+                typeof(T).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(go.AddComponent<T>(), list);
+                go.SetActive(true);
+                Engine.Frame();
+                return go;
+            }
+            GameData.s.settings.targetPublisher = Publisher.CrazyGames;
+            Assert.True(Exclusive<SponsorExclusiveObj>("includeSponsors", new[] { Sponsor.CrazyGames }).activeSelf);
+            Assert.False(Exclusive<SponsorExclusiveObj>("excludeSponsors", new[] { Sponsor.CrazyGames }).activeSelf);
+            Assert.False(Exclusive<SponsorExclusiveObj>("includeSponsors", new[] { Sponsor.Poki }).activeSelf);
+            Assert.False(Exclusive<PublisherExclusiveObj>("includePublishers", new[] { Publisher.CrazyGames }).activeSelf);
+            Assert.False(Exclusive<PublisherExclusiveObj>("excludePublishers", new[] { Publisher.None }).activeSelf);
+        }
+
+        [Fact]
+        public void M21_TeamColoursHoverSkyGoalMaterialAndTheValentineHeart()
+        {
+            using var run = new GameRun();
+            run.GuestToGarage(1);   // Bayou, the Soccar pitch
+            run.ToBattle("red");
+            Player me = Game.s.client;
+
+            // the valentine heart, hit by the client's shell: XP, and a new heart ahead of the client
+            MonoBehaviour heart = Script("Heart");
+            int xp = me.xpEarned;
+            mgGun gun = me.curEntity.gun;
+            gun.weaponLauncher.Shoot(gun, heart.transform.position - gun.firePoint.position);
+            Frames.RunUntil(() => !heart, "the heart hit");
+            Assert.True(me.xpEarned > xp);
+            MonoBehaviour next = Script("Heart");
+            Assert.True(Vector3.Distance(next.transform.position, me.curEntity.tf.position) > 500);
+
+            // the crew in the hatch wears the team's texture
+            Assert.Equal("crew-red", me.curEntity.GetComponentInChildren<SkinnedMeshRenderer>().material.mainTexture.name);
+            Player blueBot = BotManager.s.bots.First(b => b.teamName == "blue");
+            Assert.Equal("crew-blue", blueBot.curEntity.GetComponentInChildren<SkinnedMeshRenderer>().material.mainTexture.name);
+
+            // a pause menu button under the pointer: the hover cursor and white text, back when it leaves
+            var hover = PauseMenuPanel.s.btnContinue.GetComponent<ButtonHover>();
+            Text label = hover.GetComponentInChildren<Text>();
+            Color before = label.color;
+            hover.OnPointerEnter(new PointerEventData(EventSystem.current));
+            Assert.Equal(("Cursor-Hover", Color.white), (Cursor.texture?.name, label.color));
+            hover.OnPointerExit(new PointerEventData(EventSystem.current));
+            Assert.Equal((null, before), (Cursor.texture, label.color));
+
+            // the HD sky: off by itself when the frame rate falls under 25 after 600 frames, H toggles it
+            SkyMaster sky = Object.FindObjectOfType<SkyMaster>();
+            bool Hd() => (bool)typeof(SkyMaster).GetProperty("isEnabledHD", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(sky);
+            Frames.RunUntil(() => Game.s.cFrame > 600, "600 frames");
+            Assert.True(Hd());
+            for (int i = 0; i < 60 && Hd(); i++) Engine.Frame(0.1f);
+            Assert.False(Hd());
+            InputState.SetKey(KeyCode.H, true);
+            Engine.Frame();
+            InputState.SetKey(KeyCode.H, false);
+            Assert.True(Hd());
+
+            // a goal: the goals' nets flash the goal material, and take theirs back for the next round
+            Material net = GameObject.Find("Goal-blue").GetComponentInChildren<MeshRenderer>().materials[0];
+            Color netColor = net.color;
+            SoccarBall.s.rb.position = SoccarBall.s.transform.position = new Vector3(0, 3, SoccarBall.s.goalZ + 1);
+            Frames.RunUntil(() => !net.color.Equals(netColor), "the goal");
+            Assert.Equal(new Color(1, 0.9f, 0.2f), net.color);
+            Frames.RunUntil(() => net.color.Equals(netColor), "the next round", 30);
+        }
+    }
+}
