@@ -158,11 +158,11 @@ namespace TankOff.Tests
             Frames.RunUntil(() => Game.s.otherPlayers.Any(p => p.nickname == "Bob"), "Bob in the match");
             Player bobHere = Game.s.otherPlayers.Single(p => p.nickname == "Bob");
 
-            // Bob's tank covers 1200 m a second: every game here sees it and reports him once the average is over 260
+            // Bob drives 600 m/s (300 m a sample; a jump of over 400 m is taken for a teleport): reported once his average is over 260
             float start = Time.time;
             Frames.RunUntil(() =>
             {
-                bob.Stream(new Vector3(0, 1, -2000 + 1200 * (Time.time - start)), new Vector3(0, 0, 1200));
+                bob.Stream(new Vector3(0, 1, -2000 + 600 * (Time.time - start)), new Vector3(0, 0, 600));
                 return run.Php.Reports.Count > 0;
             }, "the speeding report", 40);
             var posted = run.Php.Reports.Single();

@@ -138,5 +138,35 @@ namespace TankOff.Tests
             Assert.Equal(new Color(1, 0.9f, 0.2f), net.color);
             Frames.RunUntil(() => net.color.Equals(netColor), "the next round", 30);
         }
+
+        [Fact]
+        public void M21_TheLakeItsTunnelAndTheEndWallsActOnTheTank()
+        {
+            using var run = new GameRun();
+            run.GuestToGarage();
+            run.ToBattle("red");
+            var tank = (mgCar)Game.s.client.curEntity;
+            void DriveTo(Vector3 at)
+            {
+                tank.rb.position = tank.tf.position = at;
+                tank.rb.linearVelocity = Vector3.zero;
+            }
+
+            // into the lake and its tunnel, then out
+            DriveTo(new Vector3(280, 1, 0));
+            Frames.RunUntil(() => tank.isInLake, "the tank in the lake");
+            Assert.False(tank.insideUnderwaterTunnel);
+            DriveTo(new Vector3(250, 1, 0));
+            Frames.RunUntil(() => tank.insideUnderwaterTunnel, "the tank in the tunnel");
+            DriveTo(new Vector3(0, 1, 0));
+            Frames.RunUntil(() => !tank.insideUnderwaterTunnel && !tank.isInLake, "the tank out of the water");
+
+            // the far wall sends it back toward the middle at 130 m/s
+            DriveTo(new Vector3(100, 1, 449));
+            Frames.RunUntil(() => tank.rb.linearVelocity.z < 0, "the wall");
+            Vector3 back = new Vector3(-100, 0, -449).normalized * 130;
+            Assert.True((tank.rb.linearVelocity - back).magnitude < 1, tank.rb.linearVelocity.ToString());
+            Assert.True(Vector3.Angle(tank.tf.forward, back) < 1);
+        }
     }
 }

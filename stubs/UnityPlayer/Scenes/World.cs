@@ -1,6 +1,5 @@
-// The start: the maps' scenery scripts — the sea ("Water", just under the ground: Game takes its height as the water
-// level, wakes float on it), a lake with an under-water tunnel, walls at the arena's ends that turn a tank back, the
-// valentine heart in the sky, the debris pool, the HD sky switch.
+// The start: the maps' scenery scripts — a lake with an under-water tunnel, walls at the arena's ends that turn a tank
+// back, the valentine heart in the sky, the debris pool, the HD sky switch.
 using UnityEngine;
 using Zalritor;
 
@@ -12,7 +11,6 @@ namespace TankOff.UnityPlayer
         {
             managers.AddComponent<SkyMaster>().toggleKeyHD = KeyCode.H;
             Obj<DebriManager>("DebriManager").skidChunkPrefab = Prefabs.SkidChunk;
-            Obj("Water", null, new Vector3(0, -1, 0));
             var lake = Obj<BoxCollider>("Lake", null, new Vector3(250, 0, 0));   // its surface 2 m over the ground
             (lake.isTrigger, lake.size) = (true, new Vector3(80, 6, 80));
             lake.gameObject.AddComponent<Lake>().waterSurfaceTF = Obj("Surface", lake.transform, new Vector3(0, 2, 0)).transform;
