@@ -118,18 +118,6 @@ namespace TankOff.Tests
             hover.OnPointerExit(new PointerEventData(EventSystem.current));
             Assert.Equal((null, before), (Cursor.texture, label.color));
 
-            // the HD sky: off by itself when the frame rate falls under 25 after 600 frames, H toggles it
-            SkyMaster sky = Object.FindObjectOfType<SkyMaster>();
-            bool Hd() => (bool)typeof(SkyMaster).GetProperty("isEnabledHD", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(sky);
-            Frames.RunUntil(() => Game.s.cFrame > 600, "600 frames");
-            Assert.True(Hd());
-            for (int i = 0; i < 60 && Hd(); i++) Engine.Frame(0.1f);
-            Assert.False(Hd());
-            InputState.SetKey(KeyCode.H, true);
-            Engine.Frame();
-            InputState.SetKey(KeyCode.H, false);
-            Assert.True(Hd());
-
             // a goal: the goals' nets flash the goal material, and take theirs back for the next round
             Material net = GameObject.Find("Goal-blue").GetComponentInChildren<MeshRenderer>().materials[0];
             Color netColor = net.color;
@@ -137,6 +125,18 @@ namespace TankOff.Tests
             Frames.RunUntil(() => !net.color.Equals(netColor), "the goal");
             Assert.Equal(new Color(1, 0.9f, 0.2f), net.color);
             Frames.RunUntil(() => net.color.Equals(netColor), "the next round", 30);
+
+            // the HD sky: off by itself when the frame rate falls under 25 after 600 frames, H toggles it
+            SkyMaster sky = Object.FindObjectOfType<SkyMaster>();
+            bool Hd() => (bool)typeof(SkyMaster).GetProperty("isEnabledHD", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(sky);
+            while (Game.s.cFrame <= 600) Engine.Frame();
+            Assert.True(Hd());
+            for (int i = 0; i < 60 && Hd(); i++) Engine.Frame(0.1f);
+            Assert.False(Hd());
+            InputState.SetKey(KeyCode.H, true);
+            Engine.Frame();
+            InputState.SetKey(KeyCode.H, false);
+            Assert.True(Hd());
         }
 
         [Fact]
@@ -167,6 +167,56 @@ namespace TankOff.Tests
             Vector3 back = new Vector3(-100, 0, -449).normalized * 130;
             Assert.True((tank.rb.linearVelocity - back).magnitude < 1, tank.rb.linearVelocity.ToString());
             Assert.True(Vector3.Angle(tank.tf.forward, back) < 1);
+        }
+
+        [Fact]
+        public void M21_SkidTrailsDustWakesAndDebris()
+        {
+            using var run = new GameRun();
+            run.GuestToGarage();
+            run.ToBattle("red");
+            var tank = (mgCar)Game.s.client.curEntity;
+            WheelCollider[] wheels = tank.GetComponentsInChildren<WheelCollider>();
+            ParticleSystem.EmissionModule dust = wheels[0].GetComponentInChildren<ParticleSystem>().emission;
+
+            // sliding sideways over the dirt: skid trails under the wheels, the skid sound, dust
+            Frames.RunUntil(() => wheels.All(w => w.isGrounded), "the tank on its wheels");
+            Frames.RunUntil(() =>
+            {
+                tank.rb.linearVelocity = tank.tf.right * 20 + Vector3.up * tank.rb.linearVelocity.y;
+                return wheels.Any(w => w.transform.Find("SkidTrail(Clone)")) && dust.rateOverTimeMultiplier > 0.1f
+                    && wheels.Any(w => w.GetComponent<AudioSource>().isPlaying);   // one skid sound in the match at a time
+            }, "the skid");
+
+            // the slide ends: the trails stay on the ground, the sound stops, the dust settles
+            tank.rb.linearVelocity = Vector3.zero;
+            Frames.RunUntil(() => !wheels.Any(w => w.transform.Find("SkidTrail(Clone)")), "the slide's end");
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "SkidTrail(Clone)" && t.parent == null);
+            Assert.DoesNotContain(wheels, w => w.GetComponent<AudioSource>().isPlaying);
+            Frames.RunUntil(() => dust.rateOverTimeMultiplier < 0.001f, "the dust settling");
+
+            // another player's tank crossing the sea in view off the island's shore: its wake, each segment gone after 3 s
+            tank.rb.position = tank.tf.position = new Vector3(960, 1, 0);
+            tank.tf.rotation = Quaternion.Euler(0, 90, 0);
+            var bob = SecondPlayer.Join(run.Colyseus.Port, "Bob", "blue", new Vector3(1040, -9.5f, -20));
+            float start = Time.time;
+            Frames.RunUntil(() =>
+            {
+                bob.Stream(new Vector3(1040, -9.5f, -20 + 10 * (Time.time - start)), new Vector3(0, 0, 10));
+                return Object.FindObjectsOfType<Transform>().Count(t => t.name == "WakeSeg(Clone)") >= 3;
+            }, "Bob's wake");
+            bob.Leave();
+            GameRun.Play(3.5);
+            Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.name == "WakeSeg(Clone)");
+
+            // debris: a chunk from the pool thrown where it is asked, pulled down at 9 g
+            Assert.Equal(64, GameObject.Find("SkidChunks").transform.childCount);
+            DebriManager.s.spawnDebri(new Vector3(0, 50, 0), 1, Vector3.up);
+            Transform chunk = GameObject.Find("SkidChunks").transform.GetChild(0);
+            Assert.Equal(new Vector3(0, 50, 0), chunk.position);
+            Assert.InRange(chunk.localScale.x, 0.2f * GameData.s.settings.worldScaleCoef, 0.4f * GameData.s.settings.worldScaleCoef);
+            GameRun.Play(0.5);
+            Assert.InRange(chunk.position.y, 0, 50 - 0.5f * 9 * 9.81f * 0.25f * 0.8f);
         }
     }
 }

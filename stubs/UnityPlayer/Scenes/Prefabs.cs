@@ -68,6 +68,10 @@ namespace TankOff.UnityPlayer
             tank.isTank = true;
             tank.jumpForce = 0.1f;   // a hop of a few metres (the inspector's value; 1 throws the tank 300 m up)
             Wheels(Player);
+            Skids(Player);
+            tank.wakeSeg = Engine.CreatePrefab("WakeSeg");   // the wake a tank leaves on the water
+            tank.wakeSeg.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "Foam" };
+            tank.wakeSeg.AddComponent<WakeSeg>();
 
             // The gun: mgGun, its GunTurret and launcher beside the turret's meshes (Turret/Shaft/GunTip), which the
             // turret turns toward the aim and recoils; the shells leave from the gun tip.
@@ -178,6 +182,23 @@ namespace TankOff.UnityPlayer
             soldier.offWhileDrivingComps = new MonoBehaviour[] { gun };   // the car's gun fires while it drives
             Engine.RegisterResource(Soldier.name, Soldier);
             Engine.RegisterResource("Cars/Soldier", Soldier);
+        }
+
+        /// <summary>Each wheel's skid effects: on a slide, tyre smoke, the skid sound and a skid trail left on the ground
+        /// (Skidmarks, WheelEffects); dust off the dirt (Skidsmoke reading the wheel's SuperWheel).</summary>
+        private static void Skids(GameObject vehicle)
+        {
+            Scenes.Obj<ParticleSystem>("TyreSmoke", vehicle.transform);
+            GameObject dust = Engine.CreatePrefab("Dust"), trail = Engine.CreatePrefab("SkidTrail");
+            dust.AddComponent<ParticleSystem>();
+            foreach (WheelCollider wheel in vehicle.GetComponentsInChildren<WheelCollider>(true))
+            {
+                wheel.gameObject.AddComponent<AudioSource>();
+                wheel.gameObject.AddComponent<WheelEffects>().skidTrailPrefab = trail.transform;
+                typeof(Skidmarks).GetField("m_SlipLimit", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(wheel.gameObject.AddComponent<Skidmarks>(), 0.3f);
+                wheel.gameObject.AddComponent<SuperWheel>();
+                wheel.gameObject.AddComponent<Skidsmoke>().smokePrefab = dust;
+            }
         }
 
         /// <summary>Four wheel colliders driven by an OffroadCarController: they hold the vehicle up on their springs

@@ -1301,7 +1301,7 @@ namespace Zalritor
                         return;
                     }
                 }
-                else { optimized = false; }
+                optimized = false;
             }
         }
 

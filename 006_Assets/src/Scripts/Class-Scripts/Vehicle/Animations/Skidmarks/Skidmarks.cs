@@ -89,7 +89,7 @@ namespace Zalritor {
 
             // mark the wheel as finished with skidding
 
-            if (PlayingAudio) {
+            if (PlayingAudio && wheelFX.PlayingAudio) {
                 wheelFX.StopAudio();
                 PlayingAudio = false;
             }

@@ -18,6 +18,9 @@ namespace Zalritor
         private WheelCollider wheelCol;
         private Transform skidTrail;
 
+        /// <summary>This wheel's skid sound is on (Skidmarks stops it on the wheel that started it).</summary>
+        public bool PlayingAudio { get; private set; }
+
         private void Awake()
         {
             audioSource = GetComponent<AudioSource>();
@@ -44,11 +47,13 @@ namespace Zalritor
         public void PlayAudio()
         {
             audioSource.Play();
+            PlayingAudio = true;
         }
 
         public void StopAudio()
         {
             audioSource.Stop();
+            PlayingAudio = false;
         }
 
         public void EndSkidTrail()
