@@ -52,15 +52,15 @@ namespace TankOff.Tests
             Assert.Equal(new Vector2(route.x, route.z).magnitude, (float)start["routeRedToBlueFlag"], 0);
 
             JObject state = null;
+            bool EnemyHit() => File.ReadAllText(log).Substring((int)logged).Split('\n').Where(l => l.Contains("\"type\":\"hit\"")).Select(JObject.Parse)
+                .Any(h => ((string)h["attacker"]).StartsWith(((string)h["victim"]).StartsWith("red") ? "blue-" : "red-"));   // the shooter named
             Frames.RunUntil(() => (int)(state = Cheat("getAgentMatchState"))["assignmentsApplied"] >= 6 && (int)state["shotsFired"] > 0
-                && state["roster"].Any(t => (float)t["damageTaken"] > 0), "assignments, shots and a hit", 60);
+                && state["roster"].Any(t => (float)t["damageTaken"] > 0) && File.Exists(log) && EnemyHit(), "assignments, shots and an enemy's hit", 60);
             Assert.True((bool)state["bridgeHandshake"]);
             Assert.True((int)state["redBeliefs"] > 0 && (int)state["blueBeliefs"] > 0);   // perception posted sightings
             Assert.All(state["roster"], t => Assert.True((bool)t["fromBroker"], (string)t["id"]));
             Assert.True(state["roster"].Select(t => (string)t["intent"]).Distinct().Count() > 1);   // the broker's roles, not one default
             Assert.All(state["roster"], t => Assert.True((float)t["dist"] > 5, (string)t["id"] + " drove"));
-            var hits = File.ReadAllText(log).Substring((int)logged).Split('\n').Where(l => l.Contains("\"type\":\"hit\"")).Select(JObject.Parse);
-            Assert.Contains(hits, h => ((string)h["attacker"]).StartsWith(((string)h["victim"]).StartsWith("red") ? "blue-" : "red-"));   // the shooter named
 
             JObject stop = Cheat("stopAgentMatch");
             Assert.False((bool)stop["running"]);

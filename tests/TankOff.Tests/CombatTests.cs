@@ -192,14 +192,6 @@ namespace TankOff.Tests
             Assert.True(Game.netOff && !target.curEntity.isAlive && Game.s.teamRedKills == 1 && client.xpEarned > 0);
         }
 
-        private static void Press(KeyCode key)
-        {
-            InputState.SetKey(key, true);
-            Engine.Frame();
-            InputState.SetKey(key, false);
-            Engine.Frame();
-        }
-
         [Fact]
         public void M17_TheSoldierOnFoot_FirstAndThirdPerson_AimsWithItsFov_DrivesAJeep_DiesAsARagdoll_AndRespawns_BotSoldiersWalk()
         {
@@ -255,7 +247,7 @@ namespace TankOff.Tests
 
             // E: into the jeep beside the base, drive it (its OffroadCarController), E: out beside it
             mgCar jeep = CarManager.s.getNearestFreeCar(soldier.tf.position, 10);
-            Press(KeyCode.E);
+            Frames.Press(KeyCode.E);
             Assert.True(client.isInCar);
             Assert.Same(jeep, client.drivingCar);
             Assert.Null(cam.transform.parent);
@@ -265,7 +257,7 @@ namespace TankOff.Tests
             GameRun.Play(1.5);
             InputState.SetKey(KeyCode.W, false);
             Assert.True(Vector3.Distance(parked, jeep.tf.position) > 10, "the jeep drove: " + jeep.tf.position);
-            Press(KeyCode.E);
+            Frames.Press(KeyCode.E);
             Assert.False(client.isInCar);
             Assert.Same(soldier, client.curEntity);
             Assert.True(Vector3.Distance(jeep.tf.position, soldier.tf.position) < 6);

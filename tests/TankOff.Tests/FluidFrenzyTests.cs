@@ -36,14 +36,6 @@ namespace TankOff.Tests
             for (int i = 0; i < count; i++) Engine.Frame();
         }
 
-        private static void Tap(KeyCode key)
-        {
-            InputState.SetKey(key, true);
-            Engine.Frame();
-            InputState.SetKey(key, false);
-            Engine.Frame();
-        }
-
         private static void Hold(KeyCode key, int frames)
         {
             InputState.SetKey(key, true);
@@ -137,19 +129,19 @@ namespace TankOff.Tests
             Assert.Equal(2f, contact.position.y, 3);
             Assert.Equal(camera.transform.position.z, contact.position.z, 3);
 
-            Tap(KeyCode.F6);
+            TankOff.Tests.Frames.Press(KeyCode.F6);
             Assert.IsType<RTSCam>(Active(camera));
             Assert.Same(contact.gameObject, reflection.heightSampleTransform);
             float x = camera.transform.position.x;
             Hold(KeyCode.D, 60);
             Assert.True(camera.transform.position.x > x + 0.05f);
 
-            Tap(KeyCode.F3);
+            TankOff.Tests.Frames.Press(KeyCode.F3);
             Assert.IsType<ThirdPersonCam>(Active(camera));
             Assert.Same(boat.gameObject, reflection.heightSampleTransform);
             Assert.True(Vector3.Distance(boat.transform.position - boat.transform.forward * 5f, camera.transform.position) < 0.01f);
 
-            Tap(KeyCode.RightBracket);
+            TankOff.Tests.Frames.Press(KeyCode.RightBracket);
             Assert.IsType<SmoothThirdPersonCam>(Active(camera));
             Assert.Equal(3, CameraManager.Instance.currentCameraId);
             Frames(120);
@@ -157,9 +149,9 @@ namespace TankOff.Tests
             Assert.True(Mathf.Abs(camera.transform.position.x - behind.x) < 0.5f && Mathf.Abs(camera.transform.position.z - behind.z) < 0.5f);
             Assert.Equal(boat.transform.position.y + 3f, camera.transform.position.y, 1);
 
-            Tap(KeyCode.LeftBracket);
+            TankOff.Tests.Frames.Press(KeyCode.LeftBracket);
             Assert.IsType<ThirdPersonCam>(Active(camera));
-            Tap(KeyCode.F2);
+            TankOff.Tests.Frames.Press(KeyCode.F2);
             Assert.IsType<OffsetCam>(Active(camera));
             Assert.Equal(boat.transform.position, camera.transform.position);
             Assert.Empty(Engine.Exceptions);
@@ -176,11 +168,11 @@ namespace TankOff.Tests
                 Setup(new Vector3(0, 5, -10));
             });
             Engine.Frame();
-            foreach (KeyCode key in new[] { KeyCode.F2, KeyCode.F3, KeyCode.F4 }) Tap(key);
+            foreach (KeyCode key in new[] { KeyCode.F2, KeyCode.F3, KeyCode.F4 }) TankOff.Tests.Frames.Press(key);
             Assert.IsType<FlyCam>(Active(camera));
             Assert.Equal(new[] { typeof(FlyCam), typeof(OrbitCamera), typeof(RTSCam) }, CameraManager.Instance.GetCameraCycle());
 
-            Tap(KeyCode.RightBracket);
+            TankOff.Tests.Frames.Press(KeyCode.RightBracket);
             OrbitCamera orbit = Assert.IsType<OrbitCamera>(Active(camera));
             InputState.SetMouseButton(0, true);
             for (int i = 1; i <= 20; i++)
@@ -193,9 +185,9 @@ namespace TankOff.Tests
             Assert.Equal(orbit.distance, camera.transform.position.magnitude, 3);
             Assert.True(camera.transform.eulerAngles.y > 10f);
 
-            Tap(KeyCode.RightBracket);
+            TankOff.Tests.Frames.Press(KeyCode.RightBracket);
             Assert.IsType<RTSCam>(Active(camera));
-            Tap(KeyCode.RightBracket);
+            TankOff.Tests.Frames.Press(KeyCode.RightBracket);
             Assert.IsType<FlyCam>(Active(camera));
             camera.transform.position = new Vector3(0, 500, 0);
             Engine.Frame();
@@ -256,7 +248,7 @@ namespace TankOff.Tests
             Engine.Frame();
             Assert.False(water.enabled);
 
-            Tap(KeyCode.Alpha3);
+            TankOff.Tests.Frames.Press(KeyCode.Alpha3);
             Assert.False(cursors["water"].gameObject.activeSelf);
             controller.SetSize(25f);
             Quaternion spin = rockSphere.rotation;
@@ -422,7 +414,7 @@ namespace TankOff.Tests
             Assert.Equal(new[] { "Water", "Terrain" }, modes.options.Select(o => o.text));
             Assert.Same(waterMode, app.inputMode);
             Assert.True(terrainMode.toolbarButton.interactable);
-            Tap(KeyCode.Alpha2);
+            TankOff.Tests.Frames.Press(KeyCode.Alpha2);
             Assert.Equal(1, modes.value);
             Assert.Same(terrainMode, app.inputMode);
             waterMode.toolbarButton.onClick.Invoke();

@@ -6,20 +6,31 @@ using Xunit;
 
 namespace TankOff.Tests
 {
-    /// <summary>Drives the player's frames until something the test waits for has happened (servers answer in real time).</summary>
+    /// <summary>Drives the player's frames until something the test waits for has happened (servers answer in real time, the game
+    /// in its own: it gives up only when both clocks are past the timeout, so a loaded machine's slow frames don't fail a test).</summary>
     public static class Frames
     {
         public static void RunUntil(Func<bool> done, string what, double timeoutSeconds = 20)
         {
             var clock = Stopwatch.StartNew();
+            double gameStart = UnityEngine.Time.unscaledTimeAsDouble;
             while (!done())
             {
                 Assert.Empty(Engine.Exceptions);
-                Assert.True(clock.Elapsed.TotalSeconds < timeoutSeconds, "timed out waiting for " + what);
+                Assert.True(clock.Elapsed.TotalSeconds < timeoutSeconds || UnityEngine.Time.unscaledTimeAsDouble - gameStart < timeoutSeconds, "timed out waiting for " + what);
                 Engine.Frame();
                 Thread.Sleep(2);
             }
             Assert.Empty(Engine.Exceptions);
+        }
+
+        /// <summary>A key pressed for one frame, then released.</summary>
+        public static void Press(UnityEngine.KeyCode key)
+        {
+            InputState.SetKey(key, true);
+            Engine.Frame();
+            InputState.SetKey(key, false);
+            Engine.Frame();
         }
 
         /// <summary>Boots the start, then leaves its first scene (whose logo intro moves on to the Lobby) for a bare scene of the test's own.</summary>

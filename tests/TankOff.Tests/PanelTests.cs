@@ -10,14 +10,6 @@ namespace TankOff.Tests
     /// <summary>M12, M13, M15: the match's chat, report, pause menu, graphics panel, controls overlay and anti-cheat, from the start.</summary>
     public class PanelTests
     {
-        private static void Press(KeyCode key)
-        {
-            InputState.SetKey(key, true);
-            Engine.Frame();
-            InputState.SetKey(key, false);
-            Engine.Frame();
-        }
-
         private static Button Child(Component parent, string name) => parent.transform.Find(name).GetComponent<Button>();
 
         [Fact]
@@ -32,10 +24,10 @@ namespace TankOff.Tests
             Player bobHere = Game.s.otherPlayers.Single(p => p.nickname == "Bob");
 
             // Return, type, Return: the line goes to the room and shows here
-            Press(KeyCode.Return);
+            Frames.Press(KeyCode.Return);
             Assert.True(Game.s.isChatFocused);
             mgChat.s.inputField.text = "hello <b>Bob</b>";
-            Press(KeyCode.Return);
+            Frames.Press(KeyCode.Return);
             string mine = "[" + phpLogin.formNickname + "] hello bBob/b";
             Frames.RunUntil(() => bob.Client.All("rpc").Any(r => (string)r["methodName"] == "ReceiveProtectedChatMessage"), "the line at Bob's");
             var sent = bob.Client.All("rpc").Single(r => (string)r["methodName"] == "ReceiveProtectedChatMessage")["args"];
@@ -46,7 +38,7 @@ namespace TankOff.Tests
             Frames.RunUntil(() => mgChat.s.messages.Contains("[Bob] hi"), "Bob's line");
 
             // Esc, Report: Bob's row; Block removes his lines, tells the chat server and drops his next ones
-            Press(KeyCode.Escape);
+            Frames.Press(KeyCode.Escape);
             PauseMenuPanel.s.btnReport.onClick.Invoke();
             ReportPanel report = PauseMenuPanel.s.GetComponent<ReportPanel>();
             Button row = report.btnsContainer.GetComponentsInChildren<Button>().Single(b => b.name.StartsWith("ReportPlayerBtn"));
@@ -69,7 +61,7 @@ namespace TankOff.Tests
             Assert.True(bobHere.reported);
 
             // A moderator's analyze: Bob's game sends its dump back, which is logged on the PHP server
-            Press(KeyCode.Escape);
+            Frames.Press(KeyCode.Escape);
             PauseMenuPanel.s.btnReport.onClick.Invoke();
             row = report.btnsContainer.GetComponentsInChildren<Button>().Single(b => b.name.StartsWith("ReportPlayerBtn"));
             Assert.Equal("Bob  [REPORTED]", row.GetComponentInChildren<Text>().text);
@@ -97,13 +89,13 @@ namespace TankOff.Tests
             run.ToBattle("red");
             GameObject overlay = CanvasGame.s.GetComponentInChildren<InstructionsPanel>(true).gameObject;
             Assert.True(overlay.activeSelf);   // first match on this install
-            Press(KeyCode.W);
+            Frames.Press(KeyCode.W);
             Frames.RunUntil(() => !overlay.activeSelf, "the overlay shrinking away");
             Assert.False(Zalritor.Core.Keys.OnboardingState.ShouldShowControlsOverlay);
 
             // Esc: the menu, the client's XP; Continue closes it
             PauseMenuPanel menu = PauseMenuPanel.s;
-            Press(KeyCode.Escape);
+            Frames.Press(KeyCode.Escape);
             Assert.True(menu.isVisible && Game.s.pauseMenuVisible && menu.btnsPanel.activeSelf);
             Assert.Equal("Level: " + Game.calcLevel(Game.s.client.curXP), menu.tLevel.text);
             menu.btnContinue.onClick.Invoke();
@@ -111,7 +103,7 @@ namespace TankOff.Tests
 
             // Graphics: VSync off, 88 fps, steering inverted — kept in PlayerPrefs
             Frames.RunUntil(() => GraphicsPanel.s.toggleBtns.Count == 7 && QualitySettings.vSyncCount == 1, "the graphics panel set up");
-            Press(KeyCode.Escape);
+            Frames.Press(KeyCode.Escape);
             menu.btnGraphics.onClick.Invoke();
             Assert.True(GraphicsPanel.s.panel.activeSelf && !menu.btnsPanel.activeSelf);
             Button vsync = GraphicsPanel.s.toggleBtnsContainer.Find("VSync").GetComponent<Button>();
@@ -128,12 +120,12 @@ namespace TankOff.Tests
             GameRun.Play(2);
             menu.btnRestart.onClick.Invoke();
             Assert.Equal(GameData.s.settings.totalTimePerRound, Game.s.curTimeLeft, 1);
-            Press(KeyCode.Escape);
+            Frames.Press(KeyCode.Escape);
             menu.btnSelfDestruct.onClick.Invoke();
             Assert.False(Game.s.client.curEntity.isAlive);
 
             // Quit Match, the next match: the settings are back, the overlay stays away
-            Press(KeyCode.Escape);
+            Frames.Press(KeyCode.Escape);
             menu.btnLobby.onClick.Invoke();
             run.Reach("Lobby", "tankoff-lobby");
             run.Lobby();

@@ -63,6 +63,7 @@ namespace UnityEngine
             if (m_ActiveSelf == value) return;
             bool wasActive = activeInHierarchy;
             m_ActiveSelf = value;
+            Engine.s_Structure++;
             bool isActive = activeInHierarchy;
             if (wasActive != isActive) Engine.OnHierarchyActiveChanged(this, isActive);
         }

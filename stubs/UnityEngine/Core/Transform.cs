@@ -15,7 +15,19 @@ namespace UnityEngine
         private Quaternion m_LocalRotation = Quaternion.identity;
         private Vector3 m_LocalScale = Vector3.one;
 
-        public bool hasChanged { get; set; }
+        private bool m_HasChanged;
+        public bool hasChanged { get => m_HasChanged; set { m_HasChanged = value; m_ChangedAt = ++s_Changes; } }
+
+        /// <summary>A count of all transform changes, and its value at this transform's last change (moved, turned, scaled, re-parented):
+        /// what was measured in world space since <see cref="LastChange"/> last answered the same still holds.</summary>
+        private static long s_Changes;
+        private long m_ChangedAt;
+        internal long LastChange()
+        {
+            long at = 0;
+            for (Transform t = this; t != null; t = t.m_Parent) at = System.Math.Max(at, t.m_ChangedAt);
+            return at;
+        }
 
         public Vector3 localPosition
         {
@@ -122,6 +134,8 @@ namespace UnityEngine
             m_Parent?.m_Children.Remove(this);
             m_Parent = newParent;
             m_Parent?.m_Children.Add(this);
+            hasChanged = true;
+            Engine.s_Structure++;
             Engine.OnParentChanged(this);
             if (worldPositionStays)
             {
@@ -138,6 +152,8 @@ namespace UnityEngine
         {
             m_Parent?.m_Children.Remove(this);
             m_Parent = null;
+            hasChanged = true;
+            Engine.s_Structure++;
         }
 
         public int GetSiblingIndex() => m_Parent == null ? Engine.RootIndex(this) : m_Parent.m_Children.IndexOf(this);

@@ -22,15 +22,16 @@ namespace UnityEngine.StandIn
 
         private static void RaiseContacts()
         {
-            List<Collider> colliders = FindObjects(typeof(Collider), false).Cast<Collider>().Where(c => c.IsLive).ToList();
+            List<Collider> colliders = Physics.Colliders(~0, QueryTriggerInteraction.UseGlobal).ToList();
             var bounds = colliders.Select(c => c.bounds).ToList();
+            var bodies = colliders.Select(c => c.attachedRigidbody).ToList();
             var now = new Dictionary<(Collider, Collider), bool>();
             for (int i = 0; i < colliders.Count; i++)
                 for (int j = i + 1; j < colliders.Count; j++)
                 {
                     Collider a = colliders[i], b = colliders[j];
-                    Rigidbody ra = a.attachedRigidbody, rb = b.attachedRigidbody;
-                    if (ra == rb || Physics.s_Ignored.Contains((a, b)) || !bounds[i].Intersects(bounds[j])) continue;
+                    Rigidbody ra = bodies[i], rb = bodies[j];
+                    if (!bounds[i].Intersects(bounds[j]) || ra == rb || Physics.s_Ignored.Contains((a, b))) continue;
                     bool trigger = a.isTrigger || b.isTrigger;
                     bool dynamic = ra != null && !ra.isKinematic || rb != null && !rb.isKinematic;
                     if (trigger || dynamic) now[a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a)] = trigger;

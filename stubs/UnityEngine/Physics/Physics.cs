@@ -62,9 +62,21 @@ namespace UnityEngine
 
         private const int AllLayers = ~0;
 
+        private static long s_LiveAt = -1;
+        private static Collider[] s_Live;
+
+        /// <summary>The live colliders (measured again only after <see cref="Engine.s_Structure"/> has changed) on the mask's layers.</summary>
         internal static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction query)
-            => Engine.FindObjects(typeof(Collider), false).Cast<Collider>()
-                .Where(c => c.IsLive && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && query == QueryTriggerInteraction.Ignore));
+        {
+            if (s_LiveAt != Engine.s_Structure)
+            {
+                Collider.s_All.RemoveAll(c => c.m_Destroyed);
+                s_Live = Collider.s_All.Where(c => c.IsLive).ToArray();
+                s_LiveAt = Engine.s_Structure;
+            }
+            return s_Live
+                .Where(c => (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && query == QueryTriggerInteraction.Ignore));
+        }
 
         /// <summary>A ray (radius 0) or a sphere swept along it against each collider's bounds grown by the radius. Like Unity,
         /// a collider the ray starts in (or the sphere starts overlapping) is not hit.</summary>

@@ -26,7 +26,8 @@ namespace UnityEngine
         public float angularDamping { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
+        private bool m_DetectCollisions = true;
+        public bool detectCollisions { get => m_DetectCollisions; set { m_DetectCollisions = value; Engine.s_Structure++; } }
         public RigidbodyConstraints constraints { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
 

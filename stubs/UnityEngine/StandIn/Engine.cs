@@ -261,6 +261,10 @@ namespace UnityEngine.StandIn
 
         internal static int RootIndex(Transform t) => RootObjects().Where(g => g.m_Scene == t.gameObject.m_Scene).ToList().IndexOf(t.gameObject);
 
+        /// <summary>Counts the changes that can make a collider come or go for the physics queries (components added or
+        /// destroyed, objects switched on or off or re-parented, colliders and bodies switched).</summary>
+        internal static long s_Structure;
+
         internal static IEnumerable<Object> FindObjects(Type type, bool includeInactive)
         {
             foreach (GameObject root in RootObjects())
@@ -285,6 +289,7 @@ namespace UnityEngine.StandIn
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_GameObject = go;
             go.m_Components.Add(c);
+            s_Structure++;
             if (asScript) Serializer.FillDefaults(c);
             if (c is MonoBehaviour mb)
             {
@@ -460,6 +465,7 @@ namespace UnityEngine.StandIn
                 s_Behaviours.Remove(mb);
             }
             c.m_Destroyed = true;
+            s_Structure++;
         }
 
         static partial void SimulatePhysics(float fixedDeltaTime);
