@@ -33,12 +33,9 @@ namespace UnityEngine
             if (at == m_BoundsAt && local.Equals(m_BoundsLocal)) return m_BoundsWorld;   // nothing moved since it was measured
             Bounds b = default;
             bool first = true;
-            Transform t = transform;
-            Vector3 position = t.position, scale = t.lossyScale;
-            Quaternion rotation = t.rotation;
             foreach (Vector3 corner in Corners(local))
             {
-                Vector3 p = position + rotation * Vector3.Scale(scale, corner);   // TransformPoint, the transform read once
+                Vector3 p = transform.TransformPoint(corner);
                 if (first) { b = new Bounds(p, Vector3.zero); first = false; }
                 else b.Encapsulate(p);
             }
