@@ -62,7 +62,7 @@ namespace TankOff.Tests
             // capture at the own base: score, XP, room and player properties; the flag goes home
             Hold(me.curEntity, Base.red.tf.position, () => Game.s.teamRedFlags == 1, "the capture");
             Frames.RunUntil(() => Room["redFlags"] is int n && n == 1, "the room's score");
-            Assert.Equal("1", PhotonNetwork.player.CustomProperties["flagsWon"]);
+            Frames.RunUntil(() => (string)PhotonNetwork.player.CustomProperties["flagsWon"] == "1", "the player's flagsWon property");
             Assert.True(me.xpEarned > 0);
             Frames.RunUntil(() => (string)PhotonNetwork.player.CustomProperties["xpEarned"] == me.xpEarned.ToString(), "the player's XP property");
             Assert.True(blue.attachedToBase);
@@ -164,7 +164,7 @@ namespace TankOff.Tests
             Assert.Equal(0, Game.s.teamBlueGoals);
             Assert.True(ball.inGoalMode);
             Assert.True(Vector3.Distance(spot, ball.tf.position) < 1);   // back on the spot
-            Assert.Equal("1", PhotonNetwork.player.CustomProperties["goalsWon"]);
+            Frames.RunUntil(() => (string)PhotonNetwork.player.CustomProperties["goalsWon"] == "1", "the player's goalsWon property");
             Frames.RunUntil(() => Room["redGoals"] is int n && n == 1, "the room's score");
 
             // after scoreTimeDur: the ball back on the spot, the car on its kick-off spot and frozen for a 3 s countdown
@@ -230,7 +230,8 @@ namespace TankOff.Tests
             Frames.RunUntil(() => bot.rankWon == 1, "the bot's finish");
             Lap(me.drivingCar);
             Frames.RunUntil(() => me.rankWon == 2, "the client's finish");
-            Assert.Equal("2", PhotonNetwork.player.CustomProperties["rankWon"]);
+            // the room's echo of the props sent a moment before (rankWon still 999) can land after the local set
+            Frames.RunUntil(() => (string)PhotonNetwork.player.CustomProperties["rankWon"] == "2", "the client's rank in its props");
             Assert.True(me.rankWonElapsedTime > bot.rankWonElapsedTime);
             Frames.RunUntil(() => light == null, "the stoplight gone when its count is done");
 
