@@ -45,6 +45,7 @@ namespace TankOff.Tests
 
             // the runner takes the red flag and heads home with it (nobody shoots it on the way: the QA switch)
             GameEditor.s.ToggleBotShooting();
+            runner.curEntity.botBrain.enableGroundSeparation = false;   // a bot near the flag pushes its aim off it, and it can circle the flag for long
             Place(runner.curEntity, redFlag.tf.position, 25);
             Frames.RunUntil(() => runner.curEntity.flagAttached == redFlag, "the runner taking the red flag");
             GameRun.Play(0.2);

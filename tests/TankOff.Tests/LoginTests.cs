@@ -211,9 +211,9 @@ namespace TankOff.Tests
             run.Lobby();
 
             run.Page.Command("tankoff-lobby", "logout");
-            Frames.RunUntil(() => Lobby(run, "phase") == "login", "the login form");
+            // the page can hear of the phase before the frame in which the login panel shows itself
+            Frames.RunUntil(() => Lobby(run, "phase") == "login" && LoginPanel.s.gameObject.activeSelf, "the login form");
             Assert.False((bool)run.Page["tankoff-lobby", "auth.logged"]);
-            Assert.True(LoginPanel.s.gameObject.activeSelf);
             Assert.Equal("alice", LoginPanel.s.inputLogin.text);
             Assert.Equal("", Game.login);
         }
