@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using UnityEngine.StandIn;
@@ -37,8 +36,7 @@ namespace TankOff.Tests
         /// <summary>Boots the start, then leaves its first scene (whose logo intro moves on to the Lobby) for a bare scene of the test's own.</summary>
         public static void BootBare(string dataPath)
         {
-            LaunchStatics.Restore();   // a new player process: no statics left by an earlier test
-            PhotonNetwork.SendMonoMessageTargets = new HashSet<UnityEngine.GameObject>();   // left by Restore (PhotonNetwork holds a readonly field); the way to the lobby sets it null
+            LaunchStatics.Restore();   // a new player process: no statics left by an earlier test (a lobby's null SendMonoMessageTargets)
             TankOff.UnityPlayer.Host.Boot(dataPath);
             Engine.RegisterScene("Test", () => { });
             Engine.LoadScene("Test");

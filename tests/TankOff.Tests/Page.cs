@@ -91,8 +91,8 @@ namespace TankOff.Tests
     }
 
     /// <summary>The game's static fields as a new player process has them, read before any test runs; <see cref="Restore"/> puts
-    /// them back (a fresh list or event in place of one the game fills). Types holding a static readonly field are left out:
-    /// the runtime may have folded those into compiled code.</summary>
+    /// them back (a fresh list or event in place of one the game fills). Static readonly fields are left out: the runtime may have
+    /// folded those into compiled code.</summary>
     public static class LaunchStatics
     {
         private static readonly List<(FieldInfo Field, object Value)> s_Values = new List<(FieldInfo, object)>();
@@ -104,8 +104,7 @@ namespace TankOff.Tests
             {
                 if (t.ContainsGenericParameters) continue;
                 FieldInfo[] fields = t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(f => !f.IsLiteral).ToArray();
-                if (fields.Any(f => f.IsInitOnly)) continue;
+                    .Where(f => !f.IsLiteral && !f.IsInitOnly).ToArray();
                 foreach (FieldInfo f in fields) s_Values.Add((f, f.GetValue(null)));   // reading runs the type's static initializer
             }
         }
