@@ -1,7 +1,7 @@
 // Stand-in for TankOff's servers: serves every stand-in server on 127.0.0.1 until Ctrl+C.
 // Options (the PHP API's version gate): --newest-version N (the newest build; default 0, every build is
 // current), --download <zip> (the newest build's zip, served by the PHP API), --inform <text> (the gate answers
-// only this message).
+// only this message); the lobby's: --moderator <login> (a chat moderator; repeatable), --news <text> (the news).
 using System;
 using System.Threading;
 
@@ -19,9 +19,11 @@ namespace TankOff.Backend
                 if (args[i] == "--newest-version" && int.TryParse(value, out int newest)) php.NewestVersion = newest;
                 else if (args[i] == "--download" && value != null) php.DownloadZip = System.IO.Path.GetFullPath(value);
                 else if (args[i] == "--inform" && value != null) php.Inform = value;
+                else if (args[i] == "--moderator" && value != null) php.Lobby.Moderators.Add(value);
+                else if (args[i] == "--news" && value != null) php.Lobby.News = value;
                 else
                 {
-                    Console.Error.WriteLine("usage: Backend [--newest-version N] [--download <zip>] [--inform <text>]");
+                    Console.Error.WriteLine("usage: Backend [--newest-version N] [--download <zip>] [--inform <text>] [--moderator <login>]... [--news <text>]");
                     return 2;
                 }
             }

@@ -1,6 +1,7 @@
 // The start: does the Unity player's part for TankOff — boots the engine stand-in with the game
 // assembly, runs the [RuntimeInitializeOnLoadMethod] bootstraps in Unity's order, loads the first
-// scene and runs the frame loop at 60 frames per second until Application.Quit (or --seconds N).
+// scene and runs the frame loop at 60 frames per second until Application.Quit (or --seconds N), taking the
+// window's input as typed lines on standard input (UnityEngine.StandIn.TypedInput).
 using System;
 using System.Globalization;
 using UnityEngine.StandIn;
@@ -26,6 +27,7 @@ namespace TankOff.UnityPlayer
                 }
             }
             Host.Boot(productName: productName);
+            TypedInput.Listen();
             Engine.Run(seconds);
             return 0;
         }

@@ -28,7 +28,15 @@ namespace UnityEngine.StandIn
 
     public static partial class Engine
     {
-        static partial void BeginFrameInput() => Input.BeginFrame();
-        static partial void ResetInput() => Input.Clear();
+        static partial void BeginFrameInput()
+        {
+            TypedInput.Apply();
+            Input.BeginFrame();
+        }
+        static partial void ResetInput()
+        {
+            Input.Clear();
+            TypedInput.Clear();
+        }
     }
 }

@@ -63,7 +63,9 @@ namespace TankOff.UnityPlayer
             chat.scrollRect = Obj<ScrollRect>("Scroll", chat.transform);
             chat.scrollRect.verticalScrollbar = Obj<Scrollbar>("Scrollbar", chat.scrollRect.transform);
             Blank(chat);
-            Blank(Obj<Admin>("Admin", hud.transform));
+            Admin admin = Blank(Obj<Admin>("Admin", hud.transform));
+            Nest(admin.consolePanel, admin.consoleText);
+            admin.consolePanel.SetActive(false);   // "/console" shows it
             Blank(Obj<ResultsScreen>("ResultsScreen", hud.transform)).gameObject.SetActive(false);
             Blank(hud);
             GameObject pause = Obj("PauseMenu", hud.transform);   // Esc: continue, switch team, quit the match, graphics, report
@@ -79,6 +81,10 @@ namespace TankOff.UnityPlayer
                 Obj<Text>("Val", slider.transform);
             }
             ReportPanel report = pause.GetComponent<ReportPanel>();
+            PauseMenuPanel menu = pause.GetComponent<PauseMenuPanel>();   // the menu starts hidden; Esc shows its panels
+            Nest(menu.playerInfoPanel, menu.slider_XP, menu.tLevel, menu.tNeed, menu.tXP);
+            Nest(report.panel, report.selectPlayerPanel, report.confirmPanel, report.btnsContainer, report.btnCancel);
+            foreach (GameObject hidden in new[] { menu.btnsPanel, menu.playerInfoPanel, report.panel }) hidden.SetActive(false);
             (report.reportPlayerBtnPrefab, report.confirmPlayerBtnPrefab) = (Prefabs.ReportPlayerBtn, Prefabs.ConfirmPlayerBtn);
             foreach (Button b in pause.GetComponentsInChildren<Button>(true)) b.gameObject.AddComponent<ButtonHover>();
             Obj<HackOffSpeed>("SpeedHackDetector");   // the detector's event (the Anti-Cheat Toolkit, not here) calls OnSpeedHackDetected

@@ -68,6 +68,12 @@ namespace TankOff.UnityPlayer
             return go;
         }
 
+        /// <summary>Puts the parts (objects or components) of a blank canvas inside their panel.</summary>
+        public static void Nest(GameObject panel, params UnityEngine.Object[] parts)
+        {
+            foreach (UnityEngine.Object part in parts) (part is GameObject go ? go.transform : ((Component)part).transform).SetParent(panel.transform, false);
+        }
+
         /// <summary>Ground: a flat box collider on the "Ground" layer, its top at y = 0.</summary>
         public static GameObject Ground(float size)
         {
