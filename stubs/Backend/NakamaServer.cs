@@ -109,7 +109,7 @@ namespace TankOff.Backend
             string auth = request.Headers["Authorization"] ?? "";
             User user = TokenUser(auth.StartsWith("Bearer ") ? auth.Substring(7) : null, refresh: false);
             if (user == null) return Error(401, 16, "Auth token invalid");
-            if (path == "/v2/friend" && method == "GET") return (200, ListFriends(user, request.QueryString["state"]));
+            if (path == "/v2/friend" && method == "GET") return (200, ListFriends(user));
             if (path == "/v2/friend" && (method == "POST" || method == "DELETE"))
             {
                 List<User> targets = Users(request.QueryString.GetValues("ids"), request.QueryString.GetValues("usernames"));
@@ -136,7 +136,6 @@ namespace TankOff.Backend
             bool created = user == null;
             if (created)
             {
-                if (query["create"] == "false") return Error(404, 5, "User account not found.");
                 string username = string.IsNullOrWhiteSpace(query["username"]) ? account.Login : query["username"];
                 if (_users.Values.Any(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase)))
                     return Error(409, 6, "Username is already in use.");
@@ -181,10 +180,10 @@ namespace TankOff.Backend
 
         private void SetFriendState(User from, User to, int state) => _friends[(from.Id, to.Id)] = (state, Now());
 
-        private JObject ListFriends(User user, string state)
+        private JObject ListFriends(User user)
         {
             var friends = new JArray();
-            foreach (var edge in _friends.Where(e => e.Key.From == user.Id && (state == null || e.Value.State.ToString() == state)))
+            foreach (var edge in _friends.Where(e => e.Key.From == user.Id))
                 friends.Add(new JObject { ["user"] = ApiUser(_users[edge.Key.To]), ["state"] = edge.Value.State, ["update_time"] = edge.Value.UpdateTime });
             return new JObject { ["friends"] = friends };
         }

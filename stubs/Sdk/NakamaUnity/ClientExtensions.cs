@@ -10,9 +10,9 @@ namespace Nakama
 {
     public static class ClientExtensions
     {
-        public static ISocket NewSocket(this IClient client, bool useMainThread = false, ISocketAdapter defaultAdapter = null)
+        public static ISocket NewSocket(this IClient client, bool useMainThread = false)
         {
-            ISocketAdapter threadedAdapter = defaultAdapter ?? new WebSocketStdlibAdapter();
+            ISocketAdapter threadedAdapter = new WebSocketStdlibAdapter();
             return Socket.From(client, useMainThread ? new UnitySocket(threadedAdapter) : threadedAdapter);
         }
     }

@@ -14,10 +14,9 @@ namespace UnityEngine
     public static partial class QualitySettings
     {
         private static readonly string[] s_Names = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
-        private static int s_Level = 3;
 
         public static string[] names => s_Names;
-        public static void SetQualityLevel(int index) => s_Level = Mathf.Clamp(index, 0, s_Names.Length - 1);
+        public static void SetQualityLevel(int index) { }   // nothing renders, so nothing reads the level
         public static float shadowDistance { get; set; } = 150f;
         public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; }

@@ -16,7 +16,7 @@ namespace UnityEngine
         private Vector3 m_LocalScale = Vector3.one;
 
         private bool m_HasChanged;
-        public bool hasChanged { get => m_HasChanged; set { m_HasChanged = value; m_ChangedAt = ++s_Changes; } }
+        internal bool hasChanged { get => m_HasChanged; set { m_HasChanged = value; m_ChangedAt = ++s_Changes; } }
 
         /// <summary>A count of all transform changes, and its value at this transform's last change (moved, turned, scaled, re-parented):
         /// what was measured in world space since <see cref="LastChange"/> last answered the same still holds.</summary>

@@ -49,7 +49,6 @@ namespace UnityEngine
             }
         }
         public float progress { get; internal set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event System.Action<AsyncOperation> completed;
     }
 }

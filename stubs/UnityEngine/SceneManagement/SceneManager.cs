@@ -15,7 +15,6 @@ namespace UnityEngine.SceneManagement
         public string name => m_Data?.Name;
         public int buildIndex => m_Data?.BuildIndex ?? -1;
         public string path => m_Data == null || m_Data.BuildIndex < 0 ? "" : SceneUtility.PathOf(m_Data.Name);
-        public bool isLoaded => m_Data != null && m_Data.IsLoaded;
         public bool IsValid() => m_Data != null;
         public GameObject[] GetRootGameObjects()
         {

@@ -13,7 +13,6 @@ namespace UnityEngine.StandIn
     {
         public string Name;
         public int BuildIndex;
-        public bool IsLoaded;
     }
 
     public static partial class Engine
@@ -24,8 +23,8 @@ namespace UnityEngine.StandIn
         private static readonly List<(string Name, Action Build)> s_Scenes = new List<(string, Action)>();
         private static readonly List<(Object Target, double Due)> s_DestroyQueue = new List<(Object, double)>();
         private static readonly List<Exception> s_Exceptions = new List<Exception>();
-        private static readonly SceneData s_DontDestroyScene = new SceneData { Name = "DontDestroyOnLoad", BuildIndex = -1, IsLoaded = true };
-        private static SceneData s_ActiveScene = new SceneData { Name = "", BuildIndex = -1, IsLoaded = true };
+        private static readonly SceneData s_DontDestroyScene = new SceneData { Name = "DontDestroyOnLoad", BuildIndex = -1 };
+        private static SceneData s_ActiveScene = new SceneData { Name = "", BuildIndex = -1 };
         private static SceneData s_BuildingScene;
         private static (int Index, string Name)? s_PendingScene;
         private static int s_DeferDepth;
@@ -165,7 +164,7 @@ namespace UnityEngine.StandIn
             s_DeferDepth = 0;
             s_PendingScene = null;
             s_BuildingScene = null;
-            s_ActiveScene = new SceneData { Name = "", BuildIndex = -1, IsLoaded = true };
+            s_ActiveScene = new SceneData { Name = "", BuildIndex = -1 };
             Resources.s_Assets.Clear();
             Application.s_OpenedUrls.Clear();
             Application.productName = "TankOff";
@@ -221,12 +220,10 @@ namespace UnityEngine.StandIn
                 if (!go.m_IsAsset && go.transform.parent == null && go.m_Scene != s_DontDestroyScene) DestroyNow(go);
             s_DestroyQueue.RemoveAll(d => !d.Target);
             Scene previous = new Scene(s_ActiveScene);
-            s_ActiveScene.IsLoaded = false;
             var scene = new SceneData { Name = s_Scenes[index].Name, BuildIndex = index };
             s_BuildingScene = s_ActiveScene = scene;   // as in Unity, the scene's objects awake with it active
             try { Deferred(s_Scenes[index].Build); }
             finally { s_BuildingScene = null; }
-            scene.IsLoaded = true;
             SceneManager.RaiseActiveSceneChanged(previous, new Scene(scene));
             SceneManager.RaiseSceneLoaded(new Scene(scene), LoadSceneMode.Single);
         }

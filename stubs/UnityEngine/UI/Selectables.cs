@@ -47,17 +47,14 @@ namespace UnityEngine.UI
 
         private float m_Value;
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
-        public bool wholeNumbers { get; set; }
 
         public float value
         {
             get => m_Value;
             set
             {
-                float v = Mathf.Clamp(value, minValue, maxValue);
-                if (wholeNumbers) v = (float)System.Math.Round(v);
+                float v = Mathf.Clamp(value, 0f, maxValue);
                 if (m_Value == v) return;
                 m_Value = v;
                 onValueChanged.Invoke(v);
@@ -116,7 +113,6 @@ namespace UnityEngine.UI
         private int m_Value;
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public List<OptionData> options { get; set; } = new List<OptionData>();
-        public Text captionText { get; set; }
 
         public int value
         {
@@ -126,7 +122,6 @@ namespace UnityEngine.UI
                 int v = options.Count == 0 ? 0 : Mathf.Clamp(value, 0, options.Count - 1);
                 if (m_Value == v) return;
                 m_Value = v;
-                RefreshShownValue();
                 onValueChanged.Invoke(v);
             }
         }
@@ -134,7 +129,6 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(int input)
         {
             m_Value = options.Count == 0 ? 0 : Mathf.Clamp(input, 0, options.Count - 1);
-            RefreshShownValue();
         }
 
         public void ClearOptions()
@@ -143,9 +137,6 @@ namespace UnityEngine.UI
             m_Value = 0;
         }
 
-        public void RefreshShownValue()
-        {
-            if (captionText != null) captionText.text = options.Count > m_Value ? options[m_Value].text : "";
-        }
+        public void RefreshShownValue() { }   // no caption here shows the value
     }
 }

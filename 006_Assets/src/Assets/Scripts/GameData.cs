@@ -21,7 +21,6 @@ namespace Zalritor
             public string host = "http://127.0.0.1:8080";   // the PHP API: phpPath = host/phpRoot(or "g")/title/phpFolder/
             public string phpRoot = "";
             public string phpFolder = "";
-            public string colyseusEndpoint = "http://127.0.0.1:2567";   // the room server the version gate's ZALRITOR_RT answer points at
             public string pcVersion = "102";   // this build's number, compared with the newest by the version gate
             public string aesKeyHex = "54616e6b4f66662d6465762d6b65792d6e6f742d666f722d72656c6561736521";   // development key/IV of the version gate
             public string aesIvHex = "54616e6b4f66662d6465762d69762121";

@@ -267,7 +267,7 @@ namespace Zalritor
             Dictionary<int, int> roomUsage = new Dictionary<int, int>();
             foreach (var roomEntry in roomsArray)
             {
-                int? displayId = RoomIdGenerator.CoerceDisplayId(roomEntry.CustomProperties["displayId"]);
+                int? displayId = roomEntry.CustomProperties["displayId"].CoerceDisplayId();
                 if (!displayId.HasValue) continue;
                 roomUsage.TryGetValue(displayId.Value, out int displayCount);
                 roomUsage[displayId.Value] = displayCount + 1;
@@ -279,12 +279,12 @@ namespace Zalritor
             {
                 showTotalPlayers += roomEntry.PlayerCount;
                 string roomName = roomEntry.Name;
-                string roomButtonName = RoomIdGenerator.CoerceDisplayId(roomEntry.CustomProperties["displayId"]) is { } displayId
+                string roomButtonName = roomEntry.CustomProperties["displayId"].CoerceDisplayId() is { } displayId
                     ? displayId.ToString()
                     : roomName;
                 
                 // If duplicates, append (count)
-                if( RoomIdGenerator.CoerceDisplayId(roomEntry.CustomProperties["displayId"]) is {  } seqDisplayId && roomUsage[seqDisplayId] > 1 )
+                if( roomEntry.CustomProperties["displayId"].CoerceDisplayId() is {  } seqDisplayId && roomUsage[seqDisplayId] > 1 )
                 {
                     roomSequenceUsage.TryGetValue(seqDisplayId, out int displayCount);
                     displayCount++;
