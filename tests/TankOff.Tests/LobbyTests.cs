@@ -403,14 +403,18 @@ namespace TankOff.Tests
             Assert.True((bool)run.Until("ads.bannerSlot.enabled", v => true));
             Assert.Equal("EARN 5,000 XP", (string)run.Until("ads.offerReward.label", v => ((string)v).Length > 0));
             Assert.True((bool)run.At("ads.offerReward.visible"));
+            bool adFailed = false;
+            Application.LogCallback onLog = (text, stack, type) => adFailed |= text.StartsWith("RewardAd error: unfilled");
+            Application.logMessageReceived += onLog;
             run.Send("offer-reward-confirm");
-            Frames.RunUntil(() => CrazyGames.StandIn.CrazyPortal.AdPlaying, "the ad");
-            CrazyGames.StandIn.CrazyPortal.FailAd("unfilled");
+            Frames.RunUntil(() => adFailed, "the unfilled ad's error");   // no ad network here: it fails at once
+            Application.logMessageReceived -= onLog;
             GameRun.Play(2);
             Assert.Equal(0, run.Php.FindAccount("amy").Xp);   // no reward for an ad that did not play to its end
             Assert.True((bool)run.At("ads.offerReward.visible"));
+            CrazyGames.StandIn.CrazyPortal.FillNextAd();
             run.Send("open-offer-reward");
-            Frames.RunUntil(() => CrazyGames.StandIn.CrazyPortal.AdPlaying, "the ad again");
+            Frames.RunUntil(() => CrazyGames.StandIn.CrazyPortal.AdPlaying, "the ad");
             CrazyGames.StandIn.CrazyPortal.FinishAd();
             Frames.RunUntil(() => run.Php.FindAccount("amy").Xp == 5000, "the reward saved");
             Assert.False((bool)run.Until("ads.offerReward.visible", v => !(bool)v));

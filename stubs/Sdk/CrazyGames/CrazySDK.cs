@@ -1,7 +1,7 @@
 // Stand-in for the CrazyGames Unity SDK (v3, namespace CrazyGames; downloaded from CrazyGames, served by no
 // registry): the calls the game makes — the user module (auth prompt, current user, user token), rewarded ads and
-// the portal's game settings. No portal page is here: the auth prompt stays open and an ad keeps playing until
-// the portal side (CrazyGames.StandIn.CrazyPortal, driven by a test or host) answers; nothing completes on its own.
+// the portal's game settings. No portal page is here: nobody signs in and the auth prompt stays open; no ad network
+// either: an ad request fails at once as unfilled, unless a test's own call (CrazyGames.StandIn.CrazyPortal) fills it.
 using System;
 using UnityEngine;
 
@@ -42,62 +42,55 @@ namespace CrazyGames
 
     public class UserModule
     {
-        internal PortalUser SignedIn;
-        internal string Token;
-        internal Action<SdkError, PortalUser> OpenPrompt;
+        private bool _promptOpen;
 
-        /// <summary>Opens the portal's log-in / register popup; the callback gets the user, or the error
-        /// (showAuthPromptInProgress, userAlreadySignedIn, userCancelled).</summary>
+        /// <summary>Opens the portal's log-in / register popup, which nobody answers here; a second request gets the
+        /// error showAuthPromptInProgress.</summary>
         public void ShowAuthPrompt(Action<SdkError, PortalUser> callback)
         {
-            if (OpenPrompt != null)
+            if (_promptOpen)
                 callback?.Invoke(new SdkError { code = "showAuthPromptInProgress", message = "An auth prompt is already open" }, null);
-            else if (SignedIn != null)
-                callback?.Invoke(new SdkError { code = "userAlreadySignedIn", message = "The user is already logged in" }, null);
-            else
-                OpenPrompt = callback ?? ((e, u) => { });
+            _promptOpen = true;
         }
 
-        /// <summary>The user logged in on the portal, or null.</summary>
-        public void GetUser(Action<PortalUser> callback) => callback?.Invoke(SignedIn);
+        /// <summary>The user logged in on the portal: nobody.</summary>
+        public void GetUser(Action<PortalUser> callback) => callback?.Invoke(null);
 
         public void GetUserToken(Action<SdkError, string> callback)
-        {
-            if (SignedIn == null)
-                callback?.Invoke(new SdkError { code = "userNotAuthenticated", message = "The user is not logged in" }, null);
-            else
-                callback?.Invoke(null, Token);
-        }
+            => callback?.Invoke(new SdkError { code = "userNotAuthenticated", message = "The user is not logged in" }, null);
     }
 
     public class AdModule
     {
+        internal bool FillNext;
         internal Action Finished;
-        internal Action<SdkError> Failed;
         private float _volumeBeforeAd;
 
-        /// <summary>Requests a video ad: the game is muted while it plays; adFinished or adError ends it. A request
-        /// made while another ad is on screen is ignored, as the SDK does.</summary>
+        /// <summary>Requests a video ad. No ad network answers here: adError gets "unfilled" at once (the game is not
+        /// muted). An ad a test filled plays with the game muted until the test ends it: adFinished. A request made while
+        /// another ad is on screen is ignored, as the SDK does.</summary>
         public void RequestAd(CrazyAdType adType, Action adStarted, Action<SdkError> adError, Action adFinished)
         {
             if (Finished != null) return;
+            if (!FillNext)
+            {
+                adError?.Invoke(new SdkError { code = "unfilled", message = "No ad available" });
+                return;
+            }
+            FillNext = false;
             Finished = adFinished ?? (() => { });
-            Failed = adError ?? (e => { });
             _volumeBeforeAd = AudioListener.volume;
             AudioListener.volume = 0f;
             adStarted?.Invoke();
         }
 
-        internal void End(SdkError error)
+        internal void End()
         {
             Action finished = Finished;
-            Action<SdkError> failed = Failed;
             if (finished == null) return;
             Finished = null;
-            Failed = null;
             AudioListener.volume = _volumeBeforeAd;
-            if (error == null) finished();
-            else failed(error);
+            finished();
         }
     }
 
