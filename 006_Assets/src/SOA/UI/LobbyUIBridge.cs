@@ -944,7 +944,7 @@ namespace Zalritor.UI
             Application.Quit();
         }
 
-        private void OnJoinRoom(SimpleJson payload)
+        private void OnJoinRoom(SimpleJson payload, bool allowPrivate = false)
         {
             string id = payload?.GetString("id") ?? "";
             string mapName = payload?.GetString("map") ?? "";
@@ -961,7 +961,7 @@ namespace Zalritor.UI
             int maxLevel = -1;
             string resolvedMapName = "";
             bool payloadMapAdjusted;
-            if (selectedRoom == null || !IsJoinableRoom(selectedRoom, out minLevel, payload?.GetBool("direct") == true))
+            if (selectedRoom == null || !IsJoinableRoom(selectedRoom, out minLevel, allowPrivate))
             {
                 Debug.LogWarning("[LobbyUIBridge] join-room '" + id
                     + "' rejected because its authoritative room listing is missing or no longer joinable.");
@@ -1081,8 +1081,8 @@ namespace Zalritor.UI
         private void JoinRoomDirect(string roomId, string mapName)
         {
             SimpleJson pj = SimpleJson.Parse(
-                "{\"id\":" + EscapeJson(roomId) + ",\"map\":" + EscapeJson(mapName) + ",\"direct\":true}");
-            OnJoinRoom(pj);
+                "{\"id\":" + EscapeJson(roomId) + ",\"map\":" + EscapeJson(mapName) + "}");
+            OnJoinRoom(pj, true);
         }
 
         private void OnInviteFriendToRoom(SimpleJson payload)
