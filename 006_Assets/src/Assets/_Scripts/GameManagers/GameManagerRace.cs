@@ -431,7 +431,8 @@ namespace Zalritor
 
     // copies the car's race results into its CarInfo
     public override void updateCarInfo(PlayerEntity pentity)
-    { mgCar _car = (mgCar) pentity;
+    { 
+      mgCar _car = (mgCar) pentity;
       print ( "========= updateCarInfo ============" + _car.player.actorID );
       CarInfo carInfo = getCarByActorID ( _car.player.actorID ) ?? createCarInfoFor ( _car );  // a bot's first result: no CarInfo yet
       carInfo.killsWon = _car.player.killsWon; // txtKills and txtRankPointsEarned
