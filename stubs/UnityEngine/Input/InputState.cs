@@ -1,5 +1,5 @@
-// Stand-in for Unity's engine: the host's (and tests') side of input — what the player's keyboard, mouse,
-// touch screen and input devices would report. Scripts read it through UnityEngine.Input and the Input System.
+// Stand-in for Unity's engine: the host's (and tests') side of input — what the player's keyboard, mouse
+// and input devices would report. Scripts read it through UnityEngine.Input and the Input System.
 namespace UnityEngine.StandIn
 {
     public static class InputState
@@ -18,12 +18,6 @@ namespace UnityEngine.StandIn
         public static void SetMousePosition(Vector2 position) => Input.s_NextMousePosition = position;
         /// <summary>Wheel notches since the last frame (y: +1 per notch away from the user).</summary>
         public static void Scroll(Vector2 notches) => Input.s_PendingScroll += notches;
-        public static void SetTouches(params Vector2[] positions)
-        {
-            var touches = new Touch[positions.Length];
-            for (int i = 0; i < positions.Length; i++) touches[i].position = positions[i];
-            Input.s_Touches = touches;
-        }
     }
 
     public static partial class Engine
