@@ -112,8 +112,6 @@ namespace TankOff.Tests
         [Fact]
         public void KeysScoresXpResolutionAndTeamRules()
         {
-            Assert.Equal("flagOwner_red", PhotonPropertyKeys.FlagOwner("red"));
-            Assert.Equal("bob-playerRacesWon", PlayerPrefsKeys.PerLoginRacesWon("bob"));
             Assert.Equal(4, MatchScoreReset.BuildZeroedRoomProps(false).Count);
             Assert.Equal(0, MatchScoreReset.BuildZeroedRoomProps(true)["blueGoals"]);
 

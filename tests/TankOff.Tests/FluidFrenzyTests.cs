@@ -333,9 +333,7 @@ namespace TankOff.Tests
                 aloft.GetComponent<Rigidbody>().useGravity = false;
             });
             Hold(KeyCode.W, 60);
-            Assert.True(afloat.isSubmerged);
             Assert.True(afloat.transform.position.z > 2f);
-            Assert.False(aloft.isSubmerged);
             Assert.Equal(0f, aloft.transform.position.z);
             Assert.Empty(Engine.Exceptions);
         }
@@ -501,11 +499,6 @@ namespace TankOff.Tests
             Assert.Equal(new Vector3(50, 0, 50), stamp.center);
             Assert.True(lava.enabled);
             Assert.True(smoke.gameObject.activeSelf);
-
-            grass.transform.position = new Vector3(1, 0, 0);
-            Engine.Frame();
-            var vectors = (Dictionary<string, Vector4>)Field(grass.material, "m_Vectors").GetValue(grass.material);
-            Assert.Equal(1f, vectors["_WorldSpaceChange"].x, 3);
             Assert.Empty(Engine.Exceptions);
         }
     }

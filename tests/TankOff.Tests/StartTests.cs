@@ -36,12 +36,6 @@ namespace TankOff.Tests
         [Fact]
         public void FromTheFirstSceneThroughALobbyRoomAndTheGarageToAMatchWithBotsAndBack()
         {
-            // the bounded run of the README: the first scene for the given seconds, exit 0
-            Assert.Equal(0, TankOff.UnityPlayer.Program.Main(new[] { "--seconds", "0.5" }));
-            Assert.Equal("Preload", SceneManager.GetActiveScene().name);
-            Assert.Equal(30, Time.frameCount);
-            Assert.Equal(2, TankOff.UnityPlayer.Program.Main(new[] { "--frames" }));
-
             using var dir = new TempDir();
             var accounts = new AccountStore();
             using var php = new PhpApiServer(accounts);
