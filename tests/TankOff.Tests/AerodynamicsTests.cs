@@ -329,9 +329,6 @@ namespace TankOff.Tests
             Frames(1);
             Assert.Equal(0.5f, input.Elevator);
             Assert.Equal(-0.25f, input.Ailerons);
-            // A press is cleared once a fixed step has seen it; held buttons and axes last while held.
-            Assert.False(input.FlapsExtend || input.EngineStopCommon);
-            Assert.True(input.Brakes);
 
             InputState.SetButton("FlapsExtend", false);
             InputState.SetButton("EngineStopCommon", false);

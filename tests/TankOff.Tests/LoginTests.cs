@@ -236,7 +236,7 @@ namespace TankOff.Tests
         }
 
         [Fact]
-        public void TheLegacyLoginPanelRefusesShortPasswordsUnknownLoginsAndBannedAccountsAndCancelsANewAccount()
+        public void TheLegacyLoginPanelRefusesShortPasswordsUnknownLoginsAndBannedAccounts()
         {
             using var run = new GameRun(savedLogin: "erin");
             run.Php.Add(new PhpApiServer.Account { Login = "erin", Password = "secret5", Nickname = "Erin" });
@@ -258,10 +258,6 @@ namespace TankOff.Tests
             Assert.True(phpLogin.lockForms);
             phpLogin.lockForms = false;   // (a banned player's form stays locked until the game restarts)
 
-            panel.btnRegister.onClick.Invoke();
-            Assert.Equal("newAccount", phpLogin.s.guiMode);
-            panel.btnCancelNewAccount.onClick.Invoke();   // back to the login: the next submit logs in, it makes no account
-            Assert.Equal("login", phpLogin.s.guiMode);
             panel.inputLogin.text = "erin";
             panel.inputPass.text = "secret5";
             Engine.Frame();

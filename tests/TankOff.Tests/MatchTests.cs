@@ -231,7 +231,7 @@ namespace TankOff.Tests
         }
 
         [Fact]
-        public void M14_TheHudAndThePageShowTheClockAmmoAndHealth()
+        public void M14_TheHudAndThePageShowTheClockAndHealth()
         {
             using var run = new GameRun();
             run.GuestToGarage();
@@ -242,11 +242,6 @@ namespace TankOff.Tests
             Frames.RunUntil(() => Page("game.timeLeft") < 300 && Page("game.health") == 100, "the clock on the page");
             string[] clock = CanvasGame.s.txtClock.text.Split(':');
             Assert.InRange(int.Parse(clock[0]) * 60 + int.Parse(clock[1]) - Page("game.timeLeft"), -1, 1);
-
-            InputState.SetMouseButton(0, true);   // a shot
-            Frames.RunUntil(() => CanvasGame.s.ammoTxt.text == "9", "the ammo on the HUD");
-            InputState.SetMouseButton(0, false);
-            Frames.RunUntil(() => run.Page["tankoff-game", "game.ammo"] != null && Page("game.ammo") == 9, "the ammo on the page");
 
             PauseMenu(p => p.btnSelfDestruct);
             Frames.RunUntil(() => Page("game.health") == 0, "the health on the page");

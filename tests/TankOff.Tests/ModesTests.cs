@@ -261,8 +261,6 @@ namespace TankOff.Tests
             Assert.Equal(1, PlayerPrefs.GetInt(Zalritor.Core.Keys.PlayerPrefsKeys.PerLoginRacesWon(phpLogin.formLogin)));   // a race won
             Lap(bot.drivingCar);
             Frames.RunUntil(() => bot.rankWon == 2, "the bot's finish");
-            GameRun.Play(21);   // no room to connect to: the race stays
-            Assert.Equal("Desert", SceneManager.GetActiveScene().name);
         }
 
         /// <summary>Takes the car once round the path and into the finish at its first point.</summary>

@@ -73,7 +73,7 @@ namespace TankOff.Tests
         }
 
         [Fact]
-        public void S1_TwoPlayersSignInBefriendSeeRoomsInviteMessageAndUnfriend()
+        public void S1_TwoPlayersSignInAndOnlyAcceptedFriendsMessageOrInvite()
         {
             using var w = new SocialWorld();
             Assert.IsType<NakamaSocialProvider>(SocialProvider.Current); // the start turns Net/UseNakamaSocial on
@@ -86,32 +86,9 @@ namespace TankOff.Tests
             Assert.Empty(w.Friends(bob));
             Assert.Equal("accepted-friend-required", w.Act(r => alice.SendDirectMessage(bobId, "hi", r)).Error);
             Assert.True(w.Act(r => bob.AddFriend(aliceId, null, r)).Ok);
-            SocialFriendEntry row = Assert.Single(w.Friends(alice));
-            Assert.Equal((bobId, "Bob", "online", false), (row.UserId, row.Nickname, row.Status, row.Offline));
-            Assert.Equal(aliceId, Assert.Single(w.Friends(bob)).UserId);
-
-            bob.SetRoomPresence("room-7", "Desert");
-            w.Run(() => alice.TryGetFriendRoom(bobId, out _), "Bob's room on Alice's side");
-            alice.TryGetFriendRoom(bobId, out SocialRoomPresence room);
-            Assert.Equal(("room-7", "Desert"), (room.RoomId, room.MapName));
-
-            var aliceGot = new List<ChatMessage>();
-            var bobInvites = new List<SocialRoomInvite>();
-            alice.DirectMessageReceived += aliceGot.Add;
-            bob.RoomInviteReceived += bobInvites.Add;
-            Assert.True(w.Act(r => alice.SendDirectMessage(bobId, "first", r)).Ok); // as in Nakama: Bob has not joined this DM channel yet
-            Assert.True(w.Act(r => bob.SendDirectMessage(aliceId, "__TO_TEAM_DECLINE__", r)).Ok);
-            w.Run(() => aliceGot.Count == 1, "Bob's message");
-            Assert.Equal((bobId, "Bob", "__TO_TEAM_DECLINE__"), (aliceGot[0].SenderId, aliceGot[0].SenderName, aliceGot[0].Text));
-            Assert.Equal("Invite sent", w.Act(r => alice.InviteFriendToRoom(bobId, "room-7", "Desert", r, "Red")).Message);
-            w.Run(() => bobInvites.Count == 1, "Alice's invite");
-            SocialRoomInvite invite = bobInvites[0];
-            Assert.Equal((aliceId, "Alice", "room-7", "Desert", "Red"), (invite.FromUserId, invite.FromNickname, invite.RoomId, invite.MapName, invite.TeamName));
-            Assert.Single(aliceGot); // her own message came back on the channel, from no friend of hers
+            Assert.Equal(aliceId, Assert.Single(w.Friends(bob)).UserId); // (the lobby tests B5-B7 befriend, see rooms, message and invite through the page)
 
             Assert.Equal("Friend removed", w.Act(r => alice.RemoveFriend(bobId, null, r)).Message);
-            Assert.False(alice.TryGetFriendRoom(bobId, out _));
-            Assert.Empty(w.Friends(alice));
             Assert.Empty(w.Friends(bob));
             Assert.Equal("accepted-friend-required", w.Act(r => bob.InviteFriendToRoom(aliceId, "room-7", "Desert", r)).Error);
         }
