@@ -73,7 +73,6 @@ namespace TankOff.Tests
             Assert.Equal("Battle", (string)Cheat("getResultsState")["gameState"]);
             Assert.Equal(6, (int)Cheat("getSceneTankCount")["instanceCount"]);
             Assert.Equal(5, (int)Cheat("getBotState")["botCount"]);
-            Assert.True((int)Cheat("getShellProbe")["count"] >= 0);
 
             // the client
             Cheat("hurtClient");
@@ -84,14 +83,23 @@ namespace TankOff.Tests
             Assert.True(client.curEntity.rb.isKinematic);
             Cheat("toggleClientKinematic");
             Assert.False(client.curEntity.rb.isKinematic);
-            Cheat("maxUpgrades");
+            using (var log = new Log())   // the client's upgrades came with its spawn: PlayerEntity takes no second set
+            {
+                float throttle = client.curEntity.throttleCoef;
+                Cheat("maxUpgrades");
+                Assert.Equal((1, throttle), (log.Count("upgrades are already Assigned"), client.curEntity.throttleCoef));
+            }
             Cheat("togglePretendSlowFPS");
             Assert.True(GameEditor.s.pretendSlowFPS);
             Cheat("toggleInfiniTurbo");
             Engine.Frame();
             Assert.Equal(0, client.curEntity.turboJuiceBurnRate);   // GameEditor's Update keeps it at 0 (a TEST build)
+            bool console = Admin.s.consolePanel.activeSelf;
             Cheat("toggleConsole");
+            Assert.NotEqual(console, Admin.s.consolePanel.activeSelf);
+            Assert.NotEqual("", Admin.s.consoleText.text);
             Cheat("clearConsole");
+            Assert.Equal("", Admin.s.consoleText.text);
             Cheat("teleportToEnemyBase");
             Assert.Equal(FlagManager.s.flagBlue.transform.position, client.curEntity.tf.position);
             Cheat("grabEnemyFlag");
@@ -100,6 +108,11 @@ namespace TankOff.Tests
             // the bots
             Cheat("toggleBotShooting");
             Assert.True(GameEditor.s.disableBotShooting);
+            // the shell probe: the client's one shell (the bots hold their fire)
+            int shells = (int)Cheat("getShellProbe")["count"];
+            client.curEntity.gun.weaponLauncher.Shoot(client.curEntity.gun, null);
+            JObject probe = Cheat("getShellProbe");
+            Assert.Equal((shells + 1, 0f), ((int)probe["count"], (float)probe["age"]));
             // hotkeys (this is a TEST build): Alt+H hurts the client, X lets the bots shoot again
             float health = client.curEntity.health;
             Keys(KeyCode.LeftAlt, KeyCode.H);

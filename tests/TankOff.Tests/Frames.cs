@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using UnityEngine.StandIn;
 using Xunit;
@@ -42,5 +44,16 @@ namespace TankOff.Tests
             Engine.LoadScene("Test");
             UnityEngine.Time.timeScale = 1;
         }
+    }
+
+    /// <summary>The player's log lines (Debug.Log*, print) from its creation on: the evidence that a command was handled.</summary>
+    public sealed class Log : IDisposable
+    {
+        private readonly List<string> _lines = new List<string>();
+        public Log() => UnityEngine.Application.logMessageReceived += OnLog;
+        private void OnLog(string text, string stack, UnityEngine.LogType type) { lock (_lines) _lines.Add(text); }
+        public void Dispose() => UnityEngine.Application.logMessageReceived -= OnLog;
+        public string Last(string part) { lock (_lines) return _lines.LastOrDefault(l => l.Contains(part)); }
+        public int Count(string part) { lock (_lines) return _lines.Count(l => l.Contains(part)); }
     }
 }

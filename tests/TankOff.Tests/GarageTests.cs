@@ -46,12 +46,12 @@ namespace TankOff.Tests
             Until(run, "garage.locked", true);
             Assert.Equal("Locked Until Level 5", (string)Garage(run, "garage.lockMessage"));
             Until(run, "garage.credits", GameData.s.settings.startCash);
-            run.Page.Command("tankoff-garage", "garage-go");
-            GameRun.Play(2);
-            Assert.Equal("Garage", SceneManager.GetActiveScene().name);
-
-            run.Page.Command("tankoff-garage", "garage-nav", new { dir = 1 });   // wraps round to the first
+            Frames.RunUntil(() => GameObject.Find("SceneCoverOverlay") == null, "the lobby's cover lifted");
+            run.Page.Command("tankoff-garage", "garage-go");   // refused: a go covers the screen before it loads the map
+            run.Page.Command("tankoff-garage", "garage-nav", new { dir = 1 });   // wraps round to the first (handled after the go)
             Until(run, "garage.selectedTank", 0);
+            Assert.Null(GameObject.Find("SceneCoverOverlay"));
+            Assert.Equal("Garage", SceneManager.GetActiveScene().name);
             Until(run, "garage.locked", false);
             run.Page.Command("tankoff-garage", "sell-upgrade", new { index = 2 });
             Until(run, "garage.credits", GameData.s.settings.startCash);

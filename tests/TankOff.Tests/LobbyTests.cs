@@ -108,8 +108,12 @@ namespace TankOff.Tests
             JToken locked = rooms.Single(r => (string)r["map"] == "Bayou");
             Assert.Equal((true, "Lv 5+"), ((bool)locked["locked"], (string)locked["levelReq"]));
 
-            run.Send("join-room", new { id = (string)locked["id"], map = "Bayou" });   // the level gate
-            GameRun.Play(1);
+            using (var log = new Log())
+            {
+                run.Send("join-room", new { id = (string)locked["id"], map = "Bayou" });   // the level gate (IsJoinableRoom's) refuses it
+                Frames.RunUntil(() => log.Last("join-room '" + locked["id"] + "'") != null, "the join handled");
+                Assert.Contains("rejected", log.Last("join-room '" + locked["id"] + "'"));
+            }
             Assert.Equal("Lobby", SceneManager.GetActiveScene().name);
             run.Send("join-room", new { id = open.RoomId, map = "Desert" });   // a stale map: the listing's counts
             run.Reach("Garage", "tankoff-garage");

@@ -190,15 +190,14 @@ namespace TankOff.Tests
             run.Reach("Lobby", "tankoff-lobby");
             run.Lobby();
 
-            run.Page.Command("tankoff-lobby", "choose-flag", new { code = "DE" });
-            Frames.RunUntil(() => run.Php.FindAccount("127.0.0.1").CountryCode == "DE" && Lobby(run, "player.flag") == "DE", "the flag saved");
-
             run.Page.Command("tankoff-lobby", "edit-nickname", new { value = "Al" });   // padded to three characters
             Frames.RunUntil(() => Lobby(run, "player.nickname") == "-Al-", "the new nickname");
             Assert.Equal("-Al-", PlayerPrefs.GetString("nickname"));
             run.Page.Command("tankoff-lobby", "edit-nickname", new { value = "zalritor" });   // a staff name is refused
-            GameRun.Play(0.5);
-            Assert.Equal("-Al-", Lobby(run, "player.nickname"));
+
+            run.Page.Command("tankoff-lobby", "choose-flag", new { code = "DE" });   // (handled after the refused name)
+            Frames.RunUntil(() => run.Php.FindAccount("127.0.0.1").CountryCode == "DE" && Lobby(run, "player.flag") == "DE", "the flag saved");
+            Assert.Equal(("-Al-", "-Al-"), (Lobby(run, "player.nickname"), PlayerPrefs.GetString("nickname")));
         }
 
         [Fact]

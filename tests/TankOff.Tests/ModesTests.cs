@@ -125,11 +125,9 @@ namespace TankOff.Tests
             PlayerEntity bobs = Game.s.getPlayerWithPhotonID(bob.ViewId).curEntity;
 
             bob.Rpc("RPCflagWon", "Others", bob.ViewId, "Bob captured the flag!");   // claimed without the flag: refused
-            GameRun.Play(0.5);
-            Assert.Equal(0, Game.s.teamBlueFlags);
-
-            bob.Rpc("RPCgrabFlag", "Others", 0, bob.ViewId, "red");
+            bob.Rpc("RPCgrabFlag", "Others", 0, bob.ViewId, "red");   // (handled after the claim)
             Frames.RunUntil(() => red.ownerPentity == bobs, "Bob's grab");
+            Assert.Equal(0, Game.s.teamBlueFlags);
             Frames.RunUntil(() => (string)Room["flagOwner_red"] == bob.ViewId.ToString(), "the master's record of the carrier");
             bob.Rpc("RPCflagWon", "Others", bob.ViewId, "Bob captured the flag!");
             Frames.RunUntil(() => Game.s.teamBlueFlags == 1 && Room["blueFlags"] is int n && n == 1, "Bob's capture");

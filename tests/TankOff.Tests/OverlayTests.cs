@@ -51,16 +51,6 @@ namespace TankOff.Tests
     /// <summary>W1 and W2: the overlay host, the UI relay and the WebGL helpers, from the start.</summary>
     public class OverlayTests
     {
-        private sealed class Log : IDisposable
-        {
-            public readonly List<string> Lines = new List<string>();
-            public Log() => Application.logMessageReceived += OnLog;
-            private void OnLog(string text, string stack, LogType type) { lock (Lines) Lines.Add(text); }
-            public void Dispose() => Application.logMessageReceived -= OnLog;
-            public string Last(string prefix) { lock (Lines) return Lines.LastOrDefault(l => l.Contains(prefix)); }
-            public int Count(string prefix) { lock (Lines) return Lines.Count(l => l.Contains(prefix)); }
-        }
-
         /// <summary>Runs frames until <paramref name="done"/> holds (real time passes too, for the relay's threads).</summary>
         private static void Pump(Func<bool> done, int frames = 600)
         {

@@ -16,6 +16,7 @@ namespace TankOff.Tests
         public void M12_ChatToTheOtherPlayerBlockHimReportAndAnalyze()
         {
             using var run = new GameRun();
+            using var log = new Log();
             run.Php.Lobby.Moderators.Add("127.0.0.1");   // the guest's login (its IP) is a chat moderator
             run.GuestToGarage();
             run.ToBattle("red");
@@ -48,7 +49,7 @@ namespace TankOff.Tests
             Assert.Equal(new[] { mine, "[REMOVED]" }, mgChat.s.messages);
             Assert.Contains("bob", run.Php.FindAccount(phpLogin.formLogin).BlockedLogins);
             bob.Rpc("ReceiveProtectedChatMessage", "Others", "[Bob] still here", "bob", "");
-            GameRun.Play(1);
+            Frames.RunUntil(() => log.Count("Login blocked") > 0, "Bob's line dropped");
             Assert.Equal(2, mgChat.s.messages.Count);
 
             // Report Bob: confirm, reportPlayer.php gets the report with the chat, "Thank You!"
