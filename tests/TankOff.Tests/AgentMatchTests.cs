@@ -36,7 +36,7 @@ namespace TankOff.Tests
             using var run = new GameRun();
             using var broker = new IntentBroker();
             broker.Start(NetSession.FreePort());
-            using var config = new AgentMatchConfig(new { brokerUrl = "ws://127.0.0.1:" + broker.Port, durationSec = 30 });
+            using var config = new AgentMatchConfig(new { brokerUrl = "ws://127.0.0.1:" + broker.Port, durationSec = 0 });
             run.GuestToGarage();
             run.ToBattle();
             string log = Path.GetFullPath(Path.Combine(Application.dataPath, "..", Zalritor.Telemetry.MatchEvents.LogRelativePath));
@@ -51,7 +51,7 @@ namespace TankOff.Tests
             Vector3 route = FlagManager.s.flagBlue.tf.position - Base.red.pos;   // on the flat NavMesh, a straight path
             Assert.Equal(new Vector2(route.x, route.z).magnitude, (float)start["routeRedToBlueFlag"], 0);
 
-            JObject state = null;
+            JObject state = null;   // (no duration cap: the match runs until the hit the test waits for)
             bool EnemyHit() => File.ReadAllText(log).Substring((int)logged).Split('\n').Where(l => l.Contains("\"type\":\"hit\"")).Select(JObject.Parse)
                 .Any(h => ((string)h["attacker"]).StartsWith(((string)h["victim"]).StartsWith("red") ? "blue-" : "red-"));   // the shooter named
             Frames.RunUntil(() => (int)(state = Cheat("getAgentMatchState"))["assignmentsApplied"] >= 6 && (int)state["shotsFired"] > 0

@@ -94,13 +94,15 @@ namespace TankOff.Tests
         public void TheInSessionRecheckFindsABuildReleasedAfterTheLogin()
         {
             using var run = new GameRun();
+            Frames.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Lobby", "the Lobby");
+            float loaded = Time.time;   // the version gate is asked from here on
             run.Reach("Lobby", "tankoff-lobby");
             run.Lobby();
             run.Php.NewestVersion = 103;   // released while playing (no download: nothing to hand the updater)
-            Time.timeScale = 6;   // the minute goes by faster
-            GameRun.Play(55);
             Assert.False((bool)run.Page["tankoff-lobby", "auth.versionGate.required"]);
+            Time.timeScale = 6;   // the minute goes by faster
             Frames.RunUntil(() => (bool)run.Page["tankoff-lobby", "auth.versionGate.required"], "the re-check a minute on");
+            Assert.True(Time.time - loaded > 60);
             Assert.Equal(103, (int)run.Page["tankoff-lobby", "auth.versionGate"]["newestVersion"]);
         }
 

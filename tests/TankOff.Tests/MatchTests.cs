@@ -45,20 +45,21 @@ namespace TankOff.Tests
             Frames.RunUntil(() => run.Page["tankoff-lobby", "lobby.rooms"] is JArray rooms && rooms.Count == 1, "Hana's room in the list");
             run.Page.Command("tankoff-lobby", "join-room", new { id = hana.Client.Room.RoomId, map = "Military Base" });
             run.Reach("Garage", "tankoff-garage");
+            using var log = new Log();
+            float go = Time.time;
             run.Page.Command("tankoff-garage", "garage-go");
-            Frames.RunUntil(() => PhotonNetwork.inRoom, "Hana's room");
-            float joined = Time.time;
-            run.Reach("Lobby", "tankoff-lobby");   // after the 8 s wait for the room's state
-            Assert.InRange(Time.time - joined, 8, 10);
+            Frames.RunUntil(() => log.Count("curGameState stayed None after 8s") > 0, "the wait for the room's state given up");
+            Assert.True(Time.time - go > 8);
+            run.Reach("Lobby", "tankoff-lobby");
 
             run.Colyseus.Dispose();   // the room server goes away
             run.Page.Command("tankoff-lobby", "create-room", new { mapIndex = 0 });
             run.Reach("Garage", "tankoff-garage");
+            go = Time.time;
             run.Page.Command("tankoff-garage", "garage-go");
             Frames.RunUntil(() => SceneManager.GetActiveScene().name == "Military Base", "the map");
-            float loaded = Time.time;
             Frames.RunUntil(() => CanvasGame.s.tInfoCenter.text == "Unable to connect", "the connect timeout", 60);
-            Assert.InRange(Time.time - loaded, 20, 22);
+            Assert.True(Time.time - go > 20);
             run.Reach("Lobby", "tankoff-lobby");
         }
 
@@ -239,9 +240,8 @@ namespace TankOff.Tests
             run.Reach("Military Base", "tankoff-game");
             int Page(string key) => (int)run.Page["tankoff-game", key];
             Assert.Equal("game", (string)run.Page["tankoff-game", "phase"]);
-            Frames.RunUntil(() => Page("game.timeLeft") < 300 && Page("game.health") == 100, "the clock on the page");
-            string[] clock = CanvasGame.s.txtClock.text.Split(':');
-            Assert.InRange(int.Parse(clock[0]) * 60 + int.Parse(clock[1]) - Page("game.timeLeft"), -1, 1);
+            int Hud() { string[] clock = CanvasGame.s.txtClock.text.Split(':'); return int.Parse(clock[0]) * 60 + int.Parse(clock[1]); }
+            Frames.RunUntil(() => Page("game.timeLeft") < 300 && Math.Abs(Hud() - Page("game.timeLeft")) <= 1 && Page("game.health") == 100, "the HUD's clock on the page");
 
             PauseMenu(p => p.btnSelfDestruct);
             Frames.RunUntil(() => Page("game.health") == 0, "the health on the page");

@@ -151,11 +151,13 @@ namespace TankOff.Tests
             Frames.RunUntil(() => Game.s.otherPlayers.Any(p => p.nickname == "Bob"), "Bob in the match");
             Player bobHere = Game.s.otherPlayers.Single(p => p.nickname == "Bob");
 
-            // Bob drives 600 m/s (300 m a sample; a jump of over 400 m is taken for a teleport): reported once his average is over 260
-            float start = Time.time;
+            // Bob speeds up to 600 m/s on the real clock, which HackOff measures against (gently: a half-second sample of more
+            // than 400 m over the one before is taken for a teleport): reported once his average is over 260
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             Frames.RunUntil(() =>
             {
-                bob.Stream(new Vector3(0, 1, -2000 + 600 * (Time.time - start)), new Vector3(0, 0, 600));
+                float t = (float)clock.Elapsed.TotalSeconds;
+                bob.Stream(new Vector3(0, 1, 130 + (t < 6 ? 50 * t * t : 600 * t - 1800)), new Vector3(0, 0, Mathf.Min(100 * t, 600)));
                 return run.Php.Reports.Count > 0;
             }, "the speeding report", 40);
             var posted = run.Php.Reports.Single();
