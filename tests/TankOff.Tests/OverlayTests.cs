@@ -19,64 +19,35 @@ using Xunit;
 
 namespace TankOff.Tests
 {
-    /// <summary>A bridge as the lobby, garage and match bridges are built on UiBridgeBase (those come with 006).</summary>
-    public class OverlayTestBridge : UiBridgeBase
-    {
-        public string Phase = "lobby";
-        public int Count;
-        public bool WithExtra = true;
-        public readonly List<string> Commands = new List<string>();
-
-        protected override string SessionId => "tankoff-test";
-
-        private void Start()
-        {
-            Transport = WebGLPageTransport.s;
-            PublishNow();
-        }
-
-        protected override void PublishFrame()
-        {
-            if (Transport == null) return;
-            BeginFrame();
-            Stage("phase", EscapeJson(Phase));
-            Stage("count", Count.ToString());
-            if (WithExtra) Stage("extra", "[1,2]");
-            FlushFrame();
-        }
-
-        public void HandleCommand(string json) => Commands.Add(json);
-    }
-
     /// <summary>W1 and W2: the overlay host, the UI relay and the WebGL helpers, from the start.</summary>
     public class OverlayTests
     {
-        /// <summary>Runs frames until <paramref name="done"/> holds (real time passes too, for the relay's threads).</summary>
-        private static void Pump(Func<bool> done, int frames = 600)
-        {
-            for (int i = 0; i < frames && !done(); i++)
-            {
-                Engine.Frame();
-                Thread.Sleep(5);
-            }
-            Assert.True(done());
-        }
-
         private static void Run(float seconds)
         {
             for (float t = 0; t < seconds; t += 1f / 60f) Engine.Frame();
         }
 
-        private static JObject Receive(ClientWebSocket socket)
+        /// <summary>The page's socket on the relay: each frame it receives, as it comes.</summary>
+        private static List<JObject> Read(ClientWebSocket socket)
         {
-            var buffer = new byte[65536];
-            Task<WebSocketReceiveResult> receive = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-            Pump(() => receive.IsCompleted);
-            return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, receive.Result.Count));
+            var frames = new List<JObject>();
+            Task.Run(async () =>
+            {
+                var buffer = new byte[1 << 20];
+                while (socket.State == WebSocketState.Open)
+                {
+                    WebSocketReceiveResult r;
+                    try { r = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None); }
+                    catch (WebSocketException) { return; }
+                    if (r.MessageType == WebSocketMessageType.Close) return;
+                    lock (frames) frames.Add(JObject.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count)));
+                }
+            });
+            return frames;
         }
 
-        private static void Send(ClientWebSocket socket, object message) =>
-            socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JObject.FromObject(message).ToString())),
+        private static void Send(ClientWebSocket socket, string session, string command, object payload) =>
+            socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JObject.FromObject(new { method = "unity.ui.command", @params = new { session, command, payload } }).ToString())),
                 WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
         private static GameObject OverlayCanvas() => UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Include, FindObjectsSortMode.None)
@@ -85,63 +56,48 @@ namespace TankOff.Tests
         [Fact]
         public void StartServesThePageAndTheRelayCarriesFramesAndCommands()
         {
-            using var dir = new TempDir();
             using var log = new Log();
-            try
+            using var run = new GameRun();
+            Frames.RunUntil(() => log.Last("started UWB desktop UI url=") != null, "the page served");
+            string url = Regex.Match(log.Last("started UWB desktop UI url="), @"url=(\S+)").Groups[1].Value;
+            int relayPort = WebGLPageTransport.s.RelayPort.Value;
+            Assert.EndsWith("?ws=" + Uri.EscapeDataString("ws://127.0.0.1:" + relayPort), url);
+
+            using (var http = new HttpClient())
             {
-                Host.Boot(dir.Path);
-                Engine.LoadScene("Lobby");
-                LobbyUIBridge.s.enabled = false;   // the test's bridge in its place
-                var bridge = new GameObject("LobbyBridge").AddComponent<OverlayTestBridge>();
-                Pump(() => log.Last("started UWB desktop UI url=") != null);
-                string url = Regex.Match(log.Last("started UWB desktop UI url="), @"url=(\S+)").Groups[1].Value;
-                int relayPort = WebGLPageTransport.s.RelayPort.Value;
-                Assert.EndsWith("?ws=" + Uri.EscapeDataString("ws://127.0.0.1:" + relayPort), url);
-
-                using (var http = new HttpClient())
-                {
-                    string page = http.GetStringAsync(url).Result;
-                    Assert.Contains("unity.ui.command", page);
-                    Assert.Equal(System.Net.HttpStatusCode.NotFound, http.GetAsync(new Uri(new Uri(url), "/missing.js")).Result.StatusCode);
-                }
-
-                // The page's socket on the lobby's relay.
-                Pump(() => log.Last("[UWB] engine started") != null);
-                using var socket = new ClientWebSocket();
-                socket.ConnectAsync(new Uri("ws://127.0.0.1:" + relayPort), CancellationToken.None).Wait();
-
-                JObject frame = Receive(socket);                       // everything, for the page that just connected
-                Assert.Equal("unity.ui.frame", (string)frame["method"]);
-                Assert.Equal("tankoff-test", (string)frame["params"]["session"]);
-                Assert.Equal("json", (string)frame["params"]["type"]);
-                Assert.Equal(JObject.Parse("{\"phase\":\"lobby\",\"count\":0,\"extra\":[1,2]}"), frame["params"]["delta"]);
-
-                bridge.Count = 3;
-                bridge.WithExtra = false;
-                frame = Receive(socket);                               // only what changed; a key gone reads null
-                Assert.Equal(JObject.Parse("{\"count\":3,\"extra\":null}"), frame["params"]["delta"]);
-
-                Send(socket, new { method = "unity.ui.command", @params = new { session = "tankoff-garage", command = "garage-go", payload = new { } } });
-                Send(socket, new { method = "unity.ui.command", @params = new { session = "tankoff-test", command = "select-tank", payload = new { index = 2 } } });
-                Pump(() => bridge.Commands.Count > 0);
-                Run(0.2f);
-                Assert.Single(bridge.Commands);
-                Assert.Equal(2, (int)JObject.Parse(bridge.Commands[0])["params"]["payload"]["index"]);
-
-                // A disabled bridge publishes nothing more.
-                bridge.enabled = false;
-                bridge.Phase = "garage";
-                Run(0.5f);
-                var pending = socket.ReceiveAsync(new ArraySegment<byte>(new byte[1024]), CancellationToken.None);
-                Assert.False(pending.Wait(200));
-
-                // The garage's relay replaces the lobby's: the browser is pointed at it.
-                Engine.LoadScene("Garage");
-                Pump(() => log.Count("retargeted browser to active UI relay") > 0);
-                Assert.Contains("[UWB] loading http://127.0.0.1:", log.Last("[UWB] loading"));
-                Assert.Empty(Engine.Exceptions);
+                string page = http.GetStringAsync(url).Result;
+                Assert.Contains("unity.ui.command", page);
+                Assert.Equal(System.Net.HttpStatusCode.NotFound, http.GetAsync(new Uri(new Uri(url), "/missing.js")).Result.StatusCode);
             }
-            finally { Engine.Reset(); }
+
+            // The page's socket on the Lobby's relay: LobbyUIBridge's whole state first, then only what changed.
+            Frames.RunUntil(() => log.Last("[UWB] engine started") != null, "the browser's engine");
+            using var socket = new ClientWebSocket();
+            socket.ConnectAsync(new Uri("ws://127.0.0.1:" + relayPort), CancellationToken.None).Wait();
+            List<JObject> frames = Read(socket);
+            JObject[] Deltas(int from) { lock (frames) return frames.Skip(from).Select(f => (JObject)f["params"]["delta"]).ToArray(); }
+            Frames.RunUntil(() => Deltas(0).Any(), "the first frame");
+            JObject first = frames[0];
+            Assert.Equal(("unity.ui.frame", "tankoff-lobby", "json"), ((string)first["method"], (string)first["params"]["session"], (string)first["params"]["type"]));
+            Assert.Equal(new[] { "Military Base", "Bayou", "Desert" }, Deltas(0)[0]["createRoom.maps"].Select(m => (string)m["name"]));
+            Assert.NotNull(Deltas(0)[0]["phase"]);
+
+            Send(socket, "tankoff-lobby", "set-tab", new { tab = "Leaders" });
+            Frames.RunUntil(() => Deltas(1).Any(d => (string)d["lobby.tab"] == "Leaders"), "the lobby's tab");
+            Assert.DoesNotContain(Deltas(1), d => d["createRoom.maps"] != null);   // unchanged: not sent again
+
+            // A command goes to its session's bridge only: the garage's (none here) is dropped, the lobby's after it handled.
+            int seen = Deltas(0).Length;
+            Send(socket, "tankoff-garage", "set-tab", new { tab = "News" });
+            Send(socket, "tankoff-lobby", "set-room-name", new { value = "Ours" });
+            Frames.RunUntil(() => Deltas(seen).Any(d => (string)d["createRoom.roomName"] == "Ours"), "the lobby's room name");
+            Assert.DoesNotContain(Deltas(seen), d => d["lobby.tab"] != null);
+
+            // The garage's relay replaces the lobby's: the browser is pointed at it.
+            int retargeted = log.Count("retargeted browser to active UI relay");
+            run.GuestToGarage();
+            Frames.RunUntil(() => log.Count("retargeted browser to active UI relay") > retargeted, "the browser on the garage's relay");
+            Assert.EndsWith("?ws=" + Uri.EscapeDataString("ws://127.0.0.1:" + WebGLPageTransport.s.RelayPort), log.Last("[UWB] loading"));
         }
 
         [Fact]
@@ -153,7 +109,7 @@ namespace TankOff.Tests
             {
                 Host.Boot(dir.Path);
                 Engine.LoadScene("Lobby");
-                Pump(() => log.Last("[UWB] engine started") != null);
+                Frames.RunUntil(() => log.Last("[UWB] engine started") != null, "the browser's engine");
                 Engine.SetScreenSize(1600, 900);
                 Run(0.2f);
                 Assert.Null(log.Last("resized browser"));                // still settling
@@ -192,10 +148,10 @@ namespace TankOff.Tests
             {
                 Host.Boot(dir.Path);
                 Engine.LoadScene("Lobby");
-                Pump(() => log.Last("[UWB] engine started") != null);
+                Frames.RunUntil(() => log.Last("[UWB] engine started") != null, "the browser's engine");
                 Assert.True(OverlayCanvas().activeSelf);                 // the lobby and the garage show the overlay
                 Engine.LoadScene("Garage");
-                Pump(() => OverlayCanvas().activeSelf);
+                Frames.RunUntil(() => OverlayCanvas().activeSelf, "the overlay in the garage");
                 Engine.RegisterResource("Shaders/SimpleLit", Engine.CreateShader("Universal Render Pipeline/Simple Lit"));
                 Engine.RegisterResource("Shaders/Unlit", Engine.CreateShader("Universal Render Pipeline/Unlit", "_BaseColor", "_Surface"));
                 Shader standard = Engine.CreateShader("Standard"), broken = Engine.CreateShader("Hidden/InternalErrorShader"), toon = Engine.CreateShader("Toon/Lit");
