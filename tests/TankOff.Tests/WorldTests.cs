@@ -43,47 +43,28 @@ namespace TankOff.Tests
         public void M21_ObjectsShownByDistanceGameStatePublisherAndSponsor()
         {
             using var run = new GameRun();
+            GameData.s.settings.targetPublisher = Publisher.CrazyGames;   // the build for the CrazyGames portal
             run.GuestToGarage();
             run.ToBattle("red");
-            Transform cam = Camera.main.transform;
+            var tank = (mgCar)Game.s.client.curEntity;
+            bool Shown(string name) => Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(t => t.name == name).gameObject.activeSelf;
 
-            // DisableDist: the tower's lights are on within 300 m of the camera
-            var tower = new GameObject("Tower");
-            GameObject lights = new GameObject("Lights");
-            var cull = tower.AddComponent<DisableDist>();
-            (cull.objs, cull.components, cull.MaxDist) = (new[] { lights }, new MonoBehaviour[0], 300);
-            tower.transform.position = cam.position + Vector3.forward * 200;
-            Engine.Frame();
-            Assert.True(lights.activeSelf);
-            tower.transform.position = cam.position + Vector3.forward * 400;
-            GameRun.Play(1.1);
-            Assert.False(lights.activeSelf);
+            // the tower's lights (DisableDist): off while the camera is over 300 m away, on once the tank is close
+            DisableDist tower = Object.FindObjectOfType<DisableDist>();
+            GameObject lights = tower.objs.Single();
+            Frames.RunUntil(() => !lights.activeSelf, "the lights off from afar");
+            tank.rb.position = tank.tf.position = tower.transform.position + new Vector3(0, 1, -60);
+            Frames.RunUntil(() => lights.activeSelf, "the lights on close by");
 
-            // GameStateExclusiveObj: shown in the battle only
-            var battleOnly = new GameObject("BattleOnly").AddComponent<GameStateExclusiveObj>();
-            typeof(GameStateExclusiveObj).GetField("includeStates", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(battleOnly, new System.Collections.Generic.List<GameState> { GameState.Battle });
+            // shown in the battle only (GameStateExclusiveObj)
+            Assert.True(Shown("BattleOnly"));
             Game.s.startGameState(GameState.Results);
-            Assert.False(battleOnly.gameObject.activeSelf);
+            Assert.False(Shown("BattleOnly"));
             Game.s.startGameState(GameState.Battle);
-            Assert.True(battleOnly.gameObject.activeSelf);
+            Assert.True(Shown("BattleOnly"));
 
-            // Publisher/Sponsor: a sponsor's board stays on its own portal only; the publisher objects know only "None"
-            GameObject Exclusive<T>(string field, object list) where T : MonoBehaviour
-            {
-                var go = new GameObject(typeof(T).Name);
-                go.SetActive(false);
-                typeof(T).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(go.AddComponent<T>(), list);
-                go.SetActive(true);
-                Engine.Frame();
-                return go;
-            }
-            GameData.s.settings.targetPublisher = Publisher.CrazyGames;
-            Assert.True(Exclusive<SponsorExclusiveObj>("includeSponsors", new[] { Sponsor.CrazyGames }).activeSelf);
-            Assert.False(Exclusive<SponsorExclusiveObj>("excludeSponsors", new[] { Sponsor.CrazyGames }).activeSelf);
-            Assert.False(Exclusive<SponsorExclusiveObj>("includeSponsors", new[] { Sponsor.Poki }).activeSelf);
-            Assert.False(Exclusive<PublisherExclusiveObj>("includePublishers", new[] { Publisher.CrazyGames }).activeSelf);
-            Assert.False(Exclusive<PublisherExclusiveObj>("excludePublishers", new[] { Publisher.None }).activeSelf);
+            // a sponsor's board stays on its own portal only; the publisher objects know only "None"
+            Assert.Equal((true, false, false, false), (Shown("Board-CrazyGames"), Shown("Board-Poki"), Shown("NotOnCrazyGames"), Shown("PublisherBoard-CrazyGames")));
         }
 
         [Fact]
@@ -209,14 +190,11 @@ namespace TankOff.Tests
             GameRun.Play(3.5);
             Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.name == "WakeSeg(Clone)");
 
-            // debris: a chunk from the pool thrown where it is asked, pulled down at 9 g
-            Assert.Equal(64, GameObject.Find("SkidChunks").transform.childCount);
-            DebriManager.s.spawnDebri(new Vector3(0, 50, 0), 1, Vector3.up);
-            Transform chunk = GameObject.Find("SkidChunks").transform.GetChild(0);
-            Assert.Equal(new Vector3(0, 50, 0), chunk.position);
-            Assert.InRange(chunk.localScale.x, 0.2f * GameData.s.settings.worldScaleCoef, 0.4f * GameData.s.settings.worldScaleCoef);
-            GameRun.Play(0.5);
-            Assert.InRange(chunk.position.y, 0, 50 - 0.5f * 9 * 9.81f * 0.25f * 0.8f);
+            // debris: the map's pool of 64 clods, parked asleep under the world (nothing in the game throws one: spawnDebri has no caller)
+            Transform pool = GameObject.Find("SkidChunks").transform;
+            Assert.Equal(64, pool.childCount);
+            for (int i = 0; i < 64; i++)
+                Assert.True(pool.GetChild(i).position == Vector3.down * (i + 9999f) && pool.GetChild(i).GetComponent<Rigidbody>().IsSleeping(), "clod " + i);
         }
     }
 }
