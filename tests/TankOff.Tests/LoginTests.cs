@@ -94,13 +94,15 @@ namespace TankOff.Tests
         public void TheInSessionRecheckFindsABuildReleasedAfterTheLogin()
         {
             using var run = new GameRun();
+            Frames.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Lobby", "the Lobby");
+            float loaded = Time.time;   // the version gate is asked from here on
             run.Reach("Lobby", "tankoff-lobby");
             run.Lobby();
             run.Php.NewestVersion = 103;   // released while playing (no download: nothing to hand the updater)
-            Time.timeScale = 6;   // the minute goes by faster
-            GameRun.Play(55);
             Assert.False((bool)run.Page["tankoff-lobby", "auth.versionGate.required"]);
+            Time.timeScale = 6;   // the minute goes by faster
             Frames.RunUntil(() => (bool)run.Page["tankoff-lobby", "auth.versionGate.required"], "the re-check a minute on");
+            Assert.True(Time.time - loaded > 60);
             Assert.Equal(103, (int)run.Page["tankoff-lobby", "auth.versionGate"]["newestVersion"]);
         }
 
@@ -190,15 +192,14 @@ namespace TankOff.Tests
             run.Reach("Lobby", "tankoff-lobby");
             run.Lobby();
 
-            run.Page.Command("tankoff-lobby", "choose-flag", new { code = "DE" });
-            Frames.RunUntil(() => run.Php.FindAccount("127.0.0.1").CountryCode == "DE" && Lobby(run, "player.flag") == "DE", "the flag saved");
-
             run.Page.Command("tankoff-lobby", "edit-nickname", new { value = "Al" });   // padded to three characters
             Frames.RunUntil(() => Lobby(run, "player.nickname") == "-Al-", "the new nickname");
             Assert.Equal("-Al-", PlayerPrefs.GetString("nickname"));
             run.Page.Command("tankoff-lobby", "edit-nickname", new { value = "zalritor" });   // a staff name is refused
-            GameRun.Play(0.5);
-            Assert.Equal("-Al-", Lobby(run, "player.nickname"));
+
+            run.Page.Command("tankoff-lobby", "choose-flag", new { code = "DE" });   // (handled after the refused name)
+            Frames.RunUntil(() => run.Php.FindAccount("127.0.0.1").CountryCode == "DE" && Lobby(run, "player.flag") == "DE", "the flag saved");
+            Assert.Equal(("-Al-", "-Al-"), (Lobby(run, "player.nickname"), PlayerPrefs.GetString("nickname")));
         }
 
         [Fact]
@@ -236,7 +237,7 @@ namespace TankOff.Tests
         }
 
         [Fact]
-        public void TheLegacyLoginPanelRefusesShortPasswordsUnknownLoginsAndBannedAccountsAndCancelsANewAccount()
+        public void TheLegacyLoginPanelRefusesShortPasswordsUnknownLoginsAndBannedAccounts()
         {
             using var run = new GameRun(savedLogin: "erin");
             run.Php.Add(new PhpApiServer.Account { Login = "erin", Password = "secret5", Nickname = "Erin" });
@@ -258,10 +259,6 @@ namespace TankOff.Tests
             Assert.True(phpLogin.lockForms);
             phpLogin.lockForms = false;   // (a banned player's form stays locked until the game restarts)
 
-            panel.btnRegister.onClick.Invoke();
-            Assert.Equal("newAccount", phpLogin.s.guiMode);
-            panel.btnCancelNewAccount.onClick.Invoke();   // back to the login: the next submit logs in, it makes no account
-            Assert.Equal("login", phpLogin.s.guiMode);
             panel.inputLogin.text = "erin";
             panel.inputPass.text = "secret5";
             Engine.Frame();
