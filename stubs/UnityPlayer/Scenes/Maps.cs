@@ -84,6 +84,7 @@ namespace TankOff.UnityPlayer
             PauseMenuPanel menu = pause.GetComponent<PauseMenuPanel>();   // the menu starts hidden; Esc shows its panels
             Nest(menu.playerInfoPanel, menu.slider_XP, menu.tLevel, menu.tNeed, menu.tXP);
             Nest(report.panel, report.selectPlayerPanel, report.confirmPanel, report.btnsContainer, report.btnCancel);
+            Nest(graphics.panel, graphics.btnContinue);
             foreach (GameObject hidden in new[] { menu.btnsPanel, menu.playerInfoPanel, report.panel }) hidden.SetActive(false);
             (report.reportPlayerBtnPrefab, report.confirmPlayerBtnPrefab) = (Prefabs.ReportPlayerBtn, Prefabs.ConfirmPlayerBtn);
             foreach (Button b in pause.GetComponentsInChildren<Button>(true)) b.gameObject.AddComponent<ButtonHover>();
