@@ -56,7 +56,7 @@ namespace TankOff.Tests
             row.onClick.Invoke();
             report.btnsContainer.GetComponentsInChildren<Button>().Single(b => b.name.StartsWith("ConfirmPlayerBtn")).onClick.Invoke();
             Assert.False(PauseMenuPanel.s.isVisible);
-            Frames.RunUntil(() => run.Php.Reports.Count == 1 && CanvasGame.s.tInfoCenter.text == "Thank You!", "the report");
+            Frames.RunUntil(() => run.Php.Reports.Count == 1 && log.Count("inform: Thank You!") == 1, "the report");   // (the HUD shows it for 3 s)
             var posted = run.Php.Reports[0];
             Assert.Equal(("cheating", "bob", "Bob", "[REMOVED]" + mine), (posted["type"], posted["reportLogin"], posted["reportNickname"], posted["chat"]));
             Assert.True(bobHere.reported);
