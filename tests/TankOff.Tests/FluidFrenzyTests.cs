@@ -5,6 +5,7 @@ using System.Reflection;
 using FluidFrenzy;
 using FluidFrenzy.Samples;
 using TankOff.UnityPlayer;
+using static TankOff.Examples.FluidFrenzyScene;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Rendering.Universal;
@@ -16,14 +17,10 @@ using Xunit;
 namespace TankOff.Tests
 {
     /// <summary>F1–F3: the FluidFrenzy samples (011) on the FluidFrenzy stand-in. The package's sample scenes are not in
-    /// the repository, so each test builds one the way it would be laid out, after the start has booted (which runs
-    /// Mouse3D.Init), and plays it.</summary>
+    /// the repository, so each test builds one from the parts of examples/FluidFrenzy's scene, after the start has booted
+    /// (which runs Mouse3D.Init), and plays it.</summary>
     public class FluidFrenzyTests
     {
-        private static readonly Type[] s_Cameras = { typeof(FlyCam), typeof(OffsetCam), typeof(ThirdPersonCam), typeof(SmoothThirdPersonCam), typeof(OrbitCamera), typeof(RTSCam) };
-
-        private static void Set(object target, string field, object value) => Field(target, field).SetValue(target, value);
-
         private static FieldInfo Field(object target, string field)
         {
             for (Type t = target.GetType(); t != null; t = t.BaseType)
@@ -53,54 +50,7 @@ namespace TankOff.Tests
             Engine.LoadScene("River");
         }
 
-        /// <summary>A lake 10 m deep whose surface lies at <paramref name="surface"/>.</summary>
-        private static void Water(float surface)
-        {
-            var simulation = new GameObject("Fluid Simulation") { transform = { position = new Vector3(0, surface - 10f, 0) } }.AddComponent<FluidSimulation>();
-            simulation.initialFluidHeight = 10f;
-        }
-
-        /// <summary>The sample camera: CameraManager and the six controllers, all off until SceneSetup picks one.</summary>
-        private static Camera SampleCamera(Vector3 position, Quaternion rotation)
-        {
-            var go = new GameObject("Main Camera") { tag = "MainCamera" };
-            go.transform.SetPositionAndRotation(position, rotation);
-            var camera = go.AddComponent<Camera>();
-            foreach (Type t in s_Cameras) ((Behaviour)go.AddComponent(t)).enabled = false;
-            go.AddComponent<CameraManager>();
-            new GameObject("EventSystem").AddComponent<EventSystem>();
-            return camera;
-        }
-
-        private static SceneSetup Setup(Vector3 pose, SceneSetup.CameraType start = SceneSetup.CameraType.Fly)
-        {
-            var go = new GameObject("SceneSetup");
-            go.transform.position = pose;
-            var setup = go.AddComponent<SceneSetup>();
-            setup.startCamera = start;
-            Set(setup, "m_sceneBounds", new Bounds(Vector3.zero, new Vector3(400, 200, 400)));
-            return setup;
-        }
-
-        private static T Boat<T>(Vector3 at) where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            go.transform.position = at;
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<BoxCollider>().size = new Vector3(2, 1, 4);
-            return go.AddComponent<T>();
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go.AddComponent<T>();
-        }
-
-        private static void Ground() => new GameObject("Ground") { transform = { position = new Vector3(0, -0.5f, 0) } }.AddComponent<BoxCollider>().size = new Vector3(400, 1, 400);
-
-        private static Behaviour Active(Camera camera) => Assert.Single(s_Cameras.Select(t => (Behaviour)camera.GetComponent(t)), b => b.enabled);
+        private static Behaviour Active(Camera camera) => Assert.Single(Cameras.Select(t => (Behaviour)camera.GetComponent(t)), b => b.enabled);
 
         [Fact]
         public void F1_CameraManagerKeysSwitchTheCamerasAndEachMovesTheCameraFromInput()
@@ -111,13 +61,12 @@ namespace TankOff.Tests
             PlanarReflection reflection = null;
             Play(dir, () =>
             {
-                Water(2f);
+                reflection = Water(2f);
                 camera = SampleCamera(Vector3.zero, Quaternion.identity);
-                reflection = new GameObject("Water Surface").AddComponent<PlanarReflection>();
                 boat = Boat<PlayerBoatLite>(new Vector3(0, 2, 20));
                 boat.transform.rotation = Quaternion.Euler(0, 90, 0);
                 boat.GetComponent<Rigidbody>().isKinematic = true;
-                Set(Setup(new Vector3(0, 30, -40)), "m_playerBoatLite", boat);
+                Setup(new Vector3(0, 30, -40), boat);
             });
             Engine.Frame();
             Assert.IsType<FlyCam>(Active(camera));
@@ -201,34 +150,21 @@ namespace TankOff.Tests
             using var dir = new TempDir();
             Camera camera = null;
             FluidCursorController controller = null;
-            var cursors = new Dictionary<string, FluidCursor>();
-            Transform rockSphere = null;
-            ParticleSystem rockDust = null;
             Play(dir, () =>
             {
                 Ground();
                 Water(1f);
                 camera = SampleCamera(new Vector3(0, 50, -50), Quaternion.Euler(45, 0, 0));
-                controller = new GameObject("Cursors").AddComponent<FluidCursorController>();
-                foreach (string name in new[] { "water", "lava", "rock", "grass", "sand", "flow", "wave" })
-                {
-                    var cursor = Child<FluidCursor>(controller, name);
-                    if (name == "rock" || name == "grass" || name == "sand") cursor.gameObject.AddComponent<TerrainModifier>();
-                    else cursor.gameObject.AddComponent<FluidModifierVolume>();
-                    cursor.gameObject.SetActive(name == "water");
-                    Set(controller, name + "Cursor", cursor);
-                    cursors[name] = cursor;
-                }
-                var rock = cursors["rock"].gameObject.AddComponent<RockEffectController>();
-                rock.sphere = Child<Transform>(rock, "Sphere");
-                rockSphere = rock.sphere;
-                rock.emitter = rockDust = Child<ParticleSystem>(rock, "Dust");
+                controller = Cursors();
             });
+            var rock = controller.rockCursor.GetComponent<RockEffectController>();
+            Transform rockSphere = rock.sphere;
+            ParticleSystem rockDust = rock.emitter;
             InputState.SetMousePosition(new Vector2(640, 360));
             Frames(3);
             Assert.True(Vector3.Distance(Vector3.zero, Mouse3D.position) < 0.05f);
-            Assert.True(Vector3.Distance(new Vector3(0, 15, 0), cursors["water"].transform.position) < 0.05f);
-            var water = cursors["water"].GetComponent<FluidModifierVolume>();
+            Assert.True(Vector3.Distance(new Vector3(0, 15, 0), controller.waterCursor.transform.position) < 0.05f);
+            var water = controller.waterCursor.GetComponent<FluidModifierVolume>();
             Assert.False(water.enabled);
 
             InputState.SetMouseButton(1, true);
@@ -249,18 +185,18 @@ namespace TankOff.Tests
             Assert.False(water.enabled);
 
             TankOff.Tests.Frames.Press(KeyCode.Alpha3);
-            Assert.False(cursors["water"].gameObject.activeSelf);
+            Assert.False(controller.waterCursor.gameObject.activeSelf);
             controller.SetSize(25f);
             Quaternion spin = rockSphere.rotation;
             InputState.SetMouseButton(1, true);
             Frames(5);
-            var terrain = cursors["rock"].GetComponent<TerrainModifier>();
+            var terrain = controller.rockCursor.GetComponent<TerrainModifier>();
             Assert.True(terrain.enabled);
             Assert.Equal(new Vector2(25, 25), terrain.settings.size);
             Assert.Equal(10f, terrain.settings.strength);
             Assert.True(rockDust.emission.enabled);
             Assert.NotEqual(spin, rockSphere.rotation);
-            Assert.True(Vector3.Distance(hit.point + Vector3.up * 15f, cursors["rock"].transform.position) < 0.05f);
+            Assert.True(Vector3.Distance(hit.point + Vector3.up * 15f, controller.rockCursor.transform.position) < 0.05f);
             InputState.SetMouseButton(1, false);
             Engine.Frame();
             Assert.False(terrain.enabled);
@@ -282,17 +218,13 @@ namespace TankOff.Tests
             {
                 Water(2f);
                 SampleCamera(Vector3.zero, Quaternion.identity);
-                lite = Boat<PlayerBoatLite>(new Vector3(0, 2, 0));
+                lite = BoatLite(new Vector3(0, 2, 0));
                 lite.acceleration = 10f;
                 full = Boat<PlayerBoat>(new Vector3(10, 2, 0));
-                Set(lite, "m_engineFlow", engineFlow = Child<FluidModifierVolume>(lite, "Engine Flow"));
-                Set(lite, "m_engineFoam", engineFoam = Child<FoamModifier>(lite, "Engine Foam"));
-                Set(lite, "m_wakeParticleSystemLeft", wake = Child<ParticleSystem>(lite, "Wake"));
-                reset = new GameObject("Reset Boat").AddComponent<Button>();
-                SceneSetup setup = Setup(new Vector3(0, 10, -20));
-                Set(setup, "m_playerBoatLite", lite);
-                Set(setup, "m_playerBoat", full);
-                Set(setup, "m_toolbarResetBoatButton", reset);
+                engineFlow = lite.GetComponentInChildren<FluidModifierVolume>();
+                engineFoam = lite.GetComponentInChildren<FoamModifier>();
+                wake = lite.GetComponentInChildren<ParticleSystem>();
+                reset = Ui(Setup(new Vector3(0, 10, -20), lite, full)).ResetBoat;
             });
             Engine.Frame();
             Assert.True(lite.gameObject.activeSelf);
@@ -346,56 +278,21 @@ namespace TankOff.Tests
             using var dir = new TempDir();
             Camera camera = null;
             SceneSetup setup = null;
-            Dropdown scenes = null, modes = null, cameras = null;
-            AppController app = null;
-            AppController.InputDesc waterMode = null, terrainMode = null;
-            UIController ui = null;
-            RectTransform tabs = null, desktopInfo = null, webInfo = null;
-            Slider brush = null;
-            Text brushText = null;
-            Tooltip tooltip = null;
+            SampleUi ui = null;
             Play(dir, () =>
             {
                 camera = SampleCamera(Vector3.zero, Quaternion.identity);
                 Boat<PlayerBoatLite>(new Vector3(0, 2, 20)).GetComponent<Rigidbody>().isKinematic = true;
                 setup = Setup(new Vector3(0, 10, -20));
-                setup.urpPostVolume = Engine.CreatePrefab("URP Post Volume");
-                app = new GameObject("App").AddComponent<AppController>();
-                waterMode = new AppController.InputDesc { name = "Water", toolbarButton = new GameObject("Water Tool").AddComponent<Button>() };
-                terrainMode = new AppController.InputDesc { name = "Terrain", toolbarButton = new GameObject("Terrain Tool").AddComponent<Button>() };
-                waterMode.toolbarButton.interactable = terrainMode.toolbarButton.interactable = false;
-                Set(setup, "m_appController", app);
-                Set(setup, "m_simulationInputs", new List<AppController.InputDesc> { waterMode, terrainMode });
-                Set(setup, "m_sceneDropdown", scenes = new GameObject("Scenes").AddComponent<Dropdown>());
-                Set(setup, "m_inputModeDropdown", modes = new GameObject("Modes").AddComponent<Dropdown>());
-                Set(setup, "m_cameraDropdown", cameras = new GameObject("Cameras").AddComponent<Dropdown>());
-
-                var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
-                tabs = Child<RectTransform>(canvas.transform, "Tabs");
-                tabs.sizeDelta = new Vector2(300, 600);
-                foreach (string tab in new[] { "Brush", "Scenes", "Info" }) Child<RectTransform>(tabs, tab);
-                desktopInfo = Child<RectTransform>(canvas.transform, "Info Desktop");
-                webInfo = Child<RectTransform>(canvas.transform, "Info WebGL");
-                brush = Child<Slider>(canvas.transform, "Brush Size");
-                brush.maxValue = 100f;
-                brush.value = 10f;
-                brushText = Child<Text>(brush, "Value");
-                var toText = brush.gameObject.AddComponent<SliderToText>();
-                toText.slider = brush;
-                toText.sliderText = brushText;
-                brush.onValueChanged.AddListener(_ => toText.OnValueChanged());
-                ui = canvas.AddComponent<UIController>();
-                Set(ui, "m_TabContainer", tabs);
-                Set(ui, "m_BrushSizeSlider", brush);
-                Set(ui, "m_InfoTabDesktop", desktopInfo);
-                Set(ui, "m_InfoTabWebGL", webInfo);
-
-                tooltip = Child<Image>(canvas.transform, "Drive Button").gameObject.AddComponent<Tooltip>();
-                tooltip.tooltipText = "Drive the boat";
-                tooltip.tooltipElement = Child<RectTransform>(canvas.transform, "Tooltip").gameObject;
-                ((RectTransform)tooltip.tooltipElement.transform).sizeDelta = new Vector2(200, 50);
-                Child<InputField>(tooltip.tooltipElement.transform, "Text");
+                ui = Ui(setup);
             }, "Volcano");
+            Dropdown scenes = ui.Scenes, modes = ui.Modes, cameras = ui.Cameras;
+            AppController app = ui.App;
+            AppController.InputDesc waterMode = ui.WaterMode, terrainMode = ui.TerrainMode;
+            RectTransform tabs = ui.Tabs, desktopInfo = ui.DesktopInfo, webInfo = ui.WebInfo;
+            Slider brush = ui.Brush;
+            Text brushText = ui.BrushText;
+            Tooltip tooltip = ui.Tooltip;
             Engine.Frame();
             Assert.Equal("10", brushText.text);
             Assert.Equal(new Vector2(-300, 0), tabs.anchoredPosition);
@@ -424,7 +321,7 @@ namespace TankOff.Tests
             Engine.Frame();
             Assert.Equal(11.1f, brush.value, 3);
             Assert.Equal("11", brushText.text);
-            ui.OpenCloseUI();
+            ui.Controller.OpenCloseUI();
             Assert.Equal(Vector2.zero, tabs.anchoredPosition);
 
             Assert.False(tooltip.tooltipElement.activeSelf);
@@ -436,10 +333,11 @@ namespace TankOff.Tests
             tooltip.OnPointerExit(new PointerEventData(EventSystem.current));
             Assert.False(tooltip.tooltipElement.activeSelf);
 
-            ui.SetActiveTab((RectTransform)tabs.Find("Brush"));
+            ui.Controller.SetActiveTab((RectTransform)tabs.Find("Brush"));
             int volcano = Engine.SceneNames.ToList().IndexOf("Volcano");
             scenes.value = volcano;
             Engine.Frame();
+            (scenes, tabs) = (ui.Scenes, ui.Tabs);   // the Volcano scene's
             Assert.Equal("Volcano", SceneManager.GetActiveScene().name);
             Assert.Equal(volcano, scenes.value);
             Assert.Equal("Brush", tabs.GetChild(tabs.childCount - 1).name);
@@ -459,21 +357,14 @@ namespace TankOff.Tests
             Play(dir, () =>
             {
                 SampleCamera(new Vector3(0, 10, 0), Quaternion.identity);
-                GameObject ball = Engine.CreatePrefab("Ball");
-                ball.AddComponent<Rigidbody>();
-                ball.AddComponent<SphereCollider>();
-                ball.AddComponent<FallingObject>();
-                spawner = new GameObject("Spawner").AddComponent<ObjectSpawner>();
-                Set(spawner, "m_ObjectPrefab", ball);
-                volcano = new GameObject("Volcano") { transform = { position = new Vector3(50, 0, 50) } }.AddComponent<SpawnVolcano>();
+                spawner = Spawner();
+                volcano = Volcano(new Vector3(50, 0, 50));
                 volcano.spawnSpeed = 0.5f;
-                Set(volcano, "volcano", new Texture2D());
-                Set(volcano, "erosionSim", erosion = new GameObject("Terrain").AddComponent<ErosionLayer>());
-                Set(volcano, "lavaSource", lava = Child<FluidModifierVolume>(volcano, "Lava"));
-                Set(volcano, "smoke", smoke = Child<ParticleSystem>(volcano, "Smoke"));
-                grass = new GameObject("Grass Sphere").AddComponent<GrassSphereController>();
-                grass.material = new Material((Shader)null);
+                grass = GrassSphere();
             });
+            erosion = UnityEngine.Object.FindObjectOfType<ErosionLayer>();
+            lava = volcano.GetComponentInChildren<FluidModifierVolume>();
+            smoke = volcano.GetComponentInChildren<ParticleSystem>();
             Frames(20);
             spawner.SpawnObject();
             spawner.SpawnObject();
