@@ -4,22 +4,21 @@ using System.Reflection;
 using PELLANOR.Aerodynamics.AircraftController;
 using PELLANOR.Aerodynamics.AircraftController.Fuel;
 using PELLANOR.Aerodynamics.AircraftController.Input;
-using PELLANOR.Aerodynamics.AircraftController.Instruments;
 using PELLANOR.Aerodynamics.AircraftController.Propulsion.Engines;
 using PELLANOR.Aerodynamics.AircraftController.Propulsion.Propulsors;
 using PELLANOR.Aerodynamics.Airfoils;
 using PELLANOR.Aerodynamics.Environment;
-using PELLANOR.NPhysics;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static TankOff.Examples.SampleAircraft;
 
 namespace TankOff.Tests
 {
-    /// <summary>E1–E5: the PELLANOR aircraft (013) assembled on the engine stand-in, frames driven.</summary>
+    /// <summary>E1–E5: the PELLANOR aircraft (013) assembled on the engine stand-in from the parts of examples/Aircraft's
+    /// aircraft, frames driven.</summary>
     public class AerodynamicsTests
     {
-        private const string DefaultProfilePath = "PELLANOR Aerodynamics/Defaults/DefaultSymmetricalAirfoilProfile";
         private const float Step = 0.02f;
 
         /// <summary>A symmetric profile (thin-airfoil lift slope, stall past 15°), its curves smoothed by the plugin's own helper.</summary>
@@ -37,42 +36,6 @@ namespace TankOff.Tests
             var curve = new AnimationCurve();
             foreach (var (t, v) in keys) curve.AddKey(new Keyframe(t, v));
             return curve;
-        }
-
-        /// <summary>A flat plate mesh in the object's XZ plane: span along x, chord along z, a little thickness.</summary>
-        private static Mesh Plate(float span, float chord, float thickness = 0.04f)
-        {
-            var vertices = new List<Vector3>();
-            foreach (float y in new[] { -thickness / 2, thickness / 2 })
-                foreach (float x in new[] { -span / 2, span / 2 })
-                    foreach (float z in new[] { -chord / 2, chord / 2 })
-                        vertices.Add(new Vector3(x, y, z));
-            return new Mesh { vertices = vertices.ToArray() };
-        }
-
-        /// <summary>The aircraft root as its prefab carries it: Rigidbody, NRigidbody, controller, input manager, atmosphere.</summary>
-        private static GameObject Aircraft(float mass = 1000f)
-        {
-            var root = new GameObject("Aircraft");
-            var box = root.AddComponent<BoxCollider>();
-            box.size = new Vector3(10f, 1f, 8f);
-            root.AddComponent<Rigidbody>().mass = mass;
-            root.AddComponent<NRigidbody>();
-            root.AddComponent<AircraftInputManager>();
-            root.AddComponent<Atmosphere>();
-            return root;
-        }
-
-        /// <summary>A wing whose quarter chord sits at the aircraft's centre of mass, set up by the Airfoil's own editor path.</summary>
-        private static Airfoil Wing(GameObject aircraft, float span, float chord)
-        {
-            var wing = new GameObject("Wing");
-            wing.transform.SetParent(aircraft.transform, false);
-            wing.transform.localPosition = new Vector3(0f, 0f, -chord / 4f);
-            wing.AddComponent<MeshFilter>().sharedMesh = Plate(span, chord);
-            var airfoil = wing.AddComponent<Airfoil>();
-            airfoil.SetDefaults();
-            return airfoil;
         }
 
         private static void Load(System.Action build)
@@ -183,17 +146,6 @@ namespace TankOff.Tests
             Assert.Equal(6f, airfoil.fPlane.Area, 1);
             Assert.Equal(6f, airfoil.sections.Sum(s => s.area), 1);
             Assert.Empty(Engine.Exceptions);
-        }
-
-        /// <summary>An engine with its propeller on one object under the aircraft, and the Input Manager provider in the scene.</summary>
-        private static T AddEngine<T>(GameObject aircraft) where T : AircraftEngineBase
-        {
-            var go = new GameObject(typeof(T).Name);
-            go.transform.SetParent(aircraft.transform, false);
-            go.transform.localPosition = new Vector3(0f, 0f, 3f);
-            T engine = go.AddComponent<T>();
-            go.AddComponent<PropellerPropulsor>();
-            return engine;
         }
 
         private static void Hold(string button, int frames)
@@ -399,44 +351,15 @@ namespace TankOff.Tests
         public void HudInstrumentsFollowTheAircraftsState()
         {
             GameObject aircraft = null;
-            Transform airspeed = null, alt100 = null, alt1000 = null, alt10000 = null, horizon = null, sky = null, heading = null, turn = null, vsi = null;
-            RectTransform ladder = null;
+            Transform panel = null;
             Load(() =>
             {
                 aircraft = Aircraft();
-                var controller = aircraft.GetComponent<AircraftController>();
-                var panel = new GameObject("Panel");
-                Transform Hand(string name)
-                {
-                    var hand = new GameObject(name).transform;
-                    hand.SetParent(panel.transform, false);
-                    return hand;
-                }
-                T Instrument<T>() where T : HUD_Instrument
-                {
-                    var go = new GameObject(typeof(T).Name);
-                    go.transform.SetParent(panel.transform, false);
-                    var instrument = go.AddComponent<T>();
-                    instrument.targetAircraftController = controller;
-                    return instrument;
-                }
-                var asi = Instrument<HUD_Airspeed>();
-                asi.hand = airspeed = Hand("Airspeed hand");
-                asi.minSpeedRotation = Quaternion.identity;
-                asi.maxSpeedRotation = Quaternion.Euler(0f, 0f, 90f); // 270° clockwise sweep from 40 to 160 kt
-                var altimeter = Instrument<HUD_Altimeter>();
-                altimeter.hand100ft = alt100 = Hand("100");
-                altimeter.hand1000ft = alt1000 = Hand("1000");
-                altimeter.hand10000ft = alt10000 = Hand("10000");
-                var attitude = Instrument<HUD_Attitude>();
-                attitude.horizon = horizon = Hand("Horizon");
-                attitude.artificialSky = sky = Hand("Sky");
-                ladder = new GameObject("Ladder", typeof(RectTransform)).GetComponent<RectTransform>();
-                attitude.pitchIndicator = ladder;
-                Instrument<HUD_Heading>().hand = heading = Hand("Heading");
-                Instrument<HUD_Turn>().hand = turn = Hand("Turn");
-                Instrument<HUD_VerticalSpeed>().hand = vsi = Hand("VSI");
+                panel = Hud(aircraft.GetComponent<AircraftController>());
             });
+            Transform airspeed = panel.Find("Airspeed hand"), alt100 = panel.Find("100"), alt1000 = panel.Find("1000"), alt10000 = panel.Find("10000"),
+                horizon = panel.Find("Horizon"), sky = panel.Find("Sky"), heading = panel.Find("Heading"), turn = panel.Find("Turn"), vsi = panel.Find("VSI");
+            RectTransform ladder = panel.Find("Ladder").GetComponent<RectTransform>();
             var rb = aircraft.GetComponent<Rigidbody>();
             rb.isKinematic = true;
             aircraft.transform.position = new Vector3(0f, 1524f, 0f);             // 5000 ft
