@@ -182,9 +182,17 @@ namespace TankOff.Tests
         {
             using var run = new GameRun();
             run.GuestToGarage();
-            run.ToBattle("red");
+            run.Page.Command("tankoff-garage", "garage-go");
+            Frames.RunUntil(() => BotManager.s != null, "the map");
+            BotManager.s.totalBots = 0;   // their kills would move the score
+            MatchSteps.ChooseTeam("red");
             string firstRoom = PhotonNetwork.room.Name;
-            PauseMenu(p => p.btnSwitchTeam);
+            Button switchTeam = PauseMenuPanel.s.btnSwitchTeam;
+            Assert.False(switchTeam.IsInteractable());   // even teams: no weaker one to switch to
+            Game.s.addTeamKill(TeamName.Red);   // the client's team leads
+            Assert.Equal((true, "Switch Team"), (switchTeam.IsInteractable(), switchTeam.GetComponentInChildren<Text>().text));
+            Frames.Press(KeyCode.Escape);
+            TypedInput.Listen(new System.IO.StringReader("press btnSwitchTeam"));   // the user's click
             Frames.RunUntil(() => PhotonNetwork.inRoom && PhotonNetwork.room.Name != firstRoom, "the map again");
             MatchSteps.ChooseTeam("blue");
             Assert.Equal(("Military Base", "blue"), (SceneManager.GetActiveScene().name, Game.s.client.teamName));

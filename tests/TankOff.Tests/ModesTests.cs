@@ -201,7 +201,7 @@ namespace TankOff.Tests
         public void M9_Race_RoomCountdownStoplightStartFinishRanksAndResults()
         {
             using var run = new GameRun();
-            GameData.s.settings.totalTimePerRound = GameData.s.settings.editorTimePerRound = 30;   // the round's clock shows the results
+            GameData.s.settings.totalTimePerRound = GameData.s.settings.editorTimePerRound = 200;   // the round's clock shows the results (the bot's lap takes about 150 s)
             ToMatch(run, 2, team: null, bots: 1);
 
             // the room carries the race's properties; the countdown freezes the client's car on the line
@@ -223,9 +223,8 @@ namespace TankOff.Tests
             Frames.RunUntil(() => light.yellowLight.gameObject.activeSelf && !light.redLight.gameObject.activeSelf, "the yellow light");
             Frames.RunUntil(() => light.greenLight.gameObject.activeSelf && !light.yellowLight.gameObject.activeSelf, "the green light");
 
-            // round the track: the bot crosses the finish first (ranked where the bots run), then the client (through the master)
-            Lap(bot.drivingCar);
-            Frames.RunUntil(() => bot.rankWon == 1, "the bot's finish");
+            // round the track: the race bot drives its lap and crosses the finish first (ranked where the bots run), then the client (through the master)
+            Frames.RunUntil(() => bot.rankWon == 1, "the bot's finish", 240);
             Lap(me.drivingCar);
             Frames.RunUntil(() => me.rankWon == 2, "the client's finish");
             // the room's echo of the props sent a moment before (rankWon still 999) can land after the local set
@@ -257,13 +256,14 @@ namespace TankOff.Tests
             Lap(me.drivingCar);
             Frames.RunUntil(() => me.rankWon == 1, "the client's finish");
             Assert.Equal(1, PlayerPrefs.GetInt(Zalritor.Core.Keys.PlayerPrefsKeys.PerLoginRacesWon(phpLogin.formLogin)));   // a race won
-            Lap(bot.drivingCar);
-            Frames.RunUntil(() => bot.rankWon == 2, "the bot's finish");
+            Frames.RunUntil(() => bot.rankWon == 2, "the bot's finish, its own lap", 240);
         }
 
-        /// <summary>Takes the car once round the path and into the finish at its first point.</summary>
+        /// <summary>Takes the car once round the path and into the finish at its first point (faster than any drive: the
+        /// tank's HackOff, which would report it as speeding — offline with no room to name —, is stopped).</summary>
         private static void Lap(mgCar car)
         {
+            car.player.GetComponent<HackOff>().StopAllCoroutines();
             var points = Paths.s.points;
             for (int i = 1; i <= points.Count; i++)
             {

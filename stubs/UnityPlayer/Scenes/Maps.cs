@@ -111,10 +111,10 @@ namespace TankOff.UnityPlayer
             track = (scene, mode) =>
             {
                 SceneManager.sceneLoaded -= track;
-                for (int i = 0; i < 12; i++)   // a ring of 300 m radius, each point facing along the track
+                for (int i = 0; i < 12; i++)   // a ring of 100 m radius from the red base's spawn (the start), each point facing along the track
                 {
                     float a = i * 30 * Mathf.Deg2Rad;
-                    Paths.s.addPoint(new Vector3(300 * Mathf.Sin(a), 0, -300 * Mathf.Cos(a)), Quaternion.Euler(0, 90 - i * 30, 0));
+                    Paths.s.addPoint(new Vector3(100 - 100 * Mathf.Cos(a), 0, -130 + 100 * Mathf.Sin(a)), Quaternion.Euler(0, i * 30, 0));
                 }
             };
             SceneManager.sceneLoaded += track;

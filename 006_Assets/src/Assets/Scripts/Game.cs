@@ -335,19 +335,21 @@ namespace Zalritor
         public void updateTeamStats()
         {
             if (CanvasGame.s != null) CanvasGame.s.updateStats();
-            OnTeamStatsChanged.Invoke();
-            if (!isMultiplayer || !PhotonNetwork.isMasterClient || PhotonNetwork.room == null) return;
-            var props = PhotonNetwork.room.CustomProperties;
-            props["redKills"] = teamRedKills;
-            props["blueKills"] = teamBlueKills;
-            props["redFlags"] = teamRedFlags;
-            props["blueFlags"] = teamBlueFlags;
-            if (GameData.s.settings.isSoccarGame)
+            if (isMultiplayer && PhotonNetwork.isMasterClient && PhotonNetwork.room != null)
             {
-                props["redGoals"] = teamRedGoals;
-                props["blueGoals"] = teamBlueGoals;
+                var props = PhotonNetwork.room.CustomProperties;
+                props["redKills"] = teamRedKills;
+                props["blueKills"] = teamBlueKills;
+                props["redFlags"] = teamRedFlags;
+                props["blueFlags"] = teamBlueFlags;
+                if (GameData.s.settings.isSoccarGame)
+                {
+                    props["redGoals"] = teamRedGoals;
+                    props["blueGoals"] = teamBlueGoals;
+                }
+                PhotonNetwork.room.SetCustomProperties(props);
             }
-            PhotonNetwork.room.SetCustomProperties(props);
+            OnTeamStatsChanged.Invoke();   // after the room's scores it reads (PauseMenuPanel through GameManager.GetWeakerTeam)
         }
 
         public void resetMatchScores()

@@ -200,7 +200,7 @@ namespace Zalritor
         {
             get
             {
-                return _isAlive && (Game.s == null || Game.s.gameState == GameState.Battle || Game.s.gameState == GameState.FlagCaptured);
+                return _isAlive && (Game.s == null || Game.s.gameState == GameState.Battle || Game.s.gameState == GameState.Racing || Game.s.gameState == GameState.FlagCaptured);
             }
 
             set

@@ -48,8 +48,8 @@ public class FinishBox : MonoBehaviour
       {
         car.curPathNum = next;
         car.cPathsMetCurLap++;
-        car.goalPathNum = (next + 1) % points.Count;
       }
+      car.goalPathNum = (car.curPathNum + 1) % points.Count;
     }
   }
 

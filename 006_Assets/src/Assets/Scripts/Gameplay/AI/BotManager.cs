@@ -93,7 +93,8 @@ namespace Zalritor
         {
             Game g = Game.s;
             int n = ++cBotsSpawned;
-            Transform spawn = spawnPoint(team, at, n);
+            bool raceBot = Game.playMode == PlayMode.Race && GameManagerRace.s != null;   // lines up at the start and drives the track
+            Transform spawn = spawnPoint(team, raceBot && at == null ? GameManagerRace.s.getStartTF() : at, n);
             GameObject go = Instantiate(GameManager.s.playerPrefab, spawn ? spawn.position : transform.position,
                                         spawn ? spawn.rotation : Quaternion.identity);
             Player bot = go.GetComponent<Player>();
@@ -107,6 +108,8 @@ namespace Zalritor
                 brain = entity.gameObject.AddComponent<BotBrain>();
             brain.id = n;
             entity.botBrain = brain;
+            if (raceBot && entity is mgCar raceCar)
+                raceCar.isRaceBot = true;   // BotBrain's race branch, as the race bot's inspector sets it
 
             g.addOtherPlayer(bot);
             bot.assignTeam(team);
