@@ -13,11 +13,12 @@ namespace TankOff.UnityPlayer
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "unity3d", "Zalritor", "TankOff");
 
         /// <summary>Boots a fresh player and loads the first scene, as Unity's player does at launch (a QA build gives its
-        /// product name, e.g. "TankOff TEST").</summary>
-        public static void Boot(string persistentDataPath = null, string productName = null)
+        /// product name, e.g. "TankOff TEST"; a portal build its publisher).</summary>
+        public static void Boot(string persistentDataPath = null, string productName = null, Zalritor.Publisher publisher = Zalritor.Publisher.None)
         {
             Engine.Reset();
             if (productName != null) Engine.ProductName = productName;
+            Scenes.TargetPublisher = publisher;
             Engine.Boot(new[] { typeof(Zalritor.Core.Keys.OnboardingState).Assembly }, persistentDataPath ?? DefaultDataPath,
                 Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
             Scenes.Register();

@@ -14,19 +14,22 @@ namespace TankOff.UnityPlayer
         {
             double seconds = 0;
             string productName = null;
+            var publisher = Zalritor.Publisher.None;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--seconds" && i + 1 < args.Length && double.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out double s))
                     seconds = s;
                 else if (args[i] == "--product-name" && i + 1 < args.Length)
                     productName = args[++i];
+                else if (args[i] == "--publisher" && i + 1 < args.Length && Enum.TryParse(args[i + 1], true, out publisher) && Enum.IsDefined(publisher))
+                    i++;
                 else
                 {
-                    Console.Error.WriteLine("usage: UnityPlayer [--seconds N] [--product-name NAME]");
+                    Console.Error.WriteLine("usage: UnityPlayer [--seconds N] [--product-name NAME] [--publisher " + string.Join("|", Enum.GetNames<Zalritor.Publisher>()) + "]");
                     return 2;
                 }
             }
-            Host.Boot(productName: productName);
+            Host.Boot(productName: productName, publisher: publisher);
             TypedInput.Listen();
             Engine.Run(seconds);
             return 0;

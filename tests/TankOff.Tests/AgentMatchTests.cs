@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using TankOff.Backend;
-using Telsalin.Core.QA;
 using UnityEngine;
 using Xunit;
 using Zalritor;
@@ -13,8 +12,8 @@ namespace TankOff.Tests
     /// <summary>M19: the agent match (AgentMatchDirector, AgentTankDriver, AgentPerception, IntentBridge) against the intent broker.</summary>
     public class AgentMatchTests
     {
-        /// <summary>A cheat's answer as the harness reads it (JSON).</summary>
-        internal static JObject Cheat(string id) => JObject.FromObject(CheatHost.Current.Invoke(id));
+        /// <summary>A cheat's answer as the harness reads it (the QA example's JSON).</summary>
+        internal static JObject Cheat(string id) => JObject.Parse(TankOff.Examples.QaExample.Answer(id));
 
         /// <summary>Temp/agent-match.json under the project folder, the director's config; gone with the test.</summary>
         internal sealed class AgentMatchConfig : System.IDisposable

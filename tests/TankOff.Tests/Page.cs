@@ -32,7 +32,8 @@ namespace TankOff.Tests
 
         /// <param name="savedLogin">PlayerPrefs "savedLogin" at launch: an account once logged in (no guest login on its own); null for a first launch.</param>
         /// <param name="productName">The build's product name (a QA build's has "TEST" in it); null: the release build's.</param>
-        public GameRun(string savedLogin = null, string productName = null)
+        /// <param name="publisher">The portal the build is made for (the start's --publisher).</param>
+        public GameRun(string savedLogin = null, string productName = null, Publisher publisher = Publisher.None)
         {
             Php = new PhpApiServer(Accounts);
             Nakama = new NakamaServer(Accounts);
@@ -41,7 +42,7 @@ namespace TankOff.Tests
             Php.ColyseusEndpoint = "http://127.0.0.1:" + Colyseus.Port;
             Php.Start(NetSession.FreePort());
             LaunchStatics.Restore();
-            Host.Boot(Dir.Path, productName);
+            Host.Boot(Dir.Path, productName, publisher);
             GameData.s.settings.host = "http://127.0.0.1:" + Php.Port;
             SocialProvider.Current = new NakamaSocialProvider(new NakamaConfig { Port = Nakama.Port });
             if (savedLogin != null) PlayerPrefs.SetString("savedLogin", savedLogin);

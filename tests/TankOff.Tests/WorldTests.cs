@@ -42,8 +42,7 @@ namespace TankOff.Tests
         [Fact]
         public void M21_ObjectsShownByDistanceGameStatePublisherAndSponsor()
         {
-            using var run = new GameRun();
-            GameData.s.settings.targetPublisher = Publisher.CrazyGames;   // the build for the CrazyGames portal
+            using var run = new GameRun(publisher: Publisher.CrazyGames);   // the build for the CrazyGames portal
             run.GuestToGarage();
             run.ToBattle("red");
             var tank = (mgCar)Game.s.client.curEntity;

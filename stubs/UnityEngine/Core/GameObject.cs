@@ -110,6 +110,7 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
+            if (!includeInactive && !activeInHierarchy && GetComponent<T>() is T own) return own;   // the object it is called on is always searched
             foreach (GameObject go in SelfAndDescendants(includeInactive))
             {
                 T c = go.GetComponent<T>();

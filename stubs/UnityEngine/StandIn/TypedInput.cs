@@ -21,6 +21,7 @@ namespace UnityEngine.StandIn
             + "press <name or path> | type <text> | focus <on|off> | screen";
 
         private static readonly ConcurrentQueue<string> s_Lines = new ConcurrentQueue<string>();
+        private static readonly Dictionary<string, Action<string>> s_HostLines = new Dictionary<string, Action<string>>();
         private static readonly List<(Action Release, double Due)> s_Held = new List<(Action, double)>();
         private static GameObject s_Hovered;
 
@@ -33,6 +34,10 @@ namespace UnityEngine.StandIn
                 for (string line; (line = reader.ReadLine()) != null;) s_Lines.Enqueue(line);
             }) { IsBackground = true, Name = "typed input" }.Start();
         }
+
+        /// <summary>A line of the host's own: <paramref name="word"/> and the rest of the line, which <paramref name="run"/> gets on the
+        /// main thread at the start of the next frame, as the window's lines.</summary>
+        public static void AddLine(string word, Action<string> run) => s_HostLines[word] = run;
 
         /// <summary>Start of a frame: lets go what was held long enough, then runs the lines typed since the last frame.</summary>
         internal static void Apply()
@@ -83,7 +88,10 @@ namespace UnityEngine.StandIn
                 case "type": TypeText(rest); break;
                 case "focus": Engine.SetApplicationFocus(w[1] == "on"); break;
                 case "screen": ShowScreen(); break;
-                default: throw new FormatException();
+                default:
+                    if (!s_HostLines.TryGetValue(w[0], out Action<string> hostLine)) throw new FormatException();
+                    Script(() => hostLine(rest));
+                    break;
             }
         }
 

@@ -57,6 +57,7 @@ namespace TankOff.UnityPlayer
             hud.chooseTeamPanel = Obj("Panel_ChooseTeam", hud.transform);
             foreach (string team in new[] { "red", "blue" })   // the panel's buttons, wired as in the inspector
                 Obj<Button>("Button_" + team, hud.chooseTeamPanel.transform).onClick.AddListener(() => hud.chooseTeam(team));
+            hud.chooseTeamPanel.SetActive(false);   // showChooseTeam shows it to the first player of a room
             hud.carDash = Blank(Obj<CarDash>("CarDash", hud.transform)).gameObject;
             Blank(Obj<Radar>("Radar", hud.transform));
             mgChat chat = Obj<mgChat>("Chat", hud.transform);
@@ -76,7 +77,7 @@ namespace TankOff.UnityPlayer
                 Obj<Text>("Val", Obj<Button>(toggle, graphics.toggleBtnsContainer).transform);
             foreach (var (name, value, max) in new[] { (GraphicsPanel.sliderName_SteerSensitivity, 1f, 2f), (GraphicsPanel.sliderName_MaxFramerate, 1f, 1f) })
             {
-                Slider slider = Obj<Slider>("Slider", Obj(name, graphics.slidersContainer).transform);
+                Slider slider = Obj<Slider>(name, graphics.slidersContainer);
                 (slider.maxValue, slider.value) = (max, value);
                 Obj<Text>("Val", slider.transform);
             }
@@ -84,8 +85,8 @@ namespace TankOff.UnityPlayer
             PauseMenuPanel menu = pause.GetComponent<PauseMenuPanel>();   // the menu starts hidden; Esc shows its panels
             Nest(menu.playerInfoPanel, menu.slider_XP, menu.tLevel, menu.tNeed, menu.tXP);
             Nest(report.panel, report.selectPlayerPanel, report.confirmPanel, report.btnsContainer, report.btnCancel);
-            Nest(graphics.panel, graphics.btnContinue);
-            foreach (GameObject hidden in new[] { menu.btnsPanel, menu.playerInfoPanel, report.panel }) hidden.SetActive(false);
+            Nest(graphics.panel, graphics.btnContinue, graphics.toggleBtnsContainer, graphics.slidersContainer);
+            foreach (GameObject hidden in new[] { menu.btnsPanel, menu.playerInfoPanel, report.panel, graphics.panel }) hidden.SetActive(false);
             (report.reportPlayerBtnPrefab, report.confirmPlayerBtnPrefab) = (Prefabs.ReportPlayerBtn, Prefabs.ConfirmPlayerBtn);
             foreach (Button b in pause.GetComponentsInChildren<Button>(true)) b.gameObject.AddComponent<ButtonHover>();
             Obj<HackOffSpeed>("SpeedHackDetector");   // the detector's event (the Anti-Cheat Toolkit, not here) calls OnSpeedHackDetected

@@ -59,8 +59,7 @@ namespace TankOff.UnityPlayer
             Player.AddComponent<BoxCollider>().size = new Vector3(3, 2, 5);
             mgCar car = Player.AddComponent<mgCar>();
             car.isVehicle = true;
-            foreach (string team in new[] { "blue", "red" })   // the team colours
-                typeof(PlayerEntity).GetField(team + "Mat", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(car, new Material((Shader)null) { name = team });
+            TeamMaterials(car);
             typeof(PlayerEntity).GetField("colorRenderers", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(car, new[] { Scenes.Look("Body", Player.transform) });
             Player.AddComponent<CarCam>();
             Player.AddComponent<NetCar>();
@@ -165,6 +164,7 @@ namespace TankOff.UnityPlayer
             soldier.ignoreBulletForce = true;   // hits push its ragdoll, not the standing body
             soldier.useParachuteSpawn = false;   // back on the ground at the best spawn point
             soldier.ragdollPrefab = ragdoll;
+            TeamMaterials(soldier);
             Soldier.AddComponent<mgPlayer3rdPersonMouseLook>();
             soldier.camHolderTF = Scenes.Obj("CamHolder", Soldier.transform, new Vector3(0, 1.6f, 0)).transform;
             soldier.camPosNearTF = Scenes.Obj("CamNear", soldier.camHolderTF).transform;
@@ -182,6 +182,13 @@ namespace TankOff.UnityPlayer
             soldier.offWhileDrivingComps = new MonoBehaviour[] { gun };   // the car's gun fires while it drives
             Engine.RegisterResource(Soldier.name, Soldier);
             Engine.RegisterResource("Cars/Soldier", Soldier);
+        }
+
+        /// <summary>The team colours a player's entity takes (PlayerEntity's blueMat and redMat).</summary>
+        private static void TeamMaterials(PlayerEntity entity)
+        {
+            foreach (string team in new[] { "blue", "red" })
+                typeof(PlayerEntity).GetField(team + "Mat", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(entity, new Material((Shader)null) { name = team });
         }
 
         /// <summary>Each wheel's skid effects: on a slide, tyre smoke, the skid sound and a skid trail left on the ground

@@ -19,6 +19,9 @@ namespace TankOff.UnityPlayer
         /// <summary>The maps of GameData's list (a map scene is named after its MapInfo).</summary>
         public static MapInfo[] MapList => new GameData.Settings().maps;
 
+        /// <summary>The portal the build is made for, as that build's GameData asset holds it (settings.targetPublisher).</summary>
+        public static Publisher TargetPublisher;
+
         public static void Register()
         {
             Engine.RegisterScene("Preload", Preload);
@@ -33,7 +36,7 @@ namespace TankOff.UnityPlayer
         /// (Game, one per scene) and the main camera.</summary>
         private static Camera Common()
         {
-            if (GameData.s == null) Obj<GameData>("GameData");
+            if (GameData.s == null) Obj<GameData>("GameData").settings.targetPublisher = TargetPublisher;
             Obj<Game>("Game");
             var cam = Obj<Camera>("Main Camera");
             cam.tag = "MainCamera";
