@@ -190,8 +190,8 @@ namespace TankOff.Tests
             Button switchTeam = PauseMenuPanel.s.btnSwitchTeam;
             Assert.False(switchTeam.IsInteractable());   // even teams: no weaker one to switch to
             Game.s.addTeamKill(TeamName.Red);   // the client's team leads
+            Frames.Press(KeyCode.Escape);   // the menu's buttons, hidden until now
             Assert.Equal((true, "Switch Team"), (switchTeam.IsInteractable(), switchTeam.GetComponentInChildren<Text>().text));
-            Frames.Press(KeyCode.Escape);
             TypedInput.Listen(new System.IO.StringReader("press btnSwitchTeam"));   // the user's click
             Frames.RunUntil(() => PhotonNetwork.inRoom && PhotonNetwork.room.Name != firstRoom, "the map again");
             MatchSteps.ChooseTeam("blue");

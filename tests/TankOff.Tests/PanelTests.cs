@@ -96,6 +96,7 @@ namespace TankOff.Tests
 
             // Esc: the menu, the client's XP; Continue closes it
             PauseMenuPanel menu = PauseMenuPanel.s;
+            Assert.False(menu.btnContinue.gameObject.activeInHierarchy);   // in its btnsPanel, hidden until Esc
             Frames.Press(KeyCode.Escape);
             Assert.True(menu.isVisible && Game.s.pauseMenuVisible && menu.btnsPanel.activeSelf);
             Assert.Equal("Level: " + Game.calcLevel(Game.s.client.curXP), menu.tLevel.text);

@@ -89,7 +89,8 @@ namespace TankOff.Tests
             Player blueBot = BotManager.s.bots.First(b => b.teamName == "blue");
             Assert.Equal("crew-blue", blueBot.curEntity.GetComponentInChildren<SkinnedMeshRenderer>().material.mainTexture.name);
 
-            // a pause menu button under the pointer: the hover cursor and white text, back when it leaves
+            // a pause menu button under the pointer (Esc shows them): the hover cursor and white text, back when it leaves
+            Frames.Press(KeyCode.Escape);
             var hover = PauseMenuPanel.s.btnContinue.GetComponent<ButtonHover>();
             Text label = hover.GetComponentInChildren<Text>();
             Color before = label.color;
@@ -97,6 +98,7 @@ namespace TankOff.Tests
             Assert.Equal(("Cursor-Hover", Color.white), (Cursor.texture?.name, label.color));
             hover.OnPointerExit(new PointerEventData(EventSystem.current));
             Assert.Equal((null, before), (Cursor.texture, label.color));
+            Frames.Press(KeyCode.Escape);
 
             // a goal: the goals' nets flash the goal material, and take theirs back for the next round
             Material net = GameObject.Find("Goal-blue").GetComponentInChildren<MeshRenderer>().materials[0];

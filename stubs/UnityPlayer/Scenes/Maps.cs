@@ -83,6 +83,7 @@ namespace TankOff.UnityPlayer
             }
             ReportPanel report = pause.GetComponent<ReportPanel>();
             PauseMenuPanel menu = pause.GetComponent<PauseMenuPanel>();   // the menu starts hidden; Esc shows its panels
+            Nest(menu.btnsPanel, menu.btnContinue, menu.btnRestart, menu.btnGraphics, menu.btnSwitchTeam, menu.btnSelfDestruct, menu.btnSteeringInvert, menu.btnLobby, menu.btnReport);
             Nest(menu.playerInfoPanel, menu.slider_XP, menu.tLevel, menu.tNeed, menu.tXP);
             Nest(report.panel, report.selectPlayerPanel, report.confirmPanel, report.btnsContainer, report.btnCancel);
             Nest(graphics.panel, graphics.btnContinue, graphics.toggleBtnsContainer, graphics.slidersContainer);

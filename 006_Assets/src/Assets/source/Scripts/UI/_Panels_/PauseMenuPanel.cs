@@ -132,7 +132,7 @@ namespace Zalritor
                     btnSwitchTeam.interactable = GameManager.s.GetWeakerTeam(Game.s.client.teamNameEnum) == TeamName.Blue;
 
 
-                btnSwitchTeam.GetComponentInChildren<Text>().text = btnSwitchTeam.interactable ? "Switch Team" : "";
+                btnSwitchTeam.GetComponentInChildren<Text>(true).text = btnSwitchTeam.interactable ? "Switch Team" : "";
             }
         }
 
@@ -150,7 +150,7 @@ namespace Zalritor
         void updateSteeringPrefUI()
         {
             if (btnSteeringInvert)
-                btnSteeringInvert.GetComponentInChildren<Text>().text = "Steering " + (GameData.s.settings.invertBackwardsSteering ? "Inverted" : "Normal");
+                btnSteeringInvert.GetComponentInChildren<Text>(true).text = "Steering " + (GameData.s.settings.invertBackwardsSteering ? "Inverted" : "Normal");
         }
 
         void showGraphicsPanel(bool toggle)
