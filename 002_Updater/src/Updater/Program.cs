@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 
 namespace TankOff.Updater;
@@ -173,7 +174,20 @@ internal static class Program
         catch { return false; }
     }
 
-    private static string Quote(string s) => s.Contains(' ') ? $"\"{s}\"" : s;
+    private static string Quote(string s)
+    {
+        if (!s.Contains(' ') && !s.Contains('\t') && !s.Contains('"')) return s;
+        var sb = new StringBuilder("\"");
+        int slashes = 0;
+        foreach (char c in s)
+        {
+            if (c == '\\') { slashes++; continue; }
+            sb.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
+            slashes = 0;
+        }
+        sb.Append('\\', slashes * 2).Append('"');
+        return sb.ToString();
+    }
     private static string ThisVersion() => typeof(Program).Assembly.GetName().Version?.ToString() ?? "?";
 }
 
