@@ -75,6 +75,9 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Every attribute of a mesh here is stored as 32-bit floats.</summary>
+        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => VertexAttributeFormat.Float32;
+
         public int GetVertexBufferStride(int stream)
         {
             if (stream != 0 || m_Vertices.Length == 0) return 0;

@@ -76,6 +76,7 @@ namespace Brarivia.RendererBridge
                 var stride = mesh.GetVertexBufferStride(stream);
                 var offset = mesh.GetVertexAttributeOffset(VertexAttribute.Position);
                 if (stride < 12 || offset < 0) return false;
+                if (mesh.GetVertexAttributeFormat(VertexAttribute.Position) != VertexAttributeFormat.Float32) return false;
                 var vertices = new byte[stride * mesh.vertexCount];
                 vertexBuffer.GetData(vertices);
                 var indexBytesPerValue = mesh.indexFormat == IndexFormat.UInt32 ? 4 : 2;
@@ -122,6 +123,7 @@ namespace Brarivia.RendererBridge
                 var stride = mesh.GetVertexBufferStride(stream);
                 var offset = mesh.GetVertexAttributeOffset(attribute);
                 if (stride < floats * 4 || offset < 0) return;
+                if (mesh.GetVertexAttributeFormat(attribute) != VertexAttributeFormat.Float32) return;
                 buffer = mesh.GetVertexBuffer(stream);
                 if (buffer == null) return;
                 var bytes = new byte[stride * mesh.vertexCount];
