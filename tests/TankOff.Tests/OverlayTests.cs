@@ -175,6 +175,7 @@ namespace TankOff.Tests
                     mark = new GameObject("ScorchMark").AddComponent<DecalProjector>();
                     mark.material = new Material(toon);
                 });
+                Engine.Platform = RuntimePlatform.WebGLPlayer;           // the hardening pass runs in a WebGL player only
                 Engine.LoadScene("Arena");
                 Run(0.1f);
                 Assert.False(OverlayCanvas().activeSelf);                // a match hides it...

@@ -44,7 +44,11 @@ namespace UnityEngine
         public float GetFloat(string name) => m_Floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetVector(string name, Vector4 value) => m_Vectors[name] = value;
         public void SetTexture(string name, Texture value) => m_Textures[name] = value;
+        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
+
+        /// <summary>The queue the material draws in (-1: its shader's).</summary>
+        public int renderQueue { get; set; } = -1;
 
         /// <summary>Takes every property value of <paramref name="mat"/>; keeps this material's shader.</summary>
         public void CopyPropertiesFromMaterial(Material mat) => CopyFields(mat, false);

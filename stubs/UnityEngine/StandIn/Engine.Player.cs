@@ -1,4 +1,5 @@
-// Stand-in for Unity's engine: the build's product name, which the host gives (a QA build names itself "… TEST").
+// Stand-in for Unity's engine: the build's product name, which the host gives (a QA build names itself "… TEST"),
+// and the platform the player runs as.
 namespace UnityEngine.StandIn
 {
     public static partial class Engine
@@ -8,6 +9,13 @@ namespace UnityEngine.StandIn
         {
             get => Application.productName;
             set => Application.productName = value;
+        }
+
+        /// <summary>The platform the player runs as, what Application.platform answers (LinuxPlayer after Reset).</summary>
+        public static RuntimePlatform Platform
+        {
+            get => Application.platform;
+            set => Application.platform = value;
         }
     }
 }

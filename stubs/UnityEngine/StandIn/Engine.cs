@@ -168,6 +168,7 @@ namespace UnityEngine.StandIn
             Resources.s_Assets.Clear();
             Application.s_OpenedUrls.Clear();
             Application.productName = "TankOff";
+            Application.platform = RuntimePlatform.LinuxPlayer;
             ResetAudio();
             Coroutines.Clear();
             Invokes.Clear();

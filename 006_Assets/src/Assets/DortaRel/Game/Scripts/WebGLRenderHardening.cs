@@ -44,6 +44,11 @@ namespace Zalritor
 
         public static void ApplyNow()
         {
+            if (Application.platform != RuntimePlatform.WebGLPlayer)
+            {
+                return;
+            }
+
             ReplaceBrokenShaders();
             HideBrokenDecals();
             InstallBlobShadowFallbacks();
@@ -416,6 +421,11 @@ namespace Zalritor
                 if (material.HasProperty("_Surface"))
                 {
                     material.SetFloat("_Surface", 1f);
+                    material.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+                    material.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
+                    material.SetFloat("_ZWrite", 0f);
+                    material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
+                    material.renderQueue = (int)RenderQueue.Transparent;
                 }
 
                 mr.sharedMaterial = material;
