@@ -169,12 +169,12 @@ namespace Zalritor {
         } else {
           clothMaterial.color = new Color(clothMaterial.color.r, clothMaterial.color.g, clothMaterial.color.b, 0.2f);
         }
-        if (hideTrailWhileGrabbed) { // Disables local FX because the flag will be green anyway
+        if (hideTrailWhileGrabbed && trailFX != null) { // Disables local FX because the flag will be green anyway
           trailFX.SetActive(false);
         }
       } else {
         clothMaterial.color = new Color(clothMaterial.color.r, clothMaterial.color.g, clothMaterial.color.b, 0.2f);
-        if (hideTrailWhileGrabbed) { // Enables trailFX because it will be red/blue not green
+        if (hideTrailWhileGrabbed && trailFX != null) { // Enables trailFX because it will be red/blue not green
           trailFX.SetActive(true);
         }
       }
@@ -201,7 +201,7 @@ namespace Zalritor {
       }
 
       icon.SetActive(true);
-      if (hideTrailWhileGrabbed) { // Let's enable trail FX because we are green
+      if (hideTrailWhileGrabbed && trailFX != null) { // Let's enable trail FX because we are green
         trailFX.SetActive(true);
       }
       clothMaterial.color = new Color(clothMaterial.color.r, clothMaterial.color.g, clothMaterial.color.b, 1f);
