@@ -136,6 +136,16 @@ namespace TankOff.Tests
             InputState.SetMouseButton(0, false);
             GameRun.Play(21);
             Assert.Equal(("Military Base", GameState.Battle), (SceneManager.GetActiveScene().name, Game.s.gameState));
+
+            // a bot's turbo lasts only while it is asked for
+            mgCar bot = BotManager.s.bots[0].drivingCar;
+            bot.botBrain.enableBoost = false;
+            mgTank tank = bot.GetComponent<mgTank>();
+            tank.botTurboAlwaysOn = true;
+            Frames.RunUntil(() => bot.turboActive, "a bot's turbo");
+            tank.botTurboAlwaysOn = false;
+            GameRun.Play(0.5);
+            Assert.False(bot.turboActive);
         }
 
         [Fact]

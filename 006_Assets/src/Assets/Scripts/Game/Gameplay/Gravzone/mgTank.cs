@@ -378,6 +378,7 @@ public class mgTank : MonoBehaviour {
                     }
             } else if (Game.isSinglePlayer) {
                 if( p.isBot ) {
+                    turboDesired = false;
                     if (botTurboAlwaysOn || botTurboDesiredThisFrame) {
                         turboDesired = true;
                     }
