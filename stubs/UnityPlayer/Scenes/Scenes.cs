@@ -16,8 +16,8 @@ namespace TankOff.UnityPlayer
 {
     public static partial class Scenes
     {
-        /// <summary>The maps of GameData's list (a map scene is named after its MapInfo).</summary>
-        public static MapInfo[] MapList => new GameData.Settings().maps;
+        /// <summary>The maps of GameData's list, which its Awake fills (a map scene is named after its MapInfo).</summary>
+        public static MapInfo[] MapList => GameData.DefaultMaps();
 
         /// <summary>The portal the build is made for, as that build's GameData asset holds it (settings.targetPublisher).</summary>
         public static Publisher TargetPublisher;

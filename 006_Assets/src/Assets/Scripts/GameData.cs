@@ -29,7 +29,7 @@ namespace Zalritor
             public string sponsor = "";
 
             [Header("Maps and vehicles")]
-            public MapInfo[] maps = { Map("Military Base"), Map("Bayou", soccar: true), Map("Desert", PlayMode.Race) };
+            public MapInfo[] maps;   // empty: Military Base, Bayou (soccar) and Desert (race), created in Awake
             public GameObject[] carPrefabs;   // empty: the prefabs registered under Resources "Cars", in order
             public int[] reqLevelCars = new int[0];
             public int[] reqRankCars = new int[0];
@@ -78,16 +78,6 @@ namespace Zalritor
             public bool invertBackwardsSteering = false;
             public int bulletLayerMask = ~0;
             public int lineOfSightMask = ~(1 << 9);   // the world blocks a bot's sight, the tanks (layer "Player") don't
-
-            static MapInfo Map(string mapName, PlayMode playMode = PlayMode.Arena, bool soccar = false)
-            {
-                MapInfo map = ScriptableObject.CreateInstance<MapInfo>();
-                map.name = mapName;
-                map.playMode = playMode;
-                map.isSoccar = soccar;
-                ((UnityEngine.Object)map).name = mapName;
-                return map;
-            }
         }
 
         [Serializable]
@@ -127,6 +117,21 @@ namespace Zalritor
             DontDestroyOnLoad(gameObject);
             if (settings.carPrefabs == null || settings.carPrefabs.Length == 0)
                 settings.carPrefabs = Resources.LoadAll<GameObject>("Cars");
+            if (settings.maps == null || settings.maps.Length == 0)
+                settings.maps = DefaultMaps();
+        }
+
+        /// <summary>The maps when the asset names none: Military Base, Bayou (soccar) and Desert (race).</summary>
+        public static MapInfo[] DefaultMaps() => new[] { Map("Military Base"), Map("Bayou", soccar: true), Map("Desert", PlayMode.Race) };
+
+        static MapInfo Map(string mapName, PlayMode playMode = PlayMode.Arena, bool soccar = false)
+        {
+            MapInfo map = ScriptableObject.CreateInstance<MapInfo>();
+            map.name = mapName;
+            map.playMode = playMode;
+            map.isSoccar = soccar;
+            ((UnityEngine.Object)map).name = mapName;
+            return map;
         }
 
         public MapInfo getMapInfo(string mapName)
