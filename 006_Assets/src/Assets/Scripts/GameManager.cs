@@ -819,10 +819,8 @@ public virtual void updateCarInfo(PlayerEntity _car)
             cityGlowOptimizer.StartCoroutine(cityGlowOptimizer.LateStartOptimizer ());
         }
         // Base positions are only set from the room in Arena mode.
-        if (Game.playMode != PlayMode.Arena)
+        if (Game.playMode == PlayMode.Arena)
         {
-            return;
-        }
 
         if (Game.isMultiplayer)
         {
@@ -845,6 +843,7 @@ public virtual void updateCarInfo(PlayerEntity _car)
 
             Base.red.tf.position = GameObject.Find("BaseTeam-red-pos" + basePosNum_red).transform.position;
             Base.red.tf.rotation = GameObject.Find("BaseTeam-red-pos" + basePosNum_red).transform.rotation;
+        }
         }
         if (Game.isSinglePlayer)
         {
