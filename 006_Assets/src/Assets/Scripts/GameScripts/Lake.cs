@@ -52,6 +52,7 @@ namespace Zalritor {
 					return;
 				}
 				car.isInLake = true;
+				playerIsInWater = true;
 			}
 		}
 		void OnTriggerExit (Collider col) {
@@ -62,12 +63,13 @@ namespace Zalritor {
 				return;
 			}
 			car.isInLake = false;
+			playerIsInWater = false;
 		}
 		void FixedUpdate () {
 			if (car == null) {
 				return;
 			}
-			if (!car.isInLake) {
+			if (!car.isInLake || !playerIsInWater) {
 				return;
 			}
 			if (car.tf.position.y > waterY) {
