@@ -601,7 +601,7 @@ namespace Zalritor
 
                             //---------------------
                             //     "get under player"
-                            if (collisionPanic < 0.02f)
+                            if (collisionPanic < 0.02f && g.hasClient)
                             {
                                 float distFromPlayersY = (g.client.tf.position.y - botTargetPos.y);
                                 tempOffsetTargetPos.y = distFromPlayersY * getUnderClientRate;
@@ -956,20 +956,11 @@ namespace Zalritor
         {
             bellyShotActive = false;
             if (!enableBellyShot || target == null || car == null) return;
-            float myH = entityHeight(car);
-            if (entityHeight(target) - myH < bellyShotHeightAdvantage) return;
+            if (target.tf == null) return;
+            float myH = tf.position.y;
+            if (target.tf.position.y - myH < bellyShotHeightAdvantage) return;
             if (distToEnemy <= bellyShotMaxDist)
                 bellyShotActive = true;
-        }
-
-        private static float entityHeight(PlayerEntity e)
-        {
-            if (e == null) return 0f;
-            if (e.colliders != null)
-                for (int i = 0; i < e.colliders.Length; i++)
-                    if (e.colliders[i] != null) return e.colliders[i].bounds.size.y;
-            mgCar c = e as mgCar;
-            return c != null ? c.heightFromGround : 0f;
         }
 
         public void intendCaptureFlag()
