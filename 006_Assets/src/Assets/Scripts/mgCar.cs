@@ -101,9 +101,10 @@ namespace Zalritor
         {
             get
             {
+                float nearest = 1000;
                 foreach (RaycastHit hit in Physics.RaycastAll(new Ray(tf.position, Vector3.down), 1000, ~0, QueryTriggerInteraction.Ignore))
-                    if (hit.collider.transform.root != tf.root) return hit.distance;
-                return 1000;
+                    if (hit.collider.transform.root != tf.root && hit.distance < nearest) nearest = hit.distance;
+                return nearest;
             }
         }
 
