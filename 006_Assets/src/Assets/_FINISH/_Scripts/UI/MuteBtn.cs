@@ -18,9 +18,11 @@ namespace Zalritor {
 
             curMutePref = PlayerPrefs.GetFloat(AudioToggle.prefKey_AudioVol) == -1.0f;
             UpdateMutePref(curMutePref);
-            AudioToggle.OnMutePrefUpdated.AddListener((bool newMutePref) => {
-                UpdateMutePref(newMutePref);
-            });
+            AudioToggle.OnMutePrefUpdated.AddListener(UpdateMutePref);
+        }
+
+        private void OnDestroy() {
+            AudioToggle.OnMutePrefUpdated.RemoveListener(UpdateMutePref);
         }
 
         private void Start() {
