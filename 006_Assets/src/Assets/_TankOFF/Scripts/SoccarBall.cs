@@ -322,7 +322,7 @@ public class SoccarBall : MonoBehaviour {
 					if (toucher == null) {
 						db.p("toucherPhotonID doesn't exist:" + toucherPhotonID.ToString());
 					} else {
-						if (toucher.photonID != toucherPhotonID) {
+						if (lastTouchedBy != toucher) {
 							assignToucher(toucher);		// if master, may be able to skip
 						}
 					}
