@@ -123,7 +123,7 @@ namespace Zalritor
                 return;
 
 
-            if (Game.isMultiplayer)
+            if (Game.isMultiplayer && btnSwitchTeam)
             {
                 // (disable switch team btn if no weaker team exists right now)
                 if (Game.s.client.teamNameEnum == TeamName.Blue)
