@@ -64,7 +64,7 @@ namespace Zalritor
                 return;
 
             // infinite turbo
-            if (infiniTurbo)
+            if (infiniTurbo && Game.s != null && Game.s.client != null && Game.s.client.curEntity != null)
                 Game.s.client.curEntity.turboJuiceBurnRate = 0;
 
             // Performance - Kill resources
