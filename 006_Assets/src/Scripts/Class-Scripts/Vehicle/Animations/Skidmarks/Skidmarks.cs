@@ -15,6 +15,7 @@ namespace Zalritor {
         private float m_SlipLimit;
 
         public static bool PlayingAudio;
+        private static Skidmarks s_AudioOwner;
 
         public WheelCollider wheelCol;
         public bool isMudWater;
@@ -80,9 +81,10 @@ namespace Zalritor {
             if (Mathf.Abs(wheelHit.forwardSlip) >= m_SlipLimit || Mathf.Abs(wheelHit.sidewaysSlip) >= m_SlipLimit) {
                 wheelFX.EmitTyreSmoke();
 
-                if (!PlayingAudio) {
+                if (!PlayingAudio || s_AudioOwner == null || !s_AudioOwner.wheelFX.PlayingAudio) {
                     wheelFX.PlayAudio();
                     PlayingAudio = true;
+                    s_AudioOwner = this;
                 }
                 return;
             }
