@@ -547,7 +547,7 @@ namespace Zalritor
 			
 			Game.rankCount++;
 			
-			photonView.RPC("RPCrankWonInform", PhotonTargets.All, rankWonCarName, Game.rankCount, elapsedTime );
+			photonView.RPC("RPCrankWonInform", PhotonTargets.All, int.Parse(rankWonCarName), Game.rankCount, elapsedTime );
 			print ("XXXX CALL:RPCrankWonInform: " + rankWonCarName +":  Game.rankCount=" + Game.rankCount + ":" + elapsedTime);
 		}
 

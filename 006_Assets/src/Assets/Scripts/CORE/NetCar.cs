@@ -58,7 +58,7 @@ namespace Zalritor
 			g.gameManager.finish();
 			if (Game.isMultiplayer && !Game.netOff) {
 				print ("XXXX CALL RPCrankWon!");
-				car.player.netPlayer.photonView.RPC("RPCrankWon", PhotonTargets.MasterClient, g.client.photonID, g.elapsedTime);
+				car.player.netPlayer.photonView.RPC("RPCrankWon", PhotonTargets.MasterClient, g.client.photonID.ToString(), g.elapsedTime);
 				
 			} else {
 				print ("SINGLEPLAYER: rankWonBot: g.player.photonID="+g.client.photonID);
