@@ -216,7 +216,8 @@ namespace Zalritor.UI
                 {
                     tcp.SendTimeout = SendTimeoutMs;
                     NetworkStream stream = tcp.GetStream();
-                    string key = WsFrameCodec.ExtractWebSocketKey(ReadHandshake(stream));
+                    string request = ReadHandshake(stream);
+                    string key = IsLoopbackOrigin(request) ? WsFrameCodec.ExtractWebSocketKey(request) : null;
                     if (key == null)
                     {
                         byte[] refusal = Encoding.ASCII.GetBytes("HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
@@ -258,6 +259,20 @@ namespace Zalritor.UI
                         break;
                 }
                 return request.ToString();
+            }
+
+            // A browser page may connect only when it was served from this machine; clients that send no Origin are allowed.
+            private static bool IsLoopbackOrigin(string request)
+            {
+                foreach (string line in request.Split(new[] { "\r\n" }, StringSplitOptions.None))
+                {
+                    int colon = line.IndexOf(':');
+                    if (colon <= 0 || !line.Substring(0, colon).Trim().Equals("Origin", StringComparison.OrdinalIgnoreCase)) continue;
+                    Uri origin;
+                    if (!Uri.TryCreate(line.Substring(colon + 1).Trim(), UriKind.Absolute, out origin)) return false;
+                    return origin.IsLoopback;
+                }
+                return true;
             }
 
             private void ReadMessages(Page page, NetworkStream stream)
