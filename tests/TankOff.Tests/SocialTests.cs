@@ -136,7 +136,7 @@ namespace TankOff.Tests
             alice.SendChat("gg");
             w.Run(() => bobChat.Count == 1, "Alice's chat line");
             Assert.Equal((aliceId, "Alice", "2...tankoff"), (bobChat[0].SenderId, bobChat[0].SenderName, bobChat[0].Channel));
-            Assert.Equal("gg", (string)JObject.Parse(bobChat[0].Text)["message"]); // arrives as sent: wrapped in {"message":…}
+            Assert.Equal("gg", bobChat[0].Text);   // sent wrapped in {"message":…}, shown as typed
 
             bool allocated = false;
             MatchAllocation allocation = null;

@@ -384,13 +384,29 @@ namespace Zalritor.Net.Nakama
                     SenderId   = message.SenderId,
                     SenderName = message.Username,
                     Channel    = message.ChannelId,
-                    Text       = message.Content
+                    Text       = UnwrapChatText(message.Content)
                 });
             }
             catch (Exception e)
             {
                 Debug.LogWarning($"[NakamaSocial] chat parse: {e.Message}");
             }
+        }
+
+        private static string UnwrapChatText(string content)
+        {
+            if (string.IsNullOrEmpty(content))
+                return content;
+            try
+            {
+                var wrapper = JsonConvert.DeserializeObject<Dictionary<string, string>>(content);
+                if (wrapper != null && wrapper.TryGetValue("message", out var text) && text != null)
+                    return text;
+            }
+            catch (JsonException)
+            {
+            }
+            return content;
         }
 
         private void OnStatusPresence(IStatusPresenceEvent presenceEvent)
