@@ -45,6 +45,7 @@ namespace FluidFrenzy.Samples
 
             x -= UIVirtualInput.GetJoystickAxis(UIVirtualJoystick.JoystickId.Left).x * xSpeed * Time.deltaTime;
             y += UIVirtualInput.GetJoystickAxis(UIVirtualJoystick.JoystickId.Left).y * ySpeed * Time.deltaTime;
+            y = ClampAngle(y, yMinLimit, yMaxLimit);
 
             distance = Mathf.Clamp(distance - Input.GetAxis("Mouse ScrollWheel") * 50f * Time.deltaTime * 100.0f, distanceMin, distanceMax);
             distance = Mathf.Clamp(distance - UIVirtualInput.GetJoystickAxis(UIVirtualJoystick.JoystickId.Right).y * Time.deltaTime * 100.0f, distanceMin, distanceMax);
