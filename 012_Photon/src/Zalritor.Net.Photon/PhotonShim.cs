@@ -139,7 +139,9 @@ public class NoOpProvider : INetworkProvider
             UnityEngine.Debug.LogWarning($"{TAG} Resources.Load failed for '{prefabName}'");
             return null;
         }
-        return UnityEngine.Object.Instantiate(prefab, position, rotation);
+        var go = UnityEngine.Object.Instantiate(prefab, position, rotation);
+        foreach (PhotonView pv in go.GetComponentsInChildren<PhotonView>(true)) { pv.ownerId = _local.ID; pv.instantiationData = data; }
+        return go;
     }
 
     public int SpawnedViewCount => 0;
@@ -156,7 +158,7 @@ public class NoOpProvider : INetworkProvider
             {
                 System.Reflection.ParameterInfo[] ps = m.GetParameters();
                 bool withInfo = ps.Length == args.Length + 1 && ps[ps.Length - 1].ParameterType == typeof(PhotonMessageInfo);
-                if (m.Name != methodName || !m.IsDefined(typeof(PunRPC), true) || (ps.Length != args.Length && !withInfo)) continue;
+                if (m.Name != methodName || !(m.IsDefined(typeof(PunRPC), true) || m.IsDefined(typeof(RPC), true)) || (ps.Length != args.Length && !withInfo)) continue;
                 object[] call = withInfo ? new List<object>(args) { new PhotonMessageInfo(_local, Time, view) }.ToArray() : args;
                 try { m.Invoke(mb, call); }
                 catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
