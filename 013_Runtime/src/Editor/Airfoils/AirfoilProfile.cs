@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -117,10 +118,10 @@ namespace PELLANOR.Aerodynamics.Airfoils
                 }
                 if (values.Count <= new[] { aoaIndex, clIndex, cdIndex, cmIndex }.Max())
                     continue;
-                float.TryParse(values[aoaIndex], out var aoa);
-                float.TryParse(values[clIndex], out var cl);
-                float.TryParse(values[cdIndex], out var cd);
-                float.TryParse(values[cmIndex], out var cm);
+                float.TryParse(values[aoaIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out var aoa);
+                float.TryParse(values[clIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out var cl);
+                float.TryParse(values[cdIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out var cd);
+                float.TryParse(values[cmIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out var cm);
                 _polarData.Add(new PolarItem(aoa, cl, cd, cm));
             }
 
