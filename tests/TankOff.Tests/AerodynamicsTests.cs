@@ -186,10 +186,12 @@ namespace TankOff.Tests
             Assert.Equal(1f, engine.throttlePosition);
             Assert.True(engine.RPM > 2f * idleRpm);
             Assert.True(engine.GeneratedTorque > 0f);
-            // The turbo has spooled to full boost and multiplies the power curve's output.
-            Assert.Equal(1f, turbo.boost, 3);
-            Assert.Equal(engine.powerCurve.Evaluate(engine.RPMPercent) * engine.maxPower * turbo.boost * turbo.powerGainMultiplier,
-                engine.generatedPower, 1);
+            // The turbo has spooled to the boost that throttle and RPM give (still settling: within 1%), which adds to the
+            // power curve's output.
+            float spooled = Mathf.Pow(engine.throttlePosition * engine.RPMPercent, 2f - turbo.linearity);
+            Assert.InRange(turbo.boost, spooled * 0.99f, spooled * 1.01f);
+            Assert.Equal(engine.powerCurve.Evaluate(engine.RPMPercent) * engine.maxPower * (1f + turbo.boost * turbo.powerGainMultiplier),
+                engine.generatedPower, 0);   // (the engine used the boost of the frame before)
             Assert.True(propeller.thrust > 0f);
             Assert.True(rb.linearVelocity.z > 5f);
 
@@ -228,13 +230,13 @@ namespace TankOff.Tests
             Assert.True(turbine.IsRunning && piston.IsRunning);
             float density = atmosphere.rho / atmosphere.rho0;
             Assert.Equal(turbine.powerCurve.Evaluate(turbine.RPMPercent) * turbine.maxPower * density, turbine.generatedPower, 1);
-            // The supercharger's boost follows throttle and RPM; below full it gives less than no supercharger at all.
+            // The supercharger's boost follows throttle and RPM and adds to the engine's own power.
             float boost = Mathf.Pow(piston.RPMPercent, 2f - supercharger.linearity);
             Assert.Equal(boost, supercharger.boost, 2);
             // (the engine used the boost of the frame before: within 2%)
-            float expected = piston.powerCurve.Evaluate(piston.RPMPercent) * piston.maxPower * supercharger.boost * supercharger.powerGainMultiplier * density;
+            float expected = piston.powerCurve.Evaluate(piston.RPMPercent) * piston.maxPower * (1f + supercharger.boost * supercharger.powerGainMultiplier) * density;
             Assert.InRange(piston.generatedPower, expected * 0.98f, expected * 1.02f);
-            Assert.True(supercharger.PowerCoefficient < 1f);
+            Assert.True(supercharger.PowerCoefficient > 1f);
 
             // Out of fuel: both engines stop.
             aircraft.GetComponent<AircraftFuelManager>().fuel = 0f;

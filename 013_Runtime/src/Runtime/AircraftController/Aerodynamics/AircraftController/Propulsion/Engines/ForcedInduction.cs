@@ -58,7 +58,7 @@ namespace PELLANOR.Aerodynamics.AircraftController.Propulsion.Engines
                     return 1;
                 }
 
-                return boost * powerGainMultiplier;
+                return 1f + boost * powerGainMultiplier;
             }
         }
 
@@ -81,7 +81,7 @@ namespace PELLANOR.Aerodynamics.AircraftController.Propulsion.Engines
                 }
                 else
                 {
-                    boost = Mathf.SmoothDamp(boost, 1f, ref _spoolVelocity, spoolUpTime);
+                    boost = Mathf.SmoothDamp(boost, l, ref _spoolVelocity, spoolUpTime);
                 }
             }
             else
