@@ -59,6 +59,7 @@ namespace TankOff.Tests
             Load(() =>
             {
                 aircraft = Aircraft();
+                aircraft.GetComponent<PELLANOR.NPhysics.NRigidbody>().substeps = 1;   // one substep: the forces of the step's own velocity
                 airfoil = Wing(aircraft, 8f, 1.5f);
                 aircraft.transform.rotation = Quaternion.Euler(-5f, 0f, 0f); // nose 5° up
             });
@@ -89,6 +90,14 @@ namespace TankOff.Tests
             aircraft.transform.rotation = Quaternion.Euler(5f, 0f, 0f);
             Frames(1);
             Assert.True(rb.linearVelocity.y < -0.1f);
+
+            // In four substeps each one sees the body the lift has started to carry upward: the last, a smaller angle.
+            aircraft.GetComponent<PELLANOR.NPhysics.NRigidbody>().substeps = 4;
+            aircraft.transform.rotation = Quaternion.Euler(-5f, 0f, 0f);
+            rb.linearVelocity = new Vector3(0f, 0f, 50f);
+            rb.angularVelocity = Vector3.zero;
+            Frames(1);
+            Assert.All(airfoil.sections, s => Assert.InRange(s.aoa, 4.7f, 4.95f));
         }
 
         private const string NacaPolar =

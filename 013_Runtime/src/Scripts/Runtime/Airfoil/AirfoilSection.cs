@@ -158,7 +158,7 @@ namespace PELLANOR.Aerodynamics.Airfoils
                     a = 0.01f;
                 }
                 float b = _controlAirfoilSection.chordLength;
-                _totalChordLength = Mathf.Sqrt(a * a + b * b - 2 * a * b * Mathf.Cos(controlAngle * Mathf.Deg2Rad));
+                _totalChordLength = Mathf.Sqrt(a * a + b * b + 2 * a * b * Mathf.Cos(controlAngle * Mathf.Deg2Rad));
                 // Alpha calculated using control section as hypothenuse (good approximation at small alphas)
                 _alpha = Mathf.Atan2(Mathf.Sin(controlAngle * Mathf.Deg2Rad) * _controlAirfoilSection.chordLength, chordLength) * Mathf.Rad2Deg;
                 _totalArea = _totalChordLength * (fPlane.a - fPlane.b).magnitude;
@@ -175,6 +175,8 @@ namespace PELLANOR.Aerodynamics.Airfoils
             _Right = rotationDelta * _Right;
             _Up = rotationDelta * _Up;
             _streamVel = parentAirfoil.targetNRigidbody.GetPointVelocity(_AC) + _windVelocity;
+            _streamVelNorm = _streamVel.normalized;
+            _streamVelMag = _streamVel.magnitude;
             aoa = -Vector3.SignedAngle(_streamVelNorm, _Forward, _Right) % 180f;
 
             var dynamicPressure = _streamVelMag * _streamVelMag * 0.5f * _totalArea * Rho;
