@@ -132,7 +132,8 @@ namespace TankOff.Examples
                 Set(controller, name + "Cursor", cursor);
             }
             var rock = controller.rockCursor.gameObject.AddComponent<RockEffectController>();
-            rock.sphere = Child<Transform>(rock, "Sphere");
+            rock.sphere = new GameObject("Sphere").transform;
+            rock.sphere.SetParent(rock.transform, false);
             rock.emitter = Child<ParticleSystem>(rock, "Dust");
             return controller;
         }
