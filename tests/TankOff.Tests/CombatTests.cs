@@ -7,7 +7,7 @@ using Zalritor;
 
 namespace TankOff.Tests
 {
-    /// <summary>Combat from the start (#9): the tank driven from the keys, aim and fire, damage, death and respawn, the soldier.</summary>
+    /// <summary>Combat from the start: the tank driven from the keys, aim and fire, damage, death and respawn, the soldier.</summary>
     public class CombatTests
     {
         /// <summary>Where the main camera shows a world point, in screen pixels (ScreenPointToRay's pinhole, inverted).</summary>
