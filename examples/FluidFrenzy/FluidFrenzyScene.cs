@@ -132,8 +132,7 @@ namespace TankOff.Examples
                 Set(controller, name + "Cursor", cursor);
             }
             var rock = controller.rockCursor.gameObject.AddComponent<RockEffectController>();
-            rock.sphere = new GameObject("Sphere").transform;
-            rock.sphere.SetParent(rock.transform, false);
+            rock.sphere = Child<Transform>(rock, "Sphere");
             rock.emitter = Child<ParticleSystem>(rock, "Dust");
             return controller;
         }
