@@ -77,6 +77,9 @@ namespace TankOff.Tests
             Transform contact = camera.transform.Find("Contact Point");
             Assert.Equal(2f, contact.position.y, 3);
             Assert.Equal(camera.transform.position.z, contact.position.z, 3);
+            Hold(KeyCode.UpArrow, 10);   // pitched down, W still keeps the camera's height
+            Hold(KeyCode.W, 10);
+            Assert.Equal(30f, camera.transform.position.y, 3);
 
             TankOff.Tests.Frames.Press(KeyCode.F6);
             Assert.IsType<RTSCam>(Active(camera));

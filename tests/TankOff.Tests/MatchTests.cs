@@ -236,7 +236,7 @@ namespace TankOff.Tests
             BackInTheLobby("unfocused");
             Engine.SetApplicationFocus(true);
 
-            // the master kicks a player idle for 190 s; another player's game kicks us
+            // the master kicks a player idle for 190 s; a player who is not the master cannot kick us
             run.Page.Command("tankoff-lobby", "create-room", new { mapIndex = 0 });
             run.Reach("Garage", "tankoff-garage");
             run.ToBattle("red");
@@ -245,7 +245,23 @@ namespace TankOff.Tests
             Game.s.getOtherHumanPlayers()[0].timeOfLastActivity = Time.time - 191;   // Bob idle: we kick him
             Frames.RunUntil(() => bob.Client.Last("rpc") is JObject kick && (string)kick["methodName"] == "RPCkickPlayer"
                 && (int)kick["args"][0] == bob.ViewId, "Bob kicked");
-            bob.RpcOn(Game.s.client.photonID, "RPCkickPlayer", "Others", Game.s.client.photonID, bob.ViewId);
+            using (var log = new Log())
+            {
+                bob.RpcOn(Game.s.client.photonID, "RPCkickPlayer", "Others", Game.s.client.photonID, bob.ViewId);
+                Frames.RunUntil(() => log.Count(bob.ViewId + " kicked: " + Game.s.client.photonID) > 0, "Bob's kick");
+            }
+            Assert.False(GameManager.s.leavingRoom);
+            bob.Leave();
+            GameManager.s.LeaveRoom(false);
+            BackInTheLobby("left");
+
+            // the master's game kicks us
+            var hana = SecondPlayer.Host(run.Colyseus.Port, "Hana", "red", new Vector3(0, 1, -130), "Military Base", 300);
+            Frames.RunUntil(() => run.Page["tankoff-lobby", "lobby.rooms"] is JArray rooms && rooms.Count == 1, "Hana's room in the list");
+            run.Page.Command("tankoff-lobby", "join-room", new { id = hana.Client.Room.RoomId, map = "Military Base" });
+            run.Reach("Garage", "tankoff-garage");
+            run.ToBattle(null);
+            hana.RpcOn(Game.s.client.photonID, "RPCkickPlayer", "Others", Game.s.client.photonID, hana.ViewId);
             BackInTheLobby("kicked");
         }
 

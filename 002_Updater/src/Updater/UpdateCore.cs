@@ -113,7 +113,8 @@ public static class UpdateCore
     /// Relocate-and-replace for the running updater's own image: move the mapped image
     /// aside (rename frees the name despite the lock — unlike delete/overwrite),
     /// then copy the new image into place. Returns false if a free candidate couldn't
-    /// be found/freed, so the caller Skips that one file. Non-throwing by design: any
+    /// be found/freed, or the new image couldn't be copied (the old one is moved back),
+    /// so the caller Skips that one file. Non-throwing by design: any
     /// failure resolves to false (Skip) rather than fail the apply.
     /// </summary>
     private static bool TrySwapSelfImage(string srcPath, string dstPath)
@@ -138,7 +139,8 @@ public static class UpdateCore
                 catch (IOException) { return false; }
                 catch (UnauthorizedAccessException) { return false; }
 
-                CopyWithRetry(srcPath, dstPath);
+                try { CopyWithRetry(srcPath, dstPath); }
+                catch { File.Move(candidate, dstPath, overwrite: true); throw; }
                 return true;
             }
 

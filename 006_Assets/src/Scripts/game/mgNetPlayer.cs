@@ -298,10 +298,10 @@ namespace Zalritor
 		}
 
 		[PunRPC]
-		void RPCkickPlayer (int photonID, int kickerID)
+		void RPCkickPlayer (int photonID, int kickerID, PhotonMessageInfo info)
 		{
 			print (kickerID + " kicked: " + photonID);
-			if (Game.s.client.photonID == photonID)
+			if (Game.s.client.photonID == photonID && info.sender != null && info.sender.IsMasterClient)
 			{
 				GameManager.s.LeaveRoom(false);
 			}

@@ -68,12 +68,12 @@ namespace FluidFrenzy.Samples
 
             p = p * Time.deltaTime;
             Vector3 newPosition = transform.position;
-            //If player wants to move on X and Z axis only
+            //If player wants to move on X and Z axis only (Q and E still move up and down)
             if (Input.GetKey(KeyCode.Space) || (movementStaysFlat && (!rotateOnlyIfMousedown || !Input.GetMouseButton(0))))
             {
                 transform.Translate(p);
                 newPosition.x = transform.position.x;
-                newPosition.y = transform.position.y;
+                newPosition.y += p.y;
                 newPosition.z = transform.position.z;
                 transform.position = newPosition;
             }
