@@ -257,10 +257,11 @@ namespace TankOff.Tests
 
             // the master's game kicks us
             var hana = SecondPlayer.Host(run.Colyseus.Port, "Hana", "red", new Vector3(0, 1, -130), "Military Base", 300);
-            Frames.RunUntil(() => run.Page["tankoff-lobby", "lobby.rooms"] is JArray rooms && rooms.Count == 1, "Hana's room in the list");
+            Frames.RunUntil(() => run.Page["tankoff-lobby", "lobby.rooms"] is JArray rooms && rooms.Any(r => (string)r["id"] == hana.Client.Room.RoomId), "Hana's room in the list");
             run.Page.Command("tankoff-lobby", "join-room", new { id = hana.Client.Room.RoomId, map = "Military Base" });
             run.Reach("Garage", "tankoff-garage");
             run.ToBattle(null);
+            Frames.RunUntil(() => Game.s.client.photonID > 0, "the room server's id for our tank");
             hana.RpcOn(Game.s.client.photonID, "RPCkickPlayer", "Others", Game.s.client.photonID, hana.ViewId);
             BackInTheLobby("kicked");
         }
