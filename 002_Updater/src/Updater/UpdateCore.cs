@@ -140,7 +140,7 @@ public static class UpdateCore
                 catch (UnauthorizedAccessException) { return false; }
 
                 try { CopyWithRetry(srcPath, dstPath); }
-                catch { File.Move(candidate, dstPath, overwrite: true); throw; }
+                catch { File.Move(candidate, dstPath, overwrite: true); return false; }
                 return true;
             }
 
